@@ -1,0 +1,8 @@
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using CyriBex.Core;
+
+namespace CyriBex.Equipment
+{
+}
