@@ -2,6 +2,23 @@ using System.Collections.Generic;
 
 namespace CyriBex.Equipment
 {
+    /// <summary>
+    /// The order follows AttackOverrideRules.Fields and the rows of AttackFieldMap. The bow and crossbow names that
+    /// presets set are other names of these fields: a bow's stamina is its draw stamina and its time the draw time.
+    /// </summary>
+    public enum AttackField
+    {
+        Stamina, Eitr, Health, Force, Stagger, Range, Velocity, Accuracy, DrawMin, DrawStamina, Reload,
+        BowStamina = DrawStamina, CrossbowStamina = Stamina, BowReload = DrawMin, CrossbowReload = Reload
+    }
+
+    /// <summary>One Attack field each; AttackStamina is the default.</summary>
+    public enum AttackMember
+    {
+        AttackStamina, AttackEitr, AttackHealth, ForceMultiplier, StaggerMultiplier, AttackRange, ProjectileVel,
+        ProjectileVelMin, ProjectileAccuracy, ProjectileAccuracyMin, DrawDurationMin, DrawStaminaDrain, ReloadTime
+    }
+
     public static class AttackFieldMap
     {
         /// <summary>

@@ -2,6 +2,9 @@ using System;
 
 namespace CyriBex.Equipment
 {
+    [Flags]
+    public enum LiveAttackPlan { None = 0, OverridePrimary = 1, Primary = OverridePrimary, CopySecondary = 2, OverrideSecondary = 4 }
+
     /// How a live item's attack structs take their overrides. Ammo, non-weapons
     /// and shared structs take no apply; a given secondary is copied, otherwise a
     /// secondary rule overrides it unless it is to be skipped.

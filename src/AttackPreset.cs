@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace CyriBex.Equipment {
+	/// <summary>The name is part of the book entry ids; None has no preset rows.</summary>
+	public enum PresetFamily { None, Bow, Crossbow, Bomb }
+
 	/// <summary>One preset row with its damage, blast and per-field factors.</summary>
 	public sealed class AttackPreset {
 		public readonly PresetFamily Family;

@@ -22,7 +22,7 @@ namespace CyriBex.Equipment
         /// Negative distances are rejected before the shared area test runs.
         /// </summary>
         public static bool InArc(float distance, float height, float forwardCosine)
-            => distance >= 0f && forwardCosine >= MinForwardCosine && MoveRules.InArea(distance, height, forwardCosine, Range);
+            => distance >= 0f && forwardCosine >= MinForwardCosine && MoveRules.InArea(distance, height, forwardCosine, Range, -1f, false);
     }
 
     /// <summary>

@@ -2,6 +2,14 @@ using System.Collections.Generic;
 
 namespace CyriBex.Equipment
 {
+    public struct CompareCandidate
+    {
+        public string Kind;
+        public int Tier;
+        public int Quality;
+        public bool Same;
+    }
+
     // Compare-vs-carried candidate grader. Pure: no game types.
     //
     // Same slot compares, cross slot doesn't; weapons compare within the same skill; ammo within

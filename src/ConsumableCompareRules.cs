@@ -4,6 +4,13 @@ using System.Runtime.CompilerServices;
 
 namespace CyriBex.Equipment
 {
+    public struct EatenFood
+    {
+        public string Name;
+        public float TimeLeft;
+        public bool CanEatAgain;
+    }
+
     /// <summary>
     /// The comparison rules read by the consumable inspector.
     /// </summary>

@@ -13,7 +13,7 @@ namespace CyriBex.Equipment
         {
             return new ItemDef(prefab, donor, "trophy", title, tint, 1f,
                 new EquipmentRecipeRules.Recipe(1, new[] { new EquipmentRecipeRules.Material(donor, 1) }),
-                donor) { HasCraftRecipe = false };
+                donor, 0) { HasCraftRecipe = false };
         }
 
         public static readonly IReadOnlyList<ItemDef> Definitions = Array.AsReadOnly(new[]
@@ -33,19 +33,19 @@ namespace CyriBex.Equipment
                     new EquipmentRecipeRules.Material("Chitin", 4),
                     new EquipmentRecipeRules.Material("LeatherScraps", 6)
                 }),
-                "ShieldSerpentscale",
-                ratios: new[]
+                "ShieldSerpentscale", 0,
+                stats: new[]
                 {
                     new PeerRatio(ItemStat.blockPower, "ShieldSerpentscale",
-                        1.15f, null, null, higherIsBetter: false)
+                        1.15f)
                 })
             { HasCraftRecipe = false },
             new ItemDef("MW_TendrilRaw", "SerpentMeat", "food", "Raw Tendril", 0xA28AB7FFu, 1f,
                 new EquipmentRecipeRules.Recipe(1, new[] { new EquipmentRecipeRules.Material("SerpentMeat", 1) }),
-                "SerpentMeat") { HasCraftRecipe = false },
+                "SerpentMeat", 0) { HasCraftRecipe = false },
             new ItemDef("MW_TendrilSeared", "SerpentMeatCooked", "food", "Seared Tendril", 0xB08B73FFu,
                 1f, new EquipmentRecipeRules.Recipe(1, new[] { new EquipmentRecipeRules.Material("SerpentMeatCooked", 1) }),
-                "SerpentMeatCooked") { HasCraftRecipe = false }
+                "SerpentMeatCooked", 0) { HasCraftRecipe = false }
         });
 
         /// <summary>The cooking stations the tendril conversion is installed on.</summary>

@@ -274,7 +274,7 @@ namespace CyriBex.Equipment
                 // "" and cannot pay. Stacks below the current world level are not eligible.
                 var fusion = Trade(inv, player, gemPayment, input => Gem(input, out var g, out var t) && t == gemTier ? g.Id : "", input => input.m_worldLevel >= Game.m_worldLevel, new[] { gemOutput }, null);
                 // A refused trade reports the TradeResult name as its answer.
-                if (fusion != TradeResult.Accepted) return fusion.ToString();
+                if (fusion != TradeResult.Done) return fusion.ToString();
                 return action + " complete";
             }
             action = upgradeVerb;
@@ -306,9 +306,9 @@ namespace CyriBex.Equipment
             var result = Trade(inv, player, payment, steerCost > 0 ? (System.Func<ItemDrop.ItemData, string>)SteerName : StackName, IsCountable, null,
                 () => item.m_customData = data);
             // Socket state is refreshed after a cut or upgrade, but not after a reroll.
-            if (result == TradeResult.Accepted && action != "Reroll") Sockets.Changed(player, item);
-            if (result == TradeResult.Accepted) RepairStamps.Changed(player, item);
-            return result == TradeResult.Accepted ? action + " complete" : result.ToString();
+            if (result == TradeResult.Done && action != "Reroll") Sockets.Changed(player, item);
+            if (result == TradeResult.Done) RepairStamps.Changed(player, item);
+            return result == TradeResult.Done ? action + " complete" : result.ToString();
         }
 
         /// <summary>"gemId:tier" for a gem, empty for anything else.</summary>

@@ -16,7 +16,7 @@ namespace CyriBex.Equipment
         public const string Silver = "Silver";
         public const string BlackMetal = "BlackMetal";
         internal const string FistwrightEnchant = "I114";
-        public static readonly string[] Actions = { "Socket", "Fuse gems", "Reroll", "Upgrade" };
+        public static readonly string[] Actions = { CutSocket, "Fuse gems", "Reroll", "Upgrade" };
         public enum Steer { Any, Offense, Defense, Utility }
         public static readonly Steer[] Steers = { Steer.Any, Steer.Offense, Steer.Defense, Steer.Utility };
 

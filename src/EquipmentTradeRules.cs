@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace CyriBex.Equipment
 {
+    /// <summary>Done is success; the name is shown to the player.</summary>
+    public enum TradeResult { Done, Short, Full, Failed }
+
     /// <summary>
     /// Trades are checked on copies before anything changes. A trade is either refused as a whole,
     /// or paid and then filled.
@@ -78,7 +81,7 @@ namespace CyriBex.Equipment
             // The list order and counts are captured before paying, so Restore can undo both.
             var original = new List<T>(stacks);
             var counts = Snapshot(original, view);
-            if (EquipmentPaymentRules.ApplyPay(plan, view.SetCount, view.RemoveEmptied) != PayResult.Done)
+            if (EquipmentPaymentRules.ApplyPay(plan, view.SetCount, view.RemoveEmptied) != EquipmentPaymentRules.PayResult.Paid)
                 return TradeResult.Failed;
 
             bool fits = true;
@@ -117,7 +120,7 @@ namespace CyriBex.Equipment
 
             var original = new List<T>(stacks);
             var counts = Snapshot(original, view);
-            if (EquipmentPaymentRules.ApplyPay(plan, view.SetCount, view.RemoveEmptied) != PayResult.Done)
+            if (EquipmentPaymentRules.ApplyPay(plan, view.SetCount, view.RemoveEmptied) != EquipmentPaymentRules.PayResult.Paid)
                 return TradeResult.Failed;
 
             var staged = new List<TTemp>();

@@ -2,6 +2,8 @@ using System;
 
 namespace CyriBex.Equipment
 {
+    public enum GemSlotKind { Weapon, Armor, Shield }
+
     /// <summary>
     /// Immutable definition of one socketable gem. Every bonus defaults to zero, so a gem sets only
     /// the stats it grants and a zero reads as no effect.

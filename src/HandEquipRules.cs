@@ -3,6 +3,9 @@ using CyriBex.Core;
 
 namespace CyriBex.Equipment;
 
+/// <summary>Native (also None) leaves the item to the game's own hand choice.</summary>
+public enum EquipHand { Native, None = Native, Main, Off }
+
 public static class HandEquipRules
 {
     public const string HandKey = "mw.equipment.hand";

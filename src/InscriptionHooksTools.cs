@@ -354,7 +354,7 @@ namespace CyriBex.Equipment {
                 // is in the Ocean biome or swimming.
                 if (value > 0f && (Heightmap.FindBiome(me.position) == Heightmap.Biome.Ocean ||
                     me.TryGetComponent(out Character creature) && creature.IsSwimming())) {
-                    viewRange *= PlayerGearEffectRules.DetectionFactor(value, 0f);
+                    viewRange *= PlayerGearEffectRules.DetectionFactor(value, 0f, false);
                 }
             }
 

@@ -771,8 +771,8 @@ namespace CyriBex.Equipment
                     }
                     // Regeneration values are per second and are scaled by the tick. For example,
                     // 2 health per second at dt 0.02 heals 0.04.
-                    if (t.HealthRegen > 0f) player.Heal(t.HealthRegen * dt, false);
-                    if (t.StaminaRegenPercent > 0f)
+                    if (Enabled && t.HealthRegen > 0f) player.Heal(t.HealthRegen * dt, false);
+                    if (Enabled && t.StaminaRegenPercent > 0f)
                         player.AddStamina(InscriptionRules.StaminaRecoveryPerSecond(
                             t.StaminaRegenPercent) * dt);
                 }

@@ -463,6 +463,7 @@ namespace CyriBex.Equipment
         private readonly ItemStat[] damageMix;
         private readonly bool round;
         private readonly bool foodTotal;
+        private readonly bool acceptsPeerMaximum, acceptsPeerMinimum, neverLower;
         private readonly float? fixedValue;
 
         public ItemStat Stat { get; }
@@ -470,14 +471,16 @@ namespace CyriBex.Equipment
         public string UpperPeer { get; }
         public float Ratio { get; }
 
-        public PeerRatio(ItemStat stat, string peer, float ratio, string upperPeer = null,
-            ItemStat[] damageMix = null, bool round = false, bool foodTotal = false)
+        public PeerRatio(ItemStat stat, string peer, float ratio = 1f, string upperPeer = null,
+            ItemStat[] damageMix = null, bool round = false, bool foodTotal = false,
+            bool acceptsPeerMaximum = true, bool acceptsPeerMinimum = true, bool neverLower = false)
         {
             if (!Enum.IsDefined(typeof(ItemStat), stat) || string.IsNullOrEmpty(peer) ||
                 !ItemCatalogRules.Finite(ratio) || ratio < 0f)
                 throw new ArgumentException("Invalid peer ratio");
             Stat = stat; Peer = peer; Ratio = ratio; UpperPeer = upperPeer;
             this.damageMix = damageMix?.ToArray(); this.round = round; this.foodTotal = foodTotal;
+            this.acceptsPeerMaximum = acceptsPeerMaximum; this.acceptsPeerMinimum = acceptsPeerMinimum; this.neverLower = neverLower;
         }
         private PeerRatio(ItemStat stat, float value)
         {
@@ -490,7 +493,8 @@ namespace CyriBex.Equipment
         /// <summary>
         /// With an upper peer, value 20 and upper 30 average to 25. Block power keeps the larger of
         /// peer and average. A timed block bonus of 0 on the upper peer leaves the peer value
-        /// alone.
+        /// alone. neverLower keeps the larger for any stat. A result beyond the peer's own value is
+        /// held at it unless the row accepts the peer's maximum (or minimum).
         /// </summary>
         public float Read(Func<string, ItemStat, float> live)
         {
@@ -504,7 +508,7 @@ namespace CyriBex.Equipment
                 if (Stat != ItemStat.timedBlockBonus || upper != 0f)
                 {
                     var average = value / 2f + upper / 2f;
-                    value = Stat == ItemStat.blockPower || Stat == ItemStat.blockPowerPerLevel
+                    value = Stat == ItemStat.blockPower || Stat == ItemStat.blockPowerPerLevel || neverLower
                         ? Math.Max(value, average) : average;
                 }
             }
@@ -524,6 +528,8 @@ namespace CyriBex.Equipment
                 if (total > 0f) value *= authored / total;
             }
             value *= Ratio;
+            if (!acceptsPeerMaximum) value = Math.Min(value, live(Peer, Stat));
+            if (!acceptsPeerMinimum) value = Math.Max(value, live(Peer, Stat));
             if (round) value = (float)Math.Round(value, MidpointRounding.AwayFromZero);
             if (!ItemCatalogRules.Finite(value)) throw new ArgumentException("Invalid live peer value");
             return value;

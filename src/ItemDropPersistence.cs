@@ -40,7 +40,7 @@ namespace CyriBex.Equipment
             {
                 ItemManifestRules manifest = ItemInventoryPersistence.Manifest();
                 ItemPersistenceRules.Snapshot original = ItemInventoryPersistence.Snapshot(item);
-                if (!ItemDropFenceRules.CanProject(manifest, original, ItemDropFenceRules.Fences.None)) return false;
+                if (!ItemDropFenceRules.CanProject(manifest, original, MultiFragmentFences)) return false;
                 // Owner true and index -1 satisfy the CanWrite check inside TryProject. The real
                 // ownership and loose-drop checks are made in Write.
                 return ItemDropRules.TryProject(manifest, original, source, true, -1, out fragment);

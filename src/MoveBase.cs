@@ -3,6 +3,16 @@ using UnityEngine;
 
 namespace CyriBex.Equipment;
 
+public interface IMove
+{
+    Player Owner { get; }
+    string Name { get; }
+    bool BlocksAttacks { get; }
+    void Start(Player player, ItemDrop.ItemData weapon);
+    bool Update(float dt);
+    void End();
+}
+
 public abstract class MoveBase : IMove
 {
     public Player Owner { get; private set; }

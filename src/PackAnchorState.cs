@@ -2,6 +2,17 @@ using CyriBex.Core;
 using UnityEngine;
 namespace CyriBex.Equipment
 {
+    public interface IPackAnchor<T> where T : class
+    {
+        T Parent { get; }
+        int Sibling { get; }
+        Vector3 Position { get; set; }
+        Quaternion Rotation { get; set; }
+        Vector3 Scale { get; set; }
+        void Reparent(T parent);
+        void SetSibling(int index);
+    }
+
     // Records where an anchored item sat and puts it back there later.
     public sealed class PackAnchorState<T> where T : class
     {

@@ -317,7 +317,7 @@ public static class PackModels {
             var remounting = wearer.Visual != null && wearer.Visual.transform.parent == anchor;
             var action = PackModelRules.Decide(item, wearer.Item, wearer.Visual != null, remounting, hasModel, wearer.Applied.Same(target));
             // Even with the model unchanged, the back items may have changed.
-            if (action == PackModelRules.Change.NoOp) { ApplyCarry(equipment, item); return; }
+            if (action == PackModelRules.Change.Keep) { ApplyCarry(equipment, item); return; }
             // Remove the old model and return the back items before any new attach.
             wearer.Clear();
             ApplyCarry(equipment, null);

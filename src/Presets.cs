@@ -22,7 +22,7 @@ internal static class PresetCompendium
         CompendiumHost.AddTab(Tab, "Presets",
             host => CompendiumHost.BuildCatalog(host, Tab, null), null,
             ReadEntries, null, true, ReadSteps);
-        CompendiumHost.AddEntryDetail(BookKind.Equipment, BuildEntryDetail);
+        CompendiumHost.AddEntryDetail(BookKind.Materials, BuildEntryDetail);
     }
 
     /// <summary>

@@ -89,6 +89,9 @@ namespace CyriBex.Equipment
         }
     }
 
+    /// <summary>The retired rune types, exactly these three.</summary>
+    public enum RuneType { Swiftness, Warding, Mending }
+
     public static class RuneRules
     {
         public const string Prefix = "cyribex.runes.";

@@ -126,7 +126,7 @@ namespace CyriBex.Equipment
             if (player != null && player.m_unarmedWeapon != null && item == player.m_unarmedWeapon.m_itemData)
             {
                 var twoHanded = player.RightItem?.IsWeapon() == true || player.LeftItem?.IsWeapon() == true;
-                return SecondaryRules.Family(null, null, false, false, twoHanded);
+                return SecondaryRules.Family(null, null, false, false, !twoHanded);
             }
             var shared = item.m_shared;
             // Shared data can be edited in place, so a matching reference alone is not enough. The

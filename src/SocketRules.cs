@@ -573,7 +573,7 @@ namespace CyriBex.Equipment
             // Elite creatures, and ineligible ones, get 0 from this chance. The rest use the
             // Uncommon creature chance for their level.
             if (!eligible || elite) return 0f;
-            return RarityRules.CreatureChance(RarityTier.Uncommon, level, percent);
+            return RarityRules.CreatureChance((int)Tier.Uncommon, level, percent);
         }
 
         public static float AuraBlockMult(float auraBlockPercent)

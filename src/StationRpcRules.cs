@@ -2,6 +2,9 @@ using CyriBex.Core;
 
 namespace CyriBex.Equipment
 {
+    /// <summary>Sent as an int; Unverified is the fallback.</summary>
+    public enum StationVerification { Unverified, Approved, OutOfReach }
+
     public static class StationRpcRules
     {
         public const int Protocol = 1;

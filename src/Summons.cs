@@ -223,7 +223,7 @@ internal static class Summons
     private static bool Staff(ItemDrop.ItemData item)
     {
         return item?.m_shared != null && SummonRules.Carrier(
-            SecondaryAttacks.GetFamily(item) == WeaponFamily.Staff, item.m_shared.m_skillType == Skills.SkillType.BloodMagic);
+            SecondaryAttacks.GetFamily(item) == WeaponFamily.Staff, item.m_shared.m_skillType == Skills.SkillType.BloodMagic, true);
     }
 
     private static void Add(GameObject staff, string path, GameObject go)
@@ -400,7 +400,7 @@ internal static class Summons
                     AccessTools.Method(typeof(Tameable), "Command"),
                     AccessTools.Field(original.DeclaringType, "<>4__this"),
                     AccessTools.Method(typeof(Summons), "CommandBirth"),
-                    message => { throw new InvalidOperationException(message); })));
+                    message => { throw new InvalidOperationException(message); }), 1));
         }
     }
 
@@ -598,6 +598,8 @@ public sealed class SummonShieldMarker : MonoBehaviour
     }
 }
 
+public enum SummonMarkerAction { Poll, Skip, Clear }
+
 public sealed class SummonMarkerRules
 {
     private bool shaderUnavailable;
@@ -628,6 +630,12 @@ public sealed class SummonShieldState
 {
     public float Pool;
     public long ExpiryMs;
+}
+
+public struct SummonShieldHit
+{
+    public bool Absorbed;
+    public float Pool;
 }
 
 /// <summary>Pure fixed-point timer rules for script-owned summon shields.</summary>

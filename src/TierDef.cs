@@ -1,5 +1,10 @@
 namespace CyriBex.Equipment
 {
+    /// <summary>
+    /// The value indexes RarityRules.Defs and is the socket count; the names are stored and must equal the Defs names.
+    /// </summary>
+    public enum Tier { Common, Uncommon, Rare, Legendary, Mythic, Ascendant }
+
     public sealed class TierDef
     {
         public readonly Tier Tier;

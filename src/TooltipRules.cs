@@ -21,6 +21,15 @@ public struct TipStat
     }
 }
 
+public struct TipDelta
+{
+    public string Label;
+    public float Delta;
+    public bool Better;
+    public string Text;
+    public string Baseline;
+}
+
 public struct TipState : IEquatable<TipState>
 {
     public bool Equipped;

@@ -12,6 +12,14 @@ namespace CyriBex.Equipment
         public bool Recover;
     }
 
+    /// <summary>None is no resistance; the lowercased name fills the description.</summary>
+    public enum WardResistance { None, Poison, Lightning, Frost, Pierce, Spirit, Fire }
+
+    public struct WardDamage
+    {
+        public float Poison, Lightning, Frost, Pierce, Spirit, Fire;
+    }
+
     /// <summary>The wield-only ward tier.</summary>
     public static class WardShieldRules
     {

@@ -234,9 +234,10 @@ namespace CyriBex.Equipment
             // Only stats numbered 14 through 23 enter the mix list. Other stats, such as weight or
             // attackStamina here, get no mix list.
             ItemStat[] mix = row.Stats.Select(s => s.Stat).Where(s => (int)s >= 14 && (int)s <= 23).ToArray();
-            // Each mixed stat is paired with the stat 14 numbers above it. For example, stat 16
-            // maps to 30, so the per-level set follows the mixed set exactly.
-            ItemStat[] levels = mix.Select(s => (ItemStat)(28 + (int)s - 14)).ToArray();
+            // Each mixed stat is paired with the per-level stat (28 to 37) on the same native field.
+            // For example, slash maps to slashDamagePerLevel, so the per-level set follows the mixed set exactly.
+            ItemStat[] levels = mix.Select(s => Enumerable.Range(28, 10).Select(i => (ItemStat)i)
+                .First(l => ItemCatalogRules.NativeField(l) == ItemCatalogRules.NativeField(s))).ToArray();
             // Any row stat numbered 28 or above is dropped here and rebuilt from levels. The
             // hand-set ratios in the row, such as 1.18, are also not carried over: every
             // non-weight, non-durability entry uses ratio 1.

@@ -358,7 +358,7 @@ namespace CyriBex.Equipment
                 if (!(__instance.m_character is Player player) || player.m_nview == null || !player.m_nview.IsValid() || !player.m_nview.IsOwner()) return;
                 float inscription = Inscriptions.Enabled
                     ? Inscriptions.EquippedTotals(player).RestedDurationMinutes : 0f;
-                __instance.m_ttl = TrinketRules.RestedDuration(__instance.m_ttl, inscription, Trinkets.Worn(player));
+                __instance.m_ttl = TrinketRules.RestedDuration(__instance.m_ttl, inscription, Trinkets.Worn(player, 0));
             }
 
             // ---- food duration --------------------------------------------------------------

@@ -1,0 +1,555 @@
+// Stand-in for UnityEngine rendering: Renderer/MeshRenderer/SkinnedMeshRenderer/MeshFilter/LineRenderer, Mesh,
+// Material (named properties, keywords), Shader.Find, Texture/Texture2D (readable pixels)/RenderTexture, Graphics.Blit,
+// GL, Sprite, Light, Camera, Animator, ParticleSystem, SystemInfo (a Null graphics device) and UnityEngine.Rendering.
+// Nothing is drawn; the state the code sets and reads back is kept.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine
+{
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20, DXT1 = 10, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum SpriteMeshType { FullRect, Tight }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public static class SystemInfo
+    {
+        /// <summary>Null here: there is no graphics device. Settable so a host or test can take the device paths.</summary>
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
+        public static string deviceUniqueIdentifier => "stand-in";
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static int processorCount => Environment.ProcessorCount;
+        public static int systemMemorySize => 8192;
+        public static int graphicsMemorySize => 0;
+    }
+
+    public static class QualitySettings { public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
+    public static class GL { public static bool sRGBWrite { get; set; } }
+    public static class RenderSettings { public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f); }
+
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, string[]> _builtIn = new Dictionary<string, string[]>
+        {
+            ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_MetallicGlossMap", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap" },
+            ["Sprites/Default"] = new[] { "_MainTex", "_Color" },
+            ["UI/Default"] = new[] { "_MainTex", "_Color" },
+            ["Unlit/Texture"] = new[] { "_MainTex" },
+            ["Unlit/Color"] = new[] { "_Color" },
+            ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
+            ["Legacy Shaders/Particles/Alpha Blended"] = new[] { "_TintColor", "_MainTex" },
+            ["Hidden/Internal-Colored"] = new[] { "_Color" },
+        };
+        internal readonly HashSet<string> Properties;
+
+        /// <summary>A shader with the given property names; stand-ins (the game's) may make their own.</summary>
+        internal Shader(string name, IEnumerable<string> properties) { this.name = name; Properties = new HashSet<string>(properties); }
+
+        public bool isSupported => true;
+        public int renderQueue => 2000;
+
+        /// <summary>A live shader of that name, else one of the built-in ones, else null.</summary>
+        public static Shader Find(string name)
+        {
+            Shader live = Find<Shader>(true).FirstOrDefault(s => s.name == name);
+            if (live != null) return live;
+            return name != null && _builtIn.TryGetValue(name, out string[] props) ? new Shader(name, props) : null;
+        }
+
+        public static int PropertyToID(string name) => Animator.StringToHash(name);
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
+        private Shader _shader;
+
+        public Material(Shader shader) { _shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            _shader = source._shader;
+            name = source.name;
+            renderQueue = source.renderQueue;
+            foreach (KeyValuePair<string, object> p in source._values) _values[p.Key] = p.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+
+        internal override Object CopyAsset() => new Material(this);
+
+        public Shader shader { get => _shader; set => _shader = value; }
+        public int renderQueue { get; set; } = -1;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); _keywords.UnionWith(value ?? new string[0]); } }
+
+        public bool HasProperty(string name) => (_shader != null && _shader.Properties.Contains(name)) || _values.ContainsKey(name);
+        public bool HasProperty(int id) => _values.Keys.Any(k => Shader.PropertyToID(k) == id) || (_shader != null && _shader.Properties.Any(k => Shader.PropertyToID(k) == id));
+        private T Get<T>(string name, T fallback) => _values.TryGetValue(name, out object v) && v is T t ? t : fallback;
+        public Color GetColor(string name) => Get(name, name == "_Color" || name == "_TintColor" ? Color.white : Color.clear);
+        public void SetColor(string name, Color value) => _values[name] = value;
+        public Texture GetTexture(string name) => Get<Texture>(name, null);
+        public void SetTexture(string name, Texture value) => _values[name] = value;
+        public float GetFloat(string name) => Get(name, 0f);
+        public void SetFloat(string name, float value) => _values[name] = value;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
+        public void SetVector(string name, Vector4 value) => _values[name] = value;
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
+        public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
+        public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+        public void CopyPropertiesFromMaterial(Material m) { foreach (KeyValuePair<string, object> p in m._values) _values[p.Key] = p.Value; }
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public int mipmapCount { get; protected set; } = 1;
+        public bool isDataSRGB { get; protected set; } = true;
+        public bool isReadable { get; protected set; } = true;
+        /// <summary>The pixels, row by row from the bottom.</summary>
+        internal Color32[] Pixels = new Color32[0];
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        public TextureFormat format { get; private set; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            this.width = width;
+            this.height = height;
+            format = textureFormat;
+            isDataSRGB = !linear;
+            if (mipChain) { int m = 1, s = Math.Max(width, height); while (s > 1) { s >>= 1; m++; } mipmapCount = m; }
+            Pixels = new Color32[Math.Max(0, width * height)];
+        }
+
+        public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null || colors.Length != Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            Array.Copy(colors, Pixels, colors.Length);
+        }
+        public Color[] GetPixels() => Pixels.Select(c => (Color)c).ToArray();
+        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
+        public Color GetPixel(int x, int y) => Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        public bool Reinitialize(int w, int h) { width = w; height = h; Pixels = new Color32[w * h]; return true; }
+
+        /// <summary>Copies a rectangle of RenderTexture.active into this texture at (destX, destY).</summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            RenderTexture from = RenderTexture.active;
+            if (from == null) { Debug.LogError("ReadPixels was called to read pixels from system frame buffer, while not inside drawing frame."); return; }
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
+                    if (sx < 0 || sy < 0 || sx >= from.width || sy >= from.height || dx >= width || dy >= height || dx < 0 || dy < 0) continue;
+                    Pixels[dy * width + dx] = from.Pixels[sy * from.width + sx];
+                }
+        }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        private static readonly List<RenderTexture> _pool = new List<RenderTexture>();
+        public static RenderTexture active { get; set; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            this.width = width; this.height = height; this.depth = depth; this.format = format;
+            Pixels = new Color32[Math.Max(0, width * height)];
+        }
+
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
+        {
+            RenderTexture rt = _pool.FirstOrDefault(r => r != null && r.width == width && r.height == height && r.format == format);
+            if (rt != null) { _pool.Remove(rt); return rt; }
+            return new RenderTexture(width, height, depthBuffer, format) { isDataSRGB = readWrite != RenderTextureReadWrite.Linear };
+        }
+
+        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null && !_pool.Contains(temp)) _pool.Add(temp); }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Copies (nearest-neighbour scaled) the source pixels into the destination, or into active when null.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            RenderTexture target = dest ?? RenderTexture.active;
+            if (source == null || target == null) return;
+            for (int y = 0; y < target.height; y++)
+                for (int x = 0; x < target.width; x++)
+                {
+                    int sx = source.width == 0 ? 0 : x * source.width / target.width, sy = source.height == 0 ? 0 : y * source.height / target.height;
+                    target.Pixels[y * target.width + x] = source.Pixels.Length == 0 ? default : source.Pixels[sy * source.width + sx];
+                }
+        }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+        public static void CopyTexture(Texture src, Texture dst) => Array.Copy(src.Pixels, dst.Pixels, Math.Min(src.Pixels.Length, dst.Pixels.Length));
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            if (texture == null) return null;
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
+        }
+        public Vector4 border { get; private set; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        private Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
+        private Vector2[] _uv = new Vector2[0];
+        private int[] _triangles = new int[0];
+        private Matrix4x4[] _bindposes = new Matrix4x4[0];
+
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
+        public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])(value ?? new int[0]).Clone(); }
+        public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
+        public int vertexCount => _vertices.Length;
+        public int subMeshCount { get; set; } = 1;
+        public bool isReadable => true;
+        public Bounds bounds { get; set; }
+
+        public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _triangles = new int[0]; }
+
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (Vector3 v in _vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[_vertices.Length];
+            for (int i = 0; i + 2 < _triangles.Length; i += 3)
+            {
+                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
+                Vector3 face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
+                n[a] += face; n[b] += face; n[c] += face;
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            _normals = n;
+        }
+    }
+
+    public class Renderer : Component
+    {
+        private Material[] _materials = new Material[0];
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy && SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; }
+        }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? new Material[0]).Clone(); }
+
+        /// <summary>The renderer's own copy of its first material, made on first use as Unity does.</summary>
+        public Material material
+        {
+            get
+            {
+                Material m = sharedMaterial;
+                if (m == null || m.name.EndsWith(" (Instance)", StringComparison.Ordinal)) return m;
+                var copy = new Material(m) { name = m.name + " (Instance)" };
+                sharedMaterial = copy;
+                return copy;
+            }
+            set => sharedMaterial = value;
+        }
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < _materials.Length; i++)
+                    if (_materials[i] != null && !_materials[i].name.EndsWith(" (Instance)", StringComparison.Ordinal))
+                        _materials[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)" };
+                return sharedMaterials;
+            }
+            set => sharedMaterials = value;
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public override Bounds bounds
+        {
+            get
+            {
+                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh == null) return base.bounds;
+                Bounds l = mesh.bounds;
+                var b = new Bounds(transform.TransformPoint(l.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(transform.TransformPoint(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh
+        {
+            get
+            {
+                if (sharedMesh != null && !sharedMesh.name.EndsWith(" Instance", StringComparison.Ordinal))
+                {
+                    Mesh copy = Instantiate(sharedMesh);
+                    copy.name = sharedMesh.name + " Instance";
+                    sharedMesh = copy;
+                }
+                return sharedMesh;
+            }
+            set => sharedMesh = value;
+        }
+    }
+
+    public sealed class LineRenderer : Renderer
+    {
+        private Vector3[] _positions = new Vector3[0];
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Math.Max(0, value)); }
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+        public Vector3 GetPosition(int index) => _positions[index];
+        public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < _positions.Length; i++) _positions[i] = positions[i]; }
+        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _positions.Length); Array.Copy(_positions, positions, n); return n; }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public int cullingMask { get; set; } = -1;
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
+        public static Camera main => Find<Camera>(false).FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public RenderTexture targetTexture { get; set; }
+        public float depth { get; set; }
+        public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
+        public float aspect => pixelWidth / (float)pixelHeight;
+        /// <summary>Nothing is drawn: the target keeps the clear colour.</summary>
+        public void Render()
+        {
+            if (targetTexture == null) return;
+            Color32 clear = clearFlags == CameraClearFlags.SolidColor ? (Color32)backgroundColor : default;
+            for (int i = 0; i < targetTexture.Pixels.Length; i++) targetTexture.Pixels[i] = clear;
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float f = pixelHeight * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return local.z == 0 ? new Vector3(0, 0, 0) : new Vector3(pixelWidth * 0.5f + local.x / local.z * f, pixelHeight * 0.5f + local.y / local.z * f, local.z);
+        }
+    }
+
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; set; }
+        public int shortNameHash { get; set; }
+        public int tagHash { get; set; }
+        public float length { get; set; }
+        public float normalizedTime { get; set; }
+        public float speed { get; set; }
+        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
+        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
+    }
+
+    /// <summary>Parameters are stored by hash; the state infos are what a stand-in game puts there.</summary>
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
+        private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        internal AnimatorStateInfo Current, Next;
+        internal bool InTransition;
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public bool isInitialized => true;
+        public bool hasBoundPlayables => false;
+        public int layerCount => 1;
+
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (char ch in name ?? "")
+            {
+                crc ^= (byte)ch;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return (int)~crc;
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => Current;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => Next;
+        public bool IsInTransition(int layer) => InTransition;
+        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public void SetFloat(int id, float v) => _floats[id] = v;
+        public void SetFloat(string name, float v) => SetFloat(StringToHash(name), v);
+        public int GetInteger(int id) => _ints.TryGetValue(id, out int v) ? v : 0;
+        public int GetInteger(string name) => GetInteger(StringToHash(name));
+        public void SetInteger(int id, int v) => _ints[id] = v;
+        public void SetInteger(string name, int v) => SetInteger(StringToHash(name), v);
+        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public void SetBool(int id, bool v) => _bools[id] = v;
+        public void SetBool(string name, bool v) => SetBool(StringToHash(name), v);
+        public void SetTrigger(int id) => _bools[id] = true;
+        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        public void ResetTrigger(int id) => _bools[id] = false;
+        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
+        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => Current = new AnimatorStateInfo { shortNameHash = StringToHash(stateName), fullPathHash = StringToHash(stateName), normalizedTime = normalizedTime, speed = 1f };
+        public void CrossFade(string stateName, float duration, int layer = -1) => Play(stateName, layer);
+        public void Update(float deltaTime) { }
+    }
+
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+
+    public sealed class ParticleSystem : Component
+    {
+        private bool _playing;
+        internal bool Loop = true, PlayOnAwake = true, CollisionOn, TriggerOn, EmissionOn = true;
+        internal ParticleSystemStopAction StopAction;
+        internal ParticleSystemScalingMode ScalingMode = ParticleSystemScalingMode.Local;
+        internal ParticleSystemSimulationSpace SimulationSpace;
+        internal float Duration = 5f, StartLifetime = 5f, StartSize = 1f, StartSpeed = 5f, SimulationSpeed = 1f;
+        internal Color StartColor = Color.white;
+        internal int MaxParticles = 1000;
+
+        public struct MainModule
+        {
+            private readonly ParticleSystem _s;
+            internal MainModule(ParticleSystem s) { _s = s; }
+            public bool loop { get => _s.Loop; set => _s.Loop = value; }
+            public bool playOnAwake { get => _s.PlayOnAwake; set => _s.PlayOnAwake = value; }
+            public ParticleSystemStopAction stopAction { get => _s.StopAction; set => _s.StopAction = value; }
+            public ParticleSystemScalingMode scalingMode { get => _s.ScalingMode; set => _s.ScalingMode = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => _s.SimulationSpace; set => _s.SimulationSpace = value; }
+            public float duration { get => _s.Duration; set => _s.Duration = value; }
+            public float simulationSpeed { get => _s.SimulationSpeed; set => _s.SimulationSpeed = value; }
+            public int maxParticles { get => _s.MaxParticles; set => _s.MaxParticles = value; }
+        }
+
+        public struct CollisionModule { private readonly ParticleSystem _s; internal CollisionModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.CollisionOn; set => _s.CollisionOn = value; } }
+        public struct TriggerModule { private readonly ParticleSystem _s; internal TriggerModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.TriggerOn; set => _s.TriggerOn = value; } }
+        public struct EmissionModule { private readonly ParticleSystem _s; internal EmissionModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.EmissionOn; set => _s.EmissionOn = value; } }
+
+        public MainModule main => new MainModule(this);
+        public CollisionModule collision => new CollisionModule(this);
+        public TriggerModule trigger => new TriggerModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public bool isPlaying => _playing;
+        public bool isStopped => !_playing;
+        public int particleCount => 0;
+
+        public void Play() => Play(true);
+        public void Play(bool withChildren) { foreach (ParticleSystem s in Systems(withChildren)) s._playing = true; }
+        public void Stop() => Stop(true);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { foreach (ParticleSystem s in Systems(withChildren)) s._playing = false; }
+        public void Clear(bool withChildren = true) { }
+        public void Emit(int count) { }
+        private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer { }
+}
