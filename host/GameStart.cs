@@ -107,15 +107,10 @@ namespace CyriBex.Host
         /// </summary>
         public static void StartGame()
         {
-            Scene<ZNetScene>("_NetScene", scene => scene.m_prefabs.AddRange(GamePrefabs.Prefabs));
-            Scene<ObjectDB>("_ObjectDB", db =>
-            {
-                db.m_items.AddRange(GamePrefabs.Items);
-                db.m_recipes.AddRange(GamePrefabs.Recipes);
-                db.m_StatusEffects.AddRange(GamePrefabs.StatusEffects);
-            });
+            Scene<ZNetScene>("_NetScene", GamePrefabs.Fill);
+            Scene<ObjectDB>("_ObjectDB", GamePrefabs.Fill);
             Scene<ZNet>("_ZNet", net => net.m_isServer = true);
-            Scene<Game>("_Game", game => game.m_playerPrefab = GamePrefabs.Player);
+            Scene<Game>("_Game", game => game.m_playerPrefab = GamePrefabs.Get("Player"));
         }
 
         private static T Scene<T>(string name, Action<T> setup) where T : MonoBehaviour

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ItemData = ItemDrop.ItemData;
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable, Hoverable
 {
     public enum PrivacySetting { Private, Group, Public }
     public string m_name = "Container";
@@ -85,6 +85,10 @@ public class Container : MonoBehaviour
         m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemData item) => false;
+    public string GetHoverName() => m_name;
+    public string GetHoverText() => m_name + "\n[$KEY_Use] $piece_container_open";
 
     public bool CheckAccess(long playerID)
     {
@@ -171,7 +175,7 @@ public class DropTable
 }
 
 /// <summary>Cooks items in slots kept on its ZDO: slot name and cooked seconds, and the adding peer under ZDOVars.s_playerID + slot.</summary>
-public class CookingStation : MonoBehaviour
+public class CookingStation : MonoBehaviour, Interactable, Hoverable
 {
     [Serializable]
     public class ItemConversion
@@ -222,6 +226,9 @@ public class CookingStation : MonoBehaviour
         m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name);
         return true;
     }
+
+    public string GetHoverName() => GetComponent<Piece>()?.m_name ?? name;
+    public string GetHoverText() => GetHoverName() + "\n[$KEY_Use] $piece_cstand_cook";
 
     /// <summary>Takes a cooked item off the station.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -95,16 +95,18 @@ public class FejdStartup : MonoBehaviour
     public void OnDestroy() { if (instance == this) instance = null; }
 }
 
-/// <summary>Map exploration: cells of m_cellSize metres that have been seen.</summary>
+/// <summary>Map exploration: cells of m_cellSize metres that have been seen; m_largeMapOpen while the big map shows.</summary>
 public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public float m_cellSize = 8f;
+    [NonSerialized] public bool m_largeMapOpen;
     private readonly HashSet<Vector2i> m_explored = new HashSet<Vector2i>();
 
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
 
+    public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
     private Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x / m_cellSize), Mathf.FloorToInt(p.z / m_cellSize));
     public bool IsExplored(Vector3 point) => m_explored.Contains(Cell(point));
 

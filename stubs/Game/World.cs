@@ -6,6 +6,20 @@ using System.Collections.Generic;
 using UnityEngine;
 using ItemData = ItemDrop.ItemData;
 
+/// <summary>Something the player can use (the interact key) or use an item on.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemData item);
+}
+
+/// <summary>Something that shows a name and text when hovered.</summary>
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
 /// <summary>Spawns item drops into the world (the stand-in's shared helper).</summary>
 internal static class WorldDrops
 {
@@ -103,7 +117,7 @@ public class Plant : MonoBehaviour
     }
 }
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Interactable, Hoverable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -129,6 +143,9 @@ public class Pickable : MonoBehaviour
     }
 
     public bool CanBePicked() => !m_picked && m_nview != null && m_nview.IsValid();
+    public bool UseItem(Humanoid user, ItemData item) => false;
+    public string GetHoverName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "";
+    public string GetHoverText() => m_picked ? "" : GetHoverName() + "\n[$KEY_Use] $inventory_pickup";
     /// <summary>Height above the object where its hover text sits.</summary>
     public float GetHoverOffset() => 1f;
 

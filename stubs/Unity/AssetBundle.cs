@@ -18,7 +18,6 @@ namespace UnityEngine
         private AssetBundle() { }
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => _loaded.Where(b => b != null).ToArray();
-        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null;
         public static AssetBundle LoadFromStream(Stream stream) { using var m = new MemoryStream(); stream.CopyTo(m); return LoadFromMemory(m.ToArray()); }
 
         /// <summary>Reads the placeholder list: `bundle name`, `prefab path` / `sprite path` / `texture path`, and
@@ -56,10 +55,7 @@ namespace UnityEngine
             return bundle;
         }
 
-        public string[] GetAllAssetNames() => _entries.Keys.Select(k => k.ToLowerInvariant()).ToArray();
-        public bool Contains(string name) => _entries.ContainsKey(name);
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
         public Object LoadAsset(string name, Type type)
         {
@@ -69,8 +65,6 @@ namespace UnityEngine
             // A sprite asset answers for its texture too, as an imported image does.
             return asset is Sprite s && type.IsInstanceOfType(s.texture) ? s.texture : null;
         }
-
-        public T[] LoadAllAssets<T>() where T : Object => _entries.Keys.ToArray().Select(LoadAsset<T>).Where(a => a != null).ToArray();
 
         private static Object Build(string path, List<string> entry)
         {
@@ -106,18 +100,12 @@ namespace UnityEngine
             _loaded.Remove(this);
             MarkDestroyed();
         }
-
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (AssetBundle b in _loaded.ToArray()) b.Unload(unloadAllObjects); }
     }
 
     public static class Resources
     {
         /// <summary>Every live object of the type, inactive ones and assets included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Find<T>(true).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Find<Object>(true).Where(type.IsInstanceOfType).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static T GetBuiltinResource<T>(string path) where T : Object => Object.Find<T>(true).FirstOrDefault(o => o.name == Path.GetFileNameWithoutExtension(path));
-        public static void UnloadUnusedAssets() { }
     }
 
     internal static class ObjectNaming

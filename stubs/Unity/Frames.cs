@@ -1,6 +1,6 @@
 // Stand-in for the Unity player loop: Time, coroutines and yield instructions, and Frames, the frame driver the host
 // calls (Frames.Step(dt)): Start once, FixedUpdate, Update, coroutines, LateUpdate of live enabled behaviours on
-// active objects, delayed Destroy and Invoke.
+// active objects, Canvas.willRenderCanvases, Invoke and delayed Destroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,16 +17,12 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     public class YieldInstruction { }
@@ -37,54 +33,21 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly double _until;
-        public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartupAsDouble + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartupAsDouble < _until;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     /// <summary>A running coroutine: a stack of enumerators and what the top one waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Routine;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal double WaitUntil = -1;
         internal Coroutine WaitFor;
-        internal bool EndOfFrame, Fixed, Done;
+        internal bool Done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Routine = routine; Stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Stack.Push(routine); }
 
         /// <summary>Runs until the next yield; false when finished.</summary>
         internal void Advance()
         {
-            WaitUntil = -1; WaitFor = null; EndOfFrame = false; Fixed = false;
+            WaitUntil = -1; WaitFor = null;
             while (!Done && Stack.Count > 0)
             {
                 IEnumerator top = Stack.Peek();
@@ -103,8 +66,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case WaitForSeconds w: WaitUntil = Time.timeAsDouble + w.Seconds; return;
-                    case WaitForEndOfFrame _: EndOfFrame = true; return;
-                    case WaitForFixedUpdate _: Fixed = true; return;
                     case Coroutine c: WaitFor = c; return;
                     case IEnumerator e: Stack.Push(e); continue;
                     default: return;
@@ -113,8 +74,7 @@ namespace UnityEngine
             Done = true;
         }
 
-        internal bool Ready(bool endOfFrame) =>
-            !Done && (WaitFor == null || WaitFor.Done) && (WaitUntil < 0 || Time.timeAsDouble >= WaitUntil) && EndOfFrame == endOfFrame && !Fixed;
+        internal bool Ready => !Done && (WaitFor == null || WaitFor.Done) && (WaitUntil < 0 || Time.timeAsDouble >= WaitUntil);
     }
 
     /// <summary>The frame driver: the host calls <see cref="Step"/> once a frame.</summary>
@@ -148,22 +108,18 @@ namespace UnityEngine
             {
                 _fixedAccumulator -= fdt;
                 Time.fixedTime += (float)fdt;
-                Time.inFixedTimeStep = true;
                 Time.deltaTime = (float)fdt;
                 Time.timeAsDouble = Time.fixedTime;
                 Run("FixedUpdate");
-                foreach (Coroutine c in _coroutines.ToArray()) if (c.Fixed && !c.Done) c.Advance();
-                Time.inFixedTimeStep = false;
             }
 
             Time.deltaTime = scaled;
             Time.timeAsDouble = _frameTime;
             Run("Update");
             RunInvokes();
-            RunCoroutines(false);
+            RunCoroutines();
             Run("LateUpdate");
             Canvas.Render();
-            RunCoroutines(true);
             RunDestroys();
         }
 
@@ -197,15 +153,14 @@ namespace UnityEngine
         }
 
         internal static void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine) { foreach (Coroutine c in _coroutines) if (c.Owner == owner && c.Routine == routine) c.Done = true; }
         internal static void StopCoroutines(MonoBehaviour owner) { foreach (Coroutine c in _coroutines) if (ReferenceEquals(c.Owner, owner)) c.Done = true; }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (Coroutine c in _coroutines.ToArray())
             {
                 if (c.Owner.Destroyed || !c.Owner.gameObject.activeInHierarchy) c.Done = true;
-                if (c.Ready(endOfFrame)) c.Advance();
+                if (c.Ready) c.Advance();
             }
             _coroutines.RemoveAll(c => c.Done);
         }

@@ -9,24 +9,12 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute { public readonly Type m_Type0; public RequireComponent(Type t) { m_Type0 = t; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
 
     public class Object
     {
@@ -37,7 +25,6 @@ namespace UnityEngine
         [NonSerialized] private int _id;
         [NonSerialized] private string _name = "";
         [NonSerialized] internal bool Destroyed;
-        [NonSerialized] public HideFlags hideFlags;
 
         public Object() { _id = ++_nextId; Live[_id] = this; }
 
@@ -63,7 +50,6 @@ namespace UnityEngine
             else obj.DestroyNow();
         }
         public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj, 0f);
         public static void DontDestroyOnLoad(Object target) { GameObject go = (target as Component)?.gameObject ?? target as GameObject; if (go != null) go.transform.root.gameObject.KeptOnLoad = true; }
 
         internal virtual void DestroyNow()
@@ -78,14 +64,8 @@ namespace UnityEngine
 
         // ---- Find ----
         public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive).ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Find<Object>(false).Where(type.IsInstanceOfType).ToArray();
         public static T FindObjectOfType<T>() where T : Object => Find<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Find<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => Find<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Find<T>(false).FirstOrDefault();
 
         internal static IEnumerable<T> Find<T>(bool includeInactive) where T : Object
         {
@@ -153,7 +133,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         internal void SetActiveSilently(bool value) => _activeSelf = value;
         public bool activeInHierarchy => !Destroyed && _activeSelf && !IsAsset && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
@@ -212,8 +191,6 @@ namespace UnityEngine
                 if (!(_transform is RectTransform)) ReplaceTransform(new RectTransform());
                 return _transform;
             }
-            foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
-                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Cloner.Create(type);
             Attach(c);
             if (c is MonoBehaviour mb && activeInHierarchy)
@@ -227,22 +204,15 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (Component c in Components) if (c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (Component c in Components) if (type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (Component c in Components) if (c.GetType().Name == type) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Components.OfType<T>()); }
-        public Component[] GetComponents(Type type) => Components.Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Components).OfType<T>().FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.Components).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Components).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.Components).Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.Components).OfType<T>().FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.Components).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.Components).OfType<T>().ToArray();
 
         /// <summary>This object and its descendants, depth first; inactive ones (and below) only when asked.</summary>
@@ -291,8 +261,6 @@ namespace UnityEngine
             return go;
         }
 
-        public void SendMessage(string methodName) { foreach (Component c in Components.ToArray()) if (c is MonoBehaviour) Messages.Send(c, methodName); }
-
         internal override void DestroyNow()
         {
             if (Destroyed) return;
@@ -323,17 +291,14 @@ namespace UnityEngine
         public Component GetComponent(Type type) => Owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => Owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => Owner.GetComponents(results);
         public T GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => Owner.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => Owner.GetComponentsInChildren(includeInactive, results);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Owner.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Owner.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Owner.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => Owner.SendMessage(methodName);
 
         internal override void DestroyNow()
         {
@@ -378,7 +343,6 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool Awoken;
         [NonSerialized] internal bool Started;
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -391,10 +355,7 @@ namespace UnityEngine
             return Frames.StartCoroutine(this, routine);
         }
         public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(routine);
-        public void StopCoroutine(IEnumerator routine) => Frames.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => Frames.StopCoroutines(this);
         public void Invoke(string methodName, float time) => Frames.InvokeLater(this, methodName, time);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -587,17 +548,12 @@ namespace UnityEngine
     {
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
 
         private static void Write(LogType type, object message)
         {
@@ -612,18 +568,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isBatchMode => true;
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static string version => "0.0.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName => "Valheim";
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "userdata");
-        public static string dataPath => Environment.CurrentDirectory;
-        public static int targetFrameRate { get; set; } = -1;
-        public static event Action quitting;
-        public static void Quit() => quitting?.Invoke();
         internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 }

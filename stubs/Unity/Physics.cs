@@ -9,29 +9,15 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -44,10 +30,6 @@ namespace UnityEngine
                 default: linearVelocity += force; break;
             }
         }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public Vector3 GetPointVelocity(Vector3 p) => linearVelocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public struct RaycastHit
@@ -57,20 +39,17 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicsMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => gameObject?.GetComponentInParent<Rigidbody>(true);
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         /// <summary>The closest point on or in the collider (the point itself when inside).</summary>
         public Vector3 ClosestPoint(Vector3 p) => Distance(p) <= 0 ? p : p - Gradient(p) * Distance(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, 0f, maxDistance, out hit);
 
         /// <summary>Signed distance from the world point to the surface (negative inside).</summary>
         internal virtual float Distance(Vector3 p) => (p - transform.position).magnitude;
@@ -184,20 +163,6 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicsMaterial : Object
-    {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
-    }
-
     [Serializable]
     public struct LayerMask
     {
@@ -234,14 +199,8 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        private static readonly bool[,] _ignored = new bool[32, 32];
-
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { _ignored[a, b] = ignore; _ignored[b, a] = ignore; }
-        public static bool GetIgnoreLayerCollision(int a, int b) => _ignored[a, b];
-        public static void SyncTransforms() { }
 
         internal static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Vector3 p)
         {
@@ -298,27 +257,15 @@ namespace UnityEngine
             => CastFirst(origin, direction, 0f, maxDistance, layerMask, q, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, 0f, maxDistance, layerMask, q, out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, 0f, maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, 0f, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastAll(ray.origin, ray.direction, 0f, maxDistance, layerMask, q);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, 0f, maxDistance, layerMask, q), results);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastFirst(start, end - start, 0f, (end - start).magnitude, layerMask, q, out _);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(start, end - start, 0f, (end - start).magnitude, layerMask, q, out hitInfo);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, radius, maxDistance, layerMask, q, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, radius, maxDistance, layerMask, q);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, radius, maxDistance, layerMask, q), results);
 
         /// <summary>A capsule sweep, as sphere sweeps from points along the capsule's segment; the nearest hit wins.</summary>
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -352,18 +299,12 @@ namespace UnityEngine
             return best;
         }
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Colliders(layerMask, q).Any(c => c.Distance(position) <= radius);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Colliders(layerMask, q).Any(c => CapsuleDistance(c, start, end) <= radius);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Colliders(layerMask, q).Where(c => c.Distance(position) <= radius).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, q), results);
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Colliders(layerMask, q).Where(c => CapsuleDistance(c, point0, point1) <= radius).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Colliders(layerMask, q).Where(c => new Bounds(center, halfExtents * 2f).Intersects(c.bounds)).ToArray();
 
         private static int Fill<T>(T[] found, T[] results)
         {

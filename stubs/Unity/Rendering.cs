@@ -23,18 +23,12 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum SpriteMeshType { FullRect, Tight }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public static class SystemInfo
     {
         /// <summary>Null here: there is no graphics device. Settable so a host or test can take the device paths.</summary>
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
-        public static string deviceUniqueIdentifier => "stand-in";
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 8192;
-        public static int graphicsMemorySize => 0;
     }
 
     public static class QualitySettings { public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
@@ -60,7 +54,6 @@ namespace UnityEngine
         internal Shader(string name, IEnumerable<string> properties) { this.name = name; Properties = new HashSet<string>(properties); }
 
         public bool isSupported => true;
-        public int renderQueue => 2000;
 
         /// <summary>A live shader of that name, else one of the built-in ones, else null.</summary>
         public static Shader Find(string name)
@@ -106,12 +99,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTexture(string name, Texture value) => _values[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
-        public void SetFloat(string name, float value) => _values[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
-        public void SetVector(string name, Vector4 value) => _values[name] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
@@ -119,7 +106,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material m) { foreach (KeyValuePair<string, object> p in m._values) _values[p.Key] = p.Value; }
     }
 
     public class Texture : Object
@@ -153,20 +139,14 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, Pixels, colors.Length);
         }
-        public Color[] GetPixels() => Pixels.Select(c => (Color)c).ToArray();
-        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
-        public Color GetPixel(int x, int y) => Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int w, int h) { width = w; height = h; Pixels = new Color32[w * h]; return true; }
 
         /// <summary>Copies a rectangle of RenderTexture.active into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -199,7 +179,6 @@ namespace UnityEngine
 
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
@@ -225,8 +204,6 @@ namespace UnityEngine
                     target.Pixels[y * target.width + x] = source.Pixels.Length == 0 ? default : source.Pixels[sy * source.width + sx];
                 }
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst) => Array.Copy(src.Pixels, dst.Pixels, Math.Min(src.Pixels.Length, dst.Pixels.Length));
     }
 
     public sealed class Sprite : Object
@@ -256,13 +233,9 @@ namespace UnityEngine
         private Matrix4x4[] _bindposes = new Matrix4x4[0];
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])(value ?? new int[0]).Clone(); }
+        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
-        public int vertexCount => _vertices.Length;
-        public int subMeshCount { get; set; } = 1;
-        public bool isReadable => true;
         public Bounds bounds { get; set; }
 
         public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _triangles = new int[0]; }
@@ -352,8 +325,6 @@ namespace UnityEngine
     {
         public Transform[] bones { get; set; } = new Transform[0];
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
     }
 
     public sealed class MeshFilter : Component
@@ -379,20 +350,15 @@ namespace UnityEngine
     {
         private Vector3[] _positions = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Math.Max(0, value)); }
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
-        public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < _positions.Length; i++) _positions[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _positions.Length); Array.Copy(_positions, positions, n); return n; }
     }
 
     public sealed class Light : Behaviour
@@ -401,9 +367,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
     }
 
@@ -420,10 +383,7 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
-        public float aspect => pixelWidth / (float)pixelHeight;
         /// <summary>Nothing is drawn: the target keeps the clear colour.</summary>
         public void Render()
         {
@@ -431,39 +391,21 @@ namespace UnityEngine
             Color32 clear = clearFlags == CameraClearFlags.SolidColor ? (Color32)backgroundColor : default;
             for (int i = 0; i < targetTexture.Pixels.Length; i++) targetTexture.Pixels[i] = clear;
         }
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
-            float f = pixelHeight * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return local.z == 0 ? new Vector3(0, 0, 0) : new Vector3(pixelWidth * 0.5f + local.x / local.z * f, pixelHeight * 0.5f + local.y / local.z * f, local.z);
-        }
     }
 
     public struct AnimatorStateInfo
     {
-        public int fullPathHash { get; set; }
-        public int shortNameHash { get; set; }
         public int tagHash { get; set; }
         public float length { get; set; }
-        public float normalizedTime { get; set; }
-        public float speed { get; set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
     }
 
     /// <summary>Parameters are stored by hash; the state infos are what a stand-in game puts there.</summary>
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         internal AnimatorStateInfo Current, Next;
         internal bool InTransition;
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public bool isInitialized => true;
-        public bool hasBoundPlayables => false;
-        public int layerCount => 1;
 
         public static int StringToHash(string name)
         {
@@ -479,42 +421,20 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => Current;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => Next;
         public bool IsInTransition(int layer) => InTransition;
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetFloat(int id, float v) => _floats[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(StringToHash(name), v);
-        public int GetInteger(int id) => _ints.TryGetValue(id, out int v) ? v : 0;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public void SetInteger(int id, int v) => _ints[id] = v;
-        public void SetInteger(string name, int v) => SetInteger(StringToHash(name), v);
         public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool v) => _bools[id] = v;
-        public void SetBool(string name, bool v) => SetBool(StringToHash(name), v);
-        public void SetTrigger(int id) => _bools[id] = true;
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => _bools[id] = false;
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => Current = new AnimatorStateInfo { shortNameHash = StringToHash(stateName), fullPathHash = StringToHash(stateName), normalizedTime = normalizedTime, speed = 1f };
-        public void CrossFade(string stateName, float duration, int layer = -1) => Play(stateName, layer);
-        public void Update(float deltaTime) { }
+        public void SetTrigger(string name) => _bools[StringToHash(name)] = true;
     }
 
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class ParticleSystem : Component
     {
         private bool _playing;
-        internal bool Loop = true, PlayOnAwake = true, CollisionOn, TriggerOn, EmissionOn = true;
+        internal bool Loop = true, PlayOnAwake = true, CollisionOn, TriggerOn;
         internal ParticleSystemStopAction StopAction;
         internal ParticleSystemScalingMode ScalingMode = ParticleSystemScalingMode.Local;
-        internal ParticleSystemSimulationSpace SimulationSpace;
-        internal float Duration = 5f, StartLifetime = 5f, StartSize = 1f, StartSpeed = 5f, SimulationSpeed = 1f;
-        internal Color StartColor = Color.white;
-        internal int MaxParticles = 1000;
 
         public struct MainModule
         {
@@ -524,30 +444,17 @@ namespace UnityEngine
             public bool playOnAwake { get => _s.PlayOnAwake; set => _s.PlayOnAwake = value; }
             public ParticleSystemStopAction stopAction { get => _s.StopAction; set => _s.StopAction = value; }
             public ParticleSystemScalingMode scalingMode { get => _s.ScalingMode; set => _s.ScalingMode = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => _s.SimulationSpace; set => _s.SimulationSpace = value; }
-            public float duration { get => _s.Duration; set => _s.Duration = value; }
-            public float simulationSpeed { get => _s.SimulationSpeed; set => _s.SimulationSpeed = value; }
-            public int maxParticles { get => _s.MaxParticles; set => _s.MaxParticles = value; }
         }
 
         public struct CollisionModule { private readonly ParticleSystem _s; internal CollisionModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.CollisionOn; set => _s.CollisionOn = value; } }
         public struct TriggerModule { private readonly ParticleSystem _s; internal TriggerModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.TriggerOn; set => _s.TriggerOn = value; } }
-        public struct EmissionModule { private readonly ParticleSystem _s; internal EmissionModule(ParticleSystem s) { _s = s; } public bool enabled { get => _s.EmissionOn; set => _s.EmissionOn = value; } }
 
         public MainModule main => new MainModule(this);
         public CollisionModule collision => new CollisionModule(this);
         public TriggerModule trigger => new TriggerModule(this);
-        public EmissionModule emission => new EmissionModule(this);
         public bool isPlaying => _playing;
-        public bool isStopped => !_playing;
-        public int particleCount => 0;
 
-        public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (ParticleSystem s in Systems(withChildren)) s._playing = true; }
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { foreach (ParticleSystem s in Systems(withChildren)) s._playing = false; }
-        public void Clear(bool withChildren = true) { }
-        public void Emit(int count) { }
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
     }
 

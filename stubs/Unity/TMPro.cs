@@ -18,8 +18,6 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196
     }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -27,24 +25,11 @@ namespace TMPro
     {
         private string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
-        public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
-        public FontStyles fontStyle { get; set; }
         public bool richText { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode { get; set; }
         public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float wordSpacing { get; set; }
-        public Vector4 margin { get; set; }
-        public bool isTextObjectScaleStatic { get; set; }
-        public Color faceColor { get => color; set => color = value; }
-        public float outlineWidth { get; set; }
-        public Color outlineColor { get; set; } = Color.black;
 
         /// <summary>Width: the longest line at half the font size a character (plus spacing); height: 1.2 sizes a line.</summary>
         public Vector2 GetPreferredValues(string value)
@@ -54,17 +39,13 @@ namespace TMPro
             return new Vector2(w, lines.Length * fontSize * 1.2f);
         }
         public Vector2 GetPreferredValues() => GetPreferredValues(_text);
-        public Vector2 GetPreferredValues(string value, float width, float height) => GetPreferredValues(value);
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
         public float minWidth => 0f;
         public float minHeight => 0f;
         public float flexibleWidth => -1f;
         public float flexibleHeight => -1f;
-        public void SetText(string value) => text = value;
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 }

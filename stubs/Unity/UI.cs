@@ -13,8 +13,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) => _listeners.Add(call);
-        public void RemoveListener(Action call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (Action a in _listeners.ToArray()) a(); }
     }
 }
@@ -32,28 +30,17 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
-        public Canvas rootCanvas { get { Canvas c = this; foreach (Canvas p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
-        public static void ForceUpdateCanvases() => Render();
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cullTransparentMesh { get; set; }
-        public void SetAlpha(float alpha) { }
     }
 }
 
@@ -76,10 +63,6 @@ namespace UnityEngine.UI
         public virtual Material material { get; set; }
         public Canvas canvas => gameObject.GetComponentInParent<Canvas>(true);
         public RectTransform rectTransform => transform as RectTransform;
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void SetLayoutDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
     }
 
     public class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
@@ -88,20 +71,14 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
         public enum OriginVertical { Bottom, Top }
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => _override ?? sprite; set => _override = value; }
-        private Sprite _override;
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public int fillOrigin { get; set; }
         public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         private float _fill = 1f;
-        public bool fillClockwise { get; set; } = true;
-        public bool fillCenter { get; set; } = true;
-        public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / (canvas != null ? canvas.referencePixelsPerUnit : 100f);
         public float minWidth => 0f;
@@ -115,7 +92,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
 
     public class Text : MaskableGraphic
@@ -124,15 +100,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
     }
-
-    public class Shadow : MonoBehaviour
-    {
-        public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
-        public bool useGraphicAlpha { get; set; } = true;
-    }
-
-    public class Outline : Shadow { }
 
     public class Selectable : MonoBehaviour
     {
@@ -157,7 +124,6 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     public class RectOffset
@@ -188,9 +154,6 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
         internal abstract bool Vertical { get; }
 
         private Vector2 Size(RectTransform c, bool controlW, bool controlH) =>
@@ -210,7 +173,6 @@ namespace UnityEngine.UI
             var rt = (RectTransform)transform;
             Rect own = rt.rect;
             RectTransform[] children = LayoutChildren().ToArray();
-            if (reverseArrangement) Array.Reverse(children);
             float pos = Vertical ? padding.top : padding.left;
             float room = Vertical ? own.height - padding.vertical : own.width - padding.horizontal;
             float acrossRoom = Vertical ? own.width - padding.horizontal : own.height - padding.vertical;
@@ -265,8 +227,6 @@ namespace UnityEngine.UI
         public static float GetPreferredHeight(RectTransform rt) => Math.Max(GetMinHeight(rt), Pick(rt, e => e.preferredHeight, GroupSize(rt).y));
         public static float GetMinWidth(RectTransform rt) => Pick(rt, e => e.minWidth, 0f);
         public static float GetMinHeight(RectTransform rt) => Pick(rt, e => e.minHeight, 0f);
-        public static float GetFlexibleWidth(RectTransform rt) => Pick(rt, e => e.flexibleWidth, 0f);
-        public static float GetFlexibleHeight(RectTransform rt) => Pick(rt, e => e.flexibleHeight, 0f);
 
         private static Vector2 GroupSize(RectTransform rt)
         {
@@ -284,8 +244,6 @@ namespace UnityEngine.UI
             Fit(layoutRoot);
             Arrange(layoutRoot);
         }
-
-        public static void MarkLayoutForRebuild(RectTransform rect) => ForceRebuildLayoutImmediate(rect);
 
         private static void Fit(RectTransform rt)
         {
