@@ -19,28 +19,6 @@ namespace CyriBex.Core
         }
     }
 
-    public enum AfflictionKind
-    {
-        Burning,
-        Frost,
-        Spirit,
-    }
-
-    /// <summary>Status effects that weapon hits may carry to their target.</summary>
-    public static class Afflictions
-    {
-        /// <summary>
-        /// With the given chance (a fraction) the hit carries the status effect named after the
-        /// kind, when the game has one and the hit carries no other.
-        /// </summary>
-        public static void OnHit(HitData hit, AfflictionKind kind, float chance, Player attacker)
-        {
-            if (hit == null || attacker == null || hit.m_statusEffectHash != 0 || chance <= 0f || UnityEngine.Random.value >= chance) return;
-            int hash = kind.ToString().GetStableHashCode();
-            if (ObjectDB.instance != null && ObjectDB.instance.GetStatusEffect(hash) != null) hit.m_statusEffectHash = hash;
-        }
-    }
-
     /// <summary>Rules for rewriting the world's save data.</summary>
     public static class WorldSnapshotRules
     {
