@@ -23,6 +23,7 @@ namespace CyriBex.Core
                 try { _harmony.CreateClassProcessor(patches).Patch(); }
                 catch (Exception e) { MwLog.Error("core patches " + patches.Name + " failed: " + LedgerRules.Reason(e)); }
             }
+            ItemHooks.Install();
         }
 
         void Update()
@@ -33,7 +34,7 @@ namespace CyriBex.Core
             IconBake.Tick();
         }
 
-        void OnDestroy() { _harmony?.UnpatchAll(Guid); }
+        void OnDestroy() { ItemHooks.Uninstall(); _harmony?.UnpatchAll(Guid); }
 
         private static class Patches
         {

@@ -59,23 +59,21 @@ namespace CyriBex.Host
             var pending = types.ToList();
             var order = new List<Type>();
             bool Pending(string guid) => pending.Any(t => Meta(t).GUID == guid);
+            List<string> Absent(Type type) => type.GetCustomAttributes<BepInDependency>()
+                .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !Pending(d.DependencyGUID)
+                    && !order.Any(t => Meta(t).GUID == d.DependencyGUID))
+                .Select(d => d.DependencyGUID).ToList();
             while (pending.Count > 0)
             {
-                Type missing = pending.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>().Any(d =>
-                    (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0
-                    && !order.Any(o => Meta(o).GUID == d.DependencyGUID) && !Pending(d.DependencyGUID)));
+                Type missing = pending.FirstOrDefault(t => Absent(t).Count > 0);
                 if (missing != null)
                 {
                     _loaderLog.LogError("Could not load [" + Meta(missing).Name + "] because it has missing dependencies: "
-                        + string.Join(", ", missing.GetCustomAttributes<BepInDependency>()
-                            .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0
-                                && !order.Any(o => Meta(o).GUID == d.DependencyGUID) && !Pending(d.DependencyGUID))
-                            .Select(d => d.DependencyGUID)));
+                        + string.Join(", ", Absent(missing)));
                     pending.Remove(missing);
                     continue;
                 }
-                Type ready = pending.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>()
-                    .All(d => !Pending(d.DependencyGUID)));
+                Type ready = pending.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>().All(d => !Pending(d.DependencyGUID)));
                 if (ready == null)
                 {
                     foreach (Type t in pending)

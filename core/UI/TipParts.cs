@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using CyriBex.Core;
 using TMPro;
 using UnityEngine;
@@ -36,7 +37,7 @@ namespace CyriBex.UI
             layout.flexibleWidth = flexible;
         }
 
-        /// <summary>Icon beside the name, type line (with the shown quality above 0), weight and the item's socket dots.</summary>
+        /// <summary>Icon (with the shown quality above 0) beside the name, type line, weight and the item's socket dots.</summary>
         public static void Header(RectTransform stack, Sprite icon, string name, string typeLine, string weight, int quality,
             float iconSize, ItemDrop.ItemData item)
         {
@@ -46,11 +47,21 @@ namespace CyriBex.UI
             image.enabled = icon != null;
             LayoutElement size = image.gameObject.AddComponent<LayoutElement>();
             size.minWidth = size.preferredWidth = size.minHeight = iconSize;
+            if (quality > 0)
+            {
+                // The shown quality sits on the icon's lower right, as on an inventory slot.
+                TextMeshProUGUI badge = Kit.Label(image.transform, "Quality", quality.ToString(CultureInfo.InvariantCulture));
+                badge.fontSize = Theme.TextSize(TextRole.Meta);
+                badge.color = Theme.Heading;
+                badge.alignment = TextAlignmentOptions.BottomRight;
+                RectTransform corner = badge.rectTransform;
+                corner.anchorMin = Vector2.zero; corner.anchorMax = Vector2.one;
+                corner.offsetMin = corner.offsetMax = Vector2.zero;
+            }
             RectTransform text = Kit.Column(row, "Text", 0f);
             text.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
             Label(text, "Name", name, Theme.TextSize(TextRole.Section), Theme.Heading, false, true, true);
-            string type = quality > 0 ? typeLine + "  ·  " + Lang.T("core.tip.quality", "Quality {0}", quality) : typeLine;
-            if (!string.IsNullOrEmpty(type)) Label(text, "Type", type, Theme.TextSize(TextRole.Meta), Theme.TextDim, false);
+            if (!string.IsNullOrEmpty(typeLine)) Label(text, "Type", typeLine, Theme.TextSize(TextRole.Meta), Theme.TextDim, false);
             if (!string.IsNullOrEmpty(weight)) Label(text, "Weight", weight, Theme.TextSize(TextRole.Meta), Theme.Faint, false);
             SocketDotRow dots = ItemSlots.DotsOf(item);
             if (dots.Count > 0) SocketDots.Fill(Kit.Row(text, "Sockets", 3f), dots);
