@@ -100,7 +100,8 @@ namespace CyriBex.Host
 
         /// <summary>
         /// The game's part: the prefab table and item database (ZNetScene.Awake, then ObjectDB.Awake), the session on
-        /// this machine (ZNet as server, which makes ZDOMan and ZRoutedRpc), and Game with the player prefab. Each
+        /// this machine (ZNet as server, which makes ZDOMan and ZRoutedRpc), the world (one biome), environment, HUD,
+        /// inventory window, map and camera, and Game with the player prefab. Each
         /// component is added to an inactive object, given its data, and woken by activation, as a scene loads.
         /// </summary>
         public static void StartGame()
@@ -108,6 +109,14 @@ namespace CyriBex.Host
             Scene<ZNetScene>("_NetScene", GamePrefabs.Fill);
             Scene<ObjectDB>("_ObjectDB", GamePrefabs.Fill);
             Scene<ZNet>("_ZNet", net => net.m_isServer = true);
+            new WorldGenerator(Heightmap.Biome.Meadows);
+            Scene<ZoneSystem>("_ZoneSystem", zone => { });
+            Scene<EnvMan>("_EnvMan", env => { });
+            Scene<Hud>("_Hud", hud => { });
+            Scene<MessageHud>("_MessageHud", hud => { });
+            Scene<InventoryGui>("_InventoryGui", gui => { });
+            Scene<Minimap>("_Minimap", map => { });
+            Scene<GameCamera>("_GameCamera", camera => { });
             Scene<Game>("_Game", game => game.m_playerPrefab = GamePrefabs.Get("Player"));
         }
 
