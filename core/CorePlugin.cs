@@ -34,7 +34,7 @@ namespace CyriBex.Core
             IconBake.Tick();
         }
 
-        void OnDestroy() { ItemHooks.Uninstall(); _harmony?.UnpatchAll(Guid); }
+        void OnDestroy() { ItemHooks.Uninstall(); _harmony?.UnpatchAll(Guid); MwLog.Forget(); }
 
         private static class Patches
         {

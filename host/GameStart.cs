@@ -99,16 +99,17 @@ namespace CyriBex.Host
         }
 
         /// <summary>
-        /// The game's part: the prefab table and item database (ZNetScene.Awake, then ObjectDB.Awake), the session on
-        /// this machine (ZNet as server, which makes ZDOMan and ZRoutedRpc), the world (one biome), environment, HUD,
-        /// inventory window, map and camera, and Game with the player prefab. Each
+        /// The game's part: the session on this machine (ZNet as server, which makes ZDOMan and ZRoutedRpc), so that the
+        /// prefab table and item database that follow (ZNetScene.Awake, then ObjectDB.Awake) wake in a game session as
+        /// they do when a world loads (not as in the main menu), the world (one biome), environment, HUD,
+        /// inventory window, map, the main camera, and Game with the player prefab. Each
         /// component is added to an inactive object, given its data, and woken by activation, as a scene loads.
         /// </summary>
         public static void StartGame()
         {
+            Scene<ZNet>("_ZNet", net => net.m_isServer = true);
             Scene<ZNetScene>("_NetScene", GamePrefabs.Fill);
             Scene<ObjectDB>("_ObjectDB", GamePrefabs.Fill);
-            Scene<ZNet>("_ZNet", net => net.m_isServer = true);
             new WorldGenerator(Heightmap.Biome.Meadows);
             Scene<ZoneSystem>("_ZoneSystem", zone => { });
             Scene<EnvMan>("_EnvMan", env => { });
@@ -116,7 +117,11 @@ namespace CyriBex.Host
             Scene<MessageHud>("_MessageHud", hud => { });
             Scene<InventoryGui>("_InventoryGui", gui => { });
             Scene<Minimap>("_Minimap", map => { });
-            Scene<GameCamera>("_GameCamera", camera => { });
+            Scene<GameCamera>("_GameCamera", camera =>
+            {
+                camera.gameObject.tag = "MainCamera";
+                camera.gameObject.AddComponent<Camera>();
+            });
             Scene<Game>("_Game", game => game.m_playerPrefab = GamePrefabs.Get("Player"));
         }
 

@@ -32,10 +32,15 @@ namespace CyriBex.Equipment
 
         /// <summary>
         /// The inscriptions the code names by id, with the kind, lowest tier and effect its readers
-        /// use. I82 is kept although it never rolls (InscriptionPoolRules).
+        /// use, and one each for the armor, carry, burning and build-cost hooks. I82 is kept although
+        /// it never rolls (InscriptionPoolRules).
         /// </summary>
         private static readonly InscriptionDef[] Defs =
         {
+            new InscriptionDef("I1", "Ironskin", InscriptionKind.Armor, Tier.Uncommon, "Armor +6", "", armorAdd: 6f),
+            new InscriptionDef("I5", "Packmule", InscriptionKind.Cape, Tier.Uncommon, "Max carry weight +25", "", maxCarryWeight: 25f),
+            new InscriptionDef("I10", "Ashen", InscriptionKind.Cape, Tier.Uncommon, "Burning duration -25%", "", burnTimeReduction: 0.25f),
+            new InscriptionDef("I60", "Thrift", InscriptionKind.Hammer, Tier.Uncommon, "Build cost -20%", "", pieceCostDiscountPercent: 0.2f),
             new InscriptionDef("I2", "Windrunner", InscriptionKind.Cape, Tier.Uncommon, "Run stamina drain -10%", "", runStaminaDrainPercent: 0.1f),
             new InscriptionDef("I3", "Swiftness", InscriptionKind.Cape, Tier.Uncommon, "Movement speed +5%", "", moveSpeedPercent: 0.05f),
             new InscriptionDef("I9", "Emberward", InscriptionKind.Cape, Tier.Uncommon, "Fire resistance +10%", "", fireResist: 0.1f),

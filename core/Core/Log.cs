@@ -23,6 +23,9 @@ namespace CyriBex.Core
         public static void Warn(string message) { Source.LogWarning(message); }
         public static void Error(string message) { Source.LogError(message); }
 
+        /// <summary>The keys warned of so far end with the plug-in; a new start warns again.</summary>
+        internal static void Forget() { lock (_warned) _warned.Clear(); }
+
         /// <summary>Warns once per key.</summary>
         public static void WarnOnce(string key, string message)
         {

@@ -104,6 +104,9 @@ public class Attack
 
     public void OnAttackTrigger()
     {
+        if (m_spawnOnTrigger != null)
+            Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, m_character.transform.rotation).GetComponent<IProjectile>()
+                ?.Setup(m_character, m_character.transform.forward, -1f, null, m_weapon, null);
         if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered();
         else if (m_attackType == AttackType.Area) DoAreaAttack();
         else if (m_attackType == AttackType.Horizontal) DoMeleeAttack();
@@ -146,7 +149,10 @@ public class Attack
         }
     }
 
+    // Never inlined: the plug-in patches both, and the patched copy of OnAttackTrigger may be compiled before they are patched.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DoMeleeAttack() { HitAround(true); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DoAreaAttack() { HitAround(false); }
 
     /// <summary>Hits every enemy within range of the attacker; a melee swing only those in front.</summary>

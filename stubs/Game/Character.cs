@@ -140,7 +140,7 @@ public class Character : MonoBehaviour, IDestructible
     /// <summary>Keeps the loudest noise heard.</summary>
     public void RPC_AddNoise(long sender, float range) { m_noiseRange = Mathf.Max(m_noiseRange, range); }
 
-    public void Message(MessageHud.MessageType type, string msg) { }
+    public void Message(MessageHud.MessageType type, string msg) { if (this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(type, msg); }
 
     public void Stagger(Vector3 forceDirection) { RPC_Stagger(0L, forceDirection); }
     public void RPC_Stagger(long sender, Vector3 forceDirection) { m_staggering = true; m_staggerDamage = 0f; }

@@ -16,7 +16,7 @@ public static class GamePrefabs
     /// skill, anim, stack, w (weight), q (max quality), dur (max durability/per level), damage types (blunt,
     /// slash, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit), armor, block, parry (timed block
     /// bonus), regen (eitr regen modifier), food (health/stamina/eitr/burn seconds/regen), stam and eitr
-    /// (attack costs), force, atk (attack animation), sec (secondary attack animation), proj (attack projectile),
+    /// (attack costs), force, draw (bow draw seconds/draw stamina drain per second), atk (attack animation), chain (its chain levels), sec (secondary attack animation), proj (attack projectile),
     /// spawn (spawn on attack trigger), ammo (ammo type), orb (an attach/core mesh). The recipe is
     /// "station:level:amount" then "Resource:amount:perLevel" entries.
     /// </summary>
@@ -66,6 +66,7 @@ public static class GamePrefabs
         "SwordBlackmetal|OneHandedWeapon|skill=Swords anim=OneHanded q=4 w=1 dur=200/50 slash=95/6 stam=15 force=40 atk=swing_sword sec=sword_secondary|forge:4:1 BlackMetal:20:10 FineWood:4:2 LinenThread:5:2",
         "AxeFlint|OneHandedWeapon|skill=Axes anim=OneHanded q=3 w=1 dur=100/50 slash=15/3 chop=25/5 stam=8 force=30 atk=swing_axe|piece_workbench:2:1 Wood:4:2 Flint:6:3",
         "AxeIron|OneHandedWeapon|skill=Axes anim=OneHanded q=4 w=2 dur=175/50 slash=40/4 chop=40/5 stam=12 force=40 atk=swing_axe|forge:2:1 Iron:20:10 Wood:4:2 LeatherScraps:2:1",
+        "AxeTwinBronze|OneHandedWeapon|skill=Axes anim=DualAxes q=4 w=2 dur=150/50 slash=30/4 chop=20/4 stam=10 force=30 atk=dual_axes chain=3|",
         "MaceBronze|OneHandedWeapon|skill=Clubs anim=OneHanded q=4 w=2 dur=100/50 blunt=35/6 stam=12 force=50 atk=swing_mace sec=mace_secondary|forge:1:1 Bronze:8:4 Wood:4:2 LeatherScraps:3:1",
         "MaceIron|OneHandedWeapon|skill=Clubs anim=OneHanded q=4 w=2 dur=200/50 blunt=55/6 stam=14 force=50 atk=swing_mace sec=mace_secondary|forge:2:1 Iron:20:10 Wood:4:2 LeatherScraps:3:1",
         "MaceSilver|OneHandedWeapon|skill=Clubs anim=OneHanded q=4 w=2 dur=200/50 blunt=75/6 frost=20/5 spirit=20/5 stam=14 force=50 atk=swing_mace sec=mace_secondary|forge:3:1 Silver:30:15 Wood:4:2 LeatherScraps:3:1",
@@ -87,10 +88,10 @@ public static class GamePrefabs
         "THSwordKrom|TwoHandedWeapon|skill=Swords anim=Greatsword q=4 w=3 dur=250/50 slash=100/6 stam=20 force=60 atk=greatsword sec=greatsword_secondary|forge:4:1 Iron:35:15 FineWood:10:5 TrollHide:5:2",
         "THSwordSlayer|TwoHandedWeapon|skill=Swords anim=Greatsword q=4 w=3 dur=250/50 slash=125/6 stam=22 force=60 atk=greatsword sec=greatsword_secondary|blackforge:3:1 FlametalNew:35:15 YggdrasilWood:10:5 Needle:5:2",
         // Bows and crossbows
-        "Bow|Bow|skill=Bows anim=Bow q=4 w=0.8 dur=100/50 pierce=22/4 stam=0 ammo=arrow atk=bow_fire|piece_workbench:1:1 Wood:10:5 LeatherScraps:8:4",
-        "BowFineWood|Bow|skill=Bows anim=Bow q=4 w=1 dur=100/50 pierce=32/4 ammo=arrow atk=bow_fire|piece_workbench:2:1 FineWood:10:5 Feathers:5:3 LeatherScraps:4:2",
-        "BowHuntsman|Bow|skill=Bows anim=Bow q=4 w=1 dur=100/50 pierce=42/4 ammo=arrow atk=bow_fire|forge:2:1 FineWood:10:5 Iron:20:10 Feathers:10:5 DeerHide:2:1",
-        "BowDraugrFang|Bow|skill=Bows anim=Bow q=4 w=1 dur=150/50 pierce=47/4 poison=10/5 ammo=arrow atk=bow_fire|forge:3:1 FineWood:10:5 Silver:20:10 Guck:10:5",
+        "Bow|Bow|skill=Bows anim=Bow draw=1/10 q=4 w=0.8 dur=100/50 pierce=22/4 stam=0 ammo=arrow atk=bow_fire|piece_workbench:1:1 Wood:10:5 LeatherScraps:8:4",
+        "BowFineWood|Bow|skill=Bows anim=Bow draw=1/10 q=4 w=1 dur=100/50 pierce=32/4 ammo=arrow atk=bow_fire|piece_workbench:2:1 FineWood:10:5 Feathers:5:3 LeatherScraps:4:2",
+        "BowHuntsman|Bow|skill=Bows anim=Bow draw=1.2/12 q=4 w=1 dur=100/50 pierce=42/4 ammo=arrow atk=bow_fire|forge:2:1 FineWood:10:5 Iron:20:10 Feathers:10:5 DeerHide:2:1",
+        "BowDraugrFang|Bow|skill=Bows anim=Bow draw=1.2/12 q=4 w=1 dur=150/50 pierce=47/4 poison=10/5 ammo=arrow atk=bow_fire|forge:3:1 FineWood:10:5 Silver:20:10 Guck:10:5",
         "CrossbowArbalest|Bow|skill=Crossbows anim=Crossbow q=4 w=2 dur=100/50 pierce=100/4 ammo=bolt atk=crossbow_fire|blackforge:1:1 Wood:10:5 Iron:8:4 Root:4:2",
         "CrossbowRipper|Bow|skill=Crossbows anim=Crossbow q=4 w=2 dur=150/50 pierce=140/4 ammo=bolt atk=crossbow_fire|blackforge:2:1 YggdrasilWood:10:5 BlackMetal:8:4 Root:4:2",
         // Staves
@@ -164,6 +165,10 @@ public static class GamePrefabs
     public static void Build()
     {
         if (s_holder != null) return;
+        // The game's user layers, named before any prefab is put on one.
+        string[] layers = { "character", "character_net", "character_ghost", "character_noenv", "hitbox", "item", "piece", "piece_nonsolid",
+            "static_solid", "terrain", "vehicle", "Default_small" };
+        for (int i = 0; i < layers.Length; i++) LayerMask.SetLayerName(8 + i, layers[i]);
         s_holder = new GameObject("GamePrefabs");
         s_holder.SetActive(false);
         Object.DontDestroyOnLoad(s_holder);
@@ -288,9 +293,11 @@ public static class GamePrefabs
                 case "stam": s.m_attack.m_attackStamina = a; s.m_secondaryAttack.m_attackStamina = a * 2f; break;
                 case "eitr": s.m_attack.m_attackEitr = a; break;
                 case "force": s.m_attackForce = a; break;
+                case "draw": s.m_attack.m_drawDurationMin = a; s.m_attack.m_drawStaminaDrain = b; break;
                 case "tool": s.m_toolTier = (int)a; break;
                 case "ammo": s.m_ammoType = v[0]; break;
                 case "atk": s.m_attack.m_attackAnimation = v[0]; break;
+                case "chain": s.m_attack.m_attackChainLevels = (int)a; break;
                 case "sec": s.m_secondaryAttack.m_attackAnimation = v[0]; s.m_secondaryAttack.m_attackType = Attack.AttackType.Horizontal; break;
                 case "proj": s.m_attack.m_attackType = Attack.AttackType.Projectile; s.m_attack.m_attackProjectile = s_prefabs[v[0]]; break;
                 case "spawn": s.m_attack.m_attackType = Attack.AttackType.None; s.m_attack.m_spawnOnTrigger = s_prefabs[v[0]]; break;
@@ -298,7 +305,7 @@ public static class GamePrefabs
                 default: Damage(ref s.m_damages, key, a); Damage(ref s.m_damagesPerLevel, key, b); break;
             }
         }
-        if (s.m_itemType == ItemData.ItemType.Bow) s.m_attack.m_bowDraw = true;
+        if (s.m_itemType == ItemData.ItemType.Bow) { s.m_attack.m_bowDraw = true; s.m_attack.m_attackType = Attack.AttackType.Projectile; }
         item.m_durability = s.m_maxDurability;
         Visual(go.transform, "attach");
         Visual(go.transform, "attach/model");
@@ -365,7 +372,7 @@ public static class GamePrefabs
         station.m_useDistance = 3f;
     }
 
-    /// <summary>Piece costs (after the items exist), cooking stations and a chest.</summary>
+    /// <summary>Piece costs (after the items exist), cooking stations, a chest, an item stand and an armor stand.</summary>
     private static void BuildPieces()
     {
         s_prefabs["piece_workbench"].GetComponent<Piece>().m_resources = Resources(new[] { "", "Wood:10" }, 1);
@@ -389,6 +396,9 @@ public static class GamePrefabs
         container.m_name = "$piece_chestwood";
         container.m_width = 5;
         container.m_height = 2;
+        PieceObject("itemstand", "$piece_itemstand", 100f).AddComponent<ItemStand>();
+        ArmorStand rack = PieceObject("ArmorStand", "$piece_armorstand", 100f).AddComponent<ArmorStand>();
+        foreach (string slot in new[] { "helmet", "chest", "legs", "cape", "weapon" }) rack.m_slots.Add(new ArmorStand.ArmorStandSlot { m_name = slot });
     }
 
     /// <summary>The player: body with spine bones and back sockets, eye point, animator, bare-hands weapon.</summary>
@@ -397,16 +407,18 @@ public static class GamePrefabs
         GameObject go = Prefab("Player", true);
         Layer(go, "character");
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
         go.AddComponent<ZSyncAnimation>();
         Transform visual = Child(go.transform, "Visual");
         visual.gameObject.AddComponent<Animator>();
         visual.gameObject.AddComponent<CharacterAnimEvent>();
         Transform hips = Child(Child(visual, "Armature"), "Hips"), spine = Child(hips, "Spine"), spine1 = Child(spine, "Spine1"), spine2 = Child(spine1, "Spine2");
         var body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
-        body.sharedMesh = s_mesh;
         body.sharedMaterial = s_material;
         body.bones = new[] { hips, spine, spine1, spine2 };
+        // A skinned body: one bind pose a bone (the bones sit at the body's origin, so each is the identity).
+        body.sharedMesh = Object.Instantiate(s_mesh);
+        body.sharedMesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity, Matrix4x4.identity, Matrix4x4.identity };
         VisEquipment vis = go.AddComponent<VisEquipment>();
         vis.m_isPlayer = true;
         vis.m_bodyModel = body;
@@ -431,7 +443,7 @@ public static class GamePrefabs
         GameObject go = Prefab(name, true);
         Layer(go, "character");
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
         Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         character.m_health = health;
         character.m_boss = boss;

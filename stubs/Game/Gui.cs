@@ -19,6 +19,7 @@ public class Hud : MonoBehaviour
         if (m_rootObject != null) return;
         m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
         m_rootObject.transform.SetParent(transform, false);
+        new GameObject("HotKeyBar", typeof(RectTransform), typeof(HotkeyBar)).transform.SetParent(m_rootObject.transform, false);
     }
 
     public void OnDestroy() { if (instance == this) instance = null; }
@@ -184,7 +185,7 @@ public class HotkeyBar : MonoBehaviour
         Inventory inventory = player.GetInventory();
         while (m_elements.Count < inventory.GetWidth())
         {
-            GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, transform) : new GameObject("HotkeyElement", typeof(RectTransform));
+            GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, transform) : new GameObject("HotkeyElement", typeof(RectTransform), typeof(Button));
             go.transform.SetParent(transform, false);
             go.transform.localPosition = new Vector3(m_elements.Count * m_elementSpace, 0f, 0f);
             m_elements.Add(new ElementData { m_go = go });

@@ -47,6 +47,8 @@ public class ItemDrop : MonoBehaviour
     }
 
     /// <summary>A newly made item starts at full durability.</summary>
+    // Never inlined: the plug-in patches it, and the patched copy of CookingStation.SpawnItem may be compiled before it is patched.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void OnCreateNew(ItemDrop item, bool restore = false)
     {
         if (item != null && !restore) item.m_itemData.m_durability = item.m_itemData.GetMaxDurability();

@@ -38,7 +38,7 @@ public class Player : Humanoid
     public Vector3 m_queuedDodgeDir;
     public Transform m_eye;
     public float m_maxPlaceDistance = 8f, m_nearFireTimer, m_lastCombatTimer, m_lastToolUseTime, m_placePressedTime, m_maxCarryWeight = 200f,
-        m_dodgeStaminaUse = 10f, m_equipDuration = 0.5f;
+        m_dodgeStaminaUse = 10f, m_equipDuration = 0.5f, m_swimStaminaDrain = 5f;
     public int m_placeRayMask, m_placeWaterRayMask, m_removeRayMask, m_manualSnapPoint = -1;
     public GameObject m_placementGhost, m_placementMarkerInstance;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
@@ -47,6 +47,8 @@ public class Player : Humanoid
     private float m_placeRotationDegrees = 22.5f, m_placeDelay = 0.4f, m_removeDelay = 0.25f, m_stealthFactor;
     private int m_placeRotation;
     private bool m_inDodge, m_dodgeInvincible;
+    private const float DodgeClipLength = 0.8f;
+    private float m_dodgeTime;
     internal bool m_weaponLoaded;
     private Piece m_hoveringPiece;
     private readonly List<Food> m_foods = new List<Food>();
@@ -94,6 +96,8 @@ public class Player : Humanoid
         base.FixedUpdate();
         float dt = Time.fixedDeltaTime;
         m_lastCombatTimer += dt;
+        // The time since the player was last within a fire's area.
+        m_nearFireTimer = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Fire) != null ? 0f : m_nearFireTimer + dt;
         m_blockTimer = m_blocking ? (m_blockTimer < 0f ? 0f : m_blockTimer + dt) : -1f;
         UpdateFood(dt, false);
         UpdateActionQueue(dt);
@@ -101,6 +105,7 @@ public class Player : Humanoid
         UpdateDodge(dt);
         UpdateStealth(dt);
         CheckRun(m_moveDir, dt);
+        UpdateSwimStamina(dt);
         if (this != m_localPlayer || IsDead()) return;
         UpdateEnvStatusEffects(dt);
         PlayerAttackInput(dt);
@@ -274,6 +279,15 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Swimming on the move uses stamina: the drain, less the equipment's share, then the status effects'.</summary>
+    private void UpdateSwimStamina(float dt)
+    {
+        if (!IsSwimming() || m_moveDir.magnitude < 0.1f) return;
+        float use = m_swimStaminaDrain * dt * (1f + GetEquipmentSwimStaminaModifier());
+        m_seman.ModifySwimStaminaUsage(use, ref use);
+        UseStamina(use);
+    }
+
     public void PlayerAttackInput(float dt)
     {
         if (InPlaceMode()) return;
@@ -300,10 +314,21 @@ public class Player : Humanoid
     public float GetDodgeStaminaUse() => m_dodgeStaminaUse * (1f + GetEquipmentDodgeStaminaModifier());
 
     // ---- dodge, stealth, environment ----
-    /// <summary>A queued dodge starts (invincible) when there is stamina for it; the next frame ends it.</summary>
+    /// <summary>
+    /// A queued dodge starts (invincible) when there is stamina for it: the animator enters the dodge state (using up its
+    /// trigger) and the dodge ends when the clip has played out at the animator's speed.
+    /// </summary>
     public void UpdateDodge(float dt)
     {
-        if (m_inDodge) { m_inDodge = false; OnDodgeMortal(); return; }
+        if (m_inDodge)
+        {
+            m_dodgeTime += dt * (m_animator != null ? m_animator.speed : 1f);
+            if (m_dodgeTime < DodgeClipLength) return;
+            m_inDodge = false;
+            if (m_animator != null) m_animator.Current = default;
+            OnDodgeMortal();
+            return;
+        }
         if (m_queuedDodgeDir.sqrMagnitude <= 0f) return;
         Vector3 dir = m_queuedDodgeDir;
         m_queuedDodgeDir = Vector3.zero;
@@ -313,6 +338,11 @@ public class Player : Humanoid
         transform.rotation = Quaternion.LookRotation(dir);
         m_inDodge = m_dodgeInvincible = m_dodgeInvincibleCached = true;
         if (m_zanim != null) m_zanim.SetTrigger("dodge");
+        m_dodgeTime = 0f;
+        if (m_animator == null) return;
+        int tag = ZSyncAnimation.GetHash("dodge");
+        m_animator.SetBool(tag, false);
+        m_animator.Current = new AnimatorStateInfo { tagHash = tag, length = DodgeClipLength };
     }
 
     public void OnDodgeMortal() { m_dodgeInvincible = false; }

@@ -52,7 +52,8 @@ public class Projectile : MonoBehaviour, IProjectile
             foreach (RaycastHit hit in hits)
             {
                 GameObject go = FindHitObject(hit.collider);
-                if (m_owner != null && go == m_owner.gameObject) continue;
+                // Shots pass their owner and each other.
+                if ((m_owner != null && go == m_owner.gameObject) || go.GetComponent<Projectile>() != null) continue;
                 OnHit(hit.collider, hit.point, false, hit.normal);
                 if (m_stopped || this == null) return;
             }

@@ -105,6 +105,11 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
     }
 
+    public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifySwimStaminaUsage(baseStaminaUse, ref staminaUse);
+    }
+
     public void OnDamaged(HitData hit, Character attacker)
     {
         foreach (StatusEffect se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker);

@@ -91,6 +91,7 @@ namespace UnityEngine
         /// <summary>Advances Time by <paramref name="dt"/> seconds and runs one frame.</summary>
         public static void Step(float dt)
         {
+            InFrame = true;
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
             Time.unscaledTimeAsDouble += dt;
@@ -120,8 +121,12 @@ namespace UnityEngine
             RunCoroutines();
             Run("LateUpdate");
             Canvas.Render();
+            InFrame = false;
             RunDestroys();
         }
+
+        /// <summary>True while a frame runs: Destroy then waits for the frame's end, as Unity's does.</summary>
+        internal static bool InFrame;
 
         /// <summary>Runs <paramref name="count"/> frames of <paramref name="dt"/> seconds.</summary>
         public static void Step(float dt, int count) { for (int i = 0; i < count; i++) Step(dt); }

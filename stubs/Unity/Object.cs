@@ -46,10 +46,10 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (IsNull(obj)) return;
-            if (t > 0f) Frames.DestroyLater(obj, t);
+            if (t > 0f || Frames.InFrame) Frames.DestroyLater(obj, t);
             else obj.DestroyNow();
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
         public static void DontDestroyOnLoad(Object target) { GameObject go = (target as Component)?.gameObject ?? target as GameObject; if (go != null) go.transform.root.gameObject.KeptOnLoad = true; }
 
         internal virtual void DestroyNow()

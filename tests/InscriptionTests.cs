@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CyriBex.Core;
+using CyriBex.Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace CyriBex.Equipment.Tests
+{
+    [Collection("game")]
+    public class InscriptionTests
+    {
+        private readonly GameFixture _game;
+        public InscriptionTests(GameFixture game) { _game = game; }
+
+        private Player P => _game.Player;
+
+        private ItemDrop.ItemData Give(string prefab) => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+
+        /// <summary>Writes the fills on the item as the enchant bench stores them.</summary>
+        private static void Inscribe(ItemDrop.ItemData item, params string[] fills)
+        {
+            item.m_customData ??= new Dictionary<string, string>();
+            InscriptionRules.Write(item.m_customData, new InscriptionState
+            {
+                Count = fills.Length, Fills = fills.Select(InscriptionRules.ParseFill).ToArray()
+            });
+        }
+
+        private void Remove(params ItemDrop.ItemData[] items)
+        {
+            foreach (var item in items)
+            {
+                if (item == null) continue;
+                if (item.m_equipped) P.UnequipItem(item, false);
+                P.GetInventory().RemoveItem(item);
+            }
+        }
+
+        private static void Bonuses(bool on)
+        {
+            Assert.True(((Setting<bool>)Settings.Find("equipment.bonuses")).TrySetLocal(on, out string error), error);
+        }
+
+        [Fact]
+        public void AnItemGivenATierRollsInscriptionsOfThatTierAndItsTooltipListsThem()
+        {
+            var sword = Give("SwordIron");
+            try
+            {
+                Rarity.Set(sword, new RarityData { Tier = Tier.Legendary, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
+                Assert.True(Inscriptions.TryGet(sword, out InscriptionState state));
+                Assert.Equal(InscriptionRules.CountFor(Tier.Legendary), state.Count);
+                Assert.All(state.Fills, fill => Assert.True(fill.Known && fill.Tier == Tier.Legendary, fill.Raw));
+                Assert.Equal(state.Count, state.Fills.Select(f => f.Id).Distinct().Count());
+                string tip = sword.GetTooltip();
+                foreach (var fill in state.Fills)
+                {
+                    Assert.True(InscriptionRules.TryGet(fill.Id, out InscriptionDef def));
+                    Assert.Contains(def.ShownName, tip);
+                }
+            }
+            finally { Remove(sword); }
+        }
+
+        [Fact]
+        public void ACarryWeightInscriptionRaisesMaxCarryWeightByItsAmountAndNotWithBonusesOff()
+        {
+            float before = P.GetMaxCarryWeight();
+            var cape = Give("CapeDeerHide");
+            try
+            {
+                Inscribe(cape, "I5:Uncommon:1");
+                P.EquipItem(cape);
+                Assert.Equal(before + 25f, P.GetMaxCarryWeight(), 3);
+                Bonuses(false);
+                Assert.Equal(before, P.GetMaxCarryWeight(), 3);
+            }
+            finally { Bonuses(true); Remove(cape); }
+            Assert.Equal(before, P.GetMaxCarryWeight(), 3);
+        }
+
+        [Fact]
+        public void ArmorInscriptionsRaiseBodyArmorUpToTheCapOf30()
+        {
+            var pieces = new[] { Give("HelmetLeather"), Give("ArmorMageChest"), Give("ArmorMageLegs"), Give("CapeTrollHide") };
+            try
+            {
+                foreach (var piece in pieces) P.EquipItem(piece);
+                float bare = P.GetBodyArmor();
+                Inscribe(pieces[0], "I1:Ascendant:1");
+                Assert.Equal(bare + 12f, P.GetBodyArmor(), 3);
+                Inscribe(pieces[1], "I1:Ascendant:1");
+                Inscribe(pieces[2], "I1:Ascendant:1");
+                Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
+                Inscribe(pieces[3], "I1:Ascendant:1");
+                Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
+                Bonuses(false);
+                Assert.Equal(bare, P.GetBodyArmor(), 3);
+            }
+            finally { Bonuses(true); Remove(pieces); }
+        }
+
+        private float BurnSeconds()
+        {
+            var seman = P.GetSEMan();
+            seman.AddStatusEffect("Burning".GetStableHashCode(), true);
+            Assert.True(seman.HaveStatusEffect("Burning".GetStableHashCode()));
+            float seconds = 0f;
+            while (seman.HaveStatusEffect("Burning".GetStableHashCode()) && seconds < 30f)
+            {
+                GameStart.RunFrames(1, 0.1f);
+                seconds += 0.1f;
+            }
+            return seconds;
+        }
+
+        [Fact]
+        public void ABurnTimeInscriptionEndsBurningSooner()
+        {
+            float plain = BurnSeconds();
+            var cape = Give("CapeLox");
+            try
+            {
+                Inscribe(cape, "I10:Uncommon:1");
+                P.EquipItem(cape);
+                float shorter = BurnSeconds();
+                Assert.InRange(shorter, plain * 0.75f - 0.3f, plain * 0.75f + 0.3f);
+                Bonuses(false);
+                Assert.Equal(plain, BurnSeconds(), 1);
+            }
+            finally { Bonuses(true); Remove(cape); P.Heal(1000f, false); }
+        }
+            private int Count(string prefab) => P.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+        [Fact]
+        public void ADiscountOnTheHammerMakesAPieceCostLessAndItsRefundNoMoreThanWasPaid()
+        {
+            var holder = new GameObject("test_prefabs");
+            holder.SetActive(false);
+            var template = new GameObject("piece_test_wall");
+            template.transform.SetParent(holder.transform);
+            template.AddComponent<ZNetView>();
+            Piece piece = template.AddComponent<Piece>();
+            piece.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 10, m_recover = false },
+                new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), m_amount = 4 },
+            };
+            var tool = new GameObject("Hammer");
+            tool.transform.SetParent(holder.transform);
+            var table = tool.AddComponent<PieceTable>();
+            table.m_pieces.Add(template);
+            var drop = tool.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_hammer";
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            drop.m_itemData.m_shared.m_maxStackSize = 1;
+            drop.m_itemData.m_shared.m_buildPieces = table;
+            var wall = new GameObject("test_wall");
+            wall.AddComponent<BoxCollider>();
+            var inv = P.GetInventory();
+            ItemDrop.ItemData hammer = null;
+            GameObject placed = null;
+            try
+            {
+                inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+                inv.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 10);
+                hammer = inv.AddItem(tool, 1);
+                Inscribe(hammer, "I60:Uncommon:1");
+                P.EquipItem(hammer);
+                Vector3 eye = P.GetEyePoint();
+                wall.transform.position = eye + P.GetAimDir(eye) * 3f;
+                ZInput.instance.m_buttonsDown.Add("Attack");
+                for (int i = 0; i < 10 && Count("Wood") == 30; i++) GameStart.RunFrames(1, 0.25f);
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                Assert.Equal(30 - 8, Count("Wood"));
+                Assert.Equal(10 - 4, Count("Stone"));
+                Assert.Equal(10, piece.m_resources[0].m_amount);
+                placed = Object.FindObjectsOfType<Piece>().Single(p => p.name.StartsWith("piece_test_wall(")).gameObject;
+                Assert.True(PlacementRules.TryDecodePaid(placed.GetComponent<ZNetView>().GetZDO().GetString(PlacementRules.PaidRecordName, ""), out var paid));
+                Assert.Equal(new[] { ("$item_wood", 8), ("$item_stone", 4) }, paid.Select(l => (l.Id, l.Amount)));
+                placed.GetComponent<Piece>().DropResources();
+                var refund = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Stone(") || d.name.StartsWith("Wood(")).ToList();
+                Assert.Equal(4, refund.Sum(d => d.m_itemData.m_shared.m_name == "$item_stone" ? d.m_itemData.m_stack : 99));
+                refund.ForEach(d => Object.Destroy(d.gameObject));
+                Bonuses(false);
+                ZInput.instance.m_buttonsDown.Add("Attack");
+                for (int i = 0; i < 10 && Count("Wood") == 22; i++) GameStart.RunFrames(1, 0.25f);
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                Assert.Equal(22 - 10, Count("Wood"));
+            }
+            finally
+            {
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                Bonuses(true);
+                Remove(hammer);
+                foreach (var extra in Object.FindObjectsOfType<Piece>().Where(p => p.name.StartsWith("piece_test_wall("))) Object.Destroy(extra.gameObject);
+                inv.RemoveItem("$item_wood", Count("Wood"));
+                inv.RemoveItem("$item_stone", Count("Stone"));
+                Object.Destroy(wall);
+                Object.Destroy(holder);
+            }
+        }
+            [Fact]
+        public void WornInscriptionsSumAcrossItemsAndTheCapHoldsTheSum()
+        {
+            var a = new InscriptionTotals { MaxCarryWeight = 100f, MoveSpeedPercent = 0.2f, ArmorAdd = 20f, RotationStepDegrees = 15f, RipeMarker = true };
+            var b = new InscriptionTotals { MaxCarryWeight = 100f, MoveSpeedPercent = 0.2f, ArmorAdd = 20f, RotationStepDegrees = 45f };
+            var sum = new InscriptionTotals();
+            InscriptionCapRules.Add(ref sum, a);
+            InscriptionCapRules.Add(ref sum, b);
+            Assert.Equal(200f, sum.MaxCarryWeight);
+            Assert.True(sum.RipeMarker);
+            InscriptionCapRules.Clamp(ref sum);
+            Assert.Equal(InscriptionCapRules.Caps.MaxCarryWeight, sum.MaxCarryWeight);
+            Assert.Equal(InscriptionCapRules.Caps.MoveSpeedPercent, sum.MoveSpeedPercent);
+            Assert.Equal(30f, sum.ArmorAdd);
+            Assert.Equal(45f, sum.RotationStepDegrees);
+        }
+
+        [Theory]
+        [InlineData(0f, 12f, 12f, 0f)]
+        [InlineData(20f, 15f, 10f, 0f)]
+        [InlineData(40f, 5f, 0f, -10f)]
+        [InlineData(float.NaN, -5f, 0f, 0f)]
+        public void ArmorBeyondTheCapIsTrimmedFromBodyPiecesAndOutsideArmorFillsWhatIsLeft(float body, float outside, float after, float trim)
+        {
+            Assert.Equal(after, InscriptionCapRules.ArmorAfterCap(body, outside));
+            Assert.Equal(trim, InscriptionCapRules.BodyTrim(body, outside));
+        }
+
+        [Fact]
+        public void ASlotScalesWithItsTierAboveTheDefsLowestAndWithItsRollAndUnknownIdsAddNothing()
+        {
+            var state = new InscriptionState { Count = 3, Fills = new[] { "I5:Rare:0.5", "I5", "nope:Rare:1" }.Select(InscriptionRules.ParseFill).ToArray() };
+            // I5 (+25 at Uncommon): Rare at half roll gives 25 * 1.25 * 0.5; the bare fill acts at the item's Legendary.
+            Assert.Equal(25f * 1.25f * 0.5f + 25f * 1.5f, InscriptionRules.Totals(state, InscriptionKind.Cape, Tier.Legendary).MaxCarryWeight, 3);
+            Assert.False(state.Fills[2].Known);
+            Assert.Equal(0f, InscriptionRules.Totals(state, InscriptionKind.Weapon, Tier.Legendary).MaxCarryWeight);
+            var data = new Dictionary<string, string>();
+            InscriptionRules.Write(data, state);
+            Assert.True(InscriptionRules.TryRead(data, out var back));
+            Assert.Equal(new[] { "I5:Rare:0.5", "I5:Common:1", "nope:Rare:1" }, back.Fills.Select(f => f.Raw));
+        }
+
+        [Fact]
+        public void ThePaidRecordRoundTripsAndEachLinePaysBackOnce()
+        {
+            var lines = new[]
+            {
+                new PlacementRules.PaidLine("$item_wood", "Wood", 8), new PlacementRules.PaidLine("$item_wood", "Wood", 3),
+                new PlacementRules.PaidLine("", "Stone", 2), new PlacementRules.PaidLine("$item_resin", "Resin", -1),
+            };
+            string text = PlacementRules.EncodePaid(lines);
+            Assert.Equal("v1\n$item_wood\tWood\t8\n$item_wood\tWood\t3\n\tStone\t2", text);
+            Assert.True(PlacementRules.TryDecodePaid(text + "\nbroken\n$item_x\tX\t-4", out var read));
+            Assert.Equal(3, read.Length);
+            var used = new bool[read.Length];
+            Assert.Equal(8, PlacementRules.PaidAmount(read, used, "$item_wood", "Wood"));
+            Assert.Equal(3, PlacementRules.PaidAmount(read, used, "$item_wood", "Wood"));
+            Assert.Equal(-1, PlacementRules.PaidAmount(read, used, "$item_wood", "Wood"));
+            Assert.Equal(2, PlacementRules.PaidAmount(read, used, "$item_stone", "Stone"));
+            Assert.Equal(10, PlacementRules.RefundCost(10, -1));
+            Assert.Equal(3, PlacementRules.RefundCost(10, 3));
+            Assert.False(PlacementRules.TryDecodePaid("v2\n$item_wood\tWood\t8", out _));
+            Assert.True(PlacementRules.TryDecodePaid("v1", out var none) && none.Length == 0);
+        }
+
+        [Theory]
+        [InlineData(10, 0.25f, false, 8)]
+        [InlineData(3, 0.1f, false, 2)]
+        [InlineData(10, 0.25f, true, 10)]
+        [InlineData(1, 0.5f, false, 1)]
+        [InlineData(10, float.NaN, false, 10)]
+        [InlineData(10, 1f, false, 10)]
+        public void ADiscountTakesAtLeastOneItemOffAndLeavesAtLeastOne(int amount, float discount, bool recover, int cost)
+        {
+            Assert.Equal(cost, PlacementRules.DiscountedCost(amount, discount, recover));
+        }
+    }
+}

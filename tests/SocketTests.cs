@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CyriBex.Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace CyriBex.Equipment.Tests
+{
+    [Collection("game")]
+    public class SocketTests
+    {
+        private readonly GameFixture _game;
+        public SocketTests(GameFixture game) { _game = game; }
+
+        private Inventory Inv => _game.Player.GetInventory();
+
+        private ItemDrop.ItemData Sword(Tier tier)
+        {
+            ItemDrop.ItemData sword = Inv.AddItem(RarityTests.Prefab("SwordIron"), 1);
+            Rarity.Set(sword, new RarityData { Tier = tier });
+            return sword;
+        }
+
+        private ItemDrop.ItemData Gem(string name, Tier tier)
+        {
+            Assert.True(SocketRules.TryGetGem(name, out GemDef def));
+            ItemDrop.ItemData gem = Inv.AddItem(ObjectDB.instance.GetItemPrefab(def.Prefab), 1);
+            gem.m_worldLevel = (byte)Game.m_worldLevel;
+            SocketRules.WriteGemId(gem.m_customData, def.Id);
+            Rarity.Set(gem, new RarityData { Tier = tier, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
+            return gem;
+        }
+
+        private string Index(ItemDrop.ItemData item) => Inv.GetAllItems().IndexOf(item).ToString();
+
+        /// <summary>A forge beside the player, as its crafting station.</summary>
+        private Action AtForge()
+        {
+            GameObject forge = Object.Instantiate(RarityTests.Prefab("forge"), _game.Player.transform.position, Quaternion.identity);
+            _game.Player.m_currentStation = forge.GetComponent<CraftingStation>();
+            return () => { _game.Player.m_currentStation = null; Object.Destroy(forge); };
+        }
+
+        private Action Clean()
+        {
+            var before = Inv.GetAllItems().ToList();
+            return () => { foreach (ItemDrop.ItemData item in Inv.GetAllItems().Except(before).ToList()) Inv.RemoveItem(item); };
+        }
+
+        private void UnequipAll() { foreach (ItemDrop.ItemData item in Inv.GetEquippedItems()) _game.Player.UnequipItem(item, false); }
+
+        [Theory]
+        [InlineData(Tier.Common, 0)]
+        [InlineData(Tier.Rare, 2)]
+        [InlineData(Tier.Mythic, 4)]
+        public void ATieredSwordGetsSocketsSizedToItsRarity(Tier tier, int sockets)
+        {
+            Action clean = Clean();
+            try
+            {
+                Assert.True(Sockets.TryGet(Sword(tier), out SocketState state) || sockets == 0);
+                Assert.Equal(sockets, state.Count);
+            }
+            finally { clean(); }
+        }
+
+        [Fact]
+        public void SocketingAGemAtAStationRaisesDamageAndUnsocketingGivesItBack()
+        {
+            Action clean = Clean(), away = null;
+            try
+            {
+                ItemDrop.ItemData sword = Sword(Tier.Rare), gem = Gem("Garnet", Tier.Rare);
+                Assert.Equal("station required", Sockets.StationSocket(_game.Player, "0", "G1:Rare", Index(sword)));
+                away = AtForge();
+                _game.Player.EquipItem(sword, false);
+                float before = sword.GetDamage().m_slash;
+                Assert.Equal("Done", Sockets.StationSocket(_game.Player, "0", "G1:Rare", Index(sword)));
+                Assert.False(Inv.ContainsItem(gem));
+                Assert.True(Sockets.TryGet(sword, out SocketState state) && !state.Fills[0].Empty);
+                float mult = Sockets.Totals(sword).DamageMult;
+                Assert.True(mult > 1f);
+                Assert.Equal(before * mult, sword.GetDamage().m_slash, 3);
+                Assert.Equal("Done", Sockets.StationUnsocket(_game.Player, "0", Index(sword)));
+                Assert.Single(Inv.GetAllItems(), i => Enchant.GemKey(i) == "G1:Rare");
+                Assert.Equal(before, sword.GetDamage().m_slash, 3);
+            }
+            finally { away?.Invoke(); UnequipAll(); clean(); }
+        }
+
+        [Fact]
+        public void UpgradeRaisesTheTierAndTakesTheMaterialsOrTakesNothingWithoutThem()
+        {
+            Action clean = Clean(), bosses = RarityTests.Bosses(), away = AtForge();
+            try
+            {
+                ItemDrop.ItemData sword = Sword(Tier.Uncommon);
+                string index = Index(sword);
+                Assert.Equal("Materials", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
+                ActionCost cost = EnchantRules.Cost("Upgrade", Tier.Uncommon);
+                Inv.AddItem(RarityTests.Prefab(cost.PrimaryRes), cost.PrimaryAmount);
+                Assert.Equal("Materials", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
+                Assert.Equal(cost.PrimaryAmount, Enchant.CountByPrefab(Inv, cost.PrimaryRes));
+                Inv.AddItem(RarityTests.Prefab(cost.SecondaryRes), cost.SecondaryAmount);
+                Assert.Equal("Upgrade complete", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
+                Assert.True(Rarity.TryGetTier(sword, out Tier tier));
+                Assert.Equal(Tier.Rare, tier);
+                Assert.Equal(0, Enchant.CountByPrefab(Inv, cost.PrimaryRes));
+                Assert.Equal(0, Enchant.CountByPrefab(Inv, cost.SecondaryRes));
+            }
+            finally { away(); bosses(); clean(); }
+        }
+
+        [Fact]
+        public void FusingThreeEqualGemsMakesOneOfTheNextTier()
+        {
+            Action clean = Clean(), away = AtForge();
+            try
+            {
+                ItemDrop.ItemData first = Gem("Jade", Tier.Uncommon);
+                Gem("Jade", Tier.Uncommon);
+                Assert.Equal("Requires: Three matching gems", Sockets.StationEnchant(_game.Player, "Fuse gems", Index(first), "0"));
+                Gem("Jade", Tier.Uncommon);
+                Assert.Equal("Fuse gems complete", Sockets.StationEnchant(_game.Player, "Fuse gems", Index(first), "0"));
+                ItemDrop.ItemData fused = Assert.Single(Inv.GetAllItems(), i => Enchant.GemKey(i).StartsWith("G5:", StringComparison.Ordinal));
+                Assert.Equal("G5:Rare", Enchant.GemKey(fused));
+            }
+            finally { away(); clean(); }
+        }
+
+        [Fact]
+        public void ASocketedHealOnHitGemHealsTheAttackerAfterAConfirmedHit()
+        {
+            Player player = _game.Player;
+            Action clean = Clean(), away = AtForge();
+            Character target = RarityTests.Wild(player.transform.position + Vector3.forward);
+            float health = player.GetHealth();
+            try
+            {
+                ItemDrop.ItemData sword = Sword(Tier.Rare);
+                Gem("Jade", Tier.Rare);
+                Assert.Equal("Done", Sockets.StationSocket(player, "0", "G5:Rare", Index(sword)));
+                player.EquipItem(sword, false);
+                player.SetHealth(player.GetMaxHealth() / 2f);
+                float hurt = player.GetHealth();
+                var hit = new HitData();
+                hit.m_damage.m_slash = 10f;
+                hit.SetAttacker(player);
+                target.Damage(hit);
+                GameStart.RunFrames(2);
+                Assert.True(target.GetHealth() < target.GetMaxHealth());
+                Assert.True(player.GetHealth() > hurt, "no heal");
+            }
+            finally { player.SetHealth(health); away(); UnequipAll(); clean(); Object.Destroy(target.gameObject); }
+        }
+
+        [Fact]
+        public void AStationRequestFromASenderThatDoesNotOwnThePlayerIsRefused()
+        {
+            Action away = AtForge();
+            try
+            {
+                var verify = typeof(Enchant).Assembly.GetType("CyriBex.Equipment.StationRpc")
+                    .GetMethod("VerifyFrom", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                ZDOID station = _game.Player.GetCurrentCraftingStation().GetComponent<ZNetView>().GetZDO().m_uid;
+                Assert.Equal(StationVerification.Approved, verify.Invoke(null, new object[] { ZNet.GetUID(), station }));
+                Assert.Equal(StationVerification.Unverified, verify.Invoke(null, new object[] { ZNet.GetUID() + 1, station }));
+            }
+            finally { away(); }
+        }
+
+        [Theory]
+        [InlineData(5L, 5L, true, true)]
+        [InlineData(5L, 6L, true, false)]
+        [InlineData(0L, 0L, true, false)]
+        [InlineData(5L, 5L, false, false)]
+        public void OnlyTheOwnerOfAConnectedCharacterSpeaksForIt(long sender, long owner, bool connected, bool owns)
+        {
+            Assert.Equal(owns, StationRpcRules.SenderOwnsPlayer(sender, owner, connected));
+        }
+    }
+}
