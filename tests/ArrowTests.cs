@@ -141,5 +141,13 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(on ? 4f * fire : 0f, Lost(standing), 3);
             Assert.Equal(0f, Lost(outside));
         });
+
+        [Theory]
+        [InlineData(3, 10f)]
+        [InlineData(-1, 10f)]
+        [InlineData(1, float.NaN)]
+        [InlineData(1, -5f)]
+        public void AChainJumpBeyondTheTwoOrFromBadDamageIsRefused(int jump, float damage) =>
+            Assert.Throws<ArgumentOutOfRangeException>(() => ArrowRules.JumpDamage(damage, jump));
     }
 }

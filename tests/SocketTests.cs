@@ -181,4 +181,57 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(owns, StationRpcRules.SenderOwnsPlayer(sender, owner, connected));
         }
     }
+
+    [Collection("game")]
+    public class RepairStampTests
+    {
+        private readonly GameFixture _game;
+        public RepairStampTests(GameFixture game) { _game = game; }
+
+        [Fact]
+        public void RepairingAPieceWithABracingHammerStampsItsSupportOnThePiece()
+        {
+            Player player = _game.Player;
+            ItemDrop.ItemData hammer = player.GetInventory().AddItem(RarityTests.Prefab("Hammer"), 1);
+            Vector3 eye = player.GetEyePoint();
+            GameObject wall = Object.Instantiate(RarityTests.Prefab("woodwall"), eye + player.GetAimDir(eye) * 3f, Quaternion.identity);
+            WearNTear wear = wall.GetComponent<WearNTear>();
+            try
+            {
+                Rarity.Set(hammer, new RarityData { Tier = Tier.Rare, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
+                InscriptionRules.Write(hammer.m_customData, new InscriptionState { Count = 1, Fills = new[] { InscriptionRules.ParseFill("I12:Rare:1") } });
+                player.EquipItem(hammer, false);
+                wear.ApplyDamage(100f);
+                ZInput.instance.m_buttonsDown.Add("Attack");
+                for (int i = 0; i < 10 && wear.GetHealth() < wear.m_health; i++) GameStart.RunFrames(1, 0.25f);
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                Assert.Equal(wear.m_health, wear.GetHealth());
+                // Bracing gives +10% support at Uncommon; at Rare with a full roll, 0.1 * 1.25.
+                Assert.Equal(0.125f, wall.GetComponent<ZNetView>().GetZDO().GetFloat("cyribex.keystone.support".GetStableHashCode(), 0f), 4);
+            }
+            finally
+            {
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                player.UnequipItem(hammer, false);
+                player.GetInventory().RemoveItem(hammer);
+                Object.Destroy(wall);
+            }
+        }
+
+        /// <summary>The owner reads the sender's packed hammer; any bad row refuses the whole value.</summary>
+        [Theory]
+        [InlineData("7,2;I12,2,1", 0.125f)]
+        [InlineData("8,2;I12,2,1", 0f)]
+        [InlineData("7,1;I12,2,1", 0f)]
+        [InlineData("7,2;I12,2,1;I12,2,1", 0f)]
+        [InlineData("7,2;I12,2,1;I60,2,1", 0f)]
+        [InlineData("7,2;I12,-2,1", 0f)]
+        [InlineData("7,2;I12,2,0", 0f)]
+        public void APackedHammerReadsOnlyWhenEveryRowIsValidForTheVisibleHammer(string packed, float support)
+        {
+            var read = typeof(Rarity).Assembly.GetType("CyriBex.Equipment.RepairStampRules")
+                .GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(support, ((InscriptionTotals)read.Invoke(null, new object[] { packed, 7 })).StructuralSupportPercent, 4);
+        }
+    }
 }

@@ -78,11 +78,11 @@ namespace CyriBex.Equipment.Tests
                 Read("MW_ScrollEmberBolt", "MW_ScrollWardingVeil");
                 Assert.Equal("EmberBolt,WardingVeil", Data(SpellRules.LearnedKey));
                 Assert.Equal("EmberBolt", Data(SpellRules.ActiveKey));
-                Assert.DoesNotContain(P.GetInventory().GetAllItems(), i => i.m_dropPrefab.name.StartsWith("MW_Scroll"));
+                Assert.DoesNotContain(P.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith("MW_Scroll"));
                 // A scroll already known is refused and stays in the bag.
                 Read("MW_ScrollEmberBolt");
                 Assert.Contains("Ember Bolt already known", Messages.Last());
-                var again = P.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MW_ScrollEmberBolt");
+                var again = P.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MW_ScrollEmberBolt");
                 P.GetInventory().RemoveItem(again);
                 try
                 {
@@ -162,6 +162,59 @@ namespace CyriBex.Equipment.Tests
                 Assert.False(widget.gameObject.activeSelf);
                 Assert.True(Cast());
             });
+        }
+
+        [Fact]
+        public void ABriarSnareCastRootsWhereItLandsAndTheRootsCarryTheCastersCharge()
+        {
+            WithWand(BriarSkill, wand =>
+            {
+                var ground = new GameObject("ground");
+                ground.transform.position = P.transform.position + new Vector3(0f, -0.5f, 0f);
+                ground.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+                var alive = Character.GetAllCharacters().ToList();
+                Quaternion facing = P.transform.rotation;
+                try
+                {
+                    Read("MW_ScrollBriarSnare");
+                    P.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -1f, 2f));
+                    Assert.True(Cast());
+                    GameStart.RunFrames(60);
+                    var roots = Character.GetAllCharacters().Except(alive).ToList();
+                    Assert.NotEmpty(roots);
+                    Assert.All(roots, root =>
+                    {
+                        Assert.Equal("staff_greenroots_tentaroot", Utils.GetPrefabName(root.gameObject));
+                        Assert.Equal(WandRules.RootCharge(1f, false), root.m_nview.GetZDO().GetFloat("cyribex.wand.rootdamage".GetStableHashCode()), 3);
+                    });
+                    foreach (Character root in roots) Object.Destroy(root.gameObject);
+                }
+                finally { Object.Destroy(ground); P.transform.rotation = facing; }
+            });
+        }
+
+        private static float BriarSkill => SpellRules.Find("BriarSnare").MinimumSkill;
+
+        [Theory]
+        [InlineData(10.2f, 10f, 1f, true)]
+        [InlineData(10.05f, 10f, 1f, false)]
+        [InlineData(0f, 0f, 1f, true)]
+        [InlineData(100f, float.NaN, 1f, false)]
+        [InlineData(100f, -1f, 1f, false)]
+        public void ACastIsReleasedOnlyWithItsCostAndATenthOfEitrToSpare(float eitr, float cost, float rate, bool released) =>
+            Assert.Equal(released, WandRules.CanRelease(eitr, cost, rate));
+
+        [Fact]
+        public void ARefusalNamesTheFirstUnmetConditionInTheOrderTheCastChecksThem()
+        {
+            var clock = new SpellCastRules();
+            Assert.Equal("Spell unavailable", clock.Refusal("EmberBolt", "Stormlash", 100f, 0f));
+            Assert.Equal("Stormlash requires Elemental Magic 20", clock.Refusal("Stormlash", "Stormlash", 10f, 0f));
+            Assert.True(clock.CanCast("Stormlash", "Stormlash", 20f, 0f));
+            clock.Released("Stormlash", 0f);
+            Assert.False(clock.CanCast("Stormlash", "Stormlash", 20f, 1.5f));
+            Assert.Equal("Stormlash ready in 1 s", clock.Refusal("Stormlash", "Stormlash", 20f, 1.5f));
+            Assert.True(clock.CanCast("Stormlash", "Stormlash", 20f, 2f));
         }
     }
 }

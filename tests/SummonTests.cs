@@ -92,5 +92,27 @@ namespace CyriBex.Equipment.Tests
                 foreach (var (key, value) in before) Row(key).TrySetLocal(value, out _);
             }
         }
+
+        [Theory]
+        [InlineData(20f, 2f, 0f, 40f)]
+        [InlineData(20f, 2f, 30f, 30f)]
+        [InlineData(2f, 1.5f, 0f, 5f)]
+        [InlineData(0f, 2f, 300f, 300f)]
+        [InlineData(0f, 2f, 0f, 0f)]
+        public void ALifetimeIsScaledThenCappedByThePresetCeilingAndNeverBelowFiveSeconds(float original, float factor, float ceiling, float expected) =>
+            Assert.Equal(expected, SummonRules.Lifetime(original, factor, ceiling));
+
+        [Theory]
+        [InlineData(100f, 1f, 100f, true, 0f)]
+        [InlineData(100f, 1f, 150f, true, 0f)]
+        [InlineData(100f, 16f, 10f, false, 0f)]
+        [InlineData(80f, 1f, 30f, true, 20f)]
+        public void AShieldTakesAWholeHitWhileItLastsAndEmptiesOnceItsTimeIsUp(float pool, double after, float hit, bool absorbed, float left)
+        {
+            SummonShieldState state = SummonShieldRules.Open(50f, 100f, 15, 100d);
+            var result = SummonShieldRules.Absorb(pool, state.ExpiryMs, 100d + after, 50f, hit);
+            Assert.Equal(absorbed, result.Absorbed);
+            Assert.Equal(left, result.Pool);
+        }
     }
 }

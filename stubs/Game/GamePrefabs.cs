@@ -76,6 +76,7 @@ public static class GamePrefabs
         "SpearChitin|OneHandedWeapon|skill=Spears anim=OneHanded q=4 w=1.5 dur=150/50 pierce=55/6 stam=12 force=20 atk=spear_poke sec=spear_throw|piece_workbench:3:1 Wood:5:3 Chitin:10:5 LeatherScraps:2:1",
         "FistBjornClaw|TwoHandedWeapon|skill=Unarmed anim=Unarmed q=4 w=1 dur=150/50 blunt=30/4 slash=30/4 stam=6 force=30 atk=punch sec=punch_secondary|piece_workbench:3:1 BjornHide:10:5 BoneFragments:10:5 LeatherScraps:8:4",
         "Torch|Torch|skill=Clubs anim=Torch w=1 dur=20/0 blunt=4 fire=10 stam=5 atk=swing_torch|piece_workbench:1:1 Wood:1 Resin:2",
+        "Hammer|Tool|skill=Clubs anim=OneHanded stack=1 w=2 dur=100/50 blunt=6 stam=5|",
         // Two-handed weapons
         "AtgeirBronze|TwoHandedWeapon|skill=Polearms anim=Atgeir q=4 w=2.5 dur=175/50 pierce=45/6 stam=15 force=40 atk=atgeir sec=atgeir_secondary|forge:1:1 Bronze:8:4 FineWood:10:5 LeatherScraps:3:1",
         "AtgeirIron|TwoHandedWeapon|skill=Polearms anim=Atgeir q=4 w=3 dur=200/50 pierce=65/6 stam=16 force=40 atk=atgeir sec=atgeir_secondary|forge:2:1 Iron:30:15 ElderBark:10:5 LeatherScraps:3:1",
@@ -372,7 +373,7 @@ public static class GamePrefabs
         station.m_useDistance = 3f;
     }
 
-    /// <summary>Piece costs (after the items exist), cooking stations, a chest, an item stand and an armor stand.</summary>
+    /// <summary>Piece costs (after the items exist), cooking stations, a chest, an item stand, an armor stand and the hammer's pieces.</summary>
     private static void BuildPieces()
     {
         s_prefabs["piece_workbench"].GetComponent<Piece>().m_resources = Resources(new[] { "", "Wood:10" }, 1);
@@ -399,6 +400,13 @@ public static class GamePrefabs
         PieceObject("itemstand", "$piece_itemstand", 100f).AddComponent<ItemStand>();
         ArmorStand rack = PieceObject("ArmorStand", "$piece_armorstand", 100f).AddComponent<ArmorStand>();
         foreach (string slot in new[] { "helmet", "chest", "legs", "cape", "weapon" }) rack.m_slots.Add(new ArmorStand.ArmorStandSlot { m_name = slot });
+        // The hammer builds a wooden wall and repairs (its repair "piece" is a tool mode, not a networked object).
+        PieceObject("woodwall", "$piece_woodwall", 400f).GetComponent<Piece>().m_resources = Resources(new[] { "", "Wood:2" }, 1);
+        Prefab("piece_repair", false).AddComponent<Piece>().m_repairPiece = true;
+        PieceTable hammer = s_prefabs["Hammer"].AddComponent<PieceTable>();
+        hammer.m_pieces.Add(s_prefabs["piece_repair"]);
+        hammer.m_pieces.Add(s_prefabs["woodwall"]);
+        s_prefabs["Hammer"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer;
     }
 
     /// <summary>The player: body with spine bones and back sockets, eye point, animator, bare-hands weapon.</summary>

@@ -30,12 +30,16 @@ public class SpawnAbility : MonoBehaviour, IProjectile
     {
         m_owner = owner;
         m_weapon = item;
-        StartCoroutine(Spawn());
+        if (!m_spawnOnAwake) StartCoroutine(Spawn());
     }
 
-    /// <summary>One creature a frame; a creature already at its limit of live copies is not spawned.</summary>
+    /// <summary>
+    /// From the next frame (after whoever made the ability has set it up), one creature a frame; a creature
+    /// already at its limit of live copies is not spawned.
+    /// </summary>
     private IEnumerator Spawn()
     {
+        yield return null;
         int level = 1, maxSpawns = m_maxSpawned;
         if (m_owner != null && m_levelUpSettings != null)
             foreach (LevelUpSettings settings in m_levelUpSettings)

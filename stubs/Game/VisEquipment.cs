@@ -1,5 +1,6 @@
 // Stand-in for the game's VisEquipment: what a character visibly wears and carries. It keeps the item
-// hashes it shows and, for items hidden on the back, a copy of the item's model under the back socket.
+// hashes it shows (the owner also writes its hand items on its ZDO) and, for items hidden on the back, a copy
+// of the item's model under the back socket.
 using UnityEngine;
 
 public class VisEquipment : MonoBehaviour
@@ -31,6 +32,9 @@ public class VisEquipment : MonoBehaviour
     {
         m_rightItemHash = right; m_leftItemHash = left; m_chestItemHash = chest; m_shoulderItemHash = shoulder;
         m_leftBackItemHash = leftBack; m_rightBackItemHash = rightBack;
+        // The owner shares its hand items on its ZDO, where other peers read them.
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid() && view.IsOwner()) { view.GetZDO().Set(ZDOVars.s_rightItem, right); view.GetZDO().Set(ZDOVars.s_leftItem, left); }
     }
 
     /// <summary>Takes on the requested items; a changed back item gets a new model copy.</summary>
