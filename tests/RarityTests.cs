@@ -62,7 +62,7 @@ namespace CyriBex.Equipment.Tests
         public void CraftedWeaponsRollATierThatScalesTheirDamageAndNoneAtZeroChance()
         {
             Player player = _game.Player;
-            Action chance = Set("rarity_craft_chance", 100f), bosses = Bosses();
+            Action chance = Set("rarity_craft_chance", 100f), bosses = Bosses(), perBoss = () => { };
             try
             {
                 foreach (string name in new[] { "SwordIron", "AxeFlint" })
@@ -78,11 +78,12 @@ namespace CyriBex.Equipment.Tests
                     player.GetInventory().RemoveItem(item);
                 }
                 Set("rarity_craft_chance", 0f);
+                perBoss = Set("rarity_craft_per_boss", 0f); // each boss adds its share on top of the base chance
                 ItemDrop.ItemData plain = Craft(player, "SwordIron");
                 Assert.False(Rarity.TryGet(plain, out _));
                 player.GetInventory().RemoveItem(plain);
             }
-            finally { chance(); bosses(); }
+            finally { chance(); perBoss(); bosses(); }
         }
 
         [Fact]
@@ -217,7 +218,7 @@ namespace CyriBex.Equipment.Tests
                     creature = Character.GetAllCharacters().Except(before).Single();
                 }
                 drops = Kill(creature, _game.Player);
-                Assert.Equal(loot, drops.Count(d => Rarity.TryGet(d.m_itemData, out _)));
+                Assert.Equal(loot, drops.Count(d => Rarity.TryGet(d.m_itemData, out _) && Enchant.GemKey(d.m_itemData) == ""));
             }
             finally
             {

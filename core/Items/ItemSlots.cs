@@ -124,7 +124,7 @@ namespace CyriBex.Core
             shared != null && shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && shared.m_consumeStatusEffect != null
             && shared.m_food <= 0f && shared.m_foodStamina <= 0f && shared.m_foodEitr <= 0f;
 
-        /// <summary>Whether the status effect with this name hash is started by a mead of the item database.</summary>
+        /// <summary>Whether the status effect with this name hash is started by a mead of the item database that the HUD counts.</summary>
         public static bool IsEffect(int nameHash)
         {
             ObjectDB db = ObjectDB.instance;
@@ -139,7 +139,7 @@ namespace CyriBex.Core
                 {
                     ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     ItemDrop.ItemData.SharedData shared = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
-                    if (IsMead(shared)) Effects.Add(shared.m_consumeStatusEffect.NameHash());
+                    if (IsMead(shared) && !HudCarried.ExcludedFromMead(prefab.name)) Effects.Add(shared.m_consumeStatusEffect.NameHash());
                 }
             }
             return Effects.Contains(nameHash);

@@ -149,8 +149,6 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file whose settings are not bound (yet).</summary>
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             _owner = ownerMetadata;
@@ -197,10 +195,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return Entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return Entries.Keys.ToArray(); } }
-        public int Count { get { lock (_ioLock) return Entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return Entries.ContainsKey(key); }
-        public bool Remove(ConfigDefinition key) { lock (_ioLock) return Entries.Remove(key); }
 
         /// <summary>Reads the file: bound settings take its values, the others are kept as orphaned entries.</summary>
         public void Reload()

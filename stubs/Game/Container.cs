@@ -87,8 +87,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     }
 
     public bool UseItem(Humanoid user, ItemData item) => false;
-    public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name + "\n[$KEY_Use] $piece_container_open";
 
     public bool CheckAccess(long playerID)
     {
@@ -130,14 +128,6 @@ public class DropTable
     public int m_dropMin = 1, m_dropMax = 1;
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
-
-    /// <summary>Rolls the table: with m_dropChance, m_dropMin..m_dropMax picks by weight, each a stack of its prefab.</summary>
-    public List<GameObject> GetDropList()
-    {
-        var result = new List<GameObject>();
-        foreach ((GameObject item, int stack) in Roll()) for (int i = 0; i < stack; i++) result.Add(item);
-        return result;
-    }
 
     public List<ItemData> GetDropListItems()
     {
@@ -226,9 +216,6 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name);
         return true;
     }
-
-    public string GetHoverName() => GetComponent<Piece>()?.m_name ?? name;
-    public string GetHoverText() => GetHoverName() + "\n[$KEY_Use] $piece_cstand_cook";
 
     /// <summary>Takes a cooked item off the station.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -108,7 +108,6 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
     private Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x / m_cellSize), Mathf.FloorToInt(p.z / m_cellSize));
-    public bool IsExplored(Vector3 point) => m_explored.Contains(Cell(point));
 
     /// <summary>Marks every cell within the radius; true when any was new.</summary>
     public bool Explore(Vector3 p, float radius)

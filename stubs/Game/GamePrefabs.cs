@@ -157,9 +157,6 @@ public static class GamePrefabs
     private static readonly List<Recipe> s_recipes = new List<Recipe>();
     private static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
 
-    public static IReadOnlyList<GameObject> Items => s_items;
-    public static IReadOnlyList<Recipe> Recipes => s_recipes;
-    public static IReadOnlyList<StatusEffect> StatusEffects => s_effects;
     public static GameObject Get(string name) => s_prefabs.TryGetValue(name, out GameObject prefab) ? prefab : null;
 
     /// <summary>Builds every prefab once, under an inactive holder that survives scene loads.</summary>
@@ -215,13 +212,6 @@ public static class GamePrefabs
         foreach (GameObject prefab in s_local) if (!scene.m_nonNetViewPrefabs.Contains(prefab)) scene.m_nonNetViewPrefabs.Add(prefab);
         foreach (GameObject prefab in s_networked) scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         foreach (GameObject prefab in s_local) scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-    }
-
-    /// <summary>Fills ObjectDB.instance and ZNetScene.instance, whichever exist.</summary>
-    public static void Register()
-    {
-        if (ObjectDB.instance != null) Fill(ObjectDB.instance);
-        if (ZNetScene.instance != null) Fill(ZNetScene.instance);
     }
 
     private static GameObject Prefab(string name, bool networked)

@@ -59,7 +59,6 @@ public class InventoryGui : MonoBehaviour
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool IsVisible() => m_visible;
     public void Show(Container container) { m_currentContainer = container; m_visible = true; }
 
     public void Hide()

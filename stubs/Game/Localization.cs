@@ -10,9 +10,6 @@ public class Localization
     public static Localization instance => s_instance ?? (s_instance = new Localization());
     public Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
-    /// <summary>Adds the text for a token, given without its "$".</summary>
-    public void AddWord(string key, string text) => m_translations[key] = text;
-
     /// <summary>Replaces every known $token; unknown tokens stay as written.</summary>
     public string Localize(string text) =>
         string.IsNullOrEmpty(text) ? text : s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
@@ -30,8 +27,6 @@ public class ZInput
     public HashSet<KeyCode> m_keysDown = new HashSet<KeyCode>();
     public float m_mouseScroll;
     public bool m_gamepadActive;
-
-    public void Bind(string name, KeyCode key) => m_bindings[name] = key;
 
     /// <summary>The key bound to the button; unbound gives "" or the button's own name.</summary>
     public string GetBoundKeyString(string name, bool emptyNoKeyName = false) =>

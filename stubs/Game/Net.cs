@@ -24,12 +24,10 @@ public class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { Load(data); }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Load(byte[] data) { Clear(); m_writer.Write(data); m_stream.Position = 0; }
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() => m_stream.ToArray();
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
@@ -117,7 +115,6 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) { m_prefab = prefab; DataRevision++; }
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
 
@@ -137,7 +134,6 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => Get(m_ints, hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int value) ? value != 0 : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
@@ -145,9 +141,6 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vec3, hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
     public ZDOID GetZDOID(KeyValuePair<int, int> hashes) => new ZDOID(GetLong(hashes.Key), (uint)GetLong(hashes.Value));
     /// <summary>The two keys a ZDOID is stored under: its user id and its id, each as a long.</summary>
@@ -161,24 +154,13 @@ public class ZDO
     public void Set(int hash, string value) => Put(m_strings, hash, value);
     public void Set(int hash, byte[] value) => Put(m_byteArrays, hash, value);
     public void Set(int hash, Vector3 value) => Put(m_vec3, hash, value);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value);
     public void Set(KeyValuePair<int, int> hashes, ZDOID id) { Set(hashes.Key, id.UserID); Set(hashes.Value, (long)id.ID); }
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value, okForNotOwner);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
-    public bool RemoveFloat(int hash) => Drop(m_floats, hash);
-    public bool RemoveInt(int hash) => Drop(m_ints, hash);
-    public bool RemoveLong(int hash) => Drop(m_longs, hash);
     public bool RemoveString(int hash) => Drop(m_strings, hash);
-    public bool RemoveByteArray(int hash) => Drop(m_byteArrays, hash);
-    public bool RemoveVec3(int hash) => Drop(m_vec3, hash);
 
     internal bool Has(ZDOExtraData.Type type, int hash)
     {
@@ -261,14 +243,12 @@ public static class ZDOVars
     public static readonly int s_cheated = "cheated".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_stamina = "stamina".GetStableHashCode();
-    public static readonly int s_user = "user".GetStableHashCode();
 }
 
 /// <summary>Save-time value tables and key lookups over every ZDO.</summary>
 public static class ZDOExtraData
 {
-    public enum Type { Float, Vec3, Quat, Int, Long, String, ByteArray }
+    public enum Type { Float, Vec3, Int, Long, String, ByteArray }
     /// <summary>Filled by ZDOMan.PrepareSave from the snapshot; SaveChunks writes ints and byte arrays from here.</summary>
     public static Dictionary<ZDOID, BinarySearchDictionary<int, int>> s_saveInts;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>> s_saveByteArrays;
@@ -286,10 +266,7 @@ public class BinarySearchDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKe
 {
     private readonly SortedList<TKey, TValue> m_items = new SortedList<TKey, TValue>();
     public TValue this[TKey key] { get => m_items[key]; set => m_items[key] = value; }
-    public int Count => m_items.Count;
     public bool Remove(TKey key) => m_items.Remove(key);
-    public bool ContainsKey(TKey key) => m_items.ContainsKey(key);
-    public bool TryGetValue(TKey key, out TValue value) => m_items.TryGetValue(key, out value);
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => m_items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -433,7 +410,6 @@ public class ZNetPeer
     public ZDOID m_characterID;
     public string m_playerName = "";
     public bool m_server;
-    public ZNetPeer(ZRpc rpc, bool server) { m_rpc = rpc; m_server = server; }
     /// <summary>Ready once its peer info (uid) has arrived.</summary>
     public bool IsReady() => m_uid != 0L;
 }
@@ -512,14 +488,8 @@ public class ZRpc
     public Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
     public ZRpc m_remote;
 
-    public static void Connect(ZRpc a, ZRpc b) { a.m_remote = b; b.m_remote = a; }
-
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -549,12 +519,9 @@ public class ZRoutedRpc
     public void SetUID(long uid) => m_id = uid;
     public long GetServerPeerID() => m_server ? m_id : ZNet.instance?.GetServerPeer()?.m_uid ?? 0L;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -730,16 +697,12 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     /// <summary>Removes the object and its ZDO.</summary>
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {

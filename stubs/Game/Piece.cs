@@ -18,9 +18,7 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
-    public CraftingStation m_craftingStation;
     public bool m_repairPiece, m_removePiece, m_waterPiece, m_noInWater;
     public float m_extraPlacementDistance;
     public int m_comfort;
@@ -34,7 +32,6 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
 
     public void SetCreator(long uid)
     {
@@ -61,7 +58,6 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public int m_selectedPiece;
 
-    public void SetSelected(int index) => m_selectedPiece = index;
     public Piece GetSelectedPiece() =>
         m_selectedPiece >= 0 && m_selectedPiece < m_pieces.Count && m_pieces[m_selectedPiece] != null ? m_pieces[m_selectedPiece].GetComponent<Piece>() : null;
 }
@@ -194,8 +190,6 @@ public class PrivateArea : MonoBehaviour
 
     private static int PermittedKey(long playerID) => ("permitted_" + playerID).GetStableHashCode();
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
-    public void SetEnabled(bool enabled) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(transform.position, point) < m_radius + radius;
     public bool IsPermitted(long playerID) => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(PermittedKey(playerID));
-    public void AddPermitted(long playerID) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(PermittedKey(playerID), true); }
 }

@@ -16,8 +16,6 @@ public interface Interactable
 /// <summary>Something that shows a name and text when hovered.</summary>
 public interface Hoverable
 {
-    string GetHoverText();
-    string GetHoverName();
 }
 
 /// <summary>Spawns item drops into the world (the stand-in's shared helper).</summary>
@@ -53,7 +51,6 @@ internal static class WorldDrops
 public class Plant : MonoBehaviour
 {
     public enum Status { Healthy, WrongBiome, TooCold, NoSpace }
-    public string m_name = "";
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public float m_growRadius = 0.5f, m_growTime = 60f, m_growTimeMax = 90f;
@@ -122,7 +119,6 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public float m_respawnTimeMinutes;
-    public string m_overrideName = "";
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public bool m_picked;
     /// <summary>Extra items the next pick yields.</summary>
@@ -144,8 +140,6 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
 
     public bool CanBePicked() => !m_picked && m_nview != null && m_nview.IsValid();
     public bool UseItem(Humanoid user, ItemData item) => false;
-    public string GetHoverName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "";
-    public string GetHoverText() => m_picked ? "" : GetHoverName() + "\n[$KEY_Use] $inventory_pickup";
     /// <summary>Height above the object where its hover text sits.</summary>
     public float GetHoverOffset() => 1f;
 
@@ -205,7 +199,6 @@ public class Fireplace : MonoBehaviour
     public void Update() => UpdateFireplace();
 
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) : 0f;
-    public bool IsBurning() => GetFuel() > 0f;
 
     public void RPC_AddFuel(long sender)
     {
@@ -227,7 +220,6 @@ public class Fireplace : MonoBehaviour
 
 public class Fish : MonoBehaviour
 {
-    public string m_name = "";
     public DropTable m_extraDrops = new DropTable();
     public float m_baseHookChance = 0.5f;
     /// <summary>Seconds a hooked fish needs to get away.</summary>
@@ -458,7 +450,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 
     /// <summary>The height of the terrain tile under the point, else the water level.</summary>
     public float GetGroundHeight(Vector3 point)
@@ -471,7 +462,7 @@ public class ZoneSystem : MonoBehaviour
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
+    public enum Type { None = 0, Fire = 2 }
 
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
     public Type m_type = Type.Fire;

@@ -18,7 +18,6 @@ namespace UnityEngine
         private AssetBundle() { }
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => _loaded.Where(b => b != null).ToArray();
-        public static AssetBundle LoadFromStream(Stream stream) { using var m = new MemoryStream(); stream.CopyTo(m); return LoadFromMemory(m.ToArray()); }
 
         /// <summary>Reads the placeholder list: `bundle name`, `prefab path` / `sprite path` / `texture path`, and
         /// indented `mesh child` / `empty child` lines under a prefab. Null (with an error) for anything else or a

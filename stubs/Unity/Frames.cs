@@ -157,7 +157,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
         internal static void StopCoroutines(MonoBehaviour owner) { foreach (Coroutine c in _coroutines) if (ReferenceEquals(c.Owner, owner)) c.Done = true; }
 
         private static void RunCoroutines()

@@ -9,9 +9,9 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cube }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -64,7 +64,6 @@ namespace UnityEngine
 
         // ---- Find ----
         public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Find<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Find<T>(inactive == FindObjectsInactive.Include).ToArray();
 
         internal static IEnumerable<T> Find<T>(bool includeInactive) where T : Object
@@ -124,7 +123,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer
         {
             get => _layer;
@@ -210,10 +208,8 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Components).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Components).OfType<T>().ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.Components).Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.Components).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.Components).OfType<T>().ToArray();
 
         /// <summary>This object and its descendants, depth first; inactive ones (and below) only when asked.</summary>
         internal IEnumerable<GameObject> Descendants(bool includeInactive)
@@ -284,21 +280,15 @@ namespace UnityEngine
         public Transform transform => Owner?.transform;
         internal override string GetName() => Owner != null ? Owner.name : base.GetName();
         internal override void SetName(string value) { if (Owner != null) Owner.name = value; else base.SetName(value); }
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
-        public bool CompareTag(string t) => Owner.tag == t;
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => Owner.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Owner.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => Owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Owner.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -336,7 +326,6 @@ namespace UnityEngine
             }
         }
         public bool isActiveAndEnabled => _enabled && Owner != null && Owner.activeInHierarchy && !Destroyed;
-        internal bool EnabledField { get => _enabled; set => _enabled = value; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -354,7 +343,6 @@ namespace UnityEngine
             }
             return Frames.StartCoroutine(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(routine);
         public void Invoke(string methodName, float time) => Frames.InvokeLater(this, methodName, time);
     }
 
@@ -385,8 +373,6 @@ namespace UnityEngine
             }
             return _cache[(type, name)] = m;
         }
-
-        internal static bool Has(object target, string name) => Find(target.GetType(), name) != null;
 
         internal static object Send(object target, string name)
         {
@@ -546,14 +532,8 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
 
         private static void Write(LogType type, object message)
         {

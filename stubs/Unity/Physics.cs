@@ -18,7 +18,6 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
@@ -38,7 +37,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
@@ -171,7 +169,6 @@ namespace UnityEngine
         private int m_Mask;
 
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
 
         /// <summary>Names a user layer (8-31); the project's host or game stand-in may define its layers here.</summary>
@@ -253,8 +250,6 @@ namespace UnityEngine
             return all.Length > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(origin, direction, 0f, maxDistance, layerMask, q, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, 0f, maxDistance, layerMask, q, out hitInfo);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

@@ -9,21 +9,21 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum ColorSpace { Gamma = 0, Linear = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2 }
 
     public static class SystemInfo
     {
@@ -62,14 +62,11 @@ namespace UnityEngine
             if (live != null) return live;
             return name != null && _builtIn.TryGetValue(name, out string[] props) ? new Shader(name, props) : null;
         }
-
-        public static int PropertyToID(string name) => Animator.StringToHash(name);
     }
 
     public class Material : Object
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
         private Shader _shader;
 
         public Material(Shader shader) { _shader = shader; name = shader != null ? shader.name : ""; }
@@ -79,7 +76,6 @@ namespace UnityEngine
             name = source.name;
             renderQueue = source.renderQueue;
             foreach (KeyValuePair<string, object> p in source._values) _values[p.Key] = p.Value;
-            _keywords.UnionWith(source._keywords);
         }
 
         internal override Object CopyAsset() => new Material(this);
@@ -90,10 +86,8 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); _keywords.UnionWith(value ?? new string[0]); } }
 
         public bool HasProperty(string name) => (_shader != null && _shader.Properties.Contains(name)) || _values.ContainsKey(name);
-        public bool HasProperty(int id) => _values.Keys.Any(k => Shader.PropertyToID(k) == id) || (_shader != null && _shader.Properties.Any(k => Shader.PropertyToID(k) == id));
         private T Get<T>(string name, T fallback) => _values.TryGetValue(name, out object v) && v is T t ? t : fallback;
         public Color GetColor(string name) => Get(name, name == "_Color" || name == "_TintColor" ? Color.white : Color.clear);
         public void SetColor(string name, Color value) => _values[name] = value;
@@ -103,9 +97,6 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -144,8 +135,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, Pixels, colors.Length);
         }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 
         /// <summary>Copies a rectangle of RenderTexture.active into this texture at (destX, destY).</summary>
@@ -170,15 +159,11 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
             Pixels = new Color32[Math.Max(0, width * height)];
         }
-
-        public bool Create() => true;
-        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
@@ -213,7 +198,6 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -238,7 +222,6 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
         public Bounds bounds { get; set; }
 
-        public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _triangles = new int[0]; }
 
         public void RecalculateBounds()
         {
@@ -269,7 +252,6 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy && SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial
         {
@@ -290,17 +272,6 @@ namespace UnityEngine
                 return copy;
             }
             set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++)
-                    if (_materials[i] != null && !_materials[i].name.EndsWith(" (Instance)", StringComparison.Ordinal))
-                        _materials[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)" };
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
         }
     }
 
@@ -330,20 +301,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !sharedMesh.name.EndsWith(" Instance", StringComparison.Ordinal))
-                {
-                    Mesh copy = Instantiate(sharedMesh);
-                    copy.name = sharedMesh.name + " Instance";
-                    sharedMesh = copy;
-                }
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class LineRenderer : Renderer
@@ -358,7 +315,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class Light : Behaviour
@@ -426,8 +382,8 @@ namespace UnityEngine
         public void SetTrigger(string name) => _bools[StringToHash(name)] = true;
     }
 
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemStopAction { None }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
 
     public sealed class ParticleSystem : Component
     {
@@ -452,7 +408,6 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public CollisionModule collision => new CollisionModule(this);
         public TriggerModule trigger => new TriggerModule(this);
-        public bool isPlaying => _playing;
 
         public void Play(bool withChildren) { foreach (ParticleSystem s in Systems(withChildren)) s._playing = true; }
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };

@@ -1,4 +1,4 @@
-// Stand-in for TextMesh Pro: TMP_Text (Unity 6 names such as textWrappingMode), TextMeshProUGUI, TMP_FontAsset and
+// Stand-in for TextMesh Pro: TMP_Text (Unity 6 names such as textWrappingMode), TextMeshProUGUI and
 // the option enums. Nothing is drawn; preferred sizes come from a fixed plain metric (half the font size a character,
 // 1.2 font sizes a line) so layout code has numbers to work with.
 using System;
@@ -10,16 +10,9 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196
+        TopLeft = 257, Center = 514, BottomRight = 1028, MidlineLeft = 4097
     }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-
-    public class TMP_FontAsset : ScriptableObject { }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     {
@@ -43,8 +36,6 @@ namespace TMPro
         public float preferredHeight => GetPreferredValues().y;
         public float minWidth => 0f;
         public float minHeight => 0f;
-        public float flexibleWidth => -1f;
-        public float flexibleHeight => -1f;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

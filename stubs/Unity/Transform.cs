@@ -30,19 +30,15 @@ namespace UnityEngine
             get => Parent == null ? _localRotation : Parent.rotation * _localRotation;
             set => _localRotation = Quaternion.Normalize(Parent == null ? value : Quaternion.Inverse(Parent.rotation) * value);
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => Parent == null ? _localScale : Vector3.Scale(Parent.lossyScale, _localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p) => Divide(Quaternion.Inverse(rotation) * (p - position), lossyScale);
         private static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
-
-        public void Rotate(Vector3 euler) => localRotation = _localRotation * Quaternion.Euler(euler);
 
         public Transform parent { get => Parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.Parent != null) t = t.Parent; return t; } }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI: UnityEvent, Canvas, CanvasGroup, CanvasRenderer (UnityEngine) and UnityEngine.UI's graphics, layout
+// Stand-in for Unity's UI: UnityEvent, Canvas, CanvasRenderer (UnityEngine) and UnityEngine.UI's graphics, layout
 // components and a plain layout pass (LayoutRebuilder): preferred sizes from texts and LayoutElements, groups that
 // stack their children, fitters that take the preferred size. Nothing is drawn.
 using System;
@@ -19,8 +19,8 @@ namespace UnityEngine.Events
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
     public sealed class Canvas : Behaviour
     {
@@ -31,12 +31,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
         public int sortingOrder { get; set; }
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
     }
 
     public sealed class CanvasRenderer : Component
@@ -50,28 +44,25 @@ namespace UnityEngine.UI
     {
         float minWidth { get; }
         float preferredWidth { get; }
-        float flexibleWidth { get; }
         float minHeight { get; }
         float preferredHeight { get; }
-        float flexibleHeight { get; }
     }
 
     public class Graphic : MonoBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public Canvas canvas => gameObject.GetComponentInParent<Canvas>(true);
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+    public class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginVertical { Bottom, Top }
+        public enum Type { Simple, Sliced, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial360 }
+        public enum OriginVertical { Bottom }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -85,25 +76,12 @@ namespace UnityEngine.UI
         public float minHeight => 0f;
         public float preferredWidth => sprite != null ? sprite.rect.width / pixelsPerUnit : 0f;
         public float preferredHeight => sprite != null ? sprite.rect.height / pixelsPerUnit : 0f;
-        public float flexibleWidth => -1f;
-        public float flexibleHeight => -1f;
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; }
-    }
+    public class Text : MaskableGraphic { }
 
     public class Selectable : MonoBehaviour
     {
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
     }
 
@@ -123,7 +101,6 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     public class RectOffset
