@@ -20,7 +20,7 @@ namespace CyriBex.Core
             _harmony = new Harmony(Guid);
             foreach (var patches in new[] { typeof(Patches), typeof(RoutedRpcGuard) })
             {
-                try { _harmony.CreateClassProcessor(patches).Patch(); }
+                try { _harmony.PatchAll(patches); }
                 catch (Exception e) { MwLog.Error("core patches " + patches.Name + " failed: " + LedgerRules.Reason(e)); }
             }
             ItemHooks.Install();
@@ -34,7 +34,7 @@ namespace CyriBex.Core
             IconBake.Tick();
         }
 
-        void OnDestroy() { ItemHooks.Uninstall(); _harmony?.UnpatchAll(Guid); MwLog.Forget(); }
+        void OnDestroy() { ItemHooks.Uninstall(); _harmony?.UnpatchSelf(); MwLog.Forget(); }
 
         private static class Patches
         {

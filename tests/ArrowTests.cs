@@ -22,7 +22,7 @@ namespace CyriBex.Equipment.Tests
 
         private Character Creature(float x, float z)
         {
-            var go = Object.Instantiate(ZNetScene.instance.GetPrefab("Fader"), Field + new Vector3(x, 0.5f, z), Quaternion.identity);
+            var go = Object.Instantiate(TestGame.Prefab("Fader"), Field + new Vector3(x, 0.5f, z), Quaternion.identity);
             _spawned.Add(go);
             return go.GetComponent<Character>();
         }
@@ -74,7 +74,7 @@ namespace CyriBex.Equipment.Tests
             foreach (var (arrow, native) in new[] { ("MW_ArrowThunder", "ArrowFrost"), ("MW_ArrowBramble", "ArrowPoison"),
                 ("MW_ArrowWhistling", "ArrowFlint"), ("MW_ArrowEmber", "ArrowFire") })
             {
-                var shared = ObjectDB.instance.GetItemPrefab(arrow).GetComponent<ItemDrop>().m_itemData.m_shared;
+                var shared = TestGame.Item(arrow).m_shared;
                 Assert.Equal(ItemDrop.ItemData.ItemType.Ammo, shared.m_itemType);
                 Assert.Equal("arrow", shared.m_ammoType);
                 Assert.Equal(ArrowRules.StackSize, shared.m_maxStackSize);
@@ -82,14 +82,14 @@ namespace CyriBex.Equipment.Tests
                 Assert.True(recipe.m_enabled);
                 Assert.Equal(20, recipe.m_amount);
                 Assert.Contains(recipe.m_resources, r => r.m_resItem.gameObject.name == native && r.m_amount == 20);
-                Recipe nativeRecipe = ObjectDB.instance.GetRecipe(ObjectDB.instance.GetItemPrefab(native).GetComponent<ItemDrop>().m_itemData);
+                Recipe nativeRecipe = ObjectDB.instance.GetRecipe(TestGame.Item(native));
                 Assert.Same(nativeRecipe.m_craftingStation, recipe.m_craftingStation);
             }
             // The ember arrow's recipe is the fire arrow's own materials plus the 20 fire arrows.
             Recipe ember = GameStart.Recipes().Single(r => r.m_item.gameObject.name == "MW_ArrowEmber");
             Assert.Equal(new[] { "ArrowFire", "Feathers", "Resin", "Wood" }, ember.m_resources.Select(r => r.m_resItem.gameObject.name).OrderBy(n => n, StringComparer.Ordinal));
-            Assert.Equal(ObjectDB.instance.GetItemPrefab("ArrowFrost").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_frost,
-                ObjectDB.instance.GetItemPrefab("MW_ArrowThunder").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_lightning);
+            Assert.Equal(TestGame.Item("ArrowFrost").m_shared.m_damages.m_frost,
+                TestGame.Item("MW_ArrowThunder").m_shared.m_damages.m_lightning);
         }
 
         [Theory]
@@ -112,7 +112,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void AThunderArrowChainsToTwoMoreCreaturesWithinSixMetresAt60And36Percent(bool on) => Scene(on, () =>
         {
-            float lightning = ObjectDB.instance.GetItemPrefab("MW_ArrowThunder").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_lightning;
+            float lightning = TestGame.Item("MW_ArrowThunder").m_shared.m_damages.m_lightning;
             Character target = Creature(0f, 10f), first = Creature(3f, 10f), second = Creature(3f, 14f), beyond = Creature(3f, 21f);
             Shoot("MW_ArrowThunder", Vector3.forward);
             Assert.True(Lost(target) > 0f, "the arrow missed");
@@ -131,7 +131,7 @@ namespace CyriBex.Equipment.Tests
             ground.transform.position = Field + new Vector3(0f, -0.5f, 5f);
             ground.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
             Character standing = Creature(1.5f, 4f), outside = Creature(-4f, 4f);
-            float fire = ArrowRules.EmberPatchFire(ObjectDB.instance.GetItemPrefab("MW_ArrowEmber").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_fire);
+            float fire = ArrowRules.EmberPatchFire(TestGame.Item("MW_ArrowEmber").m_shared.m_damages.m_fire);
             Shoot("MW_ArrowEmber", new Vector3(0f, -1f, 4f).normalized);
             float first = Lost(standing);
             Assert.Equal(on ? fire : 0f, first, 3);

@@ -17,12 +17,6 @@ namespace CyriBex.Equipment.Tests
         public AttackTests(GameFixture game) { _game = game; }
 
         private string AttacksFile => Path.Combine(_game.Dir, "BepInEx", "config", "CyriBex", "equipment", "attacks.json");
-        private static ItemDrop.ItemData Prefab(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
-
-        private static void SetChoice(string key, string value)
-        {
-            Assert.True(((Setting<string>)Settings.Find("equipment." + key)).TrySetLocal(value, out string error), error);
-        }
 
         /// <summary>Starts the game again with this attacks.json (none: the example is written again).</summary>
         private void RestartWithAttacksFile(string text)
@@ -35,47 +29,47 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void HardcoreBowPresetScalesDrawStaminaAndVanillaRestoresIt()
         {
-            Attack bow = Prefab("Bow").m_shared.m_attack;
-            float drain = bow.m_drawStaminaDrain, draw = bow.m_drawDurationMin, crossbow = Prefab("CrossbowArbalest").m_shared.m_attack.m_attackStamina;
+            Attack bow = TestGame.Item("Bow").m_shared.m_attack;
+            float drain = bow.m_drawStaminaDrain, draw = bow.m_drawDurationMin, crossbow = TestGame.Item("CrossbowArbalest").m_shared.m_attack.m_attackStamina;
             AttackPreset hardcore = AttackPresetRules.Get(PresetFamily.Bow, "Hardcore");
             try
             {
-                SetChoice("bow_preset", "Hardcore");
-                bow = Prefab("Bow").m_shared.m_attack;
+                TestGame.Set("bow_preset", "Hardcore");
+                bow = TestGame.Item("Bow").m_shared.m_attack;
                 Assert.Equal(drain * hardcore.Factor(AttackField.DrawStamina), bow.m_drawStaminaDrain, 3);
                 Assert.Equal(draw * hardcore.Factor(AttackField.DrawMin), bow.m_drawDurationMin, 3);
-                Assert.Equal(crossbow, Prefab("CrossbowArbalest").m_shared.m_attack.m_attackStamina);
+                Assert.Equal(crossbow, TestGame.Item("CrossbowArbalest").m_shared.m_attack.m_attackStamina);
             }
-            finally { SetChoice("bow_preset", "Vanilla"); }
-            Assert.Equal(drain, Prefab("Bow").m_shared.m_attack.m_drawStaminaDrain);
-            Assert.Equal(draw, Prefab("Bow").m_shared.m_attack.m_drawDurationMin);
+            finally { TestGame.Set("bow_preset", "Vanilla"); }
+            Assert.Equal(drain, TestGame.Item("Bow").m_shared.m_attack.m_drawStaminaDrain);
+            Assert.Equal(draw, TestGame.Item("Bow").m_shared.m_attack.m_drawDurationMin);
         }
 
         [Fact]
         public void AttacksFileScalesItsItemsDamageAndLogsBadEntries()
         {
-            float sword = Prefab("SwordIron").GetDamage().m_slash, other = Prefab("SwordBronze").GetDamage().m_slash;
+            float sword = TestGame.Item("SwordIron").GetDamage().m_slash, other = TestGame.Item("SwordBronze").GetDamage().m_slash;
             try
             {
                 RestartWithAttacksFile("{\"version\":1,\"items\":{\"SwordIron\":{\"damage\":2,\"primary\":{\"speed\":3}},\"NoSuchSword\":{\"damage\":3}}}");
-                Assert.Equal(sword * 2f, Prefab("SwordIron").GetDamage().m_slash);
-                Assert.Equal(other, Prefab("SwordBronze").GetDamage().m_slash);
+                Assert.Equal(sword * 2f, TestGame.Item("SwordIron").GetDamage().m_slash);
+                Assert.Equal(other, TestGame.Item("SwordBronze").GetDamage().m_slash);
                 Assert.Contains(GameStart.Warnings, w => w.Contains("SwordIron.primary.speed"));
                 Assert.Contains(GameStart.Warnings, w => w.Contains("1 unknown prefab names"));
             }
             finally { RestartWithAttacksFile(null); }
-            Assert.Equal(sword, Prefab("SwordIron").GetDamage().m_slash);
+            Assert.Equal(sword, TestGame.Item("SwordIron").GetDamage().m_slash);
         }
 
         [Fact]
         public void UnreadableAttacksFileIsReportedAndIgnored()
         {
-            float sword = Prefab("SwordIron").GetDamage().m_slash;
+            float sword = TestGame.Item("SwordIron").GetDamage().m_slash;
             try
             {
                 RestartWithAttacksFile("{\"items\":{\"SwordIron\":{\"damage\":2}}");
                 Assert.Contains(GameStart.Warnings, w => w.Contains("are not usable"));
-                Assert.Equal(sword, Prefab("SwordIron").GetDamage().m_slash);
+                Assert.Equal(sword, TestGame.Item("SwordIron").GetDamage().m_slash);
                 Assert.Equal("{\"items\":{\"SwordIron\":{\"damage\":2}}", File.ReadAllText(AttacksFile));
             }
             finally { RestartWithAttacksFile(null); }
@@ -95,7 +89,7 @@ namespace CyriBex.Equipment.Tests
             }
             ItemDrop.ItemData Equip(string name, int amount = 1)
             {
-                var item = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
+                var item = TestGame.Add(p, name, amount);
                 items.Add(item);
                 Assert.True(p.EquipItem(item));
                 return item;

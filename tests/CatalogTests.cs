@@ -46,7 +46,7 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(flint.m_damages.m_slash * 1.7f, knife.m_damages.m_slash, 3);
             Assert.Equal(flint.m_damages.m_pierce * 1.7f, knife.m_damages.m_pierce, 3);
             Assert.Equal(flint.m_attack.m_attackStamina * 1.25f, knife.m_attack.m_attackStamina, 3);
-            Recipe knifeRecipe = RecipeOf("MW_KnifeHearthflint"), flintRecipe = ObjectDB.instance.GetRecipe(Item0("KnifeFlint"));
+            Recipe knifeRecipe = RecipeOf("MW_KnifeHearthflint"), flintRecipe = ObjectDB.instance.GetRecipe(TestGame.Item("KnifeFlint"));
             Assert.Same(flintRecipe.m_craftingStation, knifeRecipe.m_craftingStation);
             Assert.Equal(flintRecipe.m_minStationLevel + 1, knifeRecipe.m_minStationLevel);
             Assert.Equal("Wood:2/1,Flint:4/2,LeatherScraps:2/1", Resources(knifeRecipe));
@@ -70,8 +70,6 @@ namespace CyriBex.Equipment.Tests
                 Assert.Contains(ZNetScene.instance.GetPrefab(station).GetComponent<CookingStation>().m_conversion,
                     c => c.m_from?.name == "MW_TendrilRaw" && c.m_to?.name == "MW_TendrilSeared");
         }
-
-        private static ItemDrop.ItemData Item0(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
 
         [Fact]
         public void SwitchingCatalogRecipesOffAndOnDisablesAndEnablesThem()

@@ -30,8 +30,8 @@ namespace CyriBex.Equipment.Tests
             }
             P.m_hiddenLeftItem = P.m_hiddenRightItem = null;
             P.GetFoods().Clear();
-            foreach (string key in new[] { "dual_wield", "fist_shields", "water_gear", "running_equip", "warm_torch" }) Set(key, true);
-            Set("quickstep", false);
+            foreach (string key in new[] { "dual_wield", "fist_shields", "water_gear", "running_equip", "warm_torch" }) TestGame.Set(key, true);
+            TestGame.Set("quickstep", false);
             EnvMan.instance.SetForceEnvironment("Clear");
             P.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectCold, true);
             P.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
@@ -45,14 +45,11 @@ namespace CyriBex.Equipment.Tests
 
         private ItemDrop.ItemData Add(string prefab, int amount = 1)
         {
-            ItemDrop.ItemData item = P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
+            ItemDrop.ItemData item = TestGame.Add(P, prefab, amount);
             Assert.NotNull(item);
             _added.Add(item);
             return item;
         }
-
-        private static void Set(string key, bool on) =>
-            Assert.True(((Setting<bool>)Settings.Find("equipment." + key)).TrySetLocal(on, out _));
 
         private static void Weather(string name, EnvSetup env)
         {
@@ -82,7 +79,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void TwoSwordsFillBothHandsAndAttacksAlternate(bool on)
         {
-            Set("dual_wield", on);
+            TestGame.Set("dual_wield", on);
             ItemDrop.ItemData main = Add("SwordIron"), off = Add("SwordBronze");
             P.EquipItem(main);
             EquipInto(HandRole.Off, off);
@@ -101,7 +98,7 @@ namespace CyriBex.Equipment.Tests
             Assert.Same(off, second.GetWeapon());
             Assert.Same(main, third.GetWeapon());
             Assert.EndsWith("1", second.m_attackAnimation);
-            Set("dual_wield", false);
+            TestGame.Set("dual_wield", false);
             Assert.Null(P.LeftItem);
         }
 
@@ -136,7 +133,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void AShieldEquipsBesideAFistWeapon(bool on)
         {
-            Set("fist_shields", on);
+            TestGame.Set("fist_shields", on);
             ItemDrop.ItemData fist = Add("FistBjornClaw"), shield = Add("ShieldWood");
             P.EquipItem(fist);
             P.EquipItem(shield);
@@ -149,7 +146,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void ASwimmingPlayerKeepsAndEquipsASword(bool on)
         {
-            Set("water_gear", on);
+            TestGame.Set("water_gear", on);
             ItemDrop.ItemData sword = Add("SwordIron"), knife = Add("KnifeFlint");
             P.EquipItem(sword);
             P.m_swimming = true;
@@ -164,7 +161,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void AQueuedEquipSurvivesStartingToRun(bool on)
         {
-            Set("running_equip", on);
+            TestGame.Set("running_equip", on);
             ItemDrop.ItemData sword = Add("SwordIron");
             P.QueueEquipAction(sword);
             P.m_run = true;
@@ -194,7 +191,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void ALitTorchInColdWeatherRemovesCold(bool on)
         {
-            Set("warm_torch", on);
+            TestGame.Set("warm_torch", on);
             Weather("Cold", new EnvSetup { m_name = "Cold", m_isCold = true });
             Frames(2);
             Assert.True(P.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectCold));
@@ -226,7 +223,7 @@ namespace CyriBex.Equipment.Tests
         [InlineData(false)]
         public void AQuickstepMovesTwoAndAHalfMetresForLessStamina(bool on)
         {
-            Set("quickstep", on);
+            TestGame.Set("quickstep", on);
             Frames(2);
             float stamina = P.GetStamina();
             Vector3 start = P.transform.position;

@@ -17,7 +17,6 @@ namespace CyriBex.Equipment.Tests
 
         private Player P => _game.Player;
 
-        private ItemDrop.ItemData Give(string prefab) => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
 
         /// <summary>Writes the fills on the item as the enchant bench stores them.</summary>
         private static void Inscribe(ItemDrop.ItemData item, params string[] fills)
@@ -29,25 +28,11 @@ namespace CyriBex.Equipment.Tests
             });
         }
 
-        private void Remove(params ItemDrop.ItemData[] items)
-        {
-            foreach (var item in items)
-            {
-                if (item == null) continue;
-                if (item.m_equipped) P.UnequipItem(item, false);
-                P.GetInventory().RemoveItem(item);
-            }
-        }
-
-        private static void Bonuses(bool on)
-        {
-            Assert.True(((Setting<bool>)Settings.Find("equipment.bonuses")).TrySetLocal(on, out string error), error);
-        }
 
         [Fact]
         public void AnItemGivenATierRollsInscriptionsOfThatTierAndItsTooltipListsThem()
         {
-            var sword = Give("SwordIron");
+            var sword = TestGame.Add(P, "SwordIron");
             try
             {
                 Rarity.Set(sword, new RarityData { Tier = Tier.Legendary, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
@@ -62,30 +47,30 @@ namespace CyriBex.Equipment.Tests
                     Assert.Contains(def.ShownName, tip);
                 }
             }
-            finally { Remove(sword); }
+            finally { TestGame.Remove(P, sword); }
         }
 
         [Fact]
         public void ACarryWeightInscriptionRaisesMaxCarryWeightByItsAmountAndNotWithBonusesOff()
         {
             float before = P.GetMaxCarryWeight();
-            var cape = Give("CapeDeerHide");
+            var cape = TestGame.Add(P, "CapeDeerHide");
             try
             {
                 Inscribe(cape, "I5:Uncommon:1");
                 P.EquipItem(cape);
                 Assert.Equal(before + 25f, P.GetMaxCarryWeight(), 3);
-                Bonuses(false);
+                TestGame.Set("bonuses", false);
                 Assert.Equal(before, P.GetMaxCarryWeight(), 3);
             }
-            finally { Bonuses(true); Remove(cape); }
+            finally { TestGame.Set("bonuses", true); TestGame.Remove(P, cape); }
             Assert.Equal(before, P.GetMaxCarryWeight(), 3);
         }
 
         [Fact]
         public void ArmorInscriptionsRaiseBodyArmorUpToTheCapOf30()
         {
-            var pieces = new[] { Give("HelmetLeather"), Give("ArmorMageChest"), Give("ArmorMageLegs"), Give("CapeTrollHide") };
+            var pieces = new[] { TestGame.Add(P, "HelmetLeather"), TestGame.Add(P, "ArmorMageChest"), TestGame.Add(P, "ArmorMageLegs"), TestGame.Add(P, "CapeTrollHide") };
             try
             {
                 foreach (var piece in pieces) P.EquipItem(piece);
@@ -97,10 +82,10 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
                 Inscribe(pieces[3], "I1:Ascendant:1");
                 Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
-                Bonuses(false);
+                TestGame.Set("bonuses", false);
                 Assert.Equal(bare, P.GetBodyArmor(), 3);
             }
-            finally { Bonuses(true); Remove(pieces); }
+            finally { TestGame.Set("bonuses", true); TestGame.Remove(P, pieces); }
         }
 
         private float BurnSeconds()
@@ -121,19 +106,19 @@ namespace CyriBex.Equipment.Tests
         public void ABurnTimeInscriptionEndsBurningSooner()
         {
             float plain = BurnSeconds();
-            var cape = Give("CapeLox");
+            var cape = TestGame.Add(P, "CapeLox");
             try
             {
                 Inscribe(cape, "I10:Uncommon:1");
                 P.EquipItem(cape);
                 float shorter = BurnSeconds();
                 Assert.InRange(shorter, plain * 0.75f - 0.3f, plain * 0.75f + 0.3f);
-                Bonuses(false);
+                TestGame.Set("bonuses", false);
                 Assert.Equal(plain, BurnSeconds(), 1);
             }
-            finally { Bonuses(true); Remove(cape); P.Heal(1000f, false); }
+            finally { TestGame.Set("bonuses", true); TestGame.Remove(P, cape); P.Heal(1000f, false); }
         }
-            private int Count(string prefab) => P.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        private int Count(string prefab) => P.GetInventory().CountItems(TestGame.Item(prefab).m_shared.m_name);
 
         [Fact]
         public void ADiscountOnTheHammerMakesAPieceCostLessAndItsRefundNoMoreThanWasPaid()
@@ -185,7 +170,7 @@ namespace CyriBex.Equipment.Tests
                 var refund = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Stone(") || d.name.StartsWith("Wood(")).ToList();
                 Assert.Equal(4, refund.Sum(d => d.m_itemData.m_shared.m_name == "$item_stone" ? d.m_itemData.m_stack : 99));
                 refund.ForEach(d => Object.Destroy(d.gameObject));
-                Bonuses(false);
+                TestGame.Set("bonuses", false);
                 ZInput.instance.m_buttonsDown.Add("Attack");
                 for (int i = 0; i < 10 && Count("Wood") == 22; i++) GameStart.RunFrames(1, 0.25f);
                 ZInput.instance.m_buttonsDown.Remove("Attack");
@@ -194,8 +179,8 @@ namespace CyriBex.Equipment.Tests
             finally
             {
                 ZInput.instance.m_buttonsDown.Remove("Attack");
-                Bonuses(true);
-                Remove(hammer);
+                TestGame.Set("bonuses", true);
+                TestGame.Remove(P, hammer);
                 foreach (var extra in Object.FindObjectsOfType<Piece>().Where(p => p.name.StartsWith("piece_test_wall("))) Object.Destroy(extra.gameObject);
                 inv.RemoveItem("$item_wood", Count("Wood"));
                 inv.RemoveItem("$item_stone", Count("Stone"));
@@ -203,7 +188,7 @@ namespace CyriBex.Equipment.Tests
                 Object.Destroy(holder);
             }
         }
-            [Fact]
+        [Fact]
         public void WornInscriptionsSumAcrossItemsAndTheCapHoldsTheSum()
         {
             var a = new InscriptionTotals { MaxCarryWeight = 100f, MoveSpeedPercent = 0.2f, ArmorAdd = 20f, RotationStepDegrees = 15f, RipeMarker = true };

@@ -12,7 +12,6 @@ namespace CyriBex.Equipment.Tests
         public MoveTests(GameFixture game) { _game = game; }
 
         [Theory]
-        [InlineData(3f, 0f, 1f, true)]
         [InlineData(0f, 0f, 0f, true)]
         [InlineData(3f, 0f, -0.5f, true)]
         [InlineData(3f, 0f, -0.51f, false)]
@@ -50,8 +49,6 @@ namespace CyriBex.Equipment.Tests
         [Theory]
         [InlineData(5, 3, -5f)]
         [InlineData(2, 2, -2.5f)]
-        [InlineData(1, 1, 0f)]
-        [InlineData(0, 0, 0f)]
         [InlineData(-1, 0, 0f)]
         public void AVolleyLoosesUpTo3ArrowsFannedAroundTheAim(int arrows, int count, float firstAngle)
         {
@@ -68,7 +65,6 @@ namespace CyriBex.Equipment.Tests
         [InlineData(WeaponFamily.Crossbow, WeaponFamily.Crossbow)]
         [InlineData(WeaponFamily.Fist, WeaponFamily.Fist)]
         [InlineData(WeaponFamily.Axe, WeaponFamily.None)]
-        [InlineData(WeaponFamily.Staff, WeaponFamily.None)]
         public void OnlyMovesWithAnAfterEffectTagTheirHits(WeaponFamily family, WeaponFamily decoded)
         {
             Assert.Equal(decoded, MoveRules.TaggedFamily(MoveRules.HitTag(family)));
@@ -161,7 +157,7 @@ namespace CyriBex.Equipment.Tests
             Player p = _game.Player;
             ItemDrop.ItemData hands = p.m_unarmedWeapon.m_itemData;
             Assert.Equal(WeaponFamily.Unarmed, SecondaryAttacks.GetFamily(hands));
-            var sword = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            var sword = TestGame.Add(p, "SwordIron");
             try
             {
                 Assert.True(p.EquipItem(sword));

@@ -16,15 +16,13 @@ namespace CyriBex.Equipment.Tests
         private static Transform[] Packs(Player player) =>
             player.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("MW_Pack", System.StringComparison.Ordinal)).ToArray();
 
-        private static ItemDrop.ItemData Add(Player player, string prefab) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
-
         /// <summary>A shield carried on the back while the game draws (a graphics device), then packs put on, swapped and taken off.</summary>
         private void WithCarriedShield(GraphicsDeviceType device, System.Action<Player, VisEquipment, Transform> body)
         {
             Player player = _game.Player;
             VisEquipment vis = player.GetComponent<VisEquipment>();
             GraphicsDeviceType before = SystemInfo.graphicsDeviceType;
-            ItemDrop.ItemData shield = Add(player, "ShieldWood");
+            ItemDrop.ItemData shield = TestGame.Add(player, "ShieldWood");
             try
             {
                 SystemInfo.graphicsDeviceType = device;
@@ -57,7 +55,7 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal("Spine2", spine.name);
                 Assert.Empty(Packs(player));
 
-                ItemDrop.ItemData troll = Add(player, "MW_BackpackTroll");
+                ItemDrop.ItemData troll = TestGame.Add(player, "MW_BackpackTroll");
                 Assert.Equal("backpack_troll_icon", troll.m_shared.m_icons.Single().name);
                 Assert.Equal(4f, troll.m_shared.m_weight);
                 player.EquipItem(troll);
@@ -71,7 +69,7 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal("ShieldWood", vis.m_backShield.GetChild(0).name);
                 Assert.Equal("Socket_Bow", vis.m_backBow.parent.name);
 
-                player.EquipItem(Add(player, "MW_BackpackLox"));
+                player.EquipItem(TestGame.Add(player, "MW_BackpackLox"));
                 GameStart.RunFrames(2);
                 Assert.Equal(carry + 150f, player.GetMaxCarryWeight());
                 pack = Assert.Single(Packs(player));
@@ -96,7 +94,7 @@ namespace CyriBex.Equipment.Tests
         {
             WithCarriedShield(GraphicsDeviceType.Null, (player, vis, spine) =>
             {
-                player.EquipItem(Add(player, "MW_BackpackHide"));
+                player.EquipItem(TestGame.Add(player, "MW_BackpackHide"));
                 GameStart.RunFrames(2);
                 Assert.Single(Packs(player));
                 Assert.Same(spine, vis.m_backShield.parent);
@@ -113,7 +111,7 @@ namespace CyriBex.Equipment.Tests
             {
                 WithCarriedShield(GraphicsDeviceType.Vulkan, (player, vis, spine) =>
                 {
-                    player.EquipItem(Add(player, "MW_BackpackHide"));
+                    player.EquipItem(TestGame.Add(player, "MW_BackpackHide"));
                     GameStart.RunFrames(2);
                     Assert.NotSame(spine, vis.m_backShield.parent);
                     player.SetHealth(0f);
@@ -123,7 +121,7 @@ namespace CyriBex.Equipment.Tests
                 });
                 _game.Restart();
                 restarted = true;
-                Assert.Equal("backpack_hide_icon", ObjectDB.instance.GetItemPrefab("MW_BackpackHide").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons.Single().name);
+                Assert.Equal("backpack_hide_icon", TestGame.Item("MW_BackpackHide").m_shared.m_icons.Single().name);
                 Assert.Empty(GameStart.Warnings);
             }
             finally

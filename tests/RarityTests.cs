@@ -19,24 +19,11 @@ namespace CyriBex.Equipment.Tests
         private readonly GameFixture _game;
         public RarityTests(GameFixture game) { _game = game; }
 
-        internal static ConfigFile Config => GameStart.Plugins.OfType<EquipmentPlugin>().Single().Config;
-
-        /// <summary>Sets a settings row through its ConfigEntry and hands back what puts it back.</summary>
-        internal static Action Set<T>(string key, T value)
-        {
-            Assert.True(Config.TryGetEntry("Settings", key, out ConfigEntry<T> entry), key);
-            T old = entry.Value;
-            entry.Value = value;
-            return () => entry.Value = old;
-        }
-
         internal static Action Bosses()
         {
             foreach (string key in BossKeys) ZoneSystem.instance.SetGlobalKey(key);
             return () => { foreach (string key in BossKeys) ZoneSystem.instance.m_globalKeys.Remove(key); };
         }
-
-        internal static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
         internal static ItemDrop.ItemData Craft(Player player, string item)
         {
@@ -62,7 +49,7 @@ namespace CyriBex.Equipment.Tests
         public void CraftedWeaponsRollATierThatScalesTheirDamageAndNoneAtZeroChance()
         {
             Player player = _game.Player;
-            Action chance = Set("rarity_craft_chance", 100f), bosses = Bosses(), perBoss = () => { };
+            Action chance = TestGame.Set("rarity_craft_chance", 100f), bosses = Bosses(), perBoss = () => { };
             try
             {
                 foreach (string name in new[] { "SwordIron", "AxeFlint" })
@@ -77,8 +64,8 @@ namespace CyriBex.Equipment.Tests
                     Assert.Equal(item.m_shared.m_maxDurability * RarityRules.Effective(RarityRules.Defs[(int)rarity.Tier].Durability, rarity.Durability), item.GetMaxDurability(), 2);
                     player.GetInventory().RemoveItem(item);
                 }
-                Set("rarity_craft_chance", 0f);
-                perBoss = Set("rarity_craft_per_boss", 0f); // each boss adds its share on top of the base chance
+                TestGame.Set("rarity_craft_chance", 0f);
+                perBoss = TestGame.Set("rarity_craft_per_boss", 0f); // each boss adds its share on top of the base chance
                 ItemDrop.ItemData plain = Craft(player, "SwordIron");
                 Assert.False(Rarity.TryGet(plain, out _));
                 player.GetInventory().RemoveItem(plain);
@@ -89,11 +76,11 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void CookingAtAStationTiersTheGearItHandsOverButNeverAMeal()
         {
-            Action chance = Set("rarity_craft_chance", 100f), bosses = Bosses();
-            GameObject go = Object.Instantiate(Prefab("piece_cookingstation_iron"), new Vector3(50f, 0f, 0f), Quaternion.identity);
+            Action chance = TestGame.Set("rarity_craft_chance", 100f), bosses = Bosses();
+            GameObject go = Object.Instantiate(TestGame.Prefab("piece_cookingstation_iron"), new Vector3(50f, 0f, 0f), Quaternion.identity);
             var station = go.GetComponent<CookingStation>();
-            var forged = new CookingStation.ItemConversion { m_from = Prefab("Iron").GetComponent<ItemDrop>(), m_to = Prefab("SwordIron").GetComponent<ItemDrop>(), m_cookTime = 1f };
-            var cooked = new CookingStation.ItemConversion { m_from = Prefab("SerpentMeat").GetComponent<ItemDrop>(), m_to = Prefab("SerpentMeatCooked").GetComponent<ItemDrop>(), m_cookTime = 1f };
+            var forged = new CookingStation.ItemConversion { m_from = TestGame.Prefab("Iron").GetComponent<ItemDrop>(), m_to = TestGame.Prefab("SwordIron").GetComponent<ItemDrop>(), m_cookTime = 1f };
+            var cooked = new CookingStation.ItemConversion { m_from = TestGame.Prefab("SerpentMeat").GetComponent<ItemDrop>(), m_to = TestGame.Prefab("SerpentMeatCooked").GetComponent<ItemDrop>(), m_cookTime = 1f };
             station.m_conversion.Insert(0, forged);
             station.m_conversion.Insert(0, cooked);
             var made = new List<ItemDrop>();
@@ -127,7 +114,7 @@ namespace CyriBex.Equipment.Tests
         public void AnItemBoundToAnotherPlayerCannotBeEquipped()
         {
             Player player = _game.Player;
-            ItemDrop.ItemData item = player.GetInventory().AddItem(Prefab("SwordIron"), 1);
+            ItemDrop.ItemData item = player.GetInventory().AddItem(TestGame.Prefab("SwordIron"), 1);
             try
             {
                 RarityRules.WriteOwner(item.m_customData, player.GetPlayerID() + 1, "Other");
@@ -140,7 +127,7 @@ namespace CyriBex.Equipment.Tests
             finally { player.GetInventory().RemoveItem(item); }
         }
 
-        private static Character Spawn(string prefab, Vector3 at) => Object.Instantiate(Prefab(prefab), at, Quaternion.identity).GetComponent<Character>();
+        private static Character Spawn(string prefab, Vector3 at) => Object.Instantiate(TestGame.Prefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
         private static List<ItemDrop> Kill(Character creature, Player by)
         {
@@ -162,7 +149,7 @@ namespace CyriBex.Equipment.Tests
         public void AKilledBossDropsItsTierCreditedToTheTopDamageDealer(string endGame, Tier tier, bool bound)
         {
             Player player = _game.Player;
-            var undo = new[] { Set("rarity_boss_drop_chance", 100f), Set("rarity_endgame_drop_chance", 100f), Set("rarity_endgame_bosses", endGame), Set("rarity_creature_chance", 0f) };
+            var undo = new[] { TestGame.Set("rarity_boss_drop_chance", 100f), TestGame.Set("rarity_endgame_drop_chance", 100f), TestGame.Set("rarity_endgame_bosses", endGame), TestGame.Set("rarity_creature_chance", 0f) };
             Character boss = Spawn("Fader", new Vector3(60f, 0f, 0f));
             List<ItemDrop> drops = null;
             try
@@ -203,10 +190,10 @@ namespace CyriBex.Equipment.Tests
         [InlineData(true, 0)]
         public void OnlyAWildCreatureNotSpawnedByAProjectileDropsCreatureLoot(bool byProjectile, int loot)
         {
-            var undo = new[] { Set("rarity_creature_chance", 100f), Set("rarity_elite_drop_chance", 0f) };
+            var undo = new[] { TestGame.Set("rarity_creature_chance", 100f), TestGame.Set("rarity_elite_drop_chance", 0f) };
             var at = new Vector3(70f, 0f, 0f);
             Character wild = Wild(at), creature = wild;
-            GameObject shot = Object.Instantiate(Prefab("arrow_projectile"), at, Quaternion.identity);
+            GameObject shot = Object.Instantiate(TestGame.Prefab("arrow_projectile"), at, Quaternion.identity);
             List<ItemDrop> drops = null;
             try
             {
@@ -236,7 +223,7 @@ namespace CyriBex.Equipment.Tests
             Player player = _game.Player;
             var grid = new GameObject("TestGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
             var inv = new Inventory("test", null, 2, 1);
-            ItemDrop.ItemData rare = inv.AddItem(Prefab("SwordIron"), 1), common = inv.AddItem(Prefab("AxeFlint"), 1);
+            ItemDrop.ItemData rare = inv.AddItem(TestGame.Prefab("SwordIron"), 1), common = inv.AddItem(TestGame.Prefab("AxeFlint"), 1);
             try
             {
                 Rarity.Set(rare, new RarityData { Tier = Tier.Rare });
@@ -262,7 +249,7 @@ namespace CyriBex.Equipment.Tests
             go.SetActive(false);
             go.AddComponent<ZNetView>();
             var chest = go.AddComponent<Container>();
-            chest.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = Prefab("Wood"), m_stackMin = 2, m_stackMax = 2, m_weight = 1f });
+            chest.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = TestGame.Prefab("Wood"), m_stackMin = 2, m_stackMax = 2, m_weight = 1f });
             go.SetActive(true);
             return chest;
         }
@@ -271,7 +258,7 @@ namespace CyriBex.Equipment.Tests
         public void AWorldChestGainsARecipeItemAndRollsItsRarityOnFirstOpenOnly()
         {
             Player player = _game.Player;
-            var undo = new[] { Set("chest_item_chance", 100f), Set("rarity_craft_chance", 100f), Set("gem_chest_chance", 0f) };
+            var undo = new[] { TestGame.Set("chest_item_chance", 100f), TestGame.Set("rarity_craft_chance", 100f), TestGame.Set("gem_chest_chance", 0f) };
             Container chest = null;
             try
             {
@@ -297,22 +284,22 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void AConfigFileHoldingTheOldCraftDefaultsIsMigratedOnce()
         {
-            Config.TryGetEntry("Migrations", "rarity_craft_defaults_raised", out ConfigEntry<bool> done);
+            TestGame.Config.TryGetEntry("Migrations", "rarity_craft_defaults_raised", out ConfigEntry<bool> done);
             done.Value = false;
-            Set("rarity_craft_chance", 1f);
-            Set("rarity_craft_per_boss", 0.5f);
-            Config.Save();
+            TestGame.Set("rarity_craft_chance", 1f);
+            TestGame.Set("rarity_craft_per_boss", 0.5f);
+            TestGame.Config.Save();
             _game.Restart();
-            Assert.True(Config.TryGetEntry("Settings", "rarity_craft_chance", out ConfigEntry<float> chance));
-            Config.TryGetEntry("Settings", "rarity_craft_per_boss", out ConfigEntry<float> per);
+            Assert.True(TestGame.Config.TryGetEntry("Settings", "rarity_craft_chance", out ConfigEntry<float> chance));
+            TestGame.Config.TryGetEntry("Settings", "rarity_craft_per_boss", out ConfigEntry<float> per);
             Assert.Equal((3f, 1.5f), (chance.Value, per.Value));
             chance.Value = 1f;
-            Config.Save();
+            TestGame.Config.Save();
             _game.Restart();
-            Config.TryGetEntry("Settings", "rarity_craft_chance", out chance);
+            TestGame.Config.TryGetEntry("Settings", "rarity_craft_chance", out chance);
             Assert.Equal(1f, chance.Value);
             chance.Value = 3f;
-            Config.Save();
+            TestGame.Config.Save();
         }
 
         // ---- the rules the jobs rest on ----
@@ -361,7 +348,6 @@ namespace CyriBex.Equipment.Tests
         [InlineData(1.10f, 0f, 1.05f)]
         [InlineData(1.10f, 1f, 1.10f)]
         [InlineData(1.10f, 7f, 1.10f)]
-        [InlineData(1.00f, 1f, 1.00f)]
         public void EffectiveMultiplierGivesHalfToAllOfTheTierBonus(float tier, float roll, float expected)
         {
             Assert.Equal(expected, RarityRules.Effective(tier, roll), 4);

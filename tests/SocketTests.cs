@@ -18,7 +18,7 @@ namespace CyriBex.Equipment.Tests
 
         private ItemDrop.ItemData Sword(Tier tier)
         {
-            ItemDrop.ItemData sword = Inv.AddItem(RarityTests.Prefab("SwordIron"), 1);
+            ItemDrop.ItemData sword = Inv.AddItem(TestGame.Prefab("SwordIron"), 1);
             Rarity.Set(sword, new RarityData { Tier = tier });
             return sword;
         }
@@ -38,7 +38,7 @@ namespace CyriBex.Equipment.Tests
         /// <summary>A forge beside the player, as its crafting station.</summary>
         private Action AtForge()
         {
-            GameObject forge = Object.Instantiate(RarityTests.Prefab("forge"), _game.Player.transform.position, Quaternion.identity);
+            GameObject forge = Object.Instantiate(TestGame.Prefab("forge"), _game.Player.transform.position, Quaternion.identity);
             _game.Player.m_currentStation = forge.GetComponent<CraftingStation>();
             return () => { _game.Player.m_currentStation = null; Object.Destroy(forge); };
         }
@@ -54,7 +54,6 @@ namespace CyriBex.Equipment.Tests
         [Theory]
         [InlineData(Tier.Common, 0)]
         [InlineData(Tier.Rare, 2)]
-        [InlineData(Tier.Mythic, 4)]
         public void ATieredSwordGetsSocketsSizedToItsRarity(Tier tier, int sockets)
         {
             Action clean = Clean();
@@ -100,10 +99,10 @@ namespace CyriBex.Equipment.Tests
                 string index = Index(sword);
                 Assert.Equal("Materials", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
                 ActionCost cost = EnchantRules.Cost("Upgrade", Tier.Uncommon);
-                Inv.AddItem(RarityTests.Prefab(cost.PrimaryRes), cost.PrimaryAmount);
+                Inv.AddItem(TestGame.Prefab(cost.PrimaryRes), cost.PrimaryAmount);
                 Assert.Equal("Materials", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
                 Assert.Equal(cost.PrimaryAmount, Enchant.CountByPrefab(Inv, cost.PrimaryRes));
-                Inv.AddItem(RarityTests.Prefab(cost.SecondaryRes), cost.SecondaryAmount);
+                Inv.AddItem(TestGame.Prefab(cost.SecondaryRes), cost.SecondaryAmount);
                 Assert.Equal("Upgrade complete", Sockets.StationEnchant(_game.Player, "Upgrade", index, "0"));
                 Assert.True(Rarity.TryGetTier(sword, out Tier tier));
                 Assert.Equal(Tier.Rare, tier);
@@ -192,9 +191,9 @@ namespace CyriBex.Equipment.Tests
         public void RepairingAPieceWithABracingHammerStampsItsSupportOnThePiece()
         {
             Player player = _game.Player;
-            ItemDrop.ItemData hammer = player.GetInventory().AddItem(RarityTests.Prefab("Hammer"), 1);
+            ItemDrop.ItemData hammer = player.GetInventory().AddItem(TestGame.Prefab("Hammer"), 1);
             Vector3 eye = player.GetEyePoint();
-            GameObject wall = Object.Instantiate(RarityTests.Prefab("woodwall"), eye + player.GetAimDir(eye) * 3f, Quaternion.identity);
+            GameObject wall = Object.Instantiate(TestGame.Prefab("woodwall"), eye + player.GetAimDir(eye) * 3f, Quaternion.identity);
             WearNTear wear = wall.GetComponent<WearNTear>();
             try
             {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using CyriBex.Core;
 using CyriBex.Host;
@@ -21,14 +20,13 @@ namespace CyriBex.Equipment.Tests
 
         private string Data(string key) => P.m_customData.TryGetValue(key, out string value) ? value : null;
         private static List<string> Messages => MessageHud.instance.m_messages;
-        private Dictionary<Skills.SkillType, float> Levels => (Dictionary<Skills.SkillType, float>)typeof(Skills)
-            .GetField("m_levels", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(P.GetSkills());
+        private Dictionary<Skills.SkillType, float> Levels => TestGame.SkillLevels(P);
 
         /// <summary>Reads each scroll from the inventory, as a click on it does.</summary>
         private void Read(params string[] scrolls)
         {
             foreach (string scroll in scrolls)
-                P.UseItem(P.GetInventory(), P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(scroll), 1), true);
+                P.UseItem(P.GetInventory(), TestGame.Add(P, scroll), true);
         }
 
         /// <summary>Runs a test with no spells known, a wand in hand, full eitr and the given skills; puts everything back after.</summary>
@@ -38,7 +36,7 @@ namespace CyriBex.Equipment.Tests
             float skill = P.GetSkills().GetSkillLevel(Skills.SkillType.ElementalMagic);
             foreach (string key in data.Keys) P.m_customData.Remove(key);
             Levels[Skills.SkillType.ElementalMagic] = elemental;
-            var wand = P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MW_WandKindling"), 1);
+            var wand = TestGame.Add(P, "MW_WandKindling");
             try
             {
                 Assert.True(P.EquipItem(wand));
@@ -71,7 +69,7 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void ReadingTwoScrollsTeachesBothAndTheNextSpellKeyCyclesThroughThem()
         {
-            var key = (ConfigEntry<string>)GameStart.Plugins.OfType<EquipmentPlugin>().Single().Config["Settings", "next_spell_key"];
+            var key = (ConfigEntry<string>)TestGame.Config["Settings", "next_spell_key"];
             string bound = key.Value;
             WithWand(0f, wand =>
             {

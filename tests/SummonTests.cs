@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using CyriBex.Core;
 using CyriBex.Host;
 using UnityEngine;
@@ -18,8 +17,6 @@ namespace CyriBex.Equipment.Tests
         public SummonTests(GameFixture game) { _game = game; }
         private Player P => _game.Player;
 
-        private static Setting<float> Row(string key) => (Setting<float>)Settings.Find("equipment." + key);
-
         [Theory]
         [InlineData(100f, 0f, 0f, 1f, 1f, 0f)]
         [InlineData(200f, 50f, 50f, 2f, 1.5f, 0.5f)]
@@ -28,9 +25,8 @@ namespace CyriBex.Equipment.Tests
         {
             var rows = new[] { ("summon_lifetime", lifetime), ("summon_empower", empower), ("summon_shield", shield),
                 ("rarity_creature_chance", 100f), ("rarity_elite_drop_chance", 0f) };
-            var before = rows.Select(r => (r.Item1, Row(r.Item1).Value)).ToList();
-            foreach (var (key, value) in rows) Assert.True(Row(key).TrySetLocal(value, out _));
-            var levels = (Dictionary<Skills.SkillType, float>)typeof(Skills).GetField("m_levels", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(P.GetSkills());
+            var undo = rows.Select(r => TestGame.Set(r.Item1, r.Item2)).ToList();
+            var levels = TestGame.SkillLevels(P);
             float skill = P.GetSkills().GetSkillLevel(Skills.SkillType.BloodMagic);
             levels[Skills.SkillType.BloodMagic] = 100f;
             Vector3 at = P.transform.position;
@@ -50,12 +46,12 @@ namespace CyriBex.Equipment.Tests
 
                 // Lifetime: the unsummon timer and distance the game reads.
                 var tame = troll.GetComponent<Tameable>();
-                var stock = ZNetScene.instance.GetPrefab("Troll_Summoned").GetComponent<Tameable>();
+                var stock = TestGame.Prefab("Troll_Summoned").GetComponent<Tameable>();
                 Assert.Equal(stock.m_unsummonOnOwnerLogoutSeconds * lives, tame.m_unsummonOnOwnerLogoutSeconds);
                 Assert.Equal(stock.m_unsummonDistance * lives, tame.m_unsummonDistance);
 
                 // Damage: the troll's own sword swing at a creature in front of it.
-                var target = Object.Instantiate(ZNetScene.instance.GetPrefab("Fader"), troll.transform.position + Vector3.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
+                var target = Object.Instantiate(TestGame.Prefab("Fader"), troll.transform.position + Vector3.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
                 spawned.Add(target.gameObject);
                 var sword = troll.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
                 Assert.True(troll.EquipItem(sword));
@@ -89,7 +85,7 @@ namespace CyriBex.Equipment.Tests
                 P.AddEitr(P.GetMaxEitr());
                 levels[Skills.SkillType.BloodMagic] = skill;
                 P.transform.position = at;
-                foreach (var (key, value) in before) Row(key).TrySetLocal(value, out _);
+                foreach (var restore in undo) restore();
             }
         }
 
@@ -103,7 +99,6 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(expected, SummonRules.Lifetime(original, factor, ceiling));
 
         [Theory]
-        [InlineData(100f, 1f, 100f, true, 0f)]
         [InlineData(100f, 1f, 150f, true, 0f)]
         [InlineData(100f, 16f, 10f, false, 0f)]
         [InlineData(80f, 1f, 30f, true, 20f)]

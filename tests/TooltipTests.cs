@@ -18,18 +18,6 @@ namespace CyriBex.Equipment.Tests
 
         private Player P => _game.Player;
 
-        private ItemDrop.ItemData Give(string prefab) => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
-
-        private void Remove(params ItemDrop.ItemData[] items)
-        {
-            foreach (var item in items)
-            {
-                if (item == null) continue;
-                if (item.m_equipped) P.UnequipItem(item, false);
-                P.GetInventory().RemoveItem(item);
-            }
-        }
-
         private static string[] Texts(Transform root) => root.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToArray();
 
         /// <summary>An inventory slot's button with the item's tooltip, hovered.</summary>
@@ -44,8 +32,8 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void HoveringASwordBesideAWornOneShowsTheFrameAndACompareCardWithTheDamageDeltaAndNoCardWithCompareOff()
         {
-            var worn = Give("SwordBronze");
-            var hovered = Give("SwordIron");
+            var worn = TestGame.Add(P, "SwordBronze");
+            var hovered = TestGame.Add(P, "SwordIron");
             var slot = new GameObject("slot", typeof(RectTransform), typeof(Button));
             var compare = (Setting<bool>)Settings.Find("equipment.compare_tooltip");
             try
@@ -71,7 +59,7 @@ namespace CyriBex.Equipment.Tests
                 compare.TrySetLocal(true, out _);
                 slot.GetComponent<UITooltip>()?.OnHoverEnd(slot);
                 Object.Destroy(slot);
-                Remove(worn, hovered);
+                TestGame.Remove(P, worn, hovered);
             }
         }
 
@@ -80,7 +68,7 @@ namespace CyriBex.Equipment.Tests
         {
             var bar = new GameObject("HotKeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
             bar.transform.SetParent(Hud.instance.transform, false);
-            var knife = Give("KnifeFlint");
+            var knife = TestGame.Add(P, "KnifeFlint");
             try
             {
                 GameStart.RunFrames(2);
@@ -97,13 +85,13 @@ namespace CyriBex.Equipment.Tests
                 Assert.Contains(bar.m_elements, e => ItemTips.TryGet(e.m_go.GetComponent<UITooltip>(), out var shown) && shown == knife
                     && e.m_go.GetComponent<UITooltip>().m_text == knife.GetTooltip());
             }
-            finally { Object.Destroy(bar.gameObject); Remove(knife); }
+            finally { Object.Destroy(bar.gameObject); TestGame.Remove(P, knife); }
         }
 
         [Fact]
         public void ABowsTooltipShowsThePaidStamina()
         {
-            var bow = Give("BowFineWood");
+            var bow = TestGame.Add(P, "BowFineWood");
             Attack attack = bow.m_shared.m_attack;
             float stamina = attack.m_attackStamina;
             try
@@ -114,13 +102,13 @@ namespace CyriBex.Equipment.Tests
                 P.EquipItem(bow);
                 Assert.Contains("\n$item_staminause: <color=orange>9</color>", bow.GetTooltip());
             }
-            finally { attack.m_attackStamina = stamina; Remove(bow); }
+            finally { attack.m_attackStamina = stamina; TestGame.Remove(P, bow); }
         }
 
         [Fact]
         public void AWornGemSocketedItemGivesItsGearEffectRow()
         {
-            var chest = Give("ArmorMageChest");
+            var chest = TestGame.Add(P, "ArmorMageChest");
             try
             {
                 P.EquipItem(chest);
@@ -131,7 +119,7 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal(before + 1, rows.Length);
                 Assert.Contains(rows, row => (row.Key + row.Value).Contains("30"));
             }
-            finally { Remove(chest); }
+            finally { TestGame.Remove(P, chest); }
             Assert.DoesNotContain(GearEffects.Read(P), row => (row.Key + row.Value).Contains("30"));
         }
 
@@ -145,12 +133,12 @@ namespace CyriBex.Equipment.Tests
             if (tab == "equipment-spells")
             {
                 // The spellbook lists the spells learned, from a scroll read.
-                var scroll = Give("MW_ScrollEmberBolt");
+                var scroll = TestGame.Add(P, "MW_ScrollEmberBolt");
                 P.UseItem(P.GetInventory(), scroll, true);
                 Assert.False(P.GetInventory().ContainsItem(scroll));
             }
             // The presets list the bows, crossbows and bombs the player has come across.
-            if (tab == "equipment-presets") Remove(Give("Bow"));
+            if (tab == "equipment-presets") TestGame.Remove(P, TestGame.Add(P, "Bow"));
             CompendiumHost.Invalidate();
             GameObject window = null;
             try

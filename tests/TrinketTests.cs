@@ -17,8 +17,6 @@ namespace CyriBex.Equipment.Tests
         private readonly GameFixture _game;
         public TrinketTests(GameFixture game) { _game = game; }
 
-        private static ItemDrop.ItemData Add(Player player, string prefab) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
-
         private static void Drop(Player player, params ItemDrop.ItemData[] items)
         {
             foreach (ItemDrop.ItemData item in items)
@@ -53,7 +51,7 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(new[] { 2, 1, 1, 2, 1, 2, 1, 2 }, recipes.Select(r => r.m_minStationLevel));
 
             Player player = _game.Player;
-            ItemDrop.ItemData band = Add(player, "MW_SeafarerBand");
+            ItemDrop.ItemData band = TestGame.Add(player, "MW_SeafarerBand");
             try
             {
                 var bare = Swim(player);
@@ -80,7 +78,7 @@ namespace CyriBex.Equipment.Tests
         public void AWornTrinketChangesItsMeasureAndTakingItOffUndoesIt(string trinket, float factor)
         {
             Player player = _game.Player;
-            ItemDrop.ItemData item = Add(player, trinket);
+            ItemDrop.ItemData item = TestGame.Add(player, trinket);
             try
             {
                 float bare = Measure(player, trinket);
@@ -103,7 +101,7 @@ namespace CyriBex.Equipment.Tests
                 {
                     // A pickaxe swing at a creature in front: the hit's pickaxe damage.
                     GameObject target = Object.Instantiate(GamePrefabs.Get("FrozenKing"), player.transform.position + Vector3.forward, Quaternion.identity);
-                    ItemDrop.ItemData pickaxe = Add(player, "PickaxeIron");
+                    ItemDrop.ItemData pickaxe = TestGame.Add(player, "PickaxeIron");
                     try
                     {
                         player.EquipItem(pickaxe);
@@ -131,7 +129,7 @@ namespace CyriBex.Equipment.Tests
                 }
                 default:
                 {
-                    ItemDrop.ItemData shield = Add(player, "ShieldWood");
+                    ItemDrop.ItemData shield = TestGame.Add(player, "ShieldWood");
                     try
                     {
                         player.EquipItem(shield);
@@ -150,7 +148,7 @@ namespace CyriBex.Equipment.Tests
         {
             var setting = (Setting<bool>)Settings.Find("equipment.trinkets");
             Player player = _game.Player;
-            ItemDrop.ItemData band = Add(player, "MW_SeafarerBand");
+            ItemDrop.ItemData band = TestGame.Add(player, "MW_SeafarerBand");
             try
             {
                 player.EquipItem(band);

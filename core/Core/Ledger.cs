@@ -84,7 +84,7 @@ namespace CyriBex.Core
         /// <summary>Every patch of this Harmony instance is removed at its module's teardown.</summary>
         public static void Patch(Harmony harmony, string label)
         {
-            if (harmony != null) Ledger.Add(label, () => harmony.UnpatchAll(harmony.Id));
+            if (harmony != null) Ledger.Add(label, harmony.UnpatchSelf);
         }
     }
 

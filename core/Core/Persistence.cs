@@ -145,8 +145,8 @@ namespace CyriBex.Core
         /// <summary>Items stack only when their custom data are the same; none and empty are the same.</summary>
         public static bool SameCustomData(IDictionary<string, string> a, IDictionary<string, string> b)
         {
-            if (a == null || a.Count == 0 || b == null || b.Count == 0) return (a == null || a.Count == 0) && (b == null || b.Count == 0);
-            return a.Count == b.Count && a.All(pair => b.TryGetValue(pair.Key, out var value) && value == pair.Value);
+            int count = a?.Count ?? 0;
+            return count == (b?.Count ?? 0) && (count == 0 || a.All(pair => b.TryGetValue(pair.Key, out var value) && value == pair.Value));
         }
     }
 

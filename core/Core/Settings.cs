@@ -39,7 +39,7 @@ namespace CyriBex.Core
         public static SettingsPage Page(ConfigFile config, string id, string title)
         {
             if (!_pages.TryGetValue(id, out var page) || page.Config != config)
-                _pages[id] = page = new SettingsPage(config, id, title);
+                _pages[id] = page = new SettingsPage(config, id);
             return page;
         }
 
@@ -89,11 +89,10 @@ namespace CyriBex.Core
     {
         private readonly List<Setting> _rows = new List<Setting>();
 
-        internal SettingsPage(ConfigFile config, string id, string title) { Config = config; Id = id; Title = title; }
+        internal SettingsPage(ConfigFile config, string id) { Config = config; Id = id; }
 
         internal ConfigFile Config { get; }
         internal string Id { get; }
-        internal string Title { get; }
 
         /// <summary>All rows in creation order.</summary>
         public IReadOnlyList<Setting> Settings => _rows;
@@ -145,14 +144,13 @@ namespace CyriBex.Core
 
     public abstract class Setting
     {
-        internal Setting(SettingsPage page, string key, string label, SettingPolicy policy)
+        internal Setting(SettingsPage page, string key, SettingPolicy policy)
         {
-            Page = page; Key = key; Label = label; Policy = policy;
+            Page = page; Key = key; Policy = policy;
         }
 
         internal SettingsPage Page { get; }
         internal string Key { get; }
-        internal string Label { get; }
         internal SettingPolicy Policy { get; }
         internal string Id => Page.Id + "." + Key;
         internal bool Hidden { get; set; }
@@ -188,7 +186,7 @@ namespace CyriBex.Core
         private bool _hasServer;
 
         internal Setting(SettingsPage page, string key, string label, T def, SettingPolicy policy, Func<T, T> fit)
-            : base(page, key, label, policy)
+            : base(page, key, policy)
         {
             _entry = page.Config.Bind(Settings.Section, key, def, label);
             _default = def;
@@ -254,7 +252,7 @@ namespace CyriBex.Core
         private readonly ConfigEntry<string> _entry;
         private string _seen;
 
-        internal KeySetting(SettingsPage page, string key, string keyId, string label) : base(page, key, label, SettingPolicy.Local)
+        internal KeySetting(SettingsPage page, string key, string keyId, string label) : base(page, key, SettingPolicy.Local)
         {
             KeyId = keyId;
             _entry = page.Config.Bind(Settings.Section, key, Keys.DefaultOf(keyId), label);

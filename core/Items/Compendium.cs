@@ -166,17 +166,18 @@ namespace CyriBex.Core
             {
                 RectTransform row = Kit.Row(host, "Filter", Theme.Spacing);
                 var options = new List<KitTab>();
+                void Mark() { for (int j = 0; j < options.Count; j++) options[j].Open = j - 1 == filter.Selected; }
                 for (int i = -1; i < filter.Options.Length; i++)
                 {
                     int option = i;
                     options.Add(Kit.Tab(row, i < 0 ? filter.AllLabel : filter.Options[i], () =>
                     {
                         filter.Selected = option;
-                        for (int j = 0; j < options.Count; j++) options[j].Open = j - 1 == option;
+                        Mark();
                         Fill();
                     }));
                 }
-                for (int j = 0; j < options.Count; j++) options[j].Open = j - 1 == filter.Selected;
+                Mark();
             }
             list = Kit.Column(host, "List", 0f);
             Fill();
@@ -228,18 +229,13 @@ namespace CyriBex.Core
             canvas.sortingOrder = 100;
             root.AddComponent<GraphicRaycaster>();
             Window window = root.AddComponent<Window>();
-            var panel = new GameObject("Panel", typeof(RectTransform));
-            panel.transform.SetParent(root.transform, false);
+            GameObject panel = Kit.Child(root.transform, "Panel");
             window.Panel = (RectTransform)panel.transform;
             window.Panel.anchorMin = window.Panel.anchorMax = new Vector2(0.5f, 0.5f);
             window.Panel.sizeDelta = new Vector2(820f, 580f);
-            Image plate = panel.AddComponent<Image>();
-            plate.sprite = Shapes.Fill(Theme.Radius);
-            plate.type = Image.Type.Sliced;
-            plate.color = Theme.PanelSolid;
+            Kit.Plate(panel, Theme.Radius, Theme.PanelSolid);
             RectTransform inner = Kit.Column(window.Panel, "Inner", Theme.Spacing * 2);
-            inner.anchorMin = Vector2.zero; inner.anchorMax = Vector2.one;
-            inner.offsetMin = new Vector2(16f, 16f); inner.offsetMax = new Vector2(-16f, -16f);
+            Kit.Stretch(inner, new Vector2(16f, 16f), new Vector2(-16f, -16f));
             window.Tabs = Kit.Row(inner, "Tabs", Theme.Spacing);
             window.Content = Kit.Column(inner, "Content", Theme.Spacing);
             return window;

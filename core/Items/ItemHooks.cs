@@ -16,7 +16,7 @@ namespace CyriBex.Core
         {
             if (_harmony != null) return;
             _harmony = new Harmony("miteren.cyribex.core.items");
-            _harmony.CreateClassProcessor(typeof(Patches)).Patch();
+            _harmony.PatchAll(typeof(Patches));
             Canvas.willRenderCanvases += ItemTips.Tick;
         }
 
@@ -24,7 +24,7 @@ namespace CyriBex.Core
         {
             if (_harmony == null) return;
             Canvas.willRenderCanvases -= ItemTips.Tick;
-            _harmony.UnpatchAll(_harmony.Id);
+            _harmony.UnpatchSelf();
             _harmony = null;
             ItemTips.Forget();
         }

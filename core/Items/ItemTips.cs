@@ -15,7 +15,6 @@ namespace CyriBex.Core
     public static class ItemTips
     {
         internal const string CardRoot = "CyriBex.Card";
-        private const string CompareRoot = "CyriBex.Tip.Compare";
 
         private sealed class Shown { public ItemDrop.ItemData Item; public int Quality; public bool Passive; }
         private static readonly ConditionalWeakTable<UITooltip, Shown> Tips = new ConditionalWeakTable<UITooltip, Shown>();
@@ -198,7 +197,7 @@ namespace CyriBex.Core
             if (s.m_useDurability) Add(stats, "$item_durability", s.m_maxDurability + levels * s.m_durabilityPerLevel);
         }
 
-        private static long Stamp(ItemDrop.ItemData item, int quality)
+        internal static long Stamp(ItemDrop.ItemData item, int quality)
         {
             Func<ItemDrop.ItemData, long> revision = Revision;
             return ((revision != null ? revision(item) : 0L) * 397 + item.m_stack) * 397 + quality;
@@ -299,7 +298,7 @@ namespace CyriBex.Core
             if (comparison == null) return;
             var target = ComparisonTarget != null ? ComparisonTarget(item) : default;
             Sprite icon = target.Item != null ? ItemIcons.Get(target.Item) : target.Effect != null ? target.Effect.m_icon : null;
-            RectTransform card = TipParts.CompareCard(bkg, CompareRoot, comparison.Heading, icon, comparison.Name, "", 260f, target.Item);
+            RectTransform card = TipParts.CompareCard(bkg, ItemTipFrame.CompareName, comparison.Heading, icon, comparison.Name, "", 260f, target.Item);
             card.GetComponent<LayoutElement>().ignoreLayout = true;
             ContentSizeFitter fitter = card.gameObject.AddComponent<ContentSizeFitter>();
             fitter.horizontalFit = fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;

@@ -11,7 +11,7 @@ namespace CyriBex.UI
     public static class ItemTipFrame
     {
         private const string Mark = "CyriBex.";
-        private const string CompareName = "CyriBex.Tip.Compare";
+        internal const string CompareName = "CyriBex.Tip.Compare";
         private const float Gap = 8f;
 
         /// <summary>What Prepare changed on a background, so Restore can undo it.</summary>
@@ -26,7 +26,6 @@ namespace CyriBex.UI
             internal Behaviour Layout, Fitter;
             internal Vector2 Pivot;
             internal Vector3 Position;
-            internal float CardGap = Gap;
         }
 
         public static void Prepare(Transform bkg, Color fill)
@@ -102,7 +101,6 @@ namespace CyriBex.UI
             {
                 if (!frame.Moved) { frame.Moved = true; frame.Pivot = tip.pivot; frame.Position = tip.localPosition; }
                 frame.CardRight = at.CardRight;
-                frame.CardGap = at.CardGap;
             }
             // The pivot at the top left makes the local position the frame's top-left corner.
             var pivot = new Vector2(0f, 1f);
@@ -120,11 +118,10 @@ namespace CyriBex.UI
             if (card == null) return;
             Frame frame = tip.GetComponent<Frame>();
             bool right = frame == null || frame.CardRight;
-            float gap = frame != null ? frame.CardGap : Gap;
             Rect rect = tip.rect;
             card.anchorMin = card.anchorMax = new Vector2(right ? 1f : 0f, 1f);
             card.pivot = new Vector2(right ? 0f : 1f, 1f);
-            card.localPosition = new Vector3(right ? (1f - tip.pivot.x) * rect.width + gap : -tip.pivot.x * rect.width - gap,
+            card.localPosition = new Vector3(right ? (1f - tip.pivot.x) * rect.width + Gap : -tip.pivot.x * rect.width - Gap,
                 (1f - tip.pivot.y) * rect.height, 0f);
         }
 

@@ -11,8 +11,7 @@ namespace CyriBex.UI
     {
         public static TextMeshProUGUI Label(Transform parent, string name, string text)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
+            GameObject go = Child(parent, name);
             TextMeshProUGUI label = go.AddComponent<TextMeshProUGUI>();
             label.richText = true;
             label.text = text ?? "";
@@ -45,15 +44,10 @@ namespace CyriBex.UI
         /// <summary>A toggle-like button: clicked runs on each click, Open is the shown state.</summary>
         public static KitTab Tab(Transform parent, string label, Action clicked)
         {
-            var go = new GameObject("Tab", typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            Image background = go.AddComponent<Image>();
-            background.sprite = Shapes.Fill(Theme.RadiusSmall);
-            background.type = Image.Type.Sliced;
+            GameObject go = Child(parent, "Tab");
+            Image background = Plate(go, Theme.RadiusSmall, Theme.Tip);
             TextMeshProUGUI text = Label(go.transform, "Label", label);
-            RectTransform rect = text.rectTransform;
-            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
-            rect.offsetMin = new Vector2(10f, 0f); rect.offsetMax = new Vector2(-10f, 0f);
+            Stretch(text.rectTransform, new Vector2(10f, 0f), new Vector2(-10f, 0f));
             LayoutElement layout = go.AddComponent<LayoutElement>();
             layout.minHeight = Theme.ControlHeight;
             layout.minWidth = layout.preferredWidth = Mathf.Ceil(text.GetPreferredValues(text.text).x) + 20f;
@@ -77,7 +71,7 @@ namespace CyriBex.UI
             GameObject go = button.gameObject;
             KitSlot slot = go.GetComponent<KitSlot>();
             if (slot == null) slot = go.AddComponent<KitSlot>();
-            long stamp = item == null ? 0L : ((ItemTips.Revision != null ? ItemTips.Revision(item) : 0L) * 397 + item.m_stack) * 397 + item.m_quality;
+            long stamp = item == null ? 0L : ItemTips.Stamp(item, item.m_quality);
             if (slot.Drawn && ReferenceEquals(slot.Item, item) && slot.Quality == quality && slot.Stamp == stamp) return;
             slot.Drawn = true; slot.Item = item; slot.Quality = quality; slot.Stamp = stamp;
             UITooltip tip = go.GetComponent<UITooltip>();
@@ -92,8 +86,7 @@ namespace CyriBex.UI
 
         internal static RectTransform Column(Transform parent, string name, float spacing)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
+            GameObject go = Child(parent, name);
             VerticalLayoutGroup group = go.AddComponent<VerticalLayoutGroup>();
             group.spacing = spacing;
             group.childControlWidth = group.childControlHeight = true;
@@ -104,8 +97,7 @@ namespace CyriBex.UI
 
         internal static RectTransform Row(Transform parent, string name, float spacing)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
+            GameObject go = Child(parent, name);
             HorizontalLayoutGroup group = go.AddComponent<HorizontalLayoutGroup>();
             group.spacing = spacing;
             group.childAlignment = TextAnchor.MiddleLeft;
@@ -117,17 +109,39 @@ namespace CyriBex.UI
         /// <summary>A child image filling its parent.</summary>
         internal static Image Picture(Transform parent, string name, Sprite sprite, Color color)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            RectTransform rect = (RectTransform)go.transform;
-            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
-            rect.offsetMin = rect.offsetMax = Vector2.zero;
+            GameObject go = Child(parent, name);
+            Stretch((RectTransform)go.transform, Vector2.zero, Vector2.zero);
             Image image = go.AddComponent<Image>();
             image.sprite = sprite;
             if (sprite != null) image.type = Image.Type.Sliced;
             image.color = color;
             image.raycastTarget = false;
             return image;
+        }
+
+        /// <summary>A new UI object named name under parent.</summary>
+        internal static GameObject Child(Transform parent, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        /// <summary>A rounded plate of the colour behind go.</summary>
+        internal static Image Plate(GameObject go, float radius, Color color)
+        {
+            Image image = go.AddComponent<Image>();
+            image.sprite = Shapes.Fill(radius);
+            image.type = Image.Type.Sliced;
+            image.color = color;
+            return image;
+        }
+
+        /// <summary>Anchors the rect to its parent's corners, its edges offset by min (lower left) and max (upper right).</summary>
+        internal static void Stretch(RectTransform rect, Vector2 min, Vector2 max)
+        {
+            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
+            rect.offsetMin = min; rect.offsetMax = max;
         }
 
         /// <summary>Takes a child away at once (so Find no longer sees it) and destroys it.</summary>

@@ -92,9 +92,7 @@ namespace CyriBex.UI
             TextMeshProUGUI label = Kit.Label(parent, name, text);
             label.fontSize = size;
             label.alignment = TextAlignmentOptions.Center;
-            RectTransform rect = label.rectTransform;
-            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
-            rect.offsetMin = new Vector2(x, 0f); rect.offsetMax = Vector2.zero;
+            Kit.Stretch(label.rectTransform, new Vector2(x, 0f), Vector2.zero);
             return label;
         }
 

@@ -15,13 +15,7 @@ namespace CyriBex.UI
         {
             Kit.Drop(parent.Find(name));
             RectTransform stack = Kit.Column(parent, name, spacing);
-            if (fill.HasValue)
-            {
-                Image image = stack.gameObject.AddComponent<Image>();
-                image.sprite = Shapes.Fill(Theme.Radius);
-                image.type = Image.Type.Sliced;
-                image.color = fill.Value;
-            }
+            if (fill.HasValue) Kit.Plate(stack.gameObject, Theme.Radius, fill.Value);
             LayoutElement layout = stack.gameObject.AddComponent<LayoutElement>();
             if (stretch) layout.flexibleWidth = 1f;
             return stack;
@@ -54,9 +48,7 @@ namespace CyriBex.UI
                 badge.fontSize = Theme.TextSize(TextRole.Meta);
                 badge.color = Theme.Heading;
                 badge.alignment = TextAlignmentOptions.BottomRight;
-                RectTransform corner = badge.rectTransform;
-                corner.anchorMin = Vector2.zero; corner.anchorMax = Vector2.one;
-                corner.offsetMin = corner.offsetMax = Vector2.zero;
+                Kit.Stretch(badge.rectTransform, Vector2.zero, Vector2.zero);
             }
             RectTransform text = Kit.Column(row, "Text", 0f);
             text.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
@@ -69,9 +61,7 @@ namespace CyriBex.UI
 
         public static void Gap(RectTransform parent, int px)
         {
-            var go = new GameObject("Gap", typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            go.AddComponent<LayoutElement>().minHeight = px;
+            Kit.Child(parent, "Gap").AddComponent<LayoutElement>().minHeight = px;
         }
 
         /// <summary>A text row; caps spells it in spaced capitals, bold makes it bold, wrap wraps it.</summary>
@@ -99,11 +89,8 @@ namespace CyriBex.UI
         /// <summary>Label, value in the tone's colour (or hue for a neutral row) and a bonus after it.</summary>
         public static void Stat(RectTransform parent, string label, string value, string bonus, StatMath.Tone tone, Color? hue)
         {
-            RectTransform row = Kit.Row(parent, "Stat", Theme.Spacing);
-            Label(row, "Label", label, Theme.TextSize(TextRole.Readout), Theme.TextDim, false).gameObject
-                .AddComponent<LayoutElement>().flexibleWidth = 1f;
-            Label(row, "Value", value, Theme.TextSize(TextRole.Readout),
-                tone == StatMath.Tone.Neutral && hue.HasValue ? hue.Value : StatMath.ColorOf(tone), false, true);
+            RectTransform row = Pair(parent, "Stat", label, value, TextRole.Readout, Theme.TextDim,
+                tone == StatMath.Tone.Neutral && hue.HasValue ? hue.Value : StatMath.ColorOf(tone), true);
             if (!string.IsNullOrEmpty(bonus)) Label(row, "Bonus", bonus, Theme.TextSize(TextRole.Meta), Theme.Good, false);
         }
 
@@ -130,10 +117,7 @@ namespace CyriBex.UI
             Kit.Drop(bkg.Find(name));
             RectTransform card = Kit.Column(bkg, name, 2f);
             card.GetComponent<VerticalLayoutGroup>().padding = new RectOffset(12, 12, 10, 10);
-            Image image = card.gameObject.AddComponent<Image>();
-            image.sprite = Shapes.Fill(Theme.Radius);
-            image.type = Image.Type.Sliced;
-            image.color = Theme.Tip;
+            Kit.Plate(card.gameObject, Theme.Radius, Theme.Tip);
             LayoutElement layout = card.gameObject.AddComponent<LayoutElement>();
             layout.minWidth = layout.preferredWidth = width;
             if (!string.IsNullOrEmpty(heading)) Label(card, "Heading", heading, Theme.TextSize(TextRole.Meta), Theme.Accent, true);
@@ -144,21 +128,21 @@ namespace CyriBex.UI
 
         public static RectTransform DeltaBlock(RectTransform card) => Kit.Column(card, "Deltas", 0f);
 
-        public static void DeltaRow(RectTransform block, string label, string text, StatMath.Tone tone)
-        {
-            RectTransform row = Kit.Row(block, "Delta", Theme.Spacing);
-            Label(row, "Label", label, Theme.TextSize(TextRole.Readout), Theme.TextDim, false).gameObject
-                .AddComponent<LayoutElement>().flexibleWidth = 1f;
-            Label(row, "Value", text, Theme.TextSize(TextRole.Readout), StatMath.ColorOf(tone), false, true);
-        }
+        public static void DeltaRow(RectTransform block, string label, string text, StatMath.Tone tone) =>
+            Pair(block, "Delta", label, text, TextRole.Readout, Theme.TextDim, StatMath.ColorOf(tone), true);
 
         /// <summary>A row of the counterpart's own value.</summary>
-        public static void Baseline(RectTransform card, string label, string value)
+        public static void Baseline(RectTransform card, string label, string value) =>
+            Pair(card, "Baseline", label, value, TextRole.Meta, Theme.Faint, Theme.TextDim, false);
+
+        /// <summary>A row of a label taking the spare width and its value.</summary>
+        private static RectTransform Pair(RectTransform parent, string name, string label, string value, TextRole role, Color labelColor,
+            Color valueColor, bool bold)
         {
-            RectTransform row = Kit.Row(card, "Baseline", Theme.Spacing);
-            Label(row, "Label", label, Theme.TextSize(TextRole.Meta), Theme.Faint, false).gameObject
-                .AddComponent<LayoutElement>().flexibleWidth = 1f;
-            Label(row, "Value", value, Theme.TextSize(TextRole.Meta), Theme.TextDim, false);
+            RectTransform row = Kit.Row(parent, name, Theme.Spacing);
+            Label(row, "Label", label, Theme.TextSize(role), labelColor, false).gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
+            Label(row, "Value", value, Theme.TextSize(role), valueColor, false, bold);
+            return row;
         }
     }
 
