@@ -304,6 +304,8 @@ namespace CyriBex.Equipment
                         ? new Dictionary<string, string>() : new Dictionary<string, string>(_upgradeItem.m_customData);
                     __result.m_crafterID = _upgradeItem.m_crafterID;
                     __result.m_crafterName = _upgradeItem.m_crafterName;
+                    // The item was made full at its untiered maximum; the copied tier raises it.
+                    __result.m_durability = __result.GetMaxDurability();
                     DataRevision.Touch();
                     // An upgrade never rerolls; it keeps whatever tier the bench item had.
                     return;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using CyriBex.Core;
 using CyriBex.Host;
 using UnityEngine;
@@ -57,12 +56,10 @@ namespace CyriBex.Equipment.Tests
             EnvMan.instance.SetForceEnvironment(name);
         }
 
-        /// <summary>The equip panel's way into a hand: ask the hand providers for the role, then equip.</summary>
+        /// <summary>The equip panel's way into a hand: request the role from HandEquipment, then equip.</summary>
         private void EquipInto(HandRole role, ItemDrop.ItemData item)
         {
-            var providers = (List<IHandEquipmentProvider>)typeof(HandEquipment)
-                .GetField("_providers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HandEquipment.Current);
-            using (providers[0].Request(P, role)) P.EquipItem(item);
+            using (HandEquipment.Current.Request(P, role)) P.EquipItem(item);
         }
 
         private Attack Swing()
@@ -82,6 +79,8 @@ namespace CyriBex.Equipment.Tests
             TestGame.Set("dual_wield", on);
             ItemDrop.ItemData main = Add("SwordIron"), off = Add("SwordBronze");
             P.EquipItem(main);
+            Assert.Equal((on, on), (HandEquipment.Current.OffhandKind(off), HandEquipment.Current.Fits(HandRole.Off, main, off, HandFitUse.Selection, false)));
+            Assert.False(HandEquipment.Current.Fits(HandRole.Off, main, Add("HelmetLeather"), HandFitUse.Selection, false));
             EquipInto(HandRole.Off, off);
             if (!on)
             {

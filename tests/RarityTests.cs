@@ -25,17 +25,25 @@ namespace CyriBex.Equipment.Tests
             return () => { foreach (string key in BossKeys) ZoneSystem.instance.m_globalKeys.Remove(key); };
         }
 
-        internal static ItemDrop.ItemData Craft(Player player, string item)
+        /// <summary>Crafts the item, or upgrades the given one a quality, at its recipe's station raised to the level needed.</summary>
+        internal static ItemDrop.ItemData Craft(Player player, string item, ItemDrop.ItemData upgrade = null)
         {
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.gameObject.name == item);
             Inventory inv = player.GetInventory();
+            int quality = upgrade == null ? 1 : upgrade.m_quality + 1;
             foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
-                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(1));
+                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(quality));
+            GameObject station = Object.Instantiate(recipe.m_craftingStation.gameObject, player.transform.position, Quaternion.identity);
+            player.m_currentStation = station.GetComponent<CraftingStation>();
+            player.m_currentStation.m_level = recipe.m_minStationLevel + quality - 1;
             var before = inv.GetAllItems().ToList();
             InventoryGui.instance.m_craftRecipe = recipe;
-            InventoryGui.instance.m_craftUpgradeItem = null;
+            InventoryGui.instance.m_craftUpgradeItem = upgrade;
             InventoryGui.instance.DoCrafting(player);
             InventoryGui.instance.m_craftRecipe = null;
+            InventoryGui.instance.m_craftUpgradeItem = null;
+            player.m_currentStation = null;
+            Object.Destroy(station);
             return inv.GetAllItems().Except(before).Single();
         }
 
@@ -64,6 +72,11 @@ namespace CyriBex.Equipment.Tests
                     Assert.Equal(item.m_shared.m_maxDurability * RarityRules.Effective(RarityRules.Defs[(int)rarity.Tier].Durability, rarity.Durability), item.GetMaxDurability(), 2);
                     player.GetInventory().RemoveItem(item);
                 }
+                ItemDrop.ItemData mace = Craft(player, "MaceBronze");
+                Rarity.Set(mace, new RarityData { Tier = Tier.Rare, Durability = 1f });
+                mace = Craft(player, "MaceBronze", mace);
+                Assert.Equal((2, 150f * 1.25f), (mace.m_quality, mace.m_durability)); // quality 2's 150, times Rare's full durability share
+                player.GetInventory().RemoveItem(mace);
                 TestGame.Set("rarity_craft_chance", 0f);
                 perBoss = TestGame.Set("rarity_craft_per_boss", 0f); // each boss adds its share on top of the base chance
                 ItemDrop.ItemData plain = Craft(player, "SwordIron");

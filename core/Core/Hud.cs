@@ -41,6 +41,26 @@ namespace CyriBex.Core
             _providers.Add(provider);
             return new Undo(() => _providers.Remove(provider));
         }
+
+        /// <summary>An enabled provider counts the item as an off-hand kind.</summary>
+        public bool OffhandKind(ItemDrop.ItemData item) => _providers.Any(provider => provider.Enabled && provider.OffhandKind(item));
+
+        /// <summary>The native answer, passed through each enabled provider in turn.</summary>
+        public bool Fits(HandRole role, ItemDrop.ItemData main, ItemDrop.ItemData item, HandFitUse use, bool nativeFits) =>
+            _providers.Where(provider => provider.Enabled).Aggregate(nativeFits, (fits, provider) => provider.Fits(role, main, item, use, fits));
+
+        /// <summary>Equips into that hand until disposed.</summary>
+        public IDisposable Request(Player player, HandRole role) => Scope(provider => provider.Request(player, role));
+
+        /// <summary>Saved hands are being restored until disposed.</summary>
+        public IDisposable Restoring(Player player) => Scope(provider => provider.Restoring(player));
+
+        /// <summary>Opens every provider's scope; disposing closes them in reverse order.</summary>
+        private IDisposable Scope(Func<IHandEquipmentProvider, IDisposable> open)
+        {
+            var scopes = _providers.Select(open).Reverse().ToList();
+            return new Undo(() => scopes.ForEach(scope => scope.Dispose()));
+        }
     }
 
     /// <summary>Rows (label, value) of a player's equipped gear effects.</summary>
