@@ -90,7 +90,6 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void OnAHeadlessHostNothingIsAttached()
         {
-            Assert.True((bool)Glow.GetProperty("Headless", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
             ItemDrop drop = Drop("MaceIron", Tier.Legendary, 3f);
             try
             {

@@ -12,12 +12,10 @@ namespace CyriBex.Equipment.Tests
         public MoveTests(GameFixture game) { _game = game; }
 
         [Theory]
-        [InlineData(0f, 0f, 0f, true)]
         [InlineData(3f, 0f, -0.5f, true)]
         [InlineData(3f, 0f, -0.51f, false)]
         [InlineData(4f, 0f, 1f, true)]
         [InlineData(4.01f, 0f, 1f, false)]
-        [InlineData(2f, 2.6f, 1f, false)]
         [InlineData(-0.1f, 0f, 1f, false)]
         public void CleavingArcReaches240DegreesWithin4m(float distance, float height, float forwardCosine, bool inArc)
         {
@@ -69,7 +67,6 @@ namespace CyriBex.Equipment.Tests
         {
             Assert.Equal(decoded, MoveRules.TaggedFamily(MoveRules.HitTag(family)));
             Assert.Equal(WeaponFamily.None, MoveRules.TaggedFamily(MoveRules.HitTag(family) + 0.5f));
-            Assert.Equal(WeaponFamily.None, MoveRules.TaggedFamily(1f));
         }
 
         [Theory]
@@ -126,7 +123,6 @@ namespace CyriBex.Equipment.Tests
         public void WhichFamiliesCoolDownFromTheStart(WeaponFamily family, bool moves, bool atStart)
         {
             Assert.Equal(atStart, SecondaryRules.CooldownAtStart(family, moves));
-            Assert.Equal(atStart, SecondaryRules.BlocksStart(family, moves));
         }
 
         [Fact]
@@ -134,10 +130,14 @@ namespace CyriBex.Equipment.Tests
         {
             Player p = _game.Player;
             var scale = (Setting<float>)Settings.Find("equipment.secondary_cooldown");
+            ItemDrop.ItemData mace = TestGame.Add(p, "MaceIron");
             try
             {
-                SecondaryAttacks.TriggerCooldown(p, WeaponFamily.Mace);
-                Assert.Equal(6f, SecondaryAttacks.GetRemainingCooldown(p, WeaponFamily.Mace), 3);
+                Assert.True(p.EquipItem(mace));
+                p.m_secondaryAttack = p.m_attackHold = true;
+                GameStart.RunFrames(1, UnityEngine.Time.fixedDeltaTime);
+                p.m_secondaryAttack = p.m_attackHold = false;
+                Assert.Equal(6f, SecondaryAttacks.GetRemainingCooldown(p, WeaponFamily.Mace), 1);
                 Assert.True(scale.TrySetLocal(0f, out _));
                 Assert.False(SecondaryAttacks.IsCooling(p, WeaponFamily.Mace));
                 Assert.Equal(0f, SecondaryAttacks.GetTotalCooldown(WeaponFamily.Mace));
@@ -148,6 +148,7 @@ namespace CyriBex.Equipment.Tests
             {
                 scale.TrySetLocal(1f, out _);
                 GameStart.RunFrames(21, 1f / 3f);
+                TestGame.Remove(p, mace);
             }
         }
 

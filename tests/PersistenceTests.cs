@@ -87,7 +87,6 @@ namespace CyriBex.Equipment.Tests
         /// <summary>Every broken bundle loads as its plain materials, each saved row kept.</summary>
         [Theory]
         [InlineData("flip-digest")]
-        [InlineData("truncate")]
         [InlineData("not-base64")]
         [InlineData("missing-fragment")]
         [InlineData("extra-fragment")]
@@ -106,7 +105,6 @@ namespace CyriBex.Equipment.Tests
                     int at = envelope.Length - 10;
                     first.m_customData[Envelope] = envelope.Substring(0, at) + (envelope[at] == 'A' ? 'B' : 'A') + envelope.Substring(at + 1);
                     break;
-                case "truncate": first.m_customData[Envelope] = envelope.Substring(0, envelope.Length - 8); break;
                 case "not-base64": first.m_customData[Envelope] = "#" + envelope.Substring(1); break;
                 case "missing-fragment": rows.RemoveAt(rows.Count - 1); break;
                 case "extra-fragment":

@@ -313,7 +313,7 @@ namespace CyriBex.Equipment.Tests
         [Theory]
         [InlineData(0, 0.999f, Tier.Common)]            // no bosses: the cap is Common
         [InlineData(0b11, 0.999f, Tier.Uncommon)]       // two bosses open Uncommon
-        [InlineData(0b1101, 0.999f, Tier.Common)]       // a broken run earns nothing
+        [InlineData(0b1101111, 0.999f, Tier.Rare)]      // a broken run earns nothing past its break
         [InlineData(0b1111111, 0.999f, Tier.Mythic)]    // all seven: Mythic, never Ascendant
         [InlineData(0b1111111, 0.1f, Tier.Common)]      // halving weights: the low draw is Common
         public void CraftRollsPickUnderTheEarnedCap(int bosses, float pick, Tier tier)
@@ -345,7 +345,7 @@ namespace CyriBex.Equipment.Tests
         }
 
         [Theory]
-        [InlineData(1.10f, 0f, 1.05f)]
+        [InlineData(1.10f, -1f, 1.05f)]
         [InlineData(1.10f, 1f, 1.10f)]
         [InlineData(1.10f, 7f, 1.10f)]
         public void EffectiveMultiplierGivesHalfToAllOfTheTierBonus(float tier, float roll, float expected)

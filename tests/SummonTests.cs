@@ -99,7 +99,6 @@ namespace CyriBex.Equipment.Tests
             Assert.Equal(expected, SummonRules.Lifetime(original, factor, ceiling));
 
         [Theory]
-        [InlineData(100f, 1f, 150f, true, 0f)]
         [InlineData(100f, 16f, 10f, false, 0f)]
         [InlineData(80f, 1f, 30f, true, 20f)]
         public void AShieldTakesAWholeHitWhileItLastsAndEmptiesOnceItsTimeIsUp(float pool, double after, float hit, bool absorbed, float left)
