@@ -25,7 +25,7 @@ namespace CyriBex.Equipment.Tests
         {
             var modules = GameStart.Modules();
             Assert.Equal(45, modules.Count);
-            Assert.All(modules, m => Assert.True(m.On, m.Module.Name + " is off"));
+            AllStarted(modules);
             Assert.Contains(GameStart.Items(), item => item.name == "MW_SwordGale");
             Assert.Contains(GameStart.Recipes(), recipe => recipe.m_item.gameObject.name == "MW_SwordGale");
             Assert.Empty(GameStart.Warnings);
@@ -43,7 +43,7 @@ namespace CyriBex.Equipment.Tests
             string text = File.ReadAllText(cfg);
             Assert.All(Retired, key => Assert.DoesNotContain(key + " =", text));
             Assert.Contains("running_equip = ", text);
-            Assert.All(GameStart.Modules(), m => Assert.True(m.On, m.Module.Name + " is off"));
+            AllStarted(GameStart.Modules());
             Assert.Empty(GameStart.Warnings);
         }
 
@@ -114,6 +114,14 @@ namespace CyriBex.Equipment.Tests
                 }
                 else
                     yield return i;
+        }
+
+        /// <summary>Each module is on and its start ran, leaving its ledger entries (a compendium's tab leaves none).</summary>
+        private static void AllStarted(List<(Type Module, bool On)> modules)
+        {
+            var owned = (Dictionary<Type, List<Action>>)typeof(TranspileGuard).GetField("Owned", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.All(modules, m => Assert.True(m.On && owned.TryGetValue(m.Module, out var undo)
+                && (undo.Count > 0 || m.Module.Name.EndsWith("Compendium", StringComparison.Ordinal)), m.Module.Name + " did not start"));
         }
 
         private static bool Hidden(Setting row) =>
