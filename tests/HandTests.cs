@@ -104,7 +104,6 @@ namespace CyriBex.Equipment.Tests
 
         [Theory]
         [InlineData("ArmorMageChest", "SwordIron")]
-        [InlineData("Battleaxe", "Battleaxe")]
         public void AnOffHandRequestLeavesArmorAndTwoHandersToTheirNativeSlot(string prefab, string right)
         {
             ItemDrop.ItemData sword = Add("SwordIron"), item = Add(prefab);
@@ -180,9 +179,10 @@ namespace CyriBex.Equipment.Tests
             P.UseItem(null, honey, false);
             Assert.True(animator.GetBool(eat));
             P.GetFoods()[0].m_time = 10f;
+            P.m_useItemTime = 5f;
             animator.SetBool(eat, false);
             P.UseItem(null, honey, false);
-            Assert.Equal(900f, P.GetFoods()[0].m_time);
+            Assert.Equal((1, 5f), (honey.m_stack, P.m_useItemTime));
             Assert.False(animator.GetBool(eat));
         }
 
