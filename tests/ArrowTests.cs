@@ -79,11 +79,12 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal("arrow", shared.m_ammoType);
                 Assert.Equal(ArrowRules.StackSize, shared.m_maxStackSize);
                 Recipe recipe = Assert.Single(GameStart.Recipes(), r => r.m_item.gameObject.name == arrow);
-                Assert.True(recipe.m_enabled);
-                Assert.Equal(20, recipe.m_amount);
                 Assert.Contains(recipe.m_resources, r => r.m_resItem.gameObject.name == native && r.m_amount == 20);
                 Recipe nativeRecipe = ObjectDB.instance.GetRecipe(TestGame.Item(native));
                 Assert.Same(nativeRecipe.m_craftingStation, recipe.m_craftingStation);
+                ItemDrop.ItemData made = TestGame.Craft(P, arrow);
+                Assert.Equal((arrow, 20), (made.m_dropPrefab.name, made.m_stack));
+                TestGame.Remove(P, made);
             }
             // The ember arrow's recipe is the fire arrow's own materials plus the 20 fire arrows.
             Recipe ember = GameStart.Recipes().Single(r => r.m_item.gameObject.name == "MW_ArrowEmber");

@@ -59,6 +59,38 @@ namespace CyriBex.Equipment.Tests
         public static ItemDrop.ItemData Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
         public static ItemDrop.ItemData Add(Player player, string prefab, int amount = 1) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
 
+        /// <summary>Seeds whose tier draw, at craft chance 100 with every boss down, gives Common up to Mythic.</summary>
+        private static readonly int[] TierSeeds = { 2, 7, 1, 34, 20 };
+
+        /// <summary>
+        /// Crafts the item as a player does: its materials in the bag, at its recipe's station of the recipe's level.
+        /// A tier asked for is rolled at craft chance 100 with every boss down, from the seed that gives it.
+        /// </summary>
+        public static ItemDrop.ItemData Craft(Player player, string item, Tier? tier = null)
+        {
+            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.gameObject.name == item);
+            var station = UnityEngine.Object.Instantiate(recipe.m_craftingStation.gameObject, player.transform.position, Quaternion.identity).GetComponent<CraftingStation>();
+            CraftingStation was = player.m_currentStation;
+            station.m_level = recipe.m_minStationLevel;
+            player.m_currentStation = station;
+            Inventory inv = player.GetInventory();
+            foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
+                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(1));
+            var before = inv.GetAllItems().ToList();
+            Action chance = tier == null ? () => { } : Set("rarity_craft_chance", 100f);
+            Action bosses = tier == null || ZoneSystem.instance.GetGlobalKey("defeated_eikthyr") ? () => { } : RarityTests.Bosses();
+            if (tier != null) UnityEngine.Random.InitState(TierSeeds[(int)tier]);
+            InventoryGui.instance.m_craftRecipe = recipe;
+            InventoryGui.instance.DoCrafting(player);
+            InventoryGui.instance.m_craftRecipe = null;
+            chance(); bosses();
+            player.m_currentStation = was;
+            UnityEngine.Object.Destroy(station.gameObject);
+            ItemDrop.ItemData made = inv.GetAllItems().Except(before).Single();
+            if (tier != null) Assert.Equal(tier, Rarity.TryGetTier(made, out Tier got) ? got : null);
+            return made;
+        }
+
         /// <summary>Unequips (when worn) and removes each item given.</summary>
         public static void Remove(Player player, params ItemDrop.ItemData[] items)
         {

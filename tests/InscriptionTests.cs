@@ -32,10 +32,9 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void AnItemGivenATierRollsInscriptionsOfThatTierAndItsTooltipListsThem()
         {
-            var sword = TestGame.Add(P, "SwordIron");
+            var sword = TestGame.Craft(P, "SwordIron", Tier.Legendary);
             try
             {
-                Rarity.Set(sword, new RarityData { Tier = Tier.Legendary, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
                 Assert.True(Inscriptions.TryGet(sword, out InscriptionState state));
                 Assert.Equal(InscriptionRules.CountFor(Tier.Legendary), state.Count);
                 Assert.All(state.Fills, fill => Assert.True(fill.Known && fill.Tier == Tier.Legendary, fill.Raw));

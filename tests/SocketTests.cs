@@ -16,12 +16,7 @@ namespace CyriBex.Equipment.Tests
 
         private Inventory Inv => _game.Player.GetInventory();
 
-        private ItemDrop.ItemData Sword(Tier tier)
-        {
-            ItemDrop.ItemData sword = Inv.AddItem(TestGame.Prefab("SwordIron"), 1);
-            Rarity.Set(sword, new RarityData { Tier = tier });
-            return sword;
-        }
+        private ItemDrop.ItemData Sword(Tier tier) => TestGame.Craft(_game.Player, "SwordIron", tier);
 
         private ItemDrop.ItemData Gem(string name, Tier tier)
         {
@@ -59,7 +54,7 @@ namespace CyriBex.Equipment.Tests
             Action clean = Clean();
             try
             {
-                Assert.True(Sockets.TryGet(Sword(tier), out SocketState state) || sockets == 0);
+                Assert.True(Sockets.TryGet(Sword(tier), out SocketState state));
                 Assert.Equal(sockets, state.Count);
             }
             finally { clean(); }
@@ -159,15 +154,17 @@ namespace CyriBex.Equipment.Tests
         public void AStationRequestFromASenderThatDoesNotOwnThePlayerIsRefused()
         {
             Action away = AtForge();
+            var peer = new ZNetPeer { m_uid = ZNet.GetUID() + 1, m_characterID = _game.Player.GetZDOID() };
+            ZNet.instance.m_peers.Add(peer);
             try
             {
                 var verify = typeof(Enchant).Assembly.GetType("CyriBex.Equipment.StationRpc")
                     .GetMethod("VerifyFrom", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
                 ZDOID station = _game.Player.GetCurrentCraftingStation().GetComponent<ZNetView>().GetZDO().m_uid;
                 Assert.Equal(StationVerification.Approved, verify.Invoke(null, new object[] { ZNet.GetUID(), station }));
-                Assert.Equal(StationVerification.Unverified, verify.Invoke(null, new object[] { ZNet.GetUID() + 1, station }));
+                Assert.Equal(StationVerification.Unverified, verify.Invoke(null, new object[] { peer.m_uid, station }));
             }
-            finally { away(); }
+            finally { ZNet.instance.m_peers.Remove(peer); away(); }
         }
 
         [Theory]

@@ -45,7 +45,13 @@ namespace CyriBex.Equipment.Tests
         {
             var recipes = GameStart.Recipes().Where(r => Names.Contains(r.m_item.gameObject.name)).ToList();
             Assert.Equal(Names, recipes.Select(r => r.m_item.gameObject.name).OrderBy(n => Array.IndexOf(Names, n)));
-            Assert.All(recipes, r => Assert.True(r.m_enabled && r.m_resources.Length == 3 && r.m_item.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trinket));
+            Assert.All(recipes, r => Assert.Equal(3, r.m_resources.Length));
+            foreach (string name in Names)
+            {
+                ItemDrop.ItemData trinket = TestGame.Craft(_game.Player, name);
+                Assert.Equal((name, ItemDrop.ItemData.ItemType.Trinket), (trinket.m_dropPrefab.name, trinket.m_shared.m_itemType));
+                TestGame.Remove(_game.Player, trinket);
+            }
             Assert.Equal(new[] { "piece_workbench", "forge", "forge", "forge", "forge", "piece_workbench", "piece_workbench", "forge" },
                 recipes.Select(r => r.m_craftingStation.name));
             Assert.Equal(new[] { 2, 1, 1, 2, 1, 2, 1, 2 }, recipes.Select(r => r.m_minStationLevel));
