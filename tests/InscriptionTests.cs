@@ -118,6 +118,40 @@ namespace CyriBex.Equipment.Tests
             }
             finally { TestGame.Set("bonuses", true); TestGame.Remove(P, cape); P.Heal(1000f, false); }
         }
+
+        [Fact]
+        public void ALearnedSwordSwingRaisesItsSkillATenthMore()
+        {
+            var sword = TestGame.Add(P, "SwordIron");
+            var target = Object.Instantiate(TestGame.Prefab("FrozenKing"), P.transform.position + Vector3.forward, Quaternion.identity);
+            try
+            {
+                Inscribe(sword, "I112:Uncommon:1");
+                P.EquipItem(sword);
+                float before = P.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
+                Assert.True(P.StartAttack(null, false));
+                GameStart.RunFrames(4);
+                Assert.Equal(before + 1.1f, P.GetSkills().GetSkillLevel(Skills.SkillType.Swords), 3);
+            }
+            finally { TestGame.Remove(P, sword); Object.Destroy(target); P.AddStamina(100f); }
+        }
+
+        [Fact]
+        public void ASteadfastCapePlaysTheStaggerOfAHardHitFaster()
+        {
+            var cape = TestGame.Add(P, "CapeDeerHide");
+            try
+            {
+                Inscribe(cape, "I21:Rare:1");
+                P.EquipItem(cape);
+                P.Heal(1000f, false);
+                P.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = P.GetMaxHealth() * 0.6f } });
+                Assert.True(P.IsStaggering());
+                Assert.Equal(1f / 0.85f, P.m_animator.speed, 3);
+            }
+            finally { P.m_zanim.SetSpeed(1f); TestGame.Remove(P, cape); P.Heal(1000f, false); }
+        }
+
         private int Count(string prefab) => P.GetInventory().CountItems(TestGame.Item(prefab).m_shared.m_name);
 
         [Fact]

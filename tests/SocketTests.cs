@@ -217,6 +217,53 @@ namespace CyriBex.Equipment.Tests
             }
         }
 
+        [Fact]
+        public void AWallBuiltWithABracingHammerKeepsItsRaisedSupportAfterAReload()
+        {
+            Player player = _game.Player;
+            ItemDrop.ItemData hammer = player.GetInventory().AddItem(TestGame.Prefab("Hammer"), 1);
+            PieceTable table = hammer.m_shared.m_buildPieces;
+            Vector3 eye = player.GetEyePoint();
+            var ground = new GameObject("test_ground");
+            ground.AddComponent<BoxCollider>();
+            ground.transform.position = eye + player.GetAimDir(eye) * 3f;
+            var before = Object.FindObjectsOfType<WearNTear>().ToList();
+            byte[] world;
+            try
+            {
+                InscriptionRules.Write(hammer.m_customData, new InscriptionState { Count = 1, Fills = new[] { InscriptionRules.ParseFill("I12:Rare:1") } });
+                player.GetInventory().AddItem(TestGame.Prefab("Wood"), 2);
+                player.EquipItem(hammer, false);
+                table.m_selectedPiece = table.m_pieces.IndexOf(TestGame.Prefab("woodwall"));
+                ZInput.instance.m_buttonsDown.Add("Attack");
+                for (int i = 0; i < 10 && Object.FindObjectsOfType<WearNTear>().Length == before.Count; i++) GameStart.RunFrames(1, 0.25f);
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                world = ZNet.instance.SaveWorld();
+            }
+            finally
+            {
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                table.m_selectedPiece = 0;
+                player.UnequipItem(hammer, false);
+                player.GetInventory().RemoveItem(hammer);
+                Object.Destroy(ground);
+                foreach (WearNTear built in Object.FindObjectsOfType<WearNTear>().Except(before)) Object.Destroy(built.gameObject);
+            }
+            _game.Restart();
+            ZNet.instance.LoadWorld(world);
+            var loaded = Object.FindObjectsOfType<WearNTear>().ToList();
+            try
+            {
+                // Bracing at Rare with a full roll: +12.5% on the wooden wall's 100.
+                Assert.Equal(112.5f, Assert.Single(loaded, w => w.name.StartsWith("woodwall")).GetMaxSupport(), 3);
+            }
+            finally
+            {
+                loaded.ForEach(w => Object.Destroy(w.gameObject));
+                _game.Restart();
+            }
+        }
+
         /// <summary>The owner reads the sender's packed hammer; any bad row refuses the whole value.</summary>
         [Theory]
         [InlineData("7,2;I12,2,1", 0.125f)]

@@ -129,18 +129,59 @@ namespace CyriBex.Equipment.Tests
                 }
                 default:
                 {
+                    // A hit on the shield, raised past its parry window: the damage the block took off.
                     ItemDrop.ItemData shield = TestGame.Add(player, "ShieldWood");
                     try
                     {
                         player.EquipItem(shield);
-                        return shield.GetBlockPower(shield.m_quality, 0f);
+                        player.m_blocking = true;
+                        GameStart.RunFrames(20);
+                        player.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 15f }, m_blockable = true });
+                        return 15f - player.m_lastHit.GetTotalDamage();
                     }
                     finally
                     {
+                        player.m_blocking = false;
                         Drop(player, shield);
+                        player.Heal(100f, false);
                     }
                 }
             }
+        }
+
+        [Fact]
+        public void TheForagerCharmPicksOneMoreOnAQuarterOfPicks()
+        {
+            Player player = _game.Player;
+            ItemDrop.ItemData charm = TestGame.Add(player, "MW_ForagerCharm");
+            try
+            {
+                Assert.Equal(40, Pick(player, 40));
+                Assert.True(player.EquipItem(charm));
+                UnityEngine.Random.InitState(27);
+                int extra = Enumerable.Range(0, 40).Count(_ => UnityEngine.Random.value < TrinketRules.ForagerExtraChance);
+                Assert.True(extra > 0);
+                UnityEngine.Random.InitState(27);
+                Assert.Equal(40 + extra, Pick(player, 40));
+            }
+            finally
+            {
+                Drop(player, charm);
+            }
+        }
+
+        /// <summary>Picks as many fresh mushroom pickables and counts the mushrooms they drop.</summary>
+        private static int Pick(Player player, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                GameObject pickable = Object.Instantiate(GamePrefabs.Get("Pickable_Mushroom"), player.transform.position + Vector3.forward, Quaternion.identity);
+                Assert.True(pickable.GetComponent<Pickable>().Interact(player, false, false));
+                Object.Destroy(pickable);
+            }
+            var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) == "Mushroom").ToList();
+            drops.ForEach(d => Object.Destroy(d.gameObject));
+            return drops.Sum(d => d.m_itemData.m_stack);
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for the game's prefab data: the player, the items (with recipes), crafting and cooking stations, creatures,
-// projectiles, area effects, spawn abilities, visual effects and status effects that the plug-in looks up by
+// a pickable, projectiles, area effects, spawn abilities, visual effects and status effects that the plug-in looks up by
 // name. All values are our own, made up for the stand-in world. Build() makes the prefabs once under an
 // inactive holder; Fill(ObjectDB) and Fill(ZNetScene) register them (the host calls these at its start).
 using System;
@@ -190,6 +190,7 @@ public static class GamePrefabs
 
         foreach (string row in ItemRows) Item(row.Split('|'));
         foreach (string row in ItemRows) { string[] f = row.Split('|'); if (f[3].Length > 0) AddRecipe(f[0], f[3]); }
+        Prefab("Pickable_Mushroom", true).AddComponent<Pickable>().m_itemPrefab = s_prefabs["Mushroom"];
         BuildPieces();
         BuildPlayer();
     }
