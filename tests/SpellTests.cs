@@ -106,6 +106,7 @@ namespace CyriBex.Equipment.Tests
                 Read("MW_ScrollEmberBolt");
                 float eitr = P.GetEitr();
                 float cost = WandRules.EitrCost(SpellRules.Eitr(SpellRules.Find("EmberBolt")), 1f, 0f);
+                Attack own = wand.m_shared.m_attack;
                 Assert.True(Cast());
                 Assert.Equal(eitr - cost, P.GetEitr(), 3);
                 Projectile bolt = Assert.Single(Object.FindObjectsOfType<Projectile>());
@@ -113,7 +114,7 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal(WandRules.DamageMultiplier(1f) * wand.GetDamage().m_fire, bolt.m_damage.m_fire, 3);
                 // The wand's own attack is back as it was once the cast is over.
                 Assert.Null(P.m_currentAttack);
-                Assert.Equal(1f, wand.m_shared.m_attack.m_damageMultiplier);
+                Assert.Same(own, wand.m_shared.m_attack);
 
                 Object.Destroy(bolt.gameObject);
                 P.UseEitr(P.GetEitr() - cost / 2f);
@@ -155,6 +156,12 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal(eitr, P.GetEitr());
                 Assert.Equal("Warding Veil ready in 10 s", Messages.Last());
                 Assert.Equal("10", widget.GetComponentInChildren<TMP_Text>(true).text);
+                // With no spell selected the wand casts no Veil while it cools down.
+                P.GetSEMan().RemoveStatusEffect("MW_WardingVeil".GetStableHashCode(), true);
+                P.m_customData[SpellRules.ActiveKey] = "";
+                Cast();
+                Assert.False(P.GetSEMan().HaveStatusEffect("MW_WardingVeil".GetStableHashCode()));
+                P.m_customData[SpellRules.ActiveKey] = "WardingVeil";
 
                 GameStart.RunFrames(60 * 11);
                 Assert.False(widget.gameObject.activeSelf);
