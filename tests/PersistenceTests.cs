@@ -57,7 +57,9 @@ namespace CyriBex.Equipment.Tests
             ItemDrop.ItemData sword = inventory.AddItem(Prefab("MW_SwordGale"), 1);
             Rarity.Set(sword, Rare);
             Assert.True(Sockets.TryGet(sword, out _));
-            inventory.AddItem(Prefab("MW_RingHearth"), 1);
+            ItemDrop.ItemData ring = inventory.AddItem(Prefab("MW_RingHearth"), 1);
+            // The player drags the ring to an empty cell.
+            Assert.True(inventory.MoveItemToThis(inventory, ring, 1, 7, 3));
             return Save(inventory);
         }
 

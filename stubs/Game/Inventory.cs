@@ -255,7 +255,7 @@ public class Inventory
             amount = Math.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
             there.m_stack += amount;
         }
-        else if (amount == item.m_stack && fromInventory == this) item.m_gridPos = pos;
+        else if (amount == item.m_stack && fromInventory == this) { item.m_gridPos = pos; amount = 0; }
         else
         {
             ItemData moved = amount == item.m_stack ? item : item.Clone();
