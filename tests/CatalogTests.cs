@@ -80,9 +80,16 @@ namespace CyriBex.Equipment.Tests
                 Assert.True(setting.TrySetLocal(false, out _));
                 GameStart.RunFrames(1);
                 Assert.All(ItemCatalogRules.Definitions.Where(r => r.HasCraftRecipe), r => Assert.False(RecipeOf(r.Prefab).m_enabled, r.Prefab));
+                Assert.Null(RarityTests.Craft(_game.Player, "MW_KnifeHearthflint"));
                 Assert.True(setting.TrySetLocal(true, out _));
                 GameStart.RunFrames(1);
                 Assert.All(ItemCatalogRules.Definitions.Where(r => r.HasCraftRecipe), r => Assert.True(RecipeOf(r.Prefab).m_enabled, r.Prefab));
+                // An enabled recipe crafts at its own station of its level only.
+                Assert.Null(RarityTests.Craft(_game.Player, "MW_KnifeHearthflint", "forge"));
+                Assert.Null(RarityTests.Craft(_game.Player, "MW_KnifeHearthflint", level: RecipeOf("MW_KnifeHearthflint").m_minStationLevel - 1));
+                ItemDrop.ItemData knife = RarityTests.Craft(_game.Player, "MW_KnifeHearthflint");
+                Assert.NotNull(knife);
+                TestGame.Remove(_game.Player, knife);
             }
             finally { setting.TrySetLocal(true, out _); }
         }

@@ -25,18 +25,29 @@ namespace CyriBex.Equipment.Tests
             return () => { foreach (string key in BossKeys) ZoneSystem.instance.m_globalKeys.Remove(key); };
         }
 
-        internal static ItemDrop.ItemData Craft(Player player, string item)
+        /// <summary>Gathers the recipe's resources and crafts it at a station beside the player (the recipe's own unless named) of
+        /// the given level (the recipe's unless given); the crafted item, or null (resources taken back) when refused.</summary>
+        internal static ItemDrop.ItemData Craft(Player player, string item, string station = null, int level = 0)
         {
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.gameObject.name == item);
             Inventory inv = player.GetInventory();
             foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
                 inv.AddItem(req.m_resItem.gameObject, req.GetAmount(1));
             var before = inv.GetAllItems().ToList();
+            GameObject bench = Object.Instantiate(station == null ? recipe.m_craftingStation.gameObject : TestGame.Prefab(station), player.transform.position, Quaternion.identity);
+            bench.GetComponent<CraftingStation>().m_level = level > 0 ? level : recipe.m_minStationLevel;
+            player.m_currentStation = bench.GetComponent<CraftingStation>();
             InventoryGui.instance.m_craftRecipe = recipe;
             InventoryGui.instance.m_craftUpgradeItem = null;
             InventoryGui.instance.DoCrafting(player);
             InventoryGui.instance.m_craftRecipe = null;
-            return inv.GetAllItems().Except(before).Single();
+            player.m_currentStation = null;
+            Object.Destroy(bench);
+            ItemDrop.ItemData made = inv.GetAllItems().Except(before).SingleOrDefault();
+            if (made == null)
+                foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
+                    inv.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(1));
+            return made;
         }
 
         private static float Expected(ItemDrop.ItemData item, Func<RarityData, float> roll)

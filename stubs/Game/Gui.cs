@@ -76,11 +76,15 @@ public class InventoryGui : MonoBehaviour
         if (m_containerGrid != null && m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, null);
     }
 
-    /// <summary>Crafts m_craftRecipe (or upgrades m_craftUpgradeItem by one quality) when the player has the resources.</summary>
+    /// <summary>Crafts m_craftRecipe (or upgrades m_craftUpgradeItem by one quality) when it is enabled, the player is at its
+    /// station of its level or above, and has the resources.</summary>
     public void DoCrafting(Player player)
     {
         Recipe recipe = m_craftRecipe;
-        if (recipe == null || recipe.m_item == null) return;
+        if (recipe == null || recipe.m_item == null || !recipe.m_enabled) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (recipe.m_craftingStation != null && (station == null || station.m_name != recipe.m_craftingStation.m_name
+            || station.GetLevel() < recipe.m_minStationLevel)) return;
         Inventory inventory = player.GetInventory();
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
         foreach (Piece.Requirement requirement in recipe.m_resources)
