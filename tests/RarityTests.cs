@@ -63,10 +63,14 @@ namespace CyriBex.Equipment.Tests
             Action chance = TestGame.Set("rarity_craft_chance", 100f), bosses = Bosses(), perBoss = () => { };
             try
             {
-                foreach (string name in new[] { "SwordIron", "AxeFlint" })
+                // From this seed all three roll above Common, so each carries its tier's inscriptions.
+                UnityEngine.Random.InitState(7);
+                foreach (string name in new[] { "SwordIron", "AxeFlint", "Hammer" })
                 {
                     ItemDrop.ItemData item = Craft(player, name);
                     Assert.True(Rarity.TryGet(item, out RarityData rarity), name);
+                    Assert.True(Inscriptions.TryGet(item, out InscriptionState inscribed), name);
+                    Assert.Equal(InscriptionRules.CountFor(rarity.Tier), inscribed.Count);
                     Assert.True(item.m_customData.ContainsKey(RarityRules.DamageKey));
                     float mult = Expected(item, r => r.Damage);
                     HitData.DamageTypes dealt = item.GetDamage(item.m_quality, 0f), base_ = item.m_shared.m_damages;

@@ -76,7 +76,7 @@ public static class GamePrefabs
         "SpearChitin|OneHandedWeapon|skill=Spears anim=OneHanded q=4 w=1.5 dur=150/50 pierce=55/6 stam=12 force=20 atk=spear_poke sec=spear_throw|piece_workbench:3:1 Wood:5:3 Chitin:10:5 LeatherScraps:2:1",
         "FistBjornClaw|TwoHandedWeapon|skill=Unarmed anim=Unarmed q=4 w=1 dur=150/50 blunt=30/4 slash=30/4 stam=6 force=30 atk=punch sec=punch_secondary|piece_workbench:3:1 BjornHide:10:5 BoneFragments:10:5 LeatherScraps:8:4",
         "Torch|Torch|skill=Clubs anim=Torch w=1 dur=20/0 blunt=4 fire=10 stam=5 atk=swing_torch|piece_workbench:1:1 Wood:1 Resin:2",
-        "Hammer|Tool|skill=Clubs anim=OneHanded stack=1 w=2 dur=100/50 blunt=6 stam=5|",
+        "Hammer|Tool|skill=Clubs anim=OneHanded stack=1 w=2 dur=100/50 blunt=6 stam=5|piece_workbench:1:1 Wood:3 Stone:2",
         // Two-handed weapons
         "AtgeirBronze|TwoHandedWeapon|skill=Polearms anim=Atgeir q=4 w=2.5 dur=175/50 pierce=45/6 stam=15 force=40 atk=atgeir sec=atgeir_secondary|forge:1:1 Bronze:8:4 FineWood:10:5 LeatherScraps:3:1",
         "AtgeirIron|TwoHandedWeapon|skill=Polearms anim=Atgeir q=4 w=3 dur=200/50 pierce=65/6 stam=16 force=40 atk=atgeir sec=atgeir_secondary|forge:2:1 Iron:30:15 ElderBark:10:5 LeatherScraps:3:1",
