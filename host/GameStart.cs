@@ -102,7 +102,7 @@ namespace CyriBex.Host
         /// The game's part: the session on this machine (ZNet as server, which makes ZDOMan and ZRoutedRpc), so that the
         /// prefab table and item database that follow (ZNetScene.Awake, then ObjectDB.Awake) wake in a game session as
         /// they do when a world loads (not as in the main menu), the world (one biome), environment, HUD,
-        /// inventory window, map, the main camera, and Game with the player prefab. Each
+        /// inventory window with the player's grid, map, the main camera, and Game with the player prefab. Each
         /// component is added to an inactive object, given its data, and woken by activation, as a scene loads.
         /// </summary>
         public static void StartGame()
@@ -115,7 +115,19 @@ namespace CyriBex.Host
             Scene<EnvMan>("_EnvMan", env => { });
             Scene<Hud>("_Hud", hud => { });
             Scene<MessageHud>("_MessageHud", hud => { });
-            Scene<InventoryGui>("_InventoryGui", gui => { });
+            Scene<InventoryGui>("_InventoryGui", gui =>
+            {
+                // The player's grid; its cell prefab (kept out of the scene) is a slot with an icon, a worn mark and a tooltip.
+                var prefabs = new GameObject("_InventoryGuiPrefabs");
+                prefabs.SetActive(false);
+                _scene.Add(prefabs);
+                var cell = new GameObject("InventoryElement", typeof(RectTransform), typeof(InventoryElement), typeof(UITooltip));
+                cell.transform.SetParent(prefabs.transform, false);
+                var grid = new GameObject("PlayerGrid", typeof(RectTransform));
+                grid.transform.SetParent(gui.transform, false);
+                gui.m_playerGrid = grid.AddComponent<InventoryGrid>();
+                gui.m_playerGrid.m_elementPrefab = cell;
+            });
             Scene<Minimap>("_Minimap", map => { });
             Scene<GameCamera>("_GameCamera", camera =>
             {

@@ -236,25 +236,31 @@ namespace CyriBex.Equipment.Tests
         public void ARareSlotGetsARingInRaresColourAndACommonOneNone()
         {
             Player player = _game.Player;
-            var grid = new GameObject("TestGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
-            var inv = new Inventory("test", null, 2, 1);
-            ItemDrop.ItemData rare = inv.AddItem(TestGame.Prefab("SwordIron"), 1), common = inv.AddItem(TestGame.Prefab("AxeFlint"), 1);
+            ItemDrop.ItemData rare = TestGame.Add(player, "SwordIron"), common = TestGame.Add(player, "AxeFlint");
             try
             {
                 Rarity.Set(rare, new RarityData { Tier = Tier.Rare });
                 Rarity.Set(common, new RarityData { Tier = Tier.Common });
-                grid.UpdateInventory(inv, player, null);
+                // The player opens the inventory window.
+                InventoryGui.instance.Show(null);
+                GameStart.RunFrames(1);
+                InventoryElement Slot(ItemDrop.ItemData item) => InventoryGui.instance.m_playerGrid.m_elements.Single(e => e.m_pos.x == item.m_gridPos.x && e.m_pos.y == item.m_gridPos.y);
                 Image Ring(ItemDrop.ItemData item)
                 {
-                    InventoryElement el = grid.m_elements.Single(e => e.m_pos.x == item.m_gridPos.x && e.m_pos.y == item.m_gridPos.y);
-                    Transform root = el.transform.Find("CyriBex.Rarity");
+                    Transform root = Slot(item).transform.Find("CyriBex.Rarity");
                     return root != null && root.gameObject.activeSelf ? root.Find("Ring").GetComponent<Image>() : null;
                 }
                 Assert.True(ColorUtility.TryParseHtmlString(RarityStyle.Hex(Tier.Rare), out Color colour));
                 Assert.Equal(colour, Ring(rare).color);
                 Assert.Null(Ring(common));
+                // Core's tooltip on the cell shows the item in it.
+                Assert.True(CyriBex.Core.ItemTips.TryGet(Slot(rare).GetComponent<UITooltip>(), out ItemDrop.ItemData shown) && shown == rare);
             }
-            finally { Object.Destroy(grid.gameObject); }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                TestGame.Remove(player, rare, common);
+            }
         }
 
         private static Container WorldChest(Vector3 at)
