@@ -40,12 +40,7 @@ public class Humanoid : Character
         if (m_currentAttack != null)
         {
             m_currentAttack.Update(dt);
-            if (m_currentAttack != null && m_currentAttack.IsDone())
-            {
-                m_currentAttack.Stop();
-                m_previousAttack = m_currentAttack;
-                m_currentAttack = null;
-            }
+            if (m_currentAttack != null && m_currentAttack.IsDone()) { m_currentAttack.Stop(); m_previousAttack = m_currentAttack; m_currentAttack = null; }
         }
     }
 
