@@ -62,31 +62,36 @@ namespace CyriBex.Equipment.Tests
         /// <summary>Seeds whose tier draw, at craft chance 100 with every boss down, gives Common up to Mythic.</summary>
         private static readonly int[] TierSeeds = { 2, 7, 1, 34, 20 };
 
-        /// <summary>
-        /// Crafts the item as a player does: its materials in the bag, at its recipe's station of the recipe's level.
-        /// A tier asked for is rolled at craft chance 100 with every boss down, from the seed that gives it.
-        /// </summary>
-        public static ItemDrop.ItemData Craft(Player player, string item, Tier? tier = null)
+        /// <summary>Gathers the recipe's resources and crafts the item, or upgrades the given one a quality, at a station beside
+        /// the player (the recipe's own unless named) of the level needed unless given; a tier asked for is rolled at
+        /// `rarity_craft_chance` 100. The crafted item, or null (resources taken back) when refused.</summary>
+        public static ItemDrop.ItemData Craft(Player player, string item, Tier? tier = null, ItemDrop.ItemData upgrade = null, string station = null, int level = 0)
         {
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.gameObject.name == item);
-            var station = UnityEngine.Object.Instantiate(recipe.m_craftingStation.gameObject, player.transform.position, Quaternion.identity).GetComponent<CraftingStation>();
+            int quality = upgrade == null ? 1 : upgrade.m_quality + 1;
+            var bench = UnityEngine.Object.Instantiate(station == null ? recipe.m_craftingStation.gameObject : Prefab(station), player.transform.position, Quaternion.identity).GetComponent<CraftingStation>();
             CraftingStation was = player.m_currentStation;
-            station.m_level = recipe.m_minStationLevel;
-            player.m_currentStation = station;
+            bench.m_level = level > 0 ? level : recipe.m_minStationLevel + quality - 1;
+            player.m_currentStation = bench;
             Inventory inv = player.GetInventory();
             foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
-                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(1));
+                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(quality));
             var before = inv.GetAllItems().ToList();
             Action chance = tier == null ? () => { } : Set("rarity_craft_chance", 100f);
             Action bosses = tier == null || ZoneSystem.instance.GetGlobalKey("defeated_eikthyr") ? () => { } : RarityTests.Bosses();
             if (tier != null) UnityEngine.Random.InitState(TierSeeds[(int)tier]);
             InventoryGui.instance.m_craftRecipe = recipe;
+            InventoryGui.instance.m_craftUpgradeItem = upgrade;
             InventoryGui.instance.DoCrafting(player);
             InventoryGui.instance.m_craftRecipe = null;
+            InventoryGui.instance.m_craftUpgradeItem = null;
             chance(); bosses();
             player.m_currentStation = was;
-            UnityEngine.Object.Destroy(station.gameObject);
-            ItemDrop.ItemData made = inv.GetAllItems().Except(before).Single();
+            UnityEngine.Object.Destroy(bench.gameObject);
+            ItemDrop.ItemData made = inv.GetAllItems().Except(before).SingleOrDefault();
+            if (made == null)
+                foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
+                    inv.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(quality));
             if (tier != null) Assert.Equal(tier, Rarity.TryGetTier(made, out Tier got) ? got : null);
             return made;
         }

@@ -25,28 +25,6 @@ namespace CyriBex.Equipment.Tests
             return () => { foreach (string key in BossKeys) ZoneSystem.instance.m_globalKeys.Remove(key); };
         }
 
-        /// <summary>Crafts the item, or upgrades the given one a quality, at its recipe's station raised to the level needed.</summary>
-        internal static ItemDrop.ItemData Craft(Player player, string item, ItemDrop.ItemData upgrade = null)
-        {
-            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.gameObject.name == item);
-            Inventory inv = player.GetInventory();
-            int quality = upgrade == null ? 1 : upgrade.m_quality + 1;
-            foreach (Piece.Requirement req in recipe.m_resources.Where(r => r?.m_resItem != null))
-                inv.AddItem(req.m_resItem.gameObject, req.GetAmount(quality));
-            GameObject station = Object.Instantiate(recipe.m_craftingStation.gameObject, player.transform.position, Quaternion.identity);
-            player.m_currentStation = station.GetComponent<CraftingStation>();
-            player.m_currentStation.m_level = recipe.m_minStationLevel + quality - 1;
-            var before = inv.GetAllItems().ToList();
-            InventoryGui.instance.m_craftRecipe = recipe;
-            InventoryGui.instance.m_craftUpgradeItem = upgrade;
-            InventoryGui.instance.DoCrafting(player);
-            InventoryGui.instance.m_craftRecipe = null;
-            InventoryGui.instance.m_craftUpgradeItem = null;
-            player.m_currentStation = null;
-            Object.Destroy(station);
-            return inv.GetAllItems().Except(before).Single();
-        }
-
         private static float Expected(ItemDrop.ItemData item, Func<RarityData, float> roll)
         {
             Assert.True(RarityRules.TryRead(item.m_customData, out RarityData r));
@@ -60,10 +38,14 @@ namespace CyriBex.Equipment.Tests
             Action chance = TestGame.Set("rarity_craft_chance", 100f), bosses = Bosses(), perBoss = () => { };
             try
             {
-                foreach (string name in new[] { "SwordIron", "AxeFlint" })
+                // From this seed all three roll above Common, so each carries its tier's inscriptions.
+                UnityEngine.Random.InitState(7);
+                foreach (string name in new[] { "SwordIron", "AxeFlint", "Hammer" })
                 {
-                    ItemDrop.ItemData item = Craft(player, name);
+                    ItemDrop.ItemData item = TestGame.Craft(player, name);
                     Assert.True(Rarity.TryGet(item, out RarityData rarity), name);
+                    Assert.True(Inscriptions.TryGet(item, out InscriptionState inscribed), name);
+                    Assert.Equal(InscriptionRules.CountFor(rarity.Tier), inscribed.Count);
                     Assert.True(item.m_customData.ContainsKey(RarityRules.DamageKey));
                     float mult = Expected(item, r => r.Damage);
                     HitData.DamageTypes dealt = item.GetDamage(item.m_quality, 0f), base_ = item.m_shared.m_damages;
@@ -72,14 +54,14 @@ namespace CyriBex.Equipment.Tests
                     Assert.Equal(item.m_shared.m_maxDurability * RarityRules.Effective(RarityRules.Defs[(int)rarity.Tier].Durability, rarity.Durability), item.GetMaxDurability(), 2);
                     player.GetInventory().RemoveItem(item);
                 }
-                ItemDrop.ItemData mace = Craft(player, "MaceBronze");
+                ItemDrop.ItemData mace = TestGame.Craft(player, "MaceBronze");
                 Rarity.Set(mace, new RarityData { Tier = Tier.Rare, Durability = 1f });
-                mace = Craft(player, "MaceBronze", mace);
+                mace = TestGame.Craft(player, "MaceBronze", upgrade: mace);
                 Assert.Equal((2, 150f * 1.25f), (mace.m_quality, mace.m_durability)); // quality 2's 150, times Rare's full durability share
                 player.GetInventory().RemoveItem(mace);
                 TestGame.Set("rarity_craft_chance", 0f);
                 perBoss = TestGame.Set("rarity_craft_per_boss", 0f); // each boss adds its share on top of the base chance
-                ItemDrop.ItemData plain = Craft(player, "SwordIron");
+                ItemDrop.ItemData plain = TestGame.Craft(player, "SwordIron");
                 Assert.False(Rarity.TryGet(plain, out _));
                 player.GetInventory().RemoveItem(plain);
             }
@@ -234,25 +216,31 @@ namespace CyriBex.Equipment.Tests
         public void ARareSlotGetsARingInRaresColourAndACommonOneNone()
         {
             Player player = _game.Player;
-            var grid = new GameObject("TestGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
-            var inv = new Inventory("test", null, 2, 1);
-            ItemDrop.ItemData rare = inv.AddItem(TestGame.Prefab("SwordIron"), 1), common = inv.AddItem(TestGame.Prefab("AxeFlint"), 1);
+            ItemDrop.ItemData rare = TestGame.Add(player, "SwordIron"), common = TestGame.Add(player, "AxeFlint");
             try
             {
                 Rarity.Set(rare, new RarityData { Tier = Tier.Rare });
                 Rarity.Set(common, new RarityData { Tier = Tier.Common });
-                grid.UpdateInventory(inv, player, null);
+                // The player opens the inventory window.
+                InventoryGui.instance.Show(null);
+                GameStart.RunFrames(1);
+                InventoryElement Slot(ItemDrop.ItemData item) => InventoryGui.instance.m_playerGrid.m_elements.Single(e => e.m_pos.x == item.m_gridPos.x && e.m_pos.y == item.m_gridPos.y);
                 Image Ring(ItemDrop.ItemData item)
                 {
-                    InventoryElement el = grid.m_elements.Single(e => e.m_pos.x == item.m_gridPos.x && e.m_pos.y == item.m_gridPos.y);
-                    Transform root = el.transform.Find("CyriBex.Rarity");
+                    Transform root = Slot(item).transform.Find("CyriBex.Rarity");
                     return root != null && root.gameObject.activeSelf ? root.Find("Ring").GetComponent<Image>() : null;
                 }
                 Assert.True(ColorUtility.TryParseHtmlString(RarityStyle.Hex(Tier.Rare), out Color colour));
                 Assert.Equal(colour, Ring(rare).color);
                 Assert.Null(Ring(common));
+                // Core's tooltip on the cell shows the item in it.
+                Assert.True(CyriBex.Core.ItemTips.TryGet(Slot(rare).GetComponent<UITooltip>(), out ItemDrop.ItemData shown) && shown == rare);
             }
-            finally { Object.Destroy(grid.gameObject); }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                TestGame.Remove(player, rare, common);
+            }
         }
 
         private static Container WorldChest(Vector3 at)
