@@ -32,8 +32,8 @@ namespace CyriBex.Equipment
 
         /// <summary>
         /// The inscriptions the code names by id, with the kind, lowest tier and effect its readers
-        /// use, and one each for the armor, carry, burning and build-cost hooks. I82 is kept although
-        /// it never rolls (InscriptionPoolRules).
+        /// use, and one for each other effect a hook or total reads, of the kind whose item that reader
+        /// totals. I82 is kept although it never rolls (InscriptionPoolRules).
         /// </summary>
         private static readonly InscriptionDef[] Defs =
         {
@@ -77,6 +77,79 @@ namespace CyriBex.Equipment
             new InscriptionDef("I116", "Fortune", InscriptionKind.Weapon, Tier.Legendary, "Rarity find chance +10%", "", rarityFindChance: 0.1f),
             new InscriptionDef("I117", "Warcry", InscriptionKind.Weapon, Tier.Legendary, "Party damage +5%", "", auraDamagePercent: 0.05f),
             new InscriptionDef("I118", "Wardstone", InscriptionKind.Ring, Tier.Legendary, "Absorbs 25 damage of one hit (30 s cooldown)", "", absorbShield: 25f),
+            new InscriptionDef("I4", "Softstep", InscriptionKind.Cape, Tier.Uncommon, "Sneak noise -10%", "", sneakNoiseReduction: 0.1f),
+            new InscriptionDef("I6", "Shade", InscriptionKind.Cape, Tier.Uncommon, "Detection range -10%", "", detectionRangeReduction: 0.1f),
+            new InscriptionDef("I7", "Dryweave", InscriptionKind.Cape, Tier.Uncommon, "Wet and cold build-up -15%", "", wetColdBuildUpReduction: 0.15f),
+            new InscriptionDef("I8", "Rimeguard", InscriptionKind.Armor, Tier.Uncommon, "Frost damage taken -10%", "", frostDamageReduction: 0.1f),
+            new InscriptionDef("I11", "Purging", InscriptionKind.Armor, Tier.Uncommon, "Poison duration -20%", "", poisonTicksReduction: 0.2f),
+            new InscriptionDef("I13", "Nimble", InscriptionKind.Armor, Tier.Uncommon, "Dodge stamina cost -10%", "", dodgeStaminaReduction: 0.1f),
+            new InscriptionDef("I14", "Moonshade", InscriptionKind.Cape, Tier.Uncommon, "Detection range at night -10%", "", nightDetectionReduction: 0.1f),
+            new InscriptionDef("I15", "Nightstep", InscriptionKind.Cape, Tier.Uncommon, "Sneak noise at night -10%", "", nightSneakNoiseReduction: 0.1f),
+            new InscriptionDef("I16", "Strongstroke", InscriptionKind.Cape, Tier.Uncommon, "Swim stamina drain -10%", "", swimStaminaReduction: 0.1f),
+            new InscriptionDef("I22", "Bulwark", InscriptionKind.Shield, Tier.Uncommon, "Block stamina cost -10%", "", blockStaminaReduction: 0.1f),
+            new InscriptionDef("I23", "Gliding", InscriptionKind.Cape, Tier.Uncommon, "Glide duration 1 s (hold jump)", "", glideDuration: 1f),
+            new InscriptionDef("I24", "Carapack", InscriptionKind.Backpack, Tier.Uncommon, "Pack contents weight -10%", "", packWeightReduction: 0.1f),
+            new InscriptionDef("I26", "Broad Straps", InscriptionKind.Backpack, Tier.Uncommon, "Overweight threshold +10%", "", overweightThresholdPercent: 0.1f),
+            new InscriptionDef("I27", "Counterweight", InscriptionKind.Ring, Tier.Uncommon, "Extra forage chance 10%", "", forageYieldPercent: 0.1f),
+            new InscriptionDef("I28", "Ore Sling", InscriptionKind.Backpack, Tier.Uncommon, "Ore and scrap weight in pack -15%", "", oreWeightReduction: 0.15f),
+            new InscriptionDef("I29", "Tonic", InscriptionKind.Ring, Tier.Uncommon, "Potion healing over time +10%", "", potionHealPercent: 0.1f),
+            new InscriptionDef("I30", "Pathfinder", InscriptionKind.Armor, Tier.Uncommon, "Map reveal radius +25%", "", mapRevealRadiusPercent: 0.25f),
+            new InscriptionDef("I31", "Seawind", InscriptionKind.Cape, Tier.Uncommon, "Sailing speed +5%", "", sailSpeedPercent: 0.05f),
+            new InscriptionDef("I32", "Feast", InscriptionKind.Ring, Tier.Uncommon, "Health restored on eating 5 (10 s cooldown)", "", eatRestoreHp: 5f),
+            new InscriptionDef("I33", "Yoke", InscriptionKind.Cape, Tier.Uncommon, "Cart pulling slowdown -10%", "", cartSlowdownReduction: 0.1f),
+            new InscriptionDef("I34", "Second Wind", InscriptionKind.Ring, Tier.Uncommon, "Stamina regeneration +1/s", "", staminaRegenPercent: 0.1f),
+            new InscriptionDef("I35", "Flight", InscriptionKind.Armor, Tier.Uncommon, "Movement speed after a hit of 20+ damage +10% (4 s)", "", panicMoveSpeedPercent: 0.1f),
+            new InscriptionDef("I36", "Stormsense", InscriptionKind.Ring, Tier.Uncommon, "Severe storm warning lead time +15 s", "", stormWarningLeadSeconds: 15f),
+            new InscriptionDef("I37", "Owl Eyes", InscriptionKind.Armor, Tier.Uncommon, "Night vision +15%", "", nightVisionPercent: 0.15f),
+            new InscriptionDef("I38", "Snapping", InscriptionKind.Hammer, Tier.Uncommon, "Snap range +25%", "", snapRangePercent: 0.25f),
+            new InscriptionDef("I40", "Swift Builder", InscriptionKind.Hammer, Tier.Uncommon, "Build time -15%", "", buildTimeReduction: 0.15f),
+            new InscriptionDef("I41", "Fine Turn", InscriptionKind.Hammer, Tier.Uncommon, "Build rotation step 5°", "", rotationStepDegrees: 5f),
+            new InscriptionDef("I42", "Stress Sight", InscriptionKind.Hammer, Tier.Uncommon, "Structural stress display range 20 m", "", stressSightRange: 20f),
+            new InscriptionDef("I43", "Weatherproof", InscriptionKind.Hammer, Tier.Uncommon, "Weather damage to your structures -15%", "", weatherDamageReduction: 0.15f),
+            new InscriptionDef("I44", "Wide Repair", InscriptionKind.Hammer, Tier.Uncommon, "Repair applied to pieces within 2 m 50%", "", repairSplashPercent: 0.5f),
+            new InscriptionDef("I48", "Quick Dismantle", InscriptionKind.Hammer, Tier.Uncommon, "Dismantle time -15%", "", removalTimeReduction: 0.15f),
+            new InscriptionDef("I52", "Cozy", InscriptionKind.Hammer, Tier.Uncommon, "Comfort from furniture you place +25%", "", comfortAdd: 0.25f),
+            new InscriptionDef("I55", "Line Layer", InscriptionKind.Hammer, Tier.Uncommon, "Pieces per hold 5 (one per 0.3 s)", "", lineLayerMax: 5),
+            new InscriptionDef("I56", "Mirror Plan", InscriptionKind.Hammer, Tier.Uncommon, "Places a mirrored piece at full material cost", "", mirrorPlan: true),
+            new InscriptionDef("I57", "Ghost Grid", InscriptionKind.Hammer, Tier.Uncommon, "1 m grid within 6 m of build preview", "", ghostGrid: true),
+            new InscriptionDef("I58", "Lantern Ghost", InscriptionKind.Hammer, Tier.Uncommon, "Lights 6 m around build preview at night", "", lanternGhost: true),
+            new InscriptionDef("I61", "Height Dial", InscriptionKind.Hammer, Tier.Uncommon, "Adjust build preview height ±2 m in 0.25 m steps", "", heightDial: true),
+            new InscriptionDef("I62", "Quiet Hammer", InscriptionKind.Hammer, Tier.Uncommon, "Build and repair noise -20%", "", buildNoiseReduction: 0.2f),
+            new InscriptionDef("I63", "Green Thumb", InscriptionKind.Cultivator, Tier.Uncommon, "Crop growth speed +10%", "", cropGrowthSpeedPercent: 0.1f),
+            new InscriptionDef("I64", "Seedsaver", InscriptionKind.Cultivator, Tier.Uncommon, "Chance to keep planted seed 10%", "", seedPreserveChance: 0.1f),
+            new InscriptionDef("I66", "Bountiful", InscriptionKind.Cultivator, Tier.Uncommon, "Chance for one extra harvest item 10%", "", extraHarvestChance: 0.1f),
+            new InscriptionDef("I67", "Rainblessed", InscriptionKind.Cultivator, Tier.Uncommon, "Crop growth speed in rain +20%", "", rainGrowthSpeedPercent: 0.2f),
+            new InscriptionDef("I68", "Hardy Seedbed", InscriptionKind.Cultivator, Tier.Uncommon, "Prevents crop wilt from hail and frost", "", hardySeedbed: true),
+            new InscriptionDef("I69", "Close Rows", InscriptionKind.Cultivator, Tier.Uncommon, "Plant spacing 0.4 m", "", plantSpacing: 0.4f),
+            new InscriptionDef("I70", "Quick Sowing", InscriptionKind.Cultivator, Tier.Uncommon, "Planting time -15%", "", plantingTimeReduction: 0.15f),
+            new InscriptionDef("I71", "Even Stand", InscriptionKind.Cultivator, Tier.Uncommon, "Crops from one sweep ripen within 2% of each other", "", evenStand: true),
+            new InscriptionDef("I72", "Wildgrowth", InscriptionKind.Cultivator, Tier.Uncommon, "Wild plant respawn speed within 20 m +15%", "", wildRespawnSpeedPercent: 0.15f),
+            new InscriptionDef("I73", "Scarecrow", InscriptionKind.Cultivator, Tier.Uncommon, "Creature damage to crops -15%", "", cropDamageReduction: 0.15f),
+            new InscriptionDef("I74", "Ripe Marker", InscriptionKind.Cultivator, Tier.Uncommon, "Highlights ripe crops within 20 m", "", ripeMarker: true),
+            new InscriptionDef("I75", "Deep Tilth", InscriptionKind.Cultivator, Tier.Uncommon, "Tilth duration x1.5", "", tilthDurationMult: 1.5f),
+            new InscriptionDef("I76", "Seed Sense", InscriptionKind.Cultivator, Tier.Uncommon, "Shows whether seeds grow in this biome", "", seedSense: true),
+            new InscriptionDef("I77", "Reaper Sweep", InscriptionKind.Cultivator, Tier.Uncommon, "Harvests ripe crops in a 3×3 area", "", reaperSweep: true),
+            new InscriptionDef("I78", "Moonblessed", InscriptionKind.Cultivator, Tier.Uncommon, "Crop growth speed at night +20%", "", moonGrowthSpeedPercent: 0.2f),
+            new InscriptionDef("I79", "Pollinator", InscriptionKind.Cultivator, Tier.Uncommon, "Beehive production within 12 m of crops +15%", "", beehiveSpeedPercent: 0.15f),
+            new InscriptionDef("I80", "Easy Tilling", InscriptionKind.Cultivator, Tier.Uncommon, "Cultivating stamina cost -15%", "", cultivateStaminaReduction: 0.15f),
+            new InscriptionDef("I81", "Lure", InscriptionKind.FishingRod, Tier.Uncommon, "Fish bite wait -20%", "", fishBiteWaitReduction: 0.2f),
+            new InscriptionDef("I83", "Lucky Hook", InscriptionKind.FishingRod, Tier.Uncommon, "Rare catch chance +5%", "", rareCatchChancePercent: 0.05f),
+            new InscriptionDef("I84", "Barbed Hook", InscriptionKind.FishingRod, Tier.Uncommon, "Fish escape chance -15%", "", lineEscapeReduction: 0.15f),
+            new InscriptionDef("I85", "Strong Line", InscriptionKind.FishingRod, Tier.Uncommon, "Line break chance -15%", "", lineBreakReduction: 0.15f),
+            new InscriptionDef("I86", "Quick Reel", InscriptionKind.FishingRod, Tier.Uncommon, "Reel speed +15%", "", reelSpeedPercent: 0.15f),
+            new InscriptionDef("I87", "Long Cast", InscriptionKind.FishingRod, Tier.Uncommon, "Cast distance +20%", "", castDistancePercent: 0.2f),
+            new InscriptionDef("I88", "Bait Saver", InscriptionKind.FishingRod, Tier.Uncommon, "Chance to keep bait 15%", "", baitPreserveChance: 0.15f),
+            new InscriptionDef("I89", "Heavy Catch", InscriptionKind.FishingRod, Tier.Uncommon, "Fish weight +10%", "", fishWeightPercent: 0.1f),
+            new InscriptionDef("I90", "Patient Angler", InscriptionKind.FishingRod, Tier.Uncommon, "Fishing stamina cost -15%", "", fishingStaminaReduction: 0.15f),
+            new InscriptionDef("I91", "Night Angler", InscriptionKind.FishingRod, Tier.Uncommon, "Fish bite rate at night +15%", "", nightBiteRatePercent: 0.15f),
+            new InscriptionDef("I92", "Storm Angler", InscriptionKind.FishingRod, Tier.Uncommon, "Catch chance in a storm +10%", "", stormCatchChancePercent: 0.1f),
+            new InscriptionDef("I93", "Quiet Cast", InscriptionKind.FishingRod, Tier.Uncommon, "Fishing splash noise -20%", "", splashNoiseReduction: 0.2f),
+            new InscriptionDef("I94", "Steady Hands", InscriptionKind.FishingRod, Tier.Uncommon, "Time to hook a fish +0.25 s", "", hookWindowAdd: 0.25f),
+            new InscriptionDef("I95", "Bright Float", InscriptionKind.FishingRod, Tier.Uncommon, "Fishing float lights up at night", "", brightFloat: true),
+            new InscriptionDef("I96", "Steady Deck", InscriptionKind.FishingRod, Tier.Uncommon, "Reduces fishing disruption from waves", "", steadyDeck: true),
+            new InscriptionDef("I97", "Wide Lure", InscriptionKind.FishingRod, Tier.Uncommon, "Fishing bite radius +25%", "", biteRadiusPercent: 0.25f),
+            new InscriptionDef("I98", "Sea Shadow", InscriptionKind.FishingRod, Tier.Uncommon, "Detection range at sea -15%", "", seaDetectionReduction: 0.15f),
+            new InscriptionDef("I99", "Hearth Angler", InscriptionKind.FishingRod, Tier.Uncommon, "Removes cold and freezing while fishing near a fire", "", hearthAngler: true),
         };
 
         private static readonly Dictionary<string, InscriptionDef> ById =
@@ -284,13 +357,13 @@ namespace CyriBex.Equipment
         }
 
         /// <summary>
-        /// The rarity gate, as for sockets; harvest tools never. Fishing rods, hammers and
-        /// cultivators, whose inscriptions have their own hooks, qualify when unstackable.
+        /// The rarity gate, as for sockets; harvest tools other than fishing rods never. Fishing rods,
+        /// hammers and cultivators, whose inscriptions have their own hooks, qualify when unstackable.
         /// </summary>
         public static bool IsEligible(string itemType, string prefab, string itemName, int maxStack, bool fishing,
             bool useDurability, float durabilityDrain, HarvestToolKind harvestTool)
         {
-            if (harvestTool != HarvestToolKind.None) return false;
+            if (harvestTool != HarvestToolKind.None && harvestTool != HarvestToolKind.FishingRod) return false;
             if (RarityRules.IsEligible(itemType, maxStack, useDurability, durabilityDrain, harvestTool)) return true;
             InscriptionKind kind = KindOf(itemType, prefab, itemName, fishing);
             return maxStack == 1 && (kind == InscriptionKind.FishingRod || kind == InscriptionKind.Hammer || kind == InscriptionKind.Cultivator);
