@@ -1,4 +1,4 @@
-// Stand-in for the game's prefab data: the player, the items (with recipes), crafting and cooking stations, creatures,
+// Stand-in for the game's prefab data: the player, the items (with recipes), crafting and cooking stations, a crop and its pickable, creatures,
 // projectiles, area effects, spawn abilities, visual effects and status effects that the plug-in looks up by
 // name. All values are our own, made up for the stand-in world. Build() makes the prefabs once under an
 // inactive holder; Fill(ObjectDB) and Fill(ZNetScene) register them (the host calls these at its start).
@@ -137,6 +137,11 @@ public static class GamePrefabs
         "Salad|Consumable|stack=10 w=1 food=26/80/0/1500/3|piece_cauldron:3:3 Blueberries:3 Dandelion:3 Cloudberry:3",
         "FishWraps|Consumable|stack=10 w=1 food=70/23/0/2400/4|piece_cauldron:4:1 SerpentMeatCooked:1 Barley:4",
         "MeatPlatter|Consumable|stack=10 w=1 food=80/26/0/2400/5|piece_cauldron:5:1 SerpentMeatCooked:2 Carrot:2 Barley:4",
+        // Farming and fishing (their crop, pickable, float and fish parts: BuildFarmingAndFishing)
+        "Cultivator|Tool|skill=Clubs anim=OneHanded stack=1 w=2 dur=100/50 blunt=4 stam=5|piece_workbench:1:1 Wood:5 Stone:5",
+        "FishingRod|OneHandedWeapon|skill=Fishing anim=OneHanded stack=1 w=1 dur=100/50 stam=2 ammo=fishingbait|piece_workbench:1:1 FineWood:4 LinenThread:2",
+        "FishingBait|Ammo|stack=100 w=0.1 ammo=fishingbait|",
+        "Fish1|Material|stack=1 w=2|",
     };
 
     /// <summary>Crafting stations: prefab name and the station name token.</summary>
@@ -191,6 +196,7 @@ public static class GamePrefabs
         foreach (string row in ItemRows) Item(row.Split('|'));
         foreach (string row in ItemRows) { string[] f = row.Split('|'); if (f[3].Length > 0) AddRecipe(f[0], f[3]); }
         BuildPieces();
+        BuildFarmingAndFishing();
         BuildPlayer();
     }
 
@@ -397,6 +403,31 @@ public static class GamePrefabs
         hammer.m_pieces.Add(s_prefabs["piece_repair"]);
         hammer.m_pieces.Add(s_prefabs["woodwall"]);
         s_prefabs["Hammer"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer;
+    }
+
+    /// <summary>The cultivator's carrot seedling (it grows into a carrot to pick), the fishing rod's float and the fish that takes its bait.</summary>
+    private static void BuildFarmingAndFishing()
+    {
+        GameObject carrot = Prefab("Pickable_Carrot", true);
+        carrot.AddComponent<SphereCollider>().radius = 0.3f;
+        carrot.AddComponent<Pickable>().m_itemPrefab = s_prefabs["Carrot"];
+        GameObject sapling = PieceObject("sapling_carrot", "$piece_sapling_carrot", 5f);
+        sapling.GetComponent<Piece>().m_resources = Resources(new[] { "", "Carrot:1" }, 1);
+        Plant plant = sapling.AddComponent<Plant>();
+        plant.m_grownPrefabs = new[] { carrot };
+        plant.m_growTime = plant.m_growTimeMax = 100f;
+        PieceTable cultivator = s_prefabs["Cultivator"].AddComponent<PieceTable>();
+        cultivator.m_pieces.Add(sapling);
+        s_prefabs["Cultivator"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivator;
+        GameObject floater = Prefab("fishingfloat", true);
+        floater.AddComponent<Rigidbody>();
+        floater.AddComponent<FishingFloat>();
+        Attack cast = s_prefabs["FishingRod"].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+        cast.m_attackType = Attack.AttackType.Projectile;
+        cast.m_attackProjectile = floater;
+        Fish fish = s_prefabs["Fish1"].AddComponent<Fish>();
+        fish.m_bait = "FishingBait";
+        fish.m_baseHookChance = 0.7f;
     }
 
     /// <summary>The player: body with spine bones and back sockets, eye point, animator, bare-hands weapon.</summary>

@@ -224,9 +224,21 @@ public class Fish : MonoBehaviour
     public float m_baseHookChance = 0.5f;
     /// <summary>Seconds a hooked fish needs to get away.</summary>
     public float m_escapeTime = 10f;
+    /// <summary>The bait (its prefab name) the fish takes.</summary>
+    public string m_bait = "";
     [NonSerialized] public ZNetView m_nview;
+    /// <summary>The float the fish has bitten.</summary>
+    [NonSerialized] public FishingFloat m_fishingFloat;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>Until it bites, the fish looks for a float each frame and nibbles the first it finds.</summary>
+    public void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_fishingFloat != null) return;
+        m_fishingFloat = FindFloat();
+        if (m_fishingFloat != null) m_fishingFloat.m_nview.InvokeRPC("RPC_Nibble", m_nview.GetZDO().m_uid, m_fishingFloat.GetBait() == m_bait);
+    }
 
     /// <summary>A float in range, in water and without a catch, that the fish bites with m_baseHookChance.</summary>
     public FishingFloat FindFloat()
@@ -264,6 +276,17 @@ public class FishingFloat : MonoBehaviour, IProjectile
     }
 
     public void OnDestroy() => s_allInstances.Remove(this);
+
+    /// <summary>Flies with its body's velocity and falls until it rests on the water.</summary>
+    public void FixedUpdate()
+    {
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body == null || ZoneSystem.instance == null || IsInWater()) return;
+        body.linearVelocity += Vector3.down * (9.81f * Time.fixedDeltaTime);
+        Vector3 next = transform.position + body.linearVelocity * Time.fixedDeltaTime;
+        next.y = Mathf.Max(next.y, ZoneSystem.instance.m_waterLevel);
+        transform.position = next;
+    }
 
     public static List<FishingFloat> GetAllInstances() => s_allInstances;
     public static FishingFloat FindFloat(Fish fish) => s_allInstances.Find(floater => floater != null && floater.GetCatch() == fish);
