@@ -189,6 +189,120 @@ namespace CyriBex.Equipment.Tests
             }
         }
         [Fact]
+        public void ATieredCultivatorRollsFarmingInscriptionsItsCropGrowsFasterAndIsMarkedRipeAndForagingYieldsMore()
+        {
+            Action chance = TestGame.Set("rarity_craft_chance", 100f), bosses = RarityTests.Bosses();
+            GameObject bench = Object.Instantiate(TestGame.Prefab("piece_workbench"), P.transform.position, Quaternion.identity);
+            var field = new GameObject("test_field");
+            field.AddComponent<BoxCollider>();
+            var belt = TestGame.Add(P, "BeltStrength");
+            var picks = new List<GameObject>();
+            var before = Object.FindObjectsOfType<ItemDrop>().ToList();
+            ItemDrop.ItemData cultivator = null;
+            try
+            {
+                P.m_currentStation = bench.GetComponent<CraftingStation>();
+                // A cultivator that comes out Common has no slot: craft again until one is tiered higher.
+                for (int i = 0; i < 30 && (cultivator == null || !Inscriptions.TryGet(cultivator, out var rolled) || rolled.Count == 0); i++)
+                {
+                    TestGame.Remove(P, cultivator);
+                    cultivator = RarityTests.Craft(P, "Cultivator");
+                }
+                Assert.True(Inscriptions.TryGet(cultivator, out InscriptionState state) && state.Count > 0);
+                Assert.All(state.Fills, fill => Assert.True(InscriptionRules.TryGet(fill.Id, out var def) && def.Kind == InscriptionKind.Cultivator, fill.Raw));
+                // Green Thumb (crops grow 10% faster) and Ripe Marker.
+                Inscribe(cultivator, "I63:Uncommon:1", "I74:Uncommon:1");
+                P.EquipItem(cultivator);
+                TestGame.Add(P, "Carrot");
+                Vector3 eye = P.GetEyePoint();
+                field.transform.position = eye + P.GetAimDir(eye) * 3f;
+                ZInput.instance.m_buttonsDown.Add("Attack");
+                for (int i = 0; i < 10 && Object.FindObjectsOfType<Plant>().Length == 0; i++) GameStart.RunFrames(1, 0.25f);
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                Assert.Single(Object.FindObjectsOfType<Plant>());
+                // The seedling takes 100 s to grow, 100 / 1.1 s when planted with Green Thumb.
+                GameStart.RunFrames(88 * 4, 0.25f);
+                Assert.Single(Object.FindObjectsOfType<Plant>());
+                GameStart.RunFrames(5 * 4, 0.25f);
+                Assert.Empty(Object.FindObjectsOfType<Plant>());
+                Pickable ripe = Object.FindObjectsOfType<Pickable>().Single();
+                Assert.Contains(Object.FindObjectsOfType<RectTransform>(), r => r.name == "RipeCrop" && Vector3.Distance(r.position, ripe.transform.position) < 2f);
+                // Counterweight on a worn belt: one more carrot from a pick at 20% (Ascendant).
+                Inscribe(belt, "I27:Ascendant:1");
+                P.EquipItem(belt);
+                for (int i = 0; i < 60; i++) picks.Add(Object.Instantiate(TestGame.Prefab("Pickable_Carrot"), ripe.transform.position + Vector3.right * (i + 1), Quaternion.identity));
+                picks.Add(ripe.gameObject);
+                foreach (GameObject pick in picks) Assert.True(pick.GetComponent<Pickable>().Interact(P, false, false));
+                Assert.InRange(Object.FindObjectsOfType<ItemDrop>().Except(before).Sum(d => d.m_itemData.m_stack), picks.Count + 1, picks.Count * 2);
+            }
+            finally
+            {
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                chance(); bosses();
+                P.m_currentStation = null;
+                TestGame.Remove(P, cultivator, belt);
+                P.GetInventory().RemoveItem("$item_carrot", Count("Carrot"));
+                foreach (var drop in Object.FindObjectsOfType<ItemDrop>().Except(before)) Object.Destroy(drop.gameObject);
+                foreach (var pick in Object.FindObjectsOfType<Pickable>()) Object.Destroy(pick.gameObject);
+                foreach (var plant in Object.FindObjectsOfType<Plant>()) Object.Destroy(plant.gameObject);
+                Object.Destroy(field);
+                Object.Destroy(bench);
+            }
+        }
+
+        [Fact]
+        public void ATieredRodRollsFishingInscriptionsAndAShorterBiteWaitHasEveryFishBiteAtItsFirstLook()
+        {
+            var rod = TestGame.Add(P, "FishingRod");
+            var bait = TestGame.Add(P, "FishingBait", 5);
+            var fish = new List<Fish>();
+            try
+            {
+                Rarity.Set(rod, new RarityData { Tier = Tier.Ascendant, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
+                Assert.True(Inscriptions.TryGet(rod, out InscriptionState state));
+                Assert.Equal(InscriptionRules.CountFor(Tier.Ascendant), state.Count);
+                Assert.All(state.Fills, fill => Assert.True(InscriptionRules.TryGet(fill.Id, out var def) && def.Kind == InscriptionKind.FishingRod, fill.Raw));
+                // Lure at Ascendant cuts the bite wait by 40%: a fish's 0.7 hook chance becomes 0.7 / 0.6, a sure bite.
+                Inscribe(rod, "I81:Ascendant:1");
+                P.EquipItem(rod);
+                P.m_attackHold = true;
+                for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
+                P.m_attackHold = false;
+                FishingFloat floater = Object.FindObjectsOfType<FishingFloat>().Single();
+                for (int i = 0; i < 120 && !floater.IsInWater(); i++) GameStart.RunFrames(1);
+                Assert.True(floater.IsInWater());
+                for (int i = 0; i < 30; i++)
+                    fish.Add(Object.Instantiate(TestGame.Prefab("Fish1"), floater.transform.position + new Vector3(i % 6, 0f, i / 6), Quaternion.identity).GetComponent<Fish>());
+                GameStart.RunFrames(1);
+                Assert.All(fish, f => Assert.Same(floater, f.m_fishingFloat));
+            }
+            finally
+            {
+                P.m_attackHold = false;
+                TestGame.Remove(P, rod, bait);
+                foreach (var f in fish) Object.Destroy(f.gameObject);
+                foreach (var floater in Object.FindObjectsOfType<FishingFloat>()) Object.Destroy(floater.gameObject);
+            }
+        }
+
+        [Fact]
+        public void AWornStealthInscriptionLowersTheDetectionRangeWhileCrouching()
+        {
+            var stealth = typeof(Player).GetField("m_stealthFactor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            float Crouched() { P.m_crouching = true; GameStart.RunFrames(30, 0.1f); return (float)stealth.GetValue(P); }
+            var cape = TestGame.Add(P, "CapeDeerHide");
+            try
+            {
+                float plain = Crouched();
+                // Shade: detection range -10%.
+                Inscribe(cape, "I6:Uncommon:1");
+                P.EquipItem(cape);
+                Assert.Equal(plain * 0.9f, Crouched(), 3);
+            }
+            finally { P.m_crouching = false; TestGame.Remove(P, cape); }
+        }
+
+        [Fact]
         public void WornInscriptionsSumAcrossItemsAndTheCapHoldsTheSum()
         {
             var a = new InscriptionTotals { MaxCarryWeight = 100f, MoveSpeedPercent = 0.2f, ArmorAdd = 20f, RotationStepDegrees = 15f, RipeMarker = true };

@@ -145,6 +145,13 @@ namespace CyriBex.Equipment.Tests
             {
                 List<BookEntry> entries = CompendiumHost.Entries(tab);
                 Assert.NotEmpty(entries);
+                // Every effect the hooks read is carried by a def that rolls on its own kind and is listed
+                // (but the lightning-stagger one, whose only def, I82, never rolls).
+                if (tab == "enchantments")
+                    foreach (var field in typeof(InscriptionTotals).GetFields().Where(f => f.Name != "NoLightningStagger"))
+                        Assert.True(InscriptionRules.All.Any(def => InscriptionRules.EligibleAtTier(def, def.Kind, Tier.Ascendant)
+                            && entries.Any(e => e.Prefab == def.Id)
+                            && !Equals(typeof(InscriptionDef).GetField(field.Name).GetValue(def), System.Activator.CreateInstance(field.FieldType))), field.Name);
                 CompendiumHost.Open(tab);
                 GameStart.RunFrames(4);
                 window = GameObject.Find("CyriBex.Compendium");
