@@ -80,7 +80,7 @@ namespace CyriBex.Equipment
             new InscriptionDef("I4", "Softstep", InscriptionKind.Cape, Tier.Uncommon, "Sneak noise -10%", "", sneakNoiseReduction: 0.1f),
             new InscriptionDef("I6", "Shade", InscriptionKind.Cape, Tier.Uncommon, "Detection range -10%", "", detectionRangeReduction: 0.1f),
             new InscriptionDef("I7", "Dryweave", InscriptionKind.Cape, Tier.Uncommon, "Wet and cold build-up -15%", "", wetColdBuildUpReduction: 0.15f),
-            new InscriptionDef("I8", "Rimeguard", InscriptionKind.Armor, Tier.Uncommon, "Frost damage taken -10%", "", frostDamageReduction: 0.1f),
+            new InscriptionDef("I8", "Warm Lining", InscriptionKind.Armor, Tier.Uncommon, "Frost damage taken -10%", "", frostDamageReduction: 0.1f),
             new InscriptionDef("I11", "Purging", InscriptionKind.Armor, Tier.Uncommon, "Poison duration -20%", "", poisonTicksReduction: 0.2f),
             new InscriptionDef("I13", "Nimble", InscriptionKind.Armor, Tier.Uncommon, "Dodge stamina cost -10%", "", dodgeStaminaReduction: 0.1f),
             new InscriptionDef("I14", "Moonshade", InscriptionKind.Cape, Tier.Uncommon, "Detection range at night -10%", "", nightDetectionReduction: 0.1f),
