@@ -1,7 +1,7 @@
-// Stand-in for the game's prefab data: the player, the items (with recipes), crafting and cooking stations, a crop and its pickable, creatures,
-// projectiles, area effects, spawn abilities, visual effects and status effects that the plug-in looks up by
-// name. All values are our own, made up for the stand-in world. Build() makes the prefabs once under an
-// inactive holder; Fill(ObjectDB) and Fill(ZNetScene) register them (the host calls these at its start).
+// Stand-in for the game's prefab data: the player, the items (with recipes), crafting and cooking stations, a crop and
+// its pickable, creatures, projectiles, area effects, spawn abilities, visual effects and status effects that the
+// plug-in looks up by name. All values are our own, made up for the stand-in world. Build() makes the prefabs once
+// under an inactive holder; Fill(ObjectDB) and Fill(ZNetScene) register them (the host calls these at its start).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
