@@ -176,16 +176,16 @@ namespace CyriBex.Equipment.Tests
             }
         }
 
-        /// <summary>Picks as many fresh mushroom pickables and counts the mushrooms they drop.</summary>
+        /// <summary>Picks as many fresh carrot pickables and counts the carrots they drop.</summary>
         private static int Pick(Player player, int count)
         {
             for (int i = 0; i < count; i++)
             {
-                GameObject pickable = Object.Instantiate(GamePrefabs.Get("Pickable_Mushroom"), player.transform.position + Vector3.forward, Quaternion.identity);
+                GameObject pickable = Object.Instantiate(GamePrefabs.Get("Pickable_Carrot"), player.transform.position + Vector3.forward, Quaternion.identity);
                 Assert.True(pickable.GetComponent<Pickable>().Interact(player, false, false));
                 Object.Destroy(pickable);
             }
-            var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) == "Mushroom").ToList();
+            var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) == "Carrot").ToList();
             drops.ForEach(d => Object.Destroy(d.gameObject));
             return drops.Sum(d => d.m_itemData.m_stack);
         }
