@@ -59,6 +59,46 @@ namespace CyriBex.Equipment.Tests
         public static ItemDrop.ItemData Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
         public static ItemDrop.ItemData Add(Player player, string prefab, int amount = 1) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
 
+        /// <summary>Writes the fills on the item as the enchant bench stores them.</summary>
+        public static void Inscribe(ItemDrop.ItemData item, params string[] fills)
+        {
+            item.m_customData ??= new Dictionary<string, string>();
+            InscriptionRules.Write(item.m_customData, new InscriptionState
+            {
+                Count = fills.Length, Fills = fills.Select(InscriptionRules.ParseFill).ToArray()
+            });
+        }
+
+        /// <summary>Picks as many fresh carrot pickables and counts the carrots that lie dropped (and clears them).</summary>
+        public static int Pick(Player player, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                GameObject pickable = UnityEngine.Object.Instantiate(Prefab("Pickable_Carrot"), player.transform.position + Vector3.forward, Quaternion.identity);
+                Assert.True(pickable.GetComponent<Pickable>().Interact(player, false, false));
+                UnityEngine.Object.Destroy(pickable);
+            }
+            var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) == "Carrot").ToList();
+            drops.ForEach(d => UnityEngine.Object.Destroy(d.gameObject));
+            return drops.Sum(d => d.m_itemData.m_stack);
+        }
+
+        /// <summary>Holds Attack with the build tool on ground 3 m ahead until the piece is placed (or 10 frames pass).</summary>
+        public static void PlaceAhead(Player player, Func<bool> placed)
+        {
+            Vector3 eye = player.GetEyePoint();
+            var ground = new GameObject("test_ground");
+            ground.AddComponent<BoxCollider>();
+            ground.transform.position = eye + player.GetAimDir(eye) * 3f;
+            ZInput.instance.m_buttonsDown.Add("Attack");
+            try { for (int i = 0; i < 10 && !placed(); i++) GameStart.RunFrames(1, 0.25f); }
+            finally
+            {
+                ZInput.instance.m_buttonsDown.Remove("Attack");
+                UnityEngine.Object.Destroy(ground);
+            }
+        }
+
         /// <summary>Seeds whose tier draw, at craft chance 100 with every boss down, gives Common up to Mythic.</summary>
         private static readonly int[] TierSeeds = { 2, 7, 1, 34, 20 };
 

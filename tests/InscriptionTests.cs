@@ -18,15 +18,6 @@ namespace CyriBex.Equipment.Tests
         private Player P => _game.Player;
 
 
-        /// <summary>Writes the fills on the item as the enchant bench stores them.</summary>
-        private static void Inscribe(ItemDrop.ItemData item, params string[] fills)
-        {
-            item.m_customData ??= new Dictionary<string, string>();
-            InscriptionRules.Write(item.m_customData, new InscriptionState
-            {
-                Count = fills.Length, Fills = fills.Select(InscriptionRules.ParseFill).ToArray()
-            });
-        }
 
 
         [Fact]
@@ -56,7 +47,7 @@ namespace CyriBex.Equipment.Tests
             var cape = TestGame.Add(P, "CapeDeerHide");
             try
             {
-                Inscribe(cape, "I5:Uncommon:1");
+                TestGame.Inscribe(cape, "I5:Uncommon:1");
                 P.EquipItem(cape);
                 Assert.Equal(before + 25f, P.GetMaxCarryWeight(), 3);
                 TestGame.Set("bonuses", false);
@@ -74,12 +65,12 @@ namespace CyriBex.Equipment.Tests
             {
                 foreach (var piece in pieces) P.EquipItem(piece);
                 float bare = P.GetBodyArmor();
-                Inscribe(pieces[0], "I1:Ascendant:1");
+                TestGame.Inscribe(pieces[0], "I1:Ascendant:1");
                 Assert.Equal(bare + 12f, P.GetBodyArmor(), 3);
-                Inscribe(pieces[1], "I1:Ascendant:1");
-                Inscribe(pieces[2], "I1:Ascendant:1");
+                TestGame.Inscribe(pieces[1], "I1:Ascendant:1");
+                TestGame.Inscribe(pieces[2], "I1:Ascendant:1");
                 Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
-                Inscribe(pieces[3], "I1:Ascendant:1");
+                TestGame.Inscribe(pieces[3], "I1:Ascendant:1");
                 Assert.Equal(bare + 30f, P.GetBodyArmor(), 3);
                 TestGame.Set("bonuses", false);
                 Assert.Equal(bare, P.GetBodyArmor(), 3);
@@ -108,7 +99,7 @@ namespace CyriBex.Equipment.Tests
             var cape = TestGame.Add(P, "CapeLox");
             try
             {
-                Inscribe(cape, "I10:Uncommon:1");
+                TestGame.Inscribe(cape, "I10:Uncommon:1");
                 P.EquipItem(cape);
                 float shorter = BurnSeconds();
                 Assert.InRange(shorter, plain * 0.75f - 0.3f, plain * 0.75f + 0.3f);
@@ -125,7 +116,7 @@ namespace CyriBex.Equipment.Tests
             var target = Object.Instantiate(TestGame.Prefab("FrozenKing"), P.transform.position + Vector3.forward, Quaternion.identity);
             try
             {
-                Inscribe(sword, "I112:Uncommon:1");
+                TestGame.Inscribe(sword, "I112:Uncommon:1");
                 P.EquipItem(sword);
                 float before = P.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
                 Assert.True(P.StartAttack(null, false));
@@ -141,7 +132,7 @@ namespace CyriBex.Equipment.Tests
             var cape = TestGame.Add(P, "CapeDeerHide");
             try
             {
-                Inscribe(cape, "I21:Rare:1");
+                TestGame.Inscribe(cape, "I21:Rare:1");
                 P.EquipItem(cape);
                 P.Heal(1000f, false);
                 P.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = P.GetMaxHealth() * 0.6f } });
@@ -186,7 +177,7 @@ namespace CyriBex.Equipment.Tests
                 inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
                 inv.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 10);
                 hammer = inv.AddItem(tool, 1);
-                Inscribe(hammer, "I60:Uncommon:1");
+                TestGame.Inscribe(hammer, "I60:Uncommon:1");
                 P.EquipItem(hammer);
                 Vector3 eye = P.GetEyePoint();
                 wall.transform.position = eye + P.GetAimDir(eye) * 3f;
@@ -224,10 +215,7 @@ namespace CyriBex.Equipment.Tests
         [Fact]
         public void ATieredCultivatorRollsFarmingInscriptionsItsCropGrowsFasterAndIsMarkedRipeAndForagingYieldsMore()
         {
-            var field = new GameObject("test_field");
-            field.AddComponent<BoxCollider>();
             var belt = TestGame.Add(P, "BeltStrength");
-            var picks = new List<GameObject>();
             var before = Object.FindObjectsOfType<ItemDrop>().ToList();
             ItemDrop.ItemData cultivator = null;
             try
@@ -236,14 +224,10 @@ namespace CyriBex.Equipment.Tests
                 Assert.True(Inscriptions.TryGet(cultivator, out InscriptionState state) && state.Count > 0);
                 Assert.All(state.Fills, fill => Assert.True(InscriptionRules.TryGet(fill.Id, out var def) && def.Kind == InscriptionKind.Cultivator, fill.Raw));
                 // Green Thumb (crops grow 10% faster) and Ripe Marker.
-                Inscribe(cultivator, "I63:Uncommon:1", "I74:Uncommon:1");
+                TestGame.Inscribe(cultivator, "I63:Uncommon:1", "I74:Uncommon:1");
                 P.EquipItem(cultivator);
                 TestGame.Add(P, "Carrot");
-                Vector3 eye = P.GetEyePoint();
-                field.transform.position = eye + P.GetAimDir(eye) * 3f;
-                ZInput.instance.m_buttonsDown.Add("Attack");
-                for (int i = 0; i < 10 && Object.FindObjectsOfType<Plant>().Length == 0; i++) GameStart.RunFrames(1, 0.25f);
-                ZInput.instance.m_buttonsDown.Remove("Attack");
+                TestGame.PlaceAhead(P, () => Object.FindObjectsOfType<Plant>().Length > 0);
                 Assert.Single(Object.FindObjectsOfType<Plant>());
                 // The seedling takes 100 s to grow, 100 / 1.1 s when planted with Green Thumb.
                 GameStart.RunFrames(88 * 4, 0.25f);
@@ -252,23 +236,19 @@ namespace CyriBex.Equipment.Tests
                 Assert.Empty(Object.FindObjectsOfType<Plant>());
                 Pickable ripe = Object.FindObjectsOfType<Pickable>().Single();
                 Assert.Contains(Object.FindObjectsOfType<RectTransform>(), r => r.name == "RipeCrop" && Vector3.Distance(r.position, ripe.transform.position) < 2f);
-                // Counterweight on a worn belt: one more carrot from a pick at 20% (Ascendant).
-                Inscribe(belt, "I27:Ascendant:1");
+                // Counterweight on a worn belt: one more carrot from a pick at 20% (Ascendant); the ripe crop and 60 more picked.
+                TestGame.Inscribe(belt, "I27:Ascendant:1");
                 P.EquipItem(belt);
-                for (int i = 0; i < 60; i++) picks.Add(Object.Instantiate(TestGame.Prefab("Pickable_Carrot"), ripe.transform.position + Vector3.right * (i + 1), Quaternion.identity));
-                picks.Add(ripe.gameObject);
-                foreach (GameObject pick in picks) Assert.True(pick.GetComponent<Pickable>().Interact(P, false, false));
-                Assert.InRange(Object.FindObjectsOfType<ItemDrop>().Except(before).Sum(d => d.m_itemData.m_stack), picks.Count + 1, picks.Count * 2);
+                Assert.True(ripe.Interact(P, false, false));
+                Assert.InRange(TestGame.Pick(P, 60), 61 + 1, 61 * 2);
             }
             finally
             {
-                ZInput.instance.m_buttonsDown.Remove("Attack");
                 TestGame.Remove(P, cultivator, belt);
                 P.GetInventory().RemoveItem("$item_carrot", Count("Carrot"));
                 foreach (var drop in Object.FindObjectsOfType<ItemDrop>().Except(before)) Object.Destroy(drop.gameObject);
                 foreach (var pick in Object.FindObjectsOfType<Pickable>()) Object.Destroy(pick.gameObject);
                 foreach (var plant in Object.FindObjectsOfType<Plant>()) Object.Destroy(plant.gameObject);
-                Object.Destroy(field);
             }
         }
 
@@ -284,7 +264,7 @@ namespace CyriBex.Equipment.Tests
                 Assert.Equal(InscriptionRules.CountFor(Tier.Legendary), state.Count);
                 Assert.All(state.Fills, fill => Assert.True(InscriptionRules.TryGet(fill.Id, out var def) && def.Kind == InscriptionKind.FishingRod, fill.Raw));
                 // Lure at Ascendant cuts the bite wait by 40%: a fish's 0.7 hook chance becomes 0.7 / 0.6, a sure bite.
-                Inscribe(rod, "I81:Ascendant:1");
+                TestGame.Inscribe(rod, "I81:Ascendant:1");
                 P.EquipItem(rod);
                 P.m_attackHold = true;
                 for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
@@ -316,7 +296,7 @@ namespace CyriBex.Equipment.Tests
             {
                 float plain = Crouched();
                 // Shade: detection range -10%.
-                Inscribe(cape, "I6:Uncommon:1");
+                TestGame.Inscribe(cape, "I6:Uncommon:1");
                 P.EquipItem(cape);
                 Assert.Equal(plain * 0.9f, Crouched(), 3);
             }

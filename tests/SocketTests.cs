@@ -195,7 +195,7 @@ namespace CyriBex.Equipment.Tests
             try
             {
                 Rarity.Set(hammer, new RarityData { Tier = Tier.Rare, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
-                InscriptionRules.Write(hammer.m_customData, new InscriptionState { Count = 1, Fills = new[] { InscriptionRules.ParseFill("I12:Rare:1") } });
+                TestGame.Inscribe(hammer, "I12:Rare:1");
                 player.EquipItem(hammer, false);
                 wear.ApplyDamage(100f);
                 ZInput.instance.m_buttonsDown.Add("Attack");
@@ -220,30 +220,22 @@ namespace CyriBex.Equipment.Tests
             Player player = _game.Player;
             ItemDrop.ItemData hammer = player.GetInventory().AddItem(TestGame.Prefab("Hammer"), 1);
             PieceTable table = hammer.m_shared.m_buildPieces;
-            Vector3 eye = player.GetEyePoint();
-            var ground = new GameObject("test_ground");
-            ground.AddComponent<BoxCollider>();
-            ground.transform.position = eye + player.GetAimDir(eye) * 3f;
             var before = Object.FindObjectsOfType<WearNTear>().ToList();
             byte[] world;
             try
             {
-                InscriptionRules.Write(hammer.m_customData, new InscriptionState { Count = 1, Fills = new[] { InscriptionRules.ParseFill("I12:Rare:1") } });
+                TestGame.Inscribe(hammer, "I12:Rare:1");
                 player.GetInventory().AddItem(TestGame.Prefab("Wood"), 2);
                 player.EquipItem(hammer, false);
                 table.m_selectedPiece = table.m_pieces.IndexOf(TestGame.Prefab("woodwall"));
-                ZInput.instance.m_buttonsDown.Add("Attack");
-                for (int i = 0; i < 10 && Object.FindObjectsOfType<WearNTear>().Length == before.Count; i++) GameStart.RunFrames(1, 0.25f);
-                ZInput.instance.m_buttonsDown.Remove("Attack");
+                TestGame.PlaceAhead(player, () => Object.FindObjectsOfType<WearNTear>().Length > before.Count);
                 world = ZNet.instance.SaveWorld();
             }
             finally
             {
-                ZInput.instance.m_buttonsDown.Remove("Attack");
                 table.m_selectedPiece = 0;
                 player.UnequipItem(hammer, false);
                 player.GetInventory().RemoveItem(hammer);
-                Object.Destroy(ground);
                 foreach (WearNTear built in Object.FindObjectsOfType<WearNTear>().Except(before)) Object.Destroy(built.gameObject);
             }
             _game.Restart();

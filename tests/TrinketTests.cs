@@ -162,32 +162,18 @@ namespace CyriBex.Equipment.Tests
             ItemDrop.ItemData charm = TestGame.Add(player, "MW_ForagerCharm");
             try
             {
-                Assert.Equal(40, Pick(player, 40));
+                Assert.Equal(40, TestGame.Pick(player, 40));
                 Assert.True(player.EquipItem(charm));
                 UnityEngine.Random.InitState(27);
                 int extra = Enumerable.Range(0, 40).Count(_ => UnityEngine.Random.value < TrinketRules.ForagerExtraChance);
                 Assert.True(extra > 0);
                 UnityEngine.Random.InitState(27);
-                Assert.Equal(40 + extra, Pick(player, 40));
+                Assert.Equal(40 + extra, TestGame.Pick(player, 40));
             }
             finally
             {
                 Drop(player, charm);
             }
-        }
-
-        /// <summary>Picks as many fresh carrot pickables and counts the carrots they drop.</summary>
-        private static int Pick(Player player, int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                GameObject pickable = Object.Instantiate(GamePrefabs.Get("Pickable_Carrot"), player.transform.position + Vector3.forward, Quaternion.identity);
-                Assert.True(pickable.GetComponent<Pickable>().Interact(player, false, false));
-                Object.Destroy(pickable);
-            }
-            var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) == "Carrot").ToList();
-            drops.ForEach(d => Object.Destroy(d.gameObject));
-            return drops.Sum(d => d.m_itemData.m_stack);
         }
 
         [Fact]
