@@ -213,6 +213,51 @@ namespace CyriBex.Equipment.Tests
             }
         }
         [Fact]
+        public void AMirrorPlanHammerPaysAPairOfWallsOnceAndIsRefusedWhenTheBagHoldsOnlyOne()
+        {
+            var hammer = TestGame.Add(P, "Hammer");
+            PieceTable table = hammer.m_shared.m_buildPieces;
+            // A wide wall face ahead, so the twin 2 m to the left has a surface too.
+            var face = new GameObject("test_face");
+            face.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 1f);
+            Vector3 eye = P.GetEyePoint();
+            face.transform.position = eye + P.GetAimDir(eye) * 3f;
+            // Holds Attack once and counts (and clears) the walls it built.
+            int Build()
+            {
+                var before = Object.FindObjectsOfType<WearNTear>().ToList();
+                TestGame.PlaceAhead(P, () => Object.FindObjectsOfType<WearNTear>().Length > before.Count);
+                var built = Object.FindObjectsOfType<WearNTear>().Except(before).ToList();
+                built.ForEach(w => Object.Destroy(w.gameObject));
+                return built.Count;
+            }
+            try
+            {
+                P.EquipItem(hammer);
+                table.m_selectedPiece = table.m_pieces.IndexOf(TestGame.Prefab("woodwall"));
+                TestGame.Add(P, "Wood", 10);
+                // Mirror Plan: the wall and its twin for twice the wall's 2 wood, paid once.
+                TestGame.Inscribe(hammer, "I56:Uncommon:1");
+                Assert.Equal(2, Build());
+                Assert.Equal(10 - 4, Count("Wood"));
+                TestGame.Inscribe(hammer);
+                Assert.Equal(1, Build());
+                Assert.Equal(6 - 2, Count("Wood"));
+                P.GetInventory().RemoveItem("$item_wood", 2);
+                TestGame.Inscribe(hammer, "I56:Uncommon:1");
+                Assert.Equal(0, Build());
+                Assert.Equal(2, Count("Wood"));
+            }
+            finally
+            {
+                table.m_selectedPiece = 0;
+                TestGame.Remove(P, hammer);
+                P.GetInventory().RemoveItem("$item_wood", Count("Wood"));
+                Object.Destroy(face);
+            }
+        }
+
+        [Fact]
         public void ATieredCultivatorRollsFarmingInscriptionsItsCropGrowsFasterAndIsMarkedRipeAndForagingYieldsMore()
         {
             var belt = TestGame.Add(P, "BeltStrength");
@@ -223,9 +268,28 @@ namespace CyriBex.Equipment.Tests
                 cultivator = TestGame.Craft(P, "Cultivator", Tier.Rare);
                 Assert.True(Inscriptions.TryGet(cultivator, out InscriptionState state) && state.Count > 0);
                 Assert.All(state.Fills, fill => Assert.True(InscriptionRules.TryGet(fill.Id, out var def) && def.Kind == InscriptionKind.Cultivator, fill.Raw));
+                P.EquipItem(cultivator);
+                // Sows 30 carrot saplings (cleared again) and counts the carrots they took.
+                int Sow()
+                {
+                    TestGame.Add(P, "Carrot", 30);
+                    for (int i = 0; i < 30; i++)
+                    {
+                        TestGame.PlaceAhead(P, () => Object.FindObjectsOfType<Plant>().Length > 0);
+                        foreach (var sown in Object.FindObjectsOfType<Plant>()) Object.Destroy(sown.gameObject);
+                    }
+                    int used = 30 - Count("Carrot");
+                    P.GetInventory().RemoveItem("$item_carrot", Count("Carrot"));
+                    return used;
+                }
+                TestGame.Inscribe(cultivator);
+                Assert.Equal(30, Sow());
+                // Seedsaver at Rare: each sowing keeps its seed at 12.5%.
+                TestGame.Inscribe(cultivator, "I64:Rare:1");
+                UnityEngine.Random.InitState(3);
+                Assert.InRange(Sow(), 20, 29);
                 // Green Thumb (crops grow 10% faster) and Ripe Marker.
                 TestGame.Inscribe(cultivator, "I63:Uncommon:1", "I74:Uncommon:1");
-                P.EquipItem(cultivator);
                 TestGame.Add(P, "Carrot");
                 TestGame.PlaceAhead(P, () => Object.FindObjectsOfType<Plant>().Length > 0);
                 Assert.Single(Object.FindObjectsOfType<Plant>());
@@ -245,6 +309,7 @@ namespace CyriBex.Equipment.Tests
             finally
             {
                 TestGame.Remove(P, cultivator, belt);
+                P.AddStamina(P.GetMaxStamina());
                 P.GetInventory().RemoveItem("$item_carrot", Count("Carrot"));
                 foreach (var drop in Object.FindObjectsOfType<ItemDrop>().Except(before)) Object.Destroy(drop.gameObject);
                 foreach (var pick in Object.FindObjectsOfType<Pickable>()) Object.Destroy(pick.gameObject);
@@ -287,20 +352,79 @@ namespace CyriBex.Equipment.Tests
         }
 
         [Fact]
-        public void AWornStealthInscriptionLowersTheDetectionRangeWhileCrouching()
+        public void AWornStealthInscriptionLowersTheDetectionRangeAndACrouchedCastIsHeardLessAndQuietCastSplashesLess()
         {
-            var stealth = typeof(Player).GetField("m_stealthFactor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var stealth = typeof(Player).GetField("m_stealthFactor", flags);
+            var noise = typeof(Character).GetField("m_noiseRange", flags);
             float Crouched() { P.m_crouching = true; GameStart.RunFrames(30, 0.1f); return (float)stealth.GetValue(P); }
             var cape = TestGame.Add(P, "CapeDeerHide");
+            var rod = TestGame.Add(P, "FishingRod");
+            var bait = TestGame.Add(P, "FishingBait", 5);
+            // Casts the rod crouched: how far the player was heard and the float's splash (the float is cleared).
+            (float Heard, float Splash) Cast()
+            {
+                noise.SetValue(P, 0f);
+                P.m_attackHold = true;
+                for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
+                P.m_attackHold = false;
+                FishingFloat floater = Object.FindObjectsOfType<FishingFloat>().Single();
+                Object.Destroy(floater.gameObject);
+                GameStart.RunFrames(20, 0.1f);
+                return ((float)noise.GetValue(P), floater.m_hitNoise);
+            }
             try
             {
                 float plain = Crouched();
-                // Shade: detection range -10%.
-                TestGame.Inscribe(cape, "I6:Uncommon:1");
+                P.EquipItem(rod);
+                var loud = Cast();
+                Assert.True(loud.Heard > 0f && loud.Splash > 0f);
+                // Shade: detection range -10%; Softstep: sneak noise -10%.
+                TestGame.Inscribe(cape, "I6:Uncommon:1", "I4:Uncommon:1");
                 P.EquipItem(cape);
                 Assert.Equal(plain * 0.9f, Crouched(), 3);
+                var soft = Cast();
+                Assert.Equal(loud.Heard * 0.9f, soft.Heard, 3);
+                Assert.Equal(loud.Splash, soft.Splash);
+                // Quiet Cast: splash noise -20%.
+                TestGame.Inscribe(rod, "I93:Uncommon:1");
+                Assert.Equal(loud.Splash * 0.8f, Cast().Splash, 3);
             }
-            finally { P.m_crouching = false; TestGame.Remove(P, cape); }
+            finally
+            {
+                P.m_crouching = P.m_attackHold = false;
+                TestGame.Remove(P, cape, rod, bait);
+                foreach (var floater in Object.FindObjectsOfType<FishingFloat>()) Object.Destroy(floater.gameObject);
+            }
+        }
+
+        [Fact]
+        public void APathfinderHelmetRevealsMoreMapCellsOnAWalk()
+        {
+            var explored = (HashSet<Vector2i>)typeof(Minimap).GetField("m_explored", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Minimap.instance);
+            Vector3 home = P.transform.position;
+            var helmet = TestGame.Add(P, "HelmetLeather");
+            // Walks 100 m in 1 m steps, a frame each, along a line no other walk took, and counts the cells revealed.
+            int Walk(float z)
+            {
+                int before = explored.Count;
+                for (int x = 0; x <= 100; x++) { P.transform.position = new Vector3(x, home.y, z); GameStart.RunFrames(1); }
+                return explored.Count - before;
+            }
+            try
+            {
+                int plain = Walk(5000f);
+                Assert.True(plain > 0);
+                // Pathfinder: map reveal radius +25%.
+                TestGame.Inscribe(helmet, "I30:Uncommon:1");
+                P.EquipItem(helmet);
+                Assert.InRange(Walk(10000f), plain + 1, plain * 2);
+            }
+            finally
+            {
+                P.transform.position = home;
+                TestGame.Remove(P, helmet);
+            }
         }
 
         [Fact]

@@ -99,12 +99,18 @@ public class FejdStartup : MonoBehaviour
 public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
-    public float m_cellSize = 8f;
+    public float m_cellSize = 8f, m_exploreRadius = 48f;
     [NonSerialized] public bool m_largeMapOpen;
     private readonly HashSet<Vector2i> m_explored = new HashSet<Vector2i>();
 
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>Explores the map around the local player as it moves.</summary>
+    public void Update()
+    {
+        if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+    }
 
     public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
     private Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x / m_cellSize), Mathf.FloorToInt(p.z / m_cellSize));

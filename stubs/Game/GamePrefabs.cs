@@ -405,7 +405,7 @@ public static class GamePrefabs
         s_prefabs["Hammer"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer;
     }
 
-    /// <summary>The cultivator's carrot seedling (it grows into a carrot to pick), the fishing rod's float and the fish that takes its bait.</summary>
+    /// <summary>The cultivator's carrot seedling (it grows into a carrot to pick), the fishing rod's float (its cast splashes, a noise) and the fish that takes its bait.</summary>
     private static void BuildFarmingAndFishing()
     {
         GameObject carrot = Prefab("Pickable_Carrot", true);
@@ -425,6 +425,7 @@ public static class GamePrefabs
         Attack cast = s_prefabs["FishingRod"].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
         cast.m_attackType = Attack.AttackType.Projectile;
         cast.m_attackProjectile = floater;
+        cast.m_attackHitNoise = 20f;
         Fish fish = s_prefabs["Fish1"].AddComponent<Fish>();
         fish.m_bait = "FishingBait";
         fish.m_baseHookChance = 0.7f;

@@ -413,7 +413,26 @@ public class Player : Humanoid
         if (!takeInput || ZInput.instance == null || !ZInput.GetButton("Attack") || Time.time - m_placePressedTime < m_placeDelay) return;
         m_placePressedTime = Time.time;
         if (piece.m_repairPiece) Repair(m_rightItem, piece);
-        else TryPlacePiece(piece);
+        else if (TryPlacePiece(piece) && !NoCostCheat()) ConsumeResources(piece.m_resources);
+    }
+
+    /// <summary>Pays a placed piece's resources from the bag.</summary>
+    private void ConsumeResources(Piece.Requirement[] resources)
+    {
+        if (resources == null) return;
+        foreach (Piece.Requirement req in resources)
+        {
+            if (req.m_resItem == null) continue;
+            int left = req.m_amount;
+            foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+            {
+                if (left <= 0) break;
+                if (item.m_shared.m_name != req.m_resItem.m_itemData.m_shared.m_name) continue;
+                int take = Mathf.Min(left, item.m_stack);
+                m_inventory.RemoveItem(item, take);
+                left -= take;
+            }
+        }
     }
 
     public void UpdatePlacementGhost(bool flashGuardStone)
@@ -466,7 +485,7 @@ public class Player : Humanoid
         return true;
     }
 
-    /// <summary>Builds the piece, records its creator and pays its resources.</summary>
+    /// <summary>Builds the piece and records its creator; UpdatePlacement pays for it.</summary>
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool cheat)
     {
         GameObject placed = Instantiate(piece.gameObject, pos, rot);
@@ -474,20 +493,6 @@ public class Player : Humanoid
         if (built != null) built.SetCreator(GetPlayerID());
         WearNTear wear = placed.GetComponent<WearNTear>();
         if (wear != null) wear.OnPlaced();
-        if (NoCostCheat() || piece.m_resources == null) return;
-        foreach (Piece.Requirement req in piece.m_resources)
-        {
-            if (req.m_resItem == null) continue;
-            int left = req.m_amount;
-            foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
-            {
-                if (left <= 0) break;
-                if (item.m_shared.m_name != req.m_resItem.m_itemData.m_shared.m_name) continue;
-                int take = Mathf.Min(left, item.m_stack);
-                m_inventory.RemoveItem(item, take);
-                left -= take;
-            }
-        }
     }
 
     /// <summary>Repairs the piece under the eye with the tool.</summary>
