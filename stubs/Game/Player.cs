@@ -421,18 +421,7 @@ public class Player : Humanoid
     {
         if (resources == null) return;
         foreach (Piece.Requirement req in resources)
-        {
-            if (req.m_resItem == null) continue;
-            int left = req.m_amount;
-            foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
-            {
-                if (left <= 0) break;
-                if (item.m_shared.m_name != req.m_resItem.m_itemData.m_shared.m_name) continue;
-                int take = Mathf.Min(left, item.m_stack);
-                m_inventory.RemoveItem(item, take);
-                left -= take;
-            }
-        }
+            if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
     }
 
     public void UpdatePlacementGhost(bool flashGuardStone)
