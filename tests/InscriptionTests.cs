@@ -142,6 +142,15 @@ namespace CyriBex.Equipment.Tests
             finally { P.m_zanim.SetSpeed(1f); TestGame.Remove(P, cape); P.Heal(1000f, false); }
         }
 
+        /// <summary>Holds Attack with the rod in hand until its float is out, and hands the float back.</summary>
+        private FishingFloat CastRod()
+        {
+            P.m_attackHold = true;
+            for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
+            P.m_attackHold = false;
+            return Object.FindObjectsOfType<FishingFloat>().Single();
+        }
+
         private int Count(string prefab) => P.GetInventory().CountItems(TestGame.Item(prefab).m_shared.m_name);
 
         [Fact]
@@ -212,6 +221,7 @@ namespace CyriBex.Equipment.Tests
                 Object.Destroy(holder);
             }
         }
+
         [Fact]
         public void AMirrorPlanHammerPaysAPairOfWallsOnceAndIsRefusedWhenTheBagHoldsOnlyOne()
         {
@@ -331,10 +341,7 @@ namespace CyriBex.Equipment.Tests
                 // Lure at Ascendant cuts the bite wait by 40%: a fish's 0.7 hook chance becomes 0.7 / 0.6, a sure bite.
                 TestGame.Inscribe(rod, "I81:Ascendant:1");
                 P.EquipItem(rod);
-                P.m_attackHold = true;
-                for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
-                P.m_attackHold = false;
-                FishingFloat floater = Object.FindObjectsOfType<FishingFloat>().Single();
+                FishingFloat floater = CastRod();
                 for (int i = 0; i < 120 && !floater.IsInWater(); i++) GameStart.RunFrames(1);
                 Assert.True(floater.IsInWater());
                 for (int i = 0; i < 30; i++)
@@ -365,10 +372,7 @@ namespace CyriBex.Equipment.Tests
             (float Heard, float Splash) Cast()
             {
                 noise.SetValue(P, 0f);
-                P.m_attackHold = true;
-                for (int i = 0; i < 10 && Object.FindObjectsOfType<FishingFloat>().Length == 0; i++) GameStart.RunFrames(1);
-                P.m_attackHold = false;
-                FishingFloat floater = Object.FindObjectsOfType<FishingFloat>().Single();
+                FishingFloat floater = CastRod();
                 Object.Destroy(floater.gameObject);
                 GameStart.RunFrames(20, 0.1f);
                 return ((float)noise.GetValue(P), floater.m_hitNoise);
