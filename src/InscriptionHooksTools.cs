@@ -267,6 +267,9 @@ namespace CyriBex.Equipment {
                 InscriptionTotals t = Inscriptions.EquippedTotals(player, InscriptionKind.FishingRod);
                 var drop = fish.GetComponent<ItemDrop>();
                 if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null && t.FishWeightPercent > 0f) {
+                    // The shared data is copied first so only this fish gets the heavier weight.
+                    drop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object), "MemberwiseClone")
+                        .Invoke(drop.m_itemData.m_shared, null);
                     drop.m_itemData.m_shared.m_weight *= 1f + t.FishWeightPercent;
                     // The chance of one extra fish equals the weight bonus: 0.3 means 30%.
                     if (UnityEngine.Random.value < t.FishWeightPercent) drop.m_itemData.m_stack++;
