@@ -379,7 +379,8 @@ namespace CyriBex.Equipment
             private static void Glide(SEMan __instance, ref Vector3 vel)
             {
                 if (!Inscriptions.Enabled) return;
-                if (!(__instance.m_character is Player player) || !Owned(player) || player.IsOnGround())
+                if (!(__instance.m_character is Player player) || !Owned(player)) return;
+                if (player.IsOnGround())
                 {
                     _glideTimer = 0f;
                     _glideStaminaPaid = false;
@@ -632,7 +633,7 @@ namespace CyriBex.Equipment
 
             // ---- cart: pushes easier ---------------------------------------------------------------
             [HarmonyPatch(typeof(Vagon), nameof(Vagon.UpdateMass))]
-            [HarmonyPrefix]
+            [HarmonyPostfix]
             private static void CartMass(Vagon __instance)
             {
                 if (!Inscriptions.Enabled || __instance == null || __instance.m_attachedObject == null) return;

@@ -142,6 +142,29 @@ namespace CyriBex.Equipment.Tests
             finally { P.m_zanim.SetSpeed(1f); TestGame.Remove(P, cape); P.Heal(1000f, false); }
         }
 
+        [Fact]
+        public void AYokeCapeLightensALoadedCartThePlayerPulls()
+        {
+            var cape = TestGame.Add(P, "CapeDeerHide");
+            var cart = new GameObject("Cart");
+            var body = cart.AddComponent<Rigidbody>();
+            cart.AddComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            var wagon = cart.AddComponent<Vagon>();
+            wagon.m_attachedObject = P.gameObject;
+            try
+            {
+                float content = wagon.m_container.GetInventory().GetTotalWeight();
+                GameStart.RunFrames(1);
+                Assert.Equal(20f + content, body.mass, 3);
+                TestGame.Inscribe(cape, "I33:Uncommon:1");
+                P.EquipItem(cape);
+                GameStart.RunFrames(1);
+                // Yoke 0.1: the load weighs 10% less and the whole cart 5% less.
+                Assert.Equal((20f + content * 0.9f) * 0.95f, body.mass, 3);
+            }
+            finally { Object.Destroy(cart); TestGame.Remove(P, cape); }
+        }
+
         /// <summary>Holds Attack with the rod in hand until its float is out, and hands the float back.</summary>
         private FishingFloat CastRod()
         {
