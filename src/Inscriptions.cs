@@ -1,8 +1,0 @@
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using CyriBex.Core;
-
-namespace CyriBex.Equipment
-{
-}
