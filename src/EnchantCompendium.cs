@@ -39,14 +39,14 @@ namespace CyriBex.Equipment
             {
                 // Item kinds are listed by what the def can roll on at Ascendant. A def that fits
                 // no kind at Ascendant gets no book entry.
-                string[] stations = Kinds.Where(kind => CanRoll(def, kind, Tier.Ascendant)).Select(KindName).ToArray();
-                if (stations.Length == 0) continue;
+                string[] kindNames = Kinds.Where(kind => CanRoll(def, kind, Tier.Ascendant)).Select(KindName).ToArray();
+                if (kindNames.Length == 0) continue;
                 // The shown effect is the Common-tier value, built by encoding the def at Common
                 // and parsing it back the way a stored fill would be.
                 BookEntry entry = new BookEntry { Id = CompendiumBookRules.IdFor(BookKind.Enchantment, def.Id), Kind = BookKind.Enchantment, Name = def.ShownName,
                     Prefab = def.Id, Group = CategoryName(EnchantRules.CategoryOf(def)),
                     Detail = InscriptionRules.CompactEffect(InscriptionRules.ParseFill(InscriptionRules.Encode(def.Id, Tier.Common)), def, Tier.Common),
-                    Station = string.Join(", ", stations), Known = true, ReferenceOnly = true };
+                    Station = string.Join(", ", kindNames), Known = true, ReferenceOnly = true };
                 entries.Add(entry);
             }
             return entries;

@@ -57,22 +57,22 @@ namespace CyriBex.Equipment
 
             // The feature toggles are not covered by the revisions, so they are compared too.
             bool sockets = Sockets.Enabled;
-            bool wings = Inscriptions.Enabled;
+            bool inscriptions = Inscriptions.Enabled;
             if (HotRevision.Armed && snapshot.Rows != null && snapshot.Inventory == inv
                 && snapshot.Equipment == equip && snapshot.Data == data
-                && snapshot.SocketsOn == sockets && snapshot.InscriptionsOn == wings)
+                && snapshot.SocketsOn == sockets && snapshot.InscriptionsOn == inscriptions)
                 return snapshot.Rows;
 
             var effects = new GearEffectRules();
-            if (wings)
+            if (inscriptions)
                 effects.Add(Inscriptions.EquippedTotals(player, null));
-            if (sockets || wings)
+            if (sockets || inscriptions)
                 foreach (var item in inventory.GetEquippedItems())
                 {
                     if (sockets)
                         effects.Add(Sockets.Totals(item));
                     // Inscription afflictions count only for the right or left hand item.
-                    if (wings && (item == ((Humanoid)player).RightItem || item == ((Humanoid)player).LeftItem)
+                    if (inscriptions && (item == ((Humanoid)player).RightItem || item == ((Humanoid)player).LeftItem)
                         && Inscriptions.TryGet(item, out var state))
                         foreach (var fill in state.Fills)
                         {
@@ -87,7 +87,7 @@ namespace CyriBex.Equipment
             snapshot.Equipment = equip;
             snapshot.Data = data;
             snapshot.SocketsOn = sockets;
-            snapshot.InscriptionsOn = wings;
+            snapshot.InscriptionsOn = inscriptions;
             return snapshot.Rows = effects.Rows();
         }
     }

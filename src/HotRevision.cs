@@ -39,10 +39,10 @@ internal static class HotRevision
     /// An inventory that was never touched reads 0. Callers detect changes by comparing values.
     /// </summary>
     internal static int InventoryOf(Inventory inventory) =>
-        inventory is not null && _inventories.TryGetValue(inventory, out Count item) ? item.Value : 0;
+        inventory is not null && _inventories.TryGetValue(inventory, out Count count) ? count.Value : 0;
 
     internal static int EquipmentOf(Humanoid human) =>
-        human != null && _equipment.TryGetValue(human, out Count item) ? item.Value : 0;
+        human != null && _equipment.TryGetValue(human, out Count count) ? count.Value : 0;
 
     internal static void TouchEquipment(Humanoid human)
     {

@@ -157,9 +157,9 @@ namespace CyriBex.Equipment
             // Tint is packed as RGBA, one byte each. 0xFF8040FF gives r=255, g=128, b=64, a=255.
             // Multiplying a colour by white leaves it unchanged.
             var color = new Color32((byte)(row.Tint >> 24), (byte)(row.Tint >> 16), (byte)(row.Tint >> 8), (byte)row.Tint);
-            bool robe = row.Family == "robe", staff = row.Family == "focus";
+            bool robe = row.Family == "robe", focus = row.Family == "focus";
             // Robe and focus families keep the donor colours here.
-            foreach (var renderer in robe || staff ? Array.Empty<Renderer>() : clone.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in robe || focus ? Array.Empty<Renderer>() : clone.GetComponentsInChildren<Renderer>(true))
             {
                 // The material array is a copy, so it must be assigned back below. Each material
                 // is cloned before tinting, so the donor's shared materials stay as they were.
@@ -349,19 +349,19 @@ namespace CyriBex.Equipment
             var db = ObjectDB.instance;
             if (db == null) return;
             var manifest = ItemInventoryPersistence.Manifest();
-            EquipmentRecipeRules.Recipe checksum;
-            if (manifest == null || !manifest.Items.TryGetValue(row.Prefab, out checksum) || !ReferenceEquals(checksum, row.Recipe)) return;
+            EquipmentRecipeRules.Recipe manifestRecipe;
+            if (manifest == null || !manifest.Items.TryGetValue(row.Prefab, out manifestRecipe) || !ReferenceEquals(manifestRecipe, row.Recipe)) return;
             var item = RuntimePrefabs.Get(row.Prefab);
             if (item == null) return;
             var itemDrop = item.GetComponent<ItemDrop>();
             if (Icons.Add(row.Prefab))
             {
-                var staff = row.Family == "focus";
-                var icon = staff ? FocusItems.Icon(row, db) : ItemIcons.Default(itemDrop);
-                if (staff) itemDrop.m_itemData.m_shared.m_icons = icon == null
+                var focus = row.Family == "focus";
+                var icon = focus ? FocusItems.Icon(row, db) : ItemIcons.Default(itemDrop);
+                if (focus) itemDrop.m_itemData.m_shared.m_icons = icon == null
                     ? Array.Empty<Sprite>() : new[] { icon };
                 // Among focus items, only MW_FocusVeilglow requests an equipment icon.
-                if (!staff || row.Prefab == "MW_FocusVeilglow") EquipmentIcons.Request(row, itemDrop, icon);
+                if (!focus || row.Prefab == "MW_FocusVeilglow") EquipmentIcons.Request(row, itemDrop, icon);
             }
             // Rows without a craft recipe still get their icon above.
             if (!row.HasCraftRecipe) return;

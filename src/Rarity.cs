@@ -389,10 +389,10 @@ namespace CyriBex.Equipment
             {
                 // Appending calls and native detail reads are left as the game built them.
                 if (appending || ItemTips.ReadingNativeDetails(item) || !Enabled || !TryGet(item, out RarityData rarity)) return;
-                // harvest is true only when the item is not a harvest tool. Then the stats take
+                // notHarvestTool is true only when the item is not a harvest tool. Then the stats take
                 // their multipliers; otherwise each is 1.
-                bool harvest = GearEligibilityRules.HarvestToolOf(item) == HarvestToolKind.None;
-                float damage = harvest ? StatMultiplier(rarity, rarity.Damage) : 1f, armor = harvest ? StatMultiplier(rarity, rarity.Armor) : 1f, block = harvest ? StatMultiplier(rarity, rarity.Block) : 1f, durability = DurabilityMultiplier(rarity);
+                bool notHarvestTool = GearEligibilityRules.HarvestToolOf(item) == HarvestToolKind.None;
+                float damage = notHarvestTool ? StatMultiplier(rarity, rarity.Damage) : 1f, armor = notHarvestTool ? StatMultiplier(rarity, rarity.Armor) : 1f, block = notHarvestTool ? StatMultiplier(rarity, rarity.Block) : 1f, durability = DurabilityMultiplier(rarity);
                 // The four multipliers are packed into two keys alongside the tier. A changed
                 // setting therefore changes the key, and a stale cached line is not reused.
                 long keyStats = TooltipSteps.Pack(damage, armor), valueStats = TooltipSteps.Pack(block, durability);

@@ -50,8 +50,8 @@ namespace CyriBex.Equipment
                     && view.GetZDO().GetString(HammerKey, "").Length > 0)
                     view.GetZDO().Set(HammerKey, ""); // owner has authoritative state here
                 started = false;
-                ZRoutedRpc m_rpc = rpc;
-                if (m_rpc != null) { m_rpc.m_functions.Remove(Request.GetStableHashCode()); rpc = null; }
+                ZRoutedRpc previous = rpc;
+                if (previous != null) { previous.m_functions.Remove(Request.GetStableHashCode()); rpc = null; }
                 recent = new ConditionalWeakTable<WearNTear, NativeRepair>(); Waiting.Clear();
             });
         }
@@ -65,8 +65,8 @@ namespace CyriBex.Equipment
         {
             ZRoutedRpc currentRpc = ZRoutedRpc.instance;
             if (!started || currentRpc == null || ReferenceEquals(rpc, currentRpc)) return;
-            ZRoutedRpc m_rpc = rpc;
-            if (m_rpc != null) m_rpc.m_functions.Remove(Request.GetStableHashCode());
+            ZRoutedRpc previous = rpc;
+            if (previous != null) previous.m_functions.Remove(Request.GetStableHashCode());
             rpc = currentRpc;
             recent = new ConditionalWeakTable<WearNTear, NativeRepair>(); Waiting.Clear();
             // A live RPC never carries an awaited repair; only the delayed retry passes one.

@@ -88,7 +88,7 @@ namespace CyriBex.Equipment
                 HitRewards.Clear();
                 Dots.Clear();
                 Slows.Clear();
-                _auraClock = 0f;
+                _procClock = 0f;
                 _foodHealGate = false;
                 _incoming = default;
                 _armorSums = null;
@@ -722,15 +722,15 @@ namespace CyriBex.Equipment
             // remainder, so at dt 0.02 there is one tick every 50 fixed updates. After a long
             // stall at most one tick runs per call, and the backlog drains over the following
             // calls.
-            _auraClock += dt;
-            if (_auraClock < 1f) return;
-            _auraClock -= 1f;
+            _procClock += dt;
+            if (_procClock < 1f) return;
+            _procClock -= 1f;
             TickDotsOnce();
             TickSlowsOnce();
             TickAllyAuras();
         }
 
-        private static float _auraClock;
+        private static float _procClock;
 
         private static void TickDotsOnce()
         {
