@@ -78,7 +78,7 @@ internal static class HitRewards
             Awaiting.Remove(Order.Dequeue());
         // The low two bits carry the hand. For example, sequence 5 with hand 2 gives (5 << 2) | 2
         // = 22, and Accepted reads 22 & 3 = 2. Pre-increment keeps tokens above 0.
-        long token = (++sequence << ReceiptHandBits) | (int)(uint)hand;
+        long token = (++sequence << ReceiptHandBits) | (int)hand;
         // ConditionalWeakTable.Add throws on an existing key, so any older tag is removed first.
         Tags.Remove(hit);
         Tags.Add(hit, new() { Id = token });

@@ -202,8 +202,7 @@ namespace CyriBex.Equipment
             f.Root.SetActive(tier >= 0);
             if (tier < 0) return;
 
-            var c = _colors[tier];
-            f.Ring.color = c;
+            f.Ring.color = _colors[tier];
         }
 
         static SlotFrame Build(UnityEngine.Component slot)

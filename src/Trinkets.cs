@@ -142,7 +142,7 @@ namespace CyriBex.Equipment
             {
                 // The extra count is taken only when the pickable is not yet picked and the
                 // Forager Charm (index 5) is worn.
-                _pick = __instance; _extra = !__instance.m_picked && Worn(character as Character, 5) ? TrinketRules.ForagerExtraYield(UnityEngine.Random.value) : 0;
+                _pick = __instance; _extra = !__instance.m_picked && Worn(character, 5) ? TrinketRules.ForagerExtraYield(UnityEngine.Random.value) : 0;
             }
             /// <summary>
             /// The finalizer also runs when Interact throws, so stale state never reaches later
