@@ -321,7 +321,7 @@ namespace CyriBex.Equipment
                 int tableVersion = reader.ReadInt32();
                 var tableHash = ReadText(reader);
                 // Only schema 1 and the current schema are read.
-                if ((schema != 1 && schema != SchemaVersion) || !ItemManifestRules.AcceptsVersion(tableVersion, Math.Max(manifest.Version, 3)))
+                if ((schema != 1 && schema != SchemaVersion) || !ItemManifestRules.AcceptsVersion(tableVersion, Math.Max(manifest.Version, ItemManifestRules.TableVersion)))
                     throw new InvalidDataException("Unknown Equipment schema or material table");
                 id = ReadText(reader);
                 if (!Guid.TryParseExact(id, "N", out _)) throw new InvalidDataException("Invalid bundle identity");
@@ -351,7 +351,7 @@ namespace CyriBex.Equipment
                         || definitionLength > memory.Length - memory.Position)
                         throw new InvalidDataException("Invalid table definition length");
                     table = ItemManifestRules.FromDefinition(reader.ReadBytes(definitionLength),
-                        Math.Max(manifest.Version, 3));
+                        Math.Max(manifest.Version, ItemManifestRules.TableVersion));
                     if (table.Version != tableVersion || table.Fingerprint != tableHash)
                         throw new InvalidDataException("Material table fingerprint mismatch");
                 }
