@@ -97,41 +97,41 @@ namespace CyriBex.Equipment
             {
                 if (!Sockets.Enabled) return "Disabled";
                 if (!Sockets.CanAdd(item)) return "Gear";
-                var cap = EnchantRules.CutBlock(item.m_customData);
-                if (cap.Length != 0) return cap;
+                var block = EnchantRules.CutBlock(item.m_customData);
+                if (block.Length != 0) return block;
             }
             // The result is ignored. An unrated piece proceeds with the default tier.
-            Rarity.TryGetTier(item, out var tier0);
+            Rarity.TryGetTier(item, out var itemTier);
             if (action == "Upgrade")
             {
                 // The boss requirement is checked before the station, so a player short of bosses
                 // sees that message rather than "Station".
-                var need = EnchantRules.UpgradeRequirement(tier0, Rarity.CraftBosses(player));
+                var need = EnchantRules.UpgradeRequirement(itemTier, Rarity.CraftBosses(player));
                 if (need.Length > 0) return need;
             }
-            if (!EnchantRules.StationAllows(action, player.GetCurrentCraftingStation().m_name, player.GetCurrentCraftingStation().GetLevel(true), tier0)) return "Station";
+            if (!EnchantRules.StationAllows(action, player.GetCurrentCraftingStation().m_name, player.GetCurrentCraftingStation().GetLevel(true), itemTier)) return "Station";
             if (action == "Reroll")
             {
                 if (GearEligibilityRules.HarvestToolOf(item, null) != HarvestToolKind.None) return "Slot";
                 // The slot must be in range, hold a known bonus, and have at least one unsteered
                 // choice. Otherwise a reroll has nothing to roll into.
-                if (!Inscriptions.TryGet(item, out var reroll) || slot < 0 || slot >= reroll.Count ||
-                    !reroll.Fills[slot].Known ||
-                    EnchantRules.Choices(item.m_customData, Inscriptions.FitOf(item).Kind, tier0, slot, EnchantRules.Steer.Any, Inscriptions.FistwrightGear(item)).Length == 0) return "Slot";
+                if (!Inscriptions.TryGet(item, out var inscriptions) || slot < 0 || slot >= inscriptions.Count ||
+                    !inscriptions.Fills[slot].Known ||
+                    EnchantRules.Choices(item.m_customData, Inscriptions.FitOf(item).Kind, itemTier, slot, EnchantRules.Steer.Any, Inscriptions.FistwrightGear(item)).Length == 0) return "Slot";
             }
             var inv = player.GetInventory();
             // A steered reroll needs both a choice of the chosen kind and enough steer trophies of
             // any kind pooled together.
             if (action == "Reroll" && steer != EnchantRules.Steer.Any)
             {
-                if (EnchantRules.Choices(item.m_customData, Inscriptions.FitOf(item).Kind, tier0, slot, steer, Inscriptions.FistwrightGear(item)).Length == 0)
+                if (EnchantRules.Choices(item.m_customData, Inscriptions.FitOf(item).Kind, itemTier, slot, steer, Inscriptions.FistwrightGear(item)).Length == 0)
                     return Lang.T("equipment.steer_none", "No bonus of that kind");
-                var shortage = EnchantRules.SteerShort(steer, tier0, SteerTrophyCount(inv));
+                var shortage = EnchantRules.SteerShort(steer, itemTier, SteerTrophyCount(inv));
                 if (shortage.Length > 0) return shortage;
             }
             // Materials are counted by shared name, so any stack whose shared name matches counts,
             // whatever its prefab.
-            foreach (var line in EnchantRules.Lines(EnchantRules.Cost(action, tier0)))
+            foreach (var line in EnchantRules.Lines(EnchantRules.Cost(action, itemTier)))
                 if (CountByPrefab(inv, line.Name) < line.Amount) return "Materials";
             return "";
         }
@@ -210,15 +210,15 @@ namespace CyriBex.Equipment
             if (action == "Upgrade")
             {
                 if (!EnchantRules.NextTier(tier, out var next)) return Lang.T("equipment.maximum_reached", "Maximum reached");
-                var isFit = Inscriptions.FitOf(item);
-                var token = item.m_customData;
+                var fit = Inscriptions.FitOf(item);
+                var before = item.m_customData;
                 bool fistwrightGear = Inscriptions.FistwrightGear(item);
                 // The preview upgrades a copy so the real item's data is never touched.
-                var after = token == null ? new System.Collections.Generic.Dictionary<string, string>() : new System.Collections.Generic.Dictionary<string, string>(token);
+                var after = before == null ? new System.Collections.Generic.Dictionary<string, string>() : new System.Collections.Generic.Dictionary<string, string>(before);
                 // The roll source is fixed at 0, so the preview is repeatable. Apply rolls with
                 // Random.value, so the committed rolls can differ from what the preview showed.
-                EnchantRules.UpgradeData(after, next, Inscriptions.IsEligible(item), isFit.Kind, Sockets.CanAdd(item), () => 0f, fistwrightGear);
-                var lines = new List<string> { EnchantRules.UpgradeOutcome(token, after, tier, next, ShownName, includeCost) };
+                EnchantRules.UpgradeData(after, next, Inscriptions.IsEligible(item), fit.Kind, Sockets.CanAdd(item), () => 0f, fistwrightGear);
+                var lines = new List<string> { EnchantRules.UpgradeOutcome(before, after, tier, next, ShownName, includeCost) };
                 RarityRules.TryRead(after, out var nextData);
                 bool rated = Rarity.TryGet(item, out var current);
                 var shared = item.m_shared;
@@ -260,7 +260,7 @@ namespace CyriBex.Equipment
             // inventory.
             var ready = Readiness(player, item, action, slot);
             if (ready.Length > 0) return ready;
-            EnchantRules.ParseRequest(action, out var upgradeVerb, out var upgradeSteer);
+            EnchantRules.ParseRequest(action, out var verb, out var steer);
             var inv = player.GetInventory();
             if (action == "Fuse gems")
             {
@@ -277,15 +277,15 @@ namespace CyriBex.Equipment
                 if (fusion != TradeResult.Done) return fusion.ToString();
                 return action + " complete";
             }
-            action = upgradeVerb;
+            action = verb;
             Rarity.TryGetTier(item, out var tier);
-            var stat = EnchantRules.Cost(upgradeVerb, tier);
-            var payment = EquipmentPaymentRules.Payment(stat, ResolveSharedName(stat.PrimaryRes), string.IsNullOrEmpty(stat.SecondaryRes) ? "" : ResolveSharedName(stat.SecondaryRes));
+            var cost = EnchantRules.Cost(verb, tier);
+            var payment = EquipmentPaymentRules.Payment(cost, ResolveSharedName(cost.PrimaryRes), string.IsNullOrEmpty(cost.SecondaryRes) ? "" : ResolveSharedName(cost.SecondaryRes));
             // Changes go into a copy. The item's data is replaced only through writeMetadata
             // inside the trade, so a refused trade leaves the item as it was.
             var data = new Dictionary<string, string>(item.m_customData ?? new Dictionary<string, string>());
             // Only a steered reroll costs trophies. An "Any" reroll costs materials alone.
-            int steerCost = upgradeSteer != EnchantRules.Steer.Any && action == "Reroll" ? EnchantRules.SteerTrophies(tier) : 0;
+            int steerCost = steer != EnchantRules.Steer.Any && action == "Reroll" ? EnchantRules.SteerTrophies(tier) : 0;
             if (steerCost > 0) payment.Add(new ItemRequirement(SteerTrophyKey, steerCost));   // any steer trophy pays
             if (action == "Cut socket")
             {
@@ -293,7 +293,7 @@ namespace CyriBex.Equipment
             }
             else if (action == "Reroll")
             {
-                if (!EnchantRules.Reroll(data, Inscriptions.FitOf(item).Kind, tier, slot, () => UnityEngine.Random.value, upgradeSteer, Inscriptions.FistwrightGear(item))) return "Slot";
+                if (!EnchantRules.Reroll(data, Inscriptions.FitOf(item).Kind, tier, slot, () => UnityEngine.Random.value, steer, Inscriptions.FistwrightGear(item))) return "Slot";
             }
             else
             {
@@ -431,24 +431,24 @@ namespace CyriBex.Equipment
             int cap = System.Math.Max(1, shared.m_maxStackSize);
             return EquipmentTradeRules.Stage(output.Amount, cap, chunk =>
             {
-                var x = itemDrop.m_itemData.Clone();
-                x.m_dropPrefab = itemPrefab;
-                x.m_stack = chunk; x.m_quality = output.Quality;
-                x.m_variant = itemDrop.m_itemData.m_variant;
+                var minted = itemDrop.m_itemData.Clone();
+                minted.m_dropPrefab = itemPrefab;
+                minted.m_stack = chunk; minted.m_quality = output.Quality;
+                minted.m_variant = itemDrop.m_itemData.m_variant;
                 // A variant outside the prefab's range falls back to 0.
-                if (shared.m_variants > 0 && x.m_variant >= shared.m_variants) x.m_variant = 0;
-                x.m_durability = x.GetMaxDurability();   // fresh mints carry full durability
-                x.m_crafterID = crafterId; x.m_crafterName = crafterName ?? "";
+                if (shared.m_variants > 0 && minted.m_variant >= shared.m_variants) minted.m_variant = 0;
+                minted.m_durability = minted.GetMaxDurability();   // fresh mints carry full durability
+                minted.m_crafterID = crafterId; minted.m_crafterName = crafterName ?? "";
                 // The byte cast wraps world levels above 255.
-                x.m_worldLevel = (byte)output.WorldLevel;
-                x.m_pickedUp = false;
-                x.m_cheated = false; x.m_equipped = false;
+                minted.m_worldLevel = (byte)output.WorldLevel;
+                minted.m_pickedUp = false;
+                minted.m_cheated = false; minted.m_equipped = false;
                 var parts = output.Id.Split(new[] { '|' });
                 // Only ids carrying a parseable tier get rarity data. The multipliers of 1 leave
                 // base stats unchanged.
                 if (parts.Length == 2 && RarityRules.TryParseTier(parts[1], out var outTier))
-                    RarityRules.Write(x.m_customData, new RarityData { Tier = outTier, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
-                return x;
+                    RarityRules.Write(minted.m_customData, new RarityData { Tier = outTier, Damage = 1f, Armor = 1f, Block = 1f, Durability = 1f });
+                return minted;
             });
         }
 

@@ -138,7 +138,7 @@ namespace CyriBex.Equipment {
             Quaternion rotation = pose.rotation;
             bool active = ghost.activeSelf;
             Player.PlacementStatus status = player.m_placementStatus;
-            int rejectedSnap = player.m_manualSnapPoint;
+            int manualSnap = player.m_manualSnapPoint;
             var marker = player.m_placementMarkerInstance;
             Vector3 markerPosition = marker != null ? marker.transform.position : Vector3.zero;
             Quaternion markerRotation = marker != null ? marker.transform.rotation : Quaternion.identity;
@@ -157,7 +157,7 @@ namespace CyriBex.Equipment {
                 pose.SetPositionAndRotation(position, rotation);
                 ghost.SetActive(active);
                 player.m_placementStatus = status;
-                player.m_manualSnapPoint = rejectedSnap;
+                player.m_manualSnapPoint = manualSnap;
                 if (marker != null) {
                     marker.transform.SetPositionAndRotation(markerPosition, markerRotation);
                     marker.SetActive(markerActive);
@@ -223,9 +223,9 @@ namespace CyriBex.Equipment {
             [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.Setup))]
             [HarmonyPrefix] private static void FloatSetupPrefix(Character owner, ref float hitNoise) {
                 if (!Owned(owner as Player)) return;
-                InscriptionTotals tree = Inscriptions.EquippedTotals((Player)owner, InscriptionKind.FishingRod);
-                if (tree.SplashNoiseReduction > 0f)
-                    hitNoise *= Math.Max(0f, 1f - tree.SplashNoiseReduction);
+                InscriptionTotals totals = Inscriptions.EquippedTotals((Player)owner, InscriptionKind.FishingRod);
+                if (totals.SplashNoiseReduction > 0f)
+                    hitNoise *= Math.Max(0f, 1f - totals.SplashNoiseReduction);
             }
 
             [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.Setup))]
@@ -309,7 +309,7 @@ namespace CyriBex.Equipment {
                 if (!correctBait || __instance == null || !__instance.m_nview || !__instance.m_nview.IsOwner()) return;
                 Player owner = GetRodOwner(__instance);
                 if (Owned(owner) && Inscriptions.EquippedTotals(owner, InscriptionKind.FishingRod).BrightFloat)
-                    ((Character)owner).Message(MessageHud.MessageType.Center, Lang.T("equipment.bite", "Bite!"));
+                    owner.Message(MessageHud.MessageType.Center, Lang.T("equipment.bite", "Bite!"));
             }
 
             /// <summary>

@@ -56,7 +56,7 @@ namespace CyriBex.Equipment
             if (source.Length == 0) source = Guid.NewGuid().ToString("N");
             ItemPersistenceRules.Fragment fragment;
             if (!Project(item, source, out fragment)) return false;
-            byte[] original;
+            byte[] projected;
             if (!ItemDropRules.TryStage(() =>
             {
                 // The leading byte is read back by Read as the item version, and Read rejects
@@ -66,9 +66,9 @@ namespace CyriBex.Equipment
                 package.Write((byte)110);
                 staged.Save(package);
                 return package.GetArray();
-            }, out original, ReportUnprojected)) return false;
+            }, out projected, ReportUnprojected)) return false;
             zdo.Set("cyribex.equipment.drop.v1", source);
-            zdo.Set(ZDOVars.s_itemData, original);
+            zdo.Set(ZDOVars.s_itemData, projected);
             zdo.SetPrefab(fragment.Prefab.GetStableHashCode());
             return true;
         }
