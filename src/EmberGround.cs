@@ -54,11 +54,11 @@ sealed class EmberGround : MonoBehaviour {
     patch._hitFriendly = projectile.m_hitFriendly;
     patch._noDamageFriendly = projectile.m_noDamageFriendly;
     var now = Time.timeAsDouble;
-    patch._next = now; patch._until = now + 4d;
-    ShowFire(scene, point, go.transform, 4f);
+    patch._next = now; patch._until = now + ArrowRules.EmberPatchSeconds;
+    ShowFire(scene, point, go.transform, (float)ArrowRules.EmberPatchSeconds);
     // Peers compare this against their own network clock; the local Time.timeAsDouble is not
     // shared between machines.
-    _rpc?.InvokeRoutedRPC(0, VisualRpc, point, net.GetTimeSeconds() + 4d);
+    _rpc?.InvokeRoutedRPC(0, VisualRpc, point, net.GetTimeSeconds() + ArrowRules.EmberPatchSeconds);
   }
 
   // Mods can enable after arrows ignite; a disabled patch undoes itself.
@@ -73,7 +73,7 @@ sealed class EmberGround : MonoBehaviour {
     }
     if (_fire <= 0f || !ArrowRules.EmberPatchDue(now, _next, _until)) return;
     // Hits land at most once per second.
-    _next = now + 1d;
+    _next = now + ArrowRules.EmberPatchInterval;
     var point = transform.position;
     bool pvp = _shooter.IsPVPEnabled();
     var characters = Character.GetAllCharacters();
@@ -121,7 +121,7 @@ sealed class EmberGround : MonoBehaviour {
     }
     // Patches past the cap are not shown; damage is unaffected.
     if (_remoteVisuals.childCount >= MaxRemoteVisuals) return;
-    ShowFire(scene, point, _remoteVisuals, (float)Math.Min(remaining, 4d));
+    ShowFire(scene, point, _remoteVisuals, (float)Math.Min(remaining, ArrowRules.EmberPatchSeconds));
   }
 
   static void ShowFire(ZNetScene scene, Vector3 point, Transform parent,

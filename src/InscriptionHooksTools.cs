@@ -965,13 +965,13 @@ namespace CyriBex.Equipment {
                 long now = ZNet.instance.GetTime().Ticks;
                 float lastPercent = crop.GetFloat(CropWeatherRateKey);
                 long elapsedTicks = now - resetAt;
-                if (resetAt != 0 && lastPercent == percent && elapsedTicks >= 0 && elapsedTicks < 10000000L) return;
+                if (resetAt != 0 && lastPercent == percent && elapsedTicks >= 0 && elapsedTicks < TimeSpan.TicksPerSecond) return;
                 double grown = CropEffectRules.WeatherGrowthSeconds(resetAt, now, lastPercent, percent);
                 crop.Set(CropWeatherAtKey, now);
                 crop.Set(CropWeatherRateKey, percent);
                 if (grown <= 0d) return;
                 long planted = crop.GetLong(ZDOVars.s_plantTime);
-                if (planted > 0) crop.Set(ZDOVars.s_plantTime, planted - (long)(grown * 10000000.0));
+                if (planted > 0) crop.Set(ZDOVars.s_plantTime, planted - (long)(grown * TimeSpan.TicksPerSecond));
             }
 
             private static bool ToleratesCold(Plant plant) =>

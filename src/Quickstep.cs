@@ -379,7 +379,7 @@ namespace CyriBex.Equipment
             Animator anim = player == null ? null : player.m_animator;
             if (anim == null) return;
             // If the animator is near zero with no pause timer running, nothing is restored.
-            if (anim.speed < 0.01f)
+            if (anim.speed < QuickstepRules.FreezeSpeed)
             {
                 CharacterAnimEvent evt = player.m_animEvent;
                 if (evt != null && evt.m_pauseTimer > 0f)
