@@ -80,7 +80,7 @@ public sealed class ContactMove : MoveBase
         var origin = Owner.GetCenterPoint();
         var direction = (MoveCombat.AimPoint(Owner, MoveRules.Reach(_family)) - origin).normalized;
         // Only swords reuse the current attack's trigger and hit effects.
-        Attack attack = _family == WeaponFamily.Sword ? ((Humanoid)Owner).m_currentAttack : null;
+        Attack attack = _family == WeaponFamily.Sword ? Owner.m_currentAttack : null;
         if (attack != null) { attack.GetMeleeAttackDir(out var hostPoint, out var hostDir); var host = Quaternion.LookRotation(hostDir); Weapon.m_shared.m_triggerEffect.Create(hostPoint.position, host, hostPoint, 1, -1, Owner.GetZDOID()); attack.m_triggerEffect.Create(hostPoint.position, host, hostPoint, 1, -1, Owner.GetZDOID()); }
         var target = MoveCombat.First(Owner, origin, direction, MoveRules.Reach(_family), _family == WeaponFamily.Sword);
         if (target == null) return;
@@ -133,7 +133,7 @@ public sealed class CleavingArcMove : MoveBase
         var origin = Owner.GetCenterPoint();
         var forward = Owner.transform.forward; forward.y = 0;
         // Damage is 0.85 times the weapon's primary multiplier; a multiplier of 1.2 gives 1.02.
-        float scale = 0.85f * (Weapon.m_shared.m_attack?.m_damageMultiplier ?? 1), damage = scale;
+        float damage = 0.85f * (Weapon.m_shared.m_attack?.m_damageMultiplier ?? 1);
         bool any = false;
         foreach (var target in new List<Character>(Character.GetAllCharacters()))
         {

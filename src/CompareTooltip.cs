@@ -35,7 +35,7 @@ namespace CyriBex.Equipment
         /// <summary>
         /// False once cleanup sets _on to null or the guard turns the module off.
         /// </summary>
-        public static bool Enabled => !TranspileGuard.Off(typeof(CompareTooltip)) && _on != null && (bool)_on.Value;
+        public static bool Enabled => !TranspileGuard.Off(typeof(CompareTooltip)) && _on != null && _on.Value;
 
         private static HarmonyLib.Harmony _harmony;
         private static int _equipmentGeneration;

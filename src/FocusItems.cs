@@ -111,9 +111,9 @@ public static class FocusItems
         child.transform.SetParent(parent, false);
         // This is the bounding-box diagonal. The orb is scaled so it becomes .35 units: a diagonal
         // of 0.7 gives scale 0.5.
-        float radius = mesh.bounds.size.magnitude;
-        if (radius <= 0) throw new InvalidOperationException("Empty focus orb mesh");
-        child.transform.localScale = Vector3.one * (.35f / radius);
+        float diagonal = mesh.bounds.size.magnitude;
+        if (diagonal <= 0) throw new InvalidOperationException("Empty focus orb mesh");
+        child.transform.localScale = Vector3.one * (.35f / diagonal);
         child.GetComponent<MeshFilter>().sharedMesh = mesh;
         child.GetComponent<MeshRenderer>().sharedMaterials = materials;
     }

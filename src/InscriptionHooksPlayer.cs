@@ -157,8 +157,8 @@ namespace CyriBex.Equipment
                         if (inscription.Id == "I104") Afflictions.OnHit(hit, AfflictionKind.Frost, inscription.AfflictionChance, player);
                         if (inscription.Id == "I105") Afflictions.OnHit(hit, AfflictionKind.Spirit, inscription.AfflictionChance, player);
                     }
-            var damage = Inscriptions.EquippedTotals(player);
-            if (damage.StaggerPowerPercent > 0f) hit.m_staggerMultiplier *= 1f + damage.StaggerPowerPercent;
+            var totals = Inscriptions.EquippedTotals(player);
+            if (totals.StaggerPowerPercent > 0f) hit.m_staggerMultiplier *= 1f + totals.StaggerPowerPercent;
             float partyDamage = 0f;
             var origin = player.transform.position;
             // Party damage takes the largest nearby value among other players within 15 m. It is

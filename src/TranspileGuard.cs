@@ -174,7 +174,7 @@ public static class TranspileGuard
         // Ledger entries and page rows added after these counts belong to this module.
         var mark = Ledger.Mark();
         var page = _page;
-        var mark2 = page?.Settings.Count ?? 0;
+        var rowMark = page?.Settings.Count ?? 0;
         var scope = new Scope { Module = module };
         // Every enclosing module records this one, so a later failure of a parent turns this one
         // off too.
@@ -200,7 +200,7 @@ public static class TranspileGuard
             scope.Undo.AddRange(entries.Skip(mark).Select(entry => entry.Value));
             if (page != null)
                 (Rows.TryGetValue(module, out var list) ? list : Rows[module] = []).AddRange(
-                    page.Settings.Skip(mark2));
+                    page.Settings.Skip(rowMark));
         }
         if (scope.Failed)
         {
