@@ -61,8 +61,8 @@ namespace CyriBex.Equipment
             RaycastHit hit;
             // Casting 0.05 further and stopping 0.05 short keeps a gap. For example, a wall hit at
             // 0.6 moves the body 0.55, and a wall at 1.03 trims a 1.0 move to 0.98.
-            if (Physics.CapsuleCast(bottom, top, radius, dir, out hit, distance + 0.05f,
-                GroundMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Max(0f, hit.distance - 0.05f);
+            if (Physics.CapsuleCast(bottom, top, radius, dir, out hit, distance + MoveRules.BodyClearance,
+                GroundMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Max(0f, hit.distance - MoveRules.BodyClearance);
             c.m_body.position += dir * distance;
             return distance;
         }
@@ -83,7 +83,7 @@ namespace CyriBex.Equipment
             contact = -1f;
             // Triggers are included so trigger hitboxes count. SphereCastAll returns hits
             // unordered, so they are sorted by distance next.
-            var hits = Physics.SphereCastAll(from, 0.6f, direction, distance, CharacterMask,
+            var hits = Physics.SphereCastAll(from, MoveRules.ContactRadius, direction, distance, CharacterMask,
                 QueryTriggerInteraction.Collide);
             Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (var h in hits)
@@ -137,7 +137,7 @@ namespace CyriBex.Equipment
             if (family == WeaponFamily.Greatsword)
             {
                 // Sunder lasts 5 s from now and is cleared by Tick once it expires.
-                zdo.Set(SunderUntilKey, Ms(Now() + 5.0));
+                zdo.Set(SunderUntilKey, Ms(Now() + MoveRules.SunderSeconds));
                 Stamped.Add(target);
                 return;
             }
@@ -221,7 +221,7 @@ namespace CyriBex.Equipment
             // Unarmed doubles the weapon push. Mace, Fist and Sword never push here; the Mace
             // slide is done by AfterHit instead.
             hit.m_pushForce = push ? shared.m_attackForce : 0f;
-            if (family == WeaponFamily.Unarmed) hit.m_pushForce *= 2f;
+            if (family == WeaponFamily.Unarmed) hit.m_pushForce *= MoveRules.KickForce;
             if (family is WeaponFamily.Mace or WeaponFamily.Fist or WeaponFamily.Sword) hit.m_pushForce = 0f;
             // A chance of 1 or more always applies the effect without a roll.
             if (shared.m_attackStatusEffect != null &&
@@ -349,7 +349,7 @@ namespace CyriBex.Equipment
             // above 0.1 damage, and only if TakeFollowup grants it.
             if (!_receipt.SkywardBonus || _receipt.Hit != hit || hit.GetTotalDamage() <= 0.1f) return;
             var zdo = OwnedZdo(target);
-            if (zdo != null && SkywardThrust.TakeFollowup(zdo)) hit.m_damage.Modify(1.5f);
+            if (zdo != null && SkywardThrust.TakeFollowup(zdo)) hit.m_damage.Modify(SkywardRules.FollowupMultiplier);
         }
         internal static void TagProjectileHit(Character target, HitData hit)
         {
@@ -613,9 +613,9 @@ namespace CyriBex.Equipment
             var start = zdo.GetLong(PushStartKey);
             if (start == 0) return;
             float age = (float)(now - start / 1000.0);
-            // At 8 m/s for 0.4 s, a push covers at most 3.2 m.
-            const float speed = 8f, duration = 0.4f;
-            float step = MoveRules.TravelStep(age, dt, speed, duration);
+            // A push covers 8 m over 0.4 s.
+            const float distance = MoveRules.SlamDistance, duration = MoveRules.SlamSeconds;
+            float step = MoveRules.TravelStep(age, dt, distance, duration);
             float moved = step > 0 ? Travel(target, zdo.GetVec3(PushDirKey, Vector3.zero), step) : 0f;
             // Moving less than the step means the slide was blocked.
             if (age >= duration || moved < step)

@@ -67,12 +67,12 @@ public static class MoveRules
     /// <summary>
     /// Spear damage drops 20 percent per earlier pierced target: 1, 0.8, 0.64.
     /// </summary>
-    public static float PierceFactor(WeaponFamily family, int previousHits) => family != WeaponFamily.Spear ? 1 : (float)Math.Pow(.8f, Math.Max(0, previousHits));
+    public static float PierceFactor(WeaponFamily family, int previousHits) => family != WeaponFamily.Spear ? 1 : (float)Math.Pow(PierceFalloff, Math.Max(0, previousHits));
     public static bool ReplacesMelee(WeaponFamily family) => family is WeaponFamily.Knife or WeaponFamily.Sword
         or WeaponFamily.Mace or WeaponFamily.Unarmed or WeaponFamily.Greatsword or WeaponFamily.Battleaxe or WeaponFamily.Atgeir or WeaponFamily.Sledge;
     public static int PulseCount(WeaponFamily family) => family is WeaponFamily.Atgeir or WeaponFamily.Sledge ? 3 : 1;
     public static float PulseTime(WeaponFamily family, int index) => family switch
-    { WeaponFamily.Sledge => index * .3f, WeaponFamily.Atgeir => (index + 1) * 1.5f / 3, _ => 0 };
+    { WeaponFamily.Sledge => index * .3f, WeaponFamily.Atgeir => (index + 1) * SweepSeconds / 3, _ => 0 };
     public static float PulseRadius(WeaponFamily family, int index) => family switch
     { WeaponFamily.Sledge => 3 + 2 * index, WeaponFamily.Atgeir => SweepRadius, _ => Reach(family) };
     public static float PulseFactor(WeaponFamily family, int index) => family switch

@@ -174,7 +174,7 @@ namespace CyriBex.Equipment
         public static bool HoldLimit(float elapsed)
         {
             // This counts from the start of the step, so it comes 0.75 s after the window closes.
-            return elapsed > 1f;
+            return elapsed > Seconds + HoldSeconds;
         }
 
         // A paused animator is left alone.

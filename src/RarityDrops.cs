@@ -53,8 +53,8 @@ public static class RarityDrops
 
     public static void Init(SettingsPage page)
     {
-        _creatureChance = page.Slider("rarity_creature_chance", "Creature rarity chance", 0.5f, 0, 100, 0.5f, SettingPolicy.ServerOnly);
-        _creaturePerBoss = page.Slider("rarity_creature_per_boss", "Creature rarity per boss", 0.5f, 0, 100, 0.5f, SettingPolicy.ServerOnly);
+        _creatureChance = page.Slider("rarity_creature_chance", "Creature rarity chance", RarityRules.CreatureBasePercent, 0, 100, 0.5f, SettingPolicy.ServerOnly);
+        _creaturePerBoss = page.Slider("rarity_creature_per_boss", "Creature rarity per boss", RarityRules.CreaturePerBossPercent, 0, 100, 0.5f, SettingPolicy.ServerOnly);
         _eliteChance = page.Slider("rarity_elite_drop_chance", "Elite drop chance %", 5f, 0, 100, 1f, SettingPolicy.ServerOnly);
         _bossChance = page.Slider("rarity_boss_drop_chance", "Boss drop chance %", 17f, 0, 100, 1f, SettingPolicy.ServerOnly);
         _endGameChance = page.Slider("rarity_endgame_drop_chance", "End-game boss drop chance %", 100f, 0, 100, 1f, SettingPolicy.ServerOnly);

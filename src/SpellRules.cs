@@ -207,7 +207,7 @@ namespace CyriBex.Equipment
     /// </summary>
     internal static class StationAvailability
     {
-        static readonly string Check = RoutedSenderRules.Name("MW_StationVerify", 1);
+        static readonly string Check = RoutedSenderRules.Name("MW_StationVerify", StationRpcRules.Protocol);
         static readonly string Result = Check + ".Result";
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ZNetPeer, CheckRate>
             Rates = new System.Runtime.CompilerServices.ConditionalWeakTable<ZNetPeer, CheckRate>();
@@ -255,7 +255,7 @@ namespace CyriBex.Equipment
             var now = UnityEngine.Time.unscaledTime;
             // Sends at most every 2 s. While a request is outstanding, it resends only after 10 s
             // without a reply.
-            if (now >= _nextCheck && (!_waiting || now - _sentAt > 10))
+            if (now >= _nextCheck && (!_waiting || now - _sentAt > StationRpcRules.StationCheckTimeout))
             {
                 _waiting = true;
                 _sentAt = now;
@@ -333,7 +333,7 @@ namespace CyriBex.Equipment
     internal static class StationGuard
     {
         static HarmonyLib.Harmony _harmony;
-        static readonly string VouchRpc = RoutedSenderRules.Name("MW_StationVouch", 1);
+        static readonly string VouchRpc = RoutedSenderRules.Name("MW_StationVouch", StationRpcRules.Protocol);
         static readonly System.Collections.Generic.HashSet<int> Guarded =
             new System.Collections.Generic.HashSet<int>();
         static readonly System.Collections.Generic.Dictionary<ZNetPeer, float> VouchedPeers =
@@ -491,7 +491,7 @@ namespace CyriBex.Equipment
             bool known = peer != null && VouchedPeers.TryGetValue(peer, out next);
             if (!DuePeer(peer != null && peer.IsReady(),
                     peer != null && peer.m_rpc != null, known, now, next)) return;
-            peer.m_rpc.Invoke(VouchRpc, 1);
+            peer.m_rpc.Invoke(VouchRpc, StationRpcRules.Protocol);
             // The same peer is vouched again 10 s later.
             VouchedPeers[peer] = now + 10;
         }
