@@ -351,12 +351,12 @@ namespace CyriBex.Equipment
             // to decide whether a bomb counts.
             if (db?.m_recipes != null)
             {
-                foreach (var item in db.m_recipes)
+                foreach (var recipe in db.m_recipes)
                 {
-                    if (item != null && item.m_item != null && item.m_item.m_itemData?.m_shared != null)
+                    if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData?.m_shared != null)
                     {
-                        CraftablePrefabs.Add(item.m_item.gameObject);
-                        CraftableShared.Add(item.m_item.m_itemData.m_shared);
+                        CraftablePrefabs.Add(recipe.m_item.gameObject);
+                        CraftableShared.Add(recipe.m_item.m_itemData.m_shared);
                     }
                 }
             }
@@ -442,9 +442,9 @@ namespace CyriBex.Equipment
             }
 
             var projectile = shared.m_attack?.m_attackProjectile;
-            var type = projectile != null ? projectile.GetComponent<Projectile>() : null;
+            var projectileComponent = projectile != null ? projectile.GetComponent<Projectile>() : null;
             var trueFamily = SecondaryAttacks.GetFamily(item);
-            var bomb = type != null && AttackPresetRules.BombProjectile((int)type.m_type);
+            var bomb = projectileComponent != null && AttackPresetRules.BombProjectile((int)projectileComponent.m_type);
             var prefab = item.m_dropPrefab;
             // Bows and crossbows always count as direct. A bomb only counts when it is craftable,
             // checked by drop prefab when there is one and otherwise by shared data.
@@ -472,9 +472,9 @@ namespace CyriBex.Equipment
 
         static bool SkipSecondary(ItemDrop.ItemData item)
         {
-            var spell = item.m_shared.m_secondaryAttack;
+            var secondaryAttack = item.m_shared.m_secondaryAttack;
             return !AttackOverrideRules.ApplySecondary(
-                spell != null && !string.IsNullOrEmpty(spell.m_attackAnimation),
+                secondaryAttack != null && !string.IsNullOrEmpty(secondaryAttack.m_attackAnimation),
                 SecondaryAttacks.HasApplied(item.m_shared), SecondaryAttacks.HasCharge(item),
                 MoveRules.Charges(SecondaryAttacks.GetFamily(item)));
         }

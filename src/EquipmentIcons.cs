@@ -38,10 +38,10 @@ namespace CyriBex.Equipment
             // is no icon or no drop.
             if (row.Family == "food")
             {
-                Sprite sideways = EmberArrow.LoadIcon(row.Prefab);
-                if (sideways != null && drop != null)
+                Sprite bundled = EmberArrow.LoadIcon(row.Prefab);
+                if (bundled != null && drop != null)
                 {
-                    drop.m_itemData.m_shared.m_icons = new Sprite[] { sideways };
+                    drop.m_itemData.m_shared.m_icons = new Sprite[] { bundled };
                     return;
                 }
             }

@@ -35,13 +35,13 @@ public static class FocusRules
     public static uint Glow(uint tint)
     {
         // The tint's alpha byte is ignored, and the result always has alpha 255.
-        int rgb = (int)((tint >> 24) & 255), blue = (int)((tint >> 16) & 255), violet = (int)((tint >> 8) & 255);
-        int high = Math.Max(rgb, Math.Max(blue, violet));
+        int red = (int)((tint >> 24) & 255), green = (int)((tint >> 16) & 255), blue = (int)((tint >> 8) & 255);
+        int high = Math.Max(red, Math.Max(green, blue));
         // Only three quarters of the minimum is subtracted, so the darkest channel lands near zero
         // rather than at it. For 0x3272CEFF, high is 206 and low is 37, giving 0x1374FFFF.
-        int low = Math.Min(rgb, Math.Min(blue, violet)) * 3 / 4;
+        int low = Math.Min(red, Math.Min(green, blue)) * 3 / 4;
         uint Channel(int value) => (uint)((value - low) * 255 / (high - low));
-        return high <= low ? uint.MaxValue : (Channel(rgb) << 24) | (Channel(blue) << 16) | (Channel(violet) << 8) | 255u;
+        return high <= low ? uint.MaxValue : (Channel(red) << 24) | (Channel(green) << 16) | (Channel(blue) << 8) | 255u;
     }
 
     /// <summary>

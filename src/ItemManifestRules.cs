@@ -76,15 +76,15 @@ public sealed class ItemManifestRules
         EquipmentRecipeRules.Recipe arrowFire)
     {
         if (arrowFire == null) throw new ArgumentException("Qualified ArrowFire recipe required");
-        var i = new Dictionary<string, EquipmentRecipeRules.Recipe>(StringComparer.Ordinal);
-        foreach (var gem in SocketRules.Gems) i.Add(gem.Prefab, new EquipmentRecipeRules.Recipe(1,
+        var items = new Dictionary<string, EquipmentRecipeRules.Recipe>(StringComparer.Ordinal);
+        foreach (var gem in SocketRules.Gems) items.Add(gem.Prefab, new EquipmentRecipeRules.Recipe(1,
             new EquipmentRecipeRules.Material("Crystal", 1)));
-        i.Add("MW_RuneDust", new EquipmentRecipeRules.Recipe(
+        items.Add("MW_RuneDust", new EquipmentRecipeRules.Recipe(
             1, new EquipmentRecipeRules.Material("Coal", 1)));
         foreach (RuneType type in Enum.GetValues(typeof(RuneType)))
         {
             var r = RuneRules.GetRecipe(type);
-            for (var tier = 1; tier <= 4; tier++) i.Add(
+            for (var tier = 1; tier <= 4; tier++) items.Add(
                 RuneRules.PrefabOf(type, tier),
                 new EquipmentRecipeRules.Recipe(
                     RuneRules.GetCarveOutputCount(1),
@@ -92,10 +92,10 @@ public sealed class ItemManifestRules
                     new EquipmentRecipeRules.Material(r.SecondaryRes, r.SecondaryAmount)));
         }
         // Dictionary.Add throws ArgumentException if two sources produce the same prefab key.
-        foreach (var kv in EquipmentRecipeRules.Trinkets) i.Add(kv.Key, kv.Value);
-        i.Add("MW_ArrowEmber", EquipmentRecipeRules.Ember(arrowFire));
-        foreach (var kv in EquipmentRecipeRules.Arrows) i.Add(kv.Key, kv.Value);
-        return i;
+        foreach (var kv in EquipmentRecipeRules.Trinkets) items.Add(kv.Key, kv.Value);
+        items.Add("MW_ArrowEmber", EquipmentRecipeRules.Ember(arrowFire));
+        foreach (var kv in EquipmentRecipeRules.Arrows) items.Add(kv.Key, kv.Value);
+        return items;
     }
 
     /// Builds the predecessor table whose v1 curated starter rows remain fingerprint-addressable.
@@ -252,7 +252,7 @@ internal static class ItemManifestV1Rules
         EquipmentRecipeRules.Recipe arrowFire)
     {
         if (arrowFire == null) throw new ArgumentException("Qualified ArrowFire recipe required");
-        var i = new Dictionary<string, EquipmentRecipeRules.Recipe>(StringComparer.Ordinal)
+        var items = new Dictionary<string, EquipmentRecipeRules.Recipe>(StringComparer.Ordinal)
         {
             ["MW_RingHearth"] = R("Bronze", 2, "Resin", 5, "Raspberry", 5),
             ["MW_RingEmber"] = R("Bronze", 2, "SurtlingCore", 1, "Coal", 5),
@@ -265,21 +265,21 @@ internal static class ItemManifestV1Rules
         };
         foreach (var gem in new[] { "Garnet", "Amber", "Citrine", "Peridot", "Jade",
             "Aquamarine", "Sapphire", "Amethyst", "Onyx", "Moonstone", "RoseQuartz", "Opal" })
-            i.Add("MW_Gem_" + gem, new EquipmentRecipeRules.Recipe(1, new EquipmentRecipeRules.Material("Crystal", 1)));
-        i.Add("MW_RuneDust", new EquipmentRecipeRules.Recipe(1, new EquipmentRecipeRules.Material("Coal", 1)));
-        foreach (var faction in new[] { "I", "II", "III", "IV" })
+            items.Add("MW_Gem_" + gem, new EquipmentRecipeRules.Recipe(1, new EquipmentRecipeRules.Material("Crystal", 1)));
+        items.Add("MW_RuneDust", new EquipmentRecipeRules.Recipe(1, new EquipmentRecipeRules.Material("Coal", 1)));
+        foreach (var tier in new[] { "I", "II", "III", "IV" })
         {
-            i.Add("MW_Rune_Swiftness_" + faction, R2(3, "Stone", 6, "Resin", 2));
-            i.Add("MW_Rune_Warding_" + faction, R2(3, "Stone", 8, "Coal", 4));
-            i.Add("MW_Rune_Mending_" + faction, R2(3, "Stone", 6, "Honey", 2));
+            items.Add("MW_Rune_Swiftness_" + tier, R2(3, "Stone", 6, "Resin", 2));
+            items.Add("MW_Rune_Warding_" + tier, R2(3, "Stone", 8, "Coal", 4));
+            items.Add("MW_Rune_Mending_" + tier, R2(3, "Stone", 6, "Honey", 2));
         }
-        i.Add("MW_ArrowEmber", arrowFire);
+        items.Add("MW_ArrowEmber", arrowFire);
         foreach (var pair in new[] { new[] { "Thunder", "Obsidian" }, new[] { "Bramble", "Thistle" },
             new[] { "Whistling", "BoneFragments" } })
-            i.Add("MW_Arrow" + pair[0], new EquipmentRecipeRules.Recipe(20,
+            items.Add("MW_Arrow" + pair[0], new EquipmentRecipeRules.Recipe(20,
                 new EquipmentRecipeRules.Material("Wood", 8), new EquipmentRecipeRules.Material("Feathers", 2),
                 new EquipmentRecipeRules.Material(pair[1], 1)));
-        return i;
+        return items;
     }
     private static EquipmentRecipeRules.Recipe R(string a, int ac, string b, int bc, string c, int cc) =>
         new(1, new EquipmentRecipeRules.Material(a, ac), new EquipmentRecipeRules.Material(b, bc),

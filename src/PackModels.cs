@@ -311,11 +311,11 @@ public static class PackModels {
             if (anchor == null || !anchor.IsChildOf(equipment.transform)) anchor = Back(equipment);
             Models.TryGetValue(item ?? "", out var asset);
             var hasModel = asset != null && anchor != null;
-            var chest = HashSet(ChestHash, equipment);
-            var cape = HashSet(ShoulderHash, equipment);
+            var chest = SlotFilled(ChestHash, equipment);
+            var cape = SlotFilled(ShoulderHash, equipment);
             var target = PackModelRules.Fit(item, BodyIndex(equipment), chest, cape);
-            var remounting = wearer.Visual != null && wearer.Visual.transform.parent == anchor;
-            var action = PackModelRules.Decide(item, wearer.Item, wearer.Visual != null, remounting, hasModel, wearer.Applied.Same(target));
+            var sameParent = wearer.Visual != null && wearer.Visual.transform.parent == anchor;
+            var action = PackModelRules.Decide(item, wearer.Item, wearer.Visual != null, sameParent, hasModel, wearer.Applied.Same(target));
             // Even with the model unchanged, the back items may have changed.
             if (action == PackModelRules.Change.Keep) { ApplyCarry(equipment, item); return; }
             // Remove the old model and return the back items before any new attach.
@@ -340,11 +340,11 @@ public static class PackModels {
             var binding = body.sharedMesh.bindposes[index].rotation * Quaternion.Inverse(body.transform.rotation)
                           * player.transform.rotation;
             instance.transform.localRotation = binding * target.Rotation;
-            var parent = anchor.lossyScale;
+            var anchorScale = anchor.lossyScale;
             var scale = new Vector3(
-                PackModelRules.BoneScale(player.transform.lossyScale.x, parent.x),
-                PackModelRules.BoneScale(player.transform.lossyScale.y, parent.y),
-                PackModelRules.BoneScale(player.transform.lossyScale.z, parent.z));
+                PackModelRules.BoneScale(player.transform.lossyScale.x, anchorScale.x),
+                PackModelRules.BoneScale(player.transform.lossyScale.y, anchorScale.y),
+                PackModelRules.BoneScale(player.transform.lossyScale.z, anchorScale.z));
             instance.transform.localPosition = Vector3.Scale(binding * target.Position, scale);
             instance.transform.localScale = scale;
             // Same layer as the body, so it renders and culls with it.
@@ -373,7 +373,7 @@ public static class PackModels {
     /// </summary>
     static int BodyIndex(VisEquipment equipment) { try { return equipment.GetModelIndex(); } catch (Exception) { return 0; } }
 
-    static bool HashSet(FieldInfo field, VisEquipment equipment) {
+    static bool SlotFilled(FieldInfo field, VisEquipment equipment) {
         if (field == null || equipment == null) return false;
         // A nonzero hash means the slot holds an item. A missing field or a failed read counts as
         // empty.
@@ -438,8 +438,8 @@ public static class PackModels {
             // saved scale 1 and socket lossy scale 0.5 give a local scale of 4, which is world
             // size 2 again, before the tuning scale is applied.
             var source = state.Parent != null ? Vector3.Scale(state.Parent.lossyScale, state.Scale) : state.Scale;
-            var distance = socket.lossyScale;
-            source = new Vector3(source.x / distance.x, source.y / distance.y, source.z / distance.z);
+            var socketScale = socket.lossyScale;
+            source = new Vector3(source.x / socketScale.x, source.y / socketScale.y, source.z / socketScale.z);
             state.Seat(new Anchor(host), socket, correction.SeatedPosition, correction.Rotation, source * correction.Scale);
             wearer.Seated[host] = new PackAnchorState<Transform>(new Anchor(host));
         }

@@ -17,8 +17,8 @@ public static class PlacementRules
 		if (recoverable || amount <= 1 || !(discount > 0f) || discount >= 1f) return amount;
 		// At least one item comes off and at least one stays: 10 at 0.25 costs 8, 3 at 0.1 costs
 		// 2.
-		var keep = System.Math.Max(1, (int)System.Math.Floor(amount * discount));
-		return amount - keep;
+		var removed = System.Math.Max(1, (int)System.Math.Floor(amount * discount));
+		return amount - removed;
 	}
 
 	/// <summary>

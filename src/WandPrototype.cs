@@ -103,10 +103,10 @@ namespace CyriBex.Equipment
         {
             Harmony harmony = new Harmony("miteren.cyribex.equipment.wandprototype");
             Harmony rootHarmony = new Harmony("miteren.cyribex.equipment.wandroots");
-            TranspileGuard.Transaction wand = TranspileGuard.Begin("wand casts", harmony, rootHarmony);
+            TranspileGuard.Transaction transaction = TranspileGuard.Begin("wand casts", harmony, rootHarmony);
             // This is true only when both patch sets applied. The && skips the root patches
             // entirely if the main set fails.
-            rootsReady = wand.PatchAll(harmony, typeof(Patches)) && wand.PatchAll(rootHarmony, typeof(RootPatches));
+            rootsReady = transaction.PatchAll(harmony, typeof(Patches)) && transaction.PatchAll(rootHarmony, typeof(RootPatches));
             Ledger.Add("wand casts", ClearState);
         }
 
@@ -540,9 +540,9 @@ namespace CyriBex.Equipment
                 if (player == Player.m_localPlayer)
                 {
                     if (player.m_currentAttack != null
-                        && casts.TryGetValue(player.m_currentAttack, out Cast alphaOwnCast)
+                        && casts.TryGetValue(player.m_currentAttack, out Cast ownCast)
                         && player.m_animator.speed >= 0.01f)
-                        player.m_animator.speed = alphaOwnCast.State.TargetSpeed;
+                        player.m_animator.speed = ownCast.State.TargetSpeed;
                     return;
                 }
                 ZNetView view = player.m_nview;
