@@ -120,7 +120,7 @@ public static class InscriptionCapRules
         sum.SnapRangePercent += t.SnapRangePercent;
         sum.BuildTimeReduction += t.BuildTimeReduction;
         sum.StructuralSupportPercent += t.StructuralSupportPercent;
-        // sixth-subsystem keystones/utility
+        // keystone and utility effects
         if (t.RotationStepDegrees > 0f)
             sum.RotationStepDegrees = t.RotationStepDegrees;
         // The larger value wins instead of adding up. Starting from a zero sum, a negative value
@@ -365,7 +365,7 @@ public static class InscriptionCapRules
         public const float SnapRangePercent = 1.5f;
         public const float BuildTimeReduction = Reduction;
         public const float StructuralSupportPercent = 0.5f;
-        // sixth-subsystem caps
+        // keystone and utility caps
         public const float WeatherDamageReduction = Reduction;
         public const float RepairSplashPercent = 1.25f;
         public const float RemovalTimeReduction = Reduction;
