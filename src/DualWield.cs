@@ -244,8 +244,8 @@ static class DualWield
             // Non-player owners carry default totals.
             var totals = player != null ? Inscriptions.EquippedTotals(player) : new InscriptionTotals();
             RememberFlight(__instance, item,
-                ProjectileCarryRules.Clamp(totals.RangedDamagePercent, 0.4f),
-                ProjectileCarryRules.Clamp(totals.UnarmedDamagePercent, 1f));
+                ProjectileCarryRules.Clamp(totals.RangedDamagePercent, InscriptionCapRules.Caps.RangedDamagePercent),
+                ProjectileCarryRules.Clamp(totals.UnarmedDamagePercent, InscriptionCapRules.Caps.UnarmedDamagePercent));
         }
 
         [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]

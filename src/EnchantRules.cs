@@ -339,7 +339,7 @@ namespace CyriBex.Equipment
             InscriptionState preserved; InscriptionRules.TryRead(data, out preserved);
             // Never shrinks existing slots. New base slots are capped at 3, so a count of 2 plus 2
             // extra gives 3, while an item that already has 4 keeps 4.
-            int count = Math.Max(preserved.Count, Math.Min(3, InscriptionRules.CountFor(tier) + InscriptionRules.ExtraOf(data)));
+            int count = Math.Max(preserved.Count, Math.Min(InscriptionRules.RolledCap, InscriptionRules.CountFor(tier) + InscriptionRules.ExtraOf(data)));
             InscriptionState state = InscriptionRules.EnsureCount(data, count);
             for (int i = 0; i < state.Count; i++)
             {

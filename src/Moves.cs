@@ -615,7 +615,7 @@ namespace CyriBex.Equipment
                 // The finalizer still restores any receipt returned.
                 if (!handled) return false;
                 // Sundered targets take 1.2 times the damage, so a 50-point hit becomes 60.
-                if (Enabled && MoveCombat.Sundered(__instance)) hit.m_damage.Modify(1.2f);
+                if (Enabled && MoveCombat.Sundered(__instance)) hit.m_damage.Modify(MoveRules.SunderMultiplier);
                 return true;
             }
             [HarmonyPatch(typeof(Character), "RPC_Damage")]
@@ -638,7 +638,7 @@ namespace CyriBex.Equipment
                 {
                     // Kick hits get double push force, and the skill raise amount carries the
                     // Unarmed tag instead of its usual value.
-                    hit.m_pushForce *= 2f;
+                    hit.m_pushForce *= MoveRules.KickForce;
                     hit.m_skillRaiseAmount = MoveRules.HitTag(WeaponFamily.Unarmed);
                     return;
                 }

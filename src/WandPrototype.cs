@@ -565,7 +565,7 @@ namespace CyriBex.Equipment
                 if (casts.Count == 0) return;
                 Humanoid owner = __instance.GetComponentInParent<Humanoid>();
                 if (owner != null && owner.m_currentAttack != null && casts.ContainsKey(owner.m_currentAttack))
-                    speedScale = speedScale / 0.7f;
+                    speedScale = speedScale / WandRules.CastTimeRatio;
             }
 
             [HarmonyPatch(typeof(Attack), nameof(Attack.GetLevelDamageFactor)), HarmonyPostfix]
