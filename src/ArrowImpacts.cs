@@ -206,7 +206,7 @@ namespace CyriBex.Equipment
                 if (character == null || character.IsDead() || character.IsPlayer() || character == owner) continue;
                 var ai = character.GetBaseAI();
                 if (ai == null) continue;
-                if (Vector3.Distance(((Component)character).transform.position, point) > ArrowRules.AlertRange) continue;
+                if (Vector3.Distance(character.transform.position, point) > ArrowRules.AlertRange) continue;
                 if (character.IsTamed()) continue;
                 if (owner != null && !BaseAI.IsEnemy(owner, character) && !ai.IsAggravatable()) continue;
                 ai.Alert();

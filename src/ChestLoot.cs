@@ -33,9 +33,9 @@ namespace CyriBex.Equipment
                 return false;
 
             // Chests under a placed piece are checked against that piece's creator. Others pass 0.
-            bool vault = chest.GetComponentInParent<Piece>() != null;
+            bool underPiece = chest.GetComponentInParent<Piece>() != null;
             return ChestLootRules.WorldChest(nview.IsOwner(), nview.GetZDO().GetLong(ZDOVars.s_creator, 0L),
-                    vault ? chest.GetComponentInParent<Piece>().GetCreator() : 0L,
+                    underPiece ? chest.GetComponentInParent<Piece>().GetCreator() : 0L,
                     chest.m_defaultItems?.m_drops != null && chest.m_defaultItems.m_drops.Count > 0,
                     chest.GetComponent<TombStone>() != null || chest.m_wagon != null || chest.m_rootObjectOverride != null,
                     chest.m_privacy == Container.PrivacySetting.Public,
@@ -149,9 +149,9 @@ namespace CyriBex.Equipment
             {
                 // ZDO.Set advances DataRevision; keep the container's last
                 // revision in step when it was current.
-                bool unloaded = chest.m_lastRevision == zdo.DataRevision;
+                bool upToDate = chest.m_lastRevision == zdo.DataRevision;
                 zdo.Set(key, true);
-                if (unloaded) chest.m_lastRevision = zdo.DataRevision;
+                if (upToDate) chest.m_lastRevision = zdo.DataRevision;
             });
         }
         private static void AddRarity(Container chest, Player opener)

@@ -63,10 +63,10 @@ namespace CyriBex.Equipment
                 {
                     EquipmentRecipeRules.Recipe rule = RecipeOf(i, db);
                     GameObject native = rule == null ? null : db.GetItemPrefab(rule.Materials[rule.Materials.Count - 1].Prefab);
-                    Recipe station = native == null ? null : db.GetRecipe(native.GetComponent<ItemDrop>().m_itemData);
+                    Recipe nativeRecipe = native == null ? null : db.GetRecipe(native.GetComponent<ItemDrop>().m_itemData);
                     var reqs = rule == null ? null : rule.Materials.Select(m => db.GetItemPrefab(m.Prefab) is GameObject item
                         ? new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = m.Count, m_recover = true } : null).ToArray();
-                    if (station == null || reqs.Contains(null)) continue;
+                    if (nativeRecipe == null || reqs.Contains(null)) continue;
                     GameObject prefab = Object.Instantiate(native, _holder.transform);
                     prefab.name = Names[i];
                     ItemDrop drop = prefab.GetComponent<ItemDrop>();
@@ -80,7 +80,7 @@ namespace CyriBex.Equipment
                     prefab.SetActive(true);
                     Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
                     recipe.name = "Recipe_" + Names[i]; recipe.m_item = drop; recipe.m_amount = rule.Output;
-                    recipe.m_craftingStation = station.m_craftingStation; recipe.m_minStationLevel = station.m_minStationLevel;
+                    recipe.m_craftingStation = nativeRecipe.m_craftingStation; recipe.m_minStationLevel = nativeRecipe.m_minStationLevel;
                     recipe.m_resources = reqs; Items[i] = prefab; Recipes[i] = recipe;
                 }
                 Recipes[i].m_enabled = Enabled;

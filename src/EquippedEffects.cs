@@ -46,7 +46,7 @@ namespace CyriBex.Equipment
 
         private static KeyValuePair<string, string>[] Read(Player player)
         {
-            var inventory = ((Humanoid)player)?.GetInventory();
+            var inventory = player?.GetInventory();
             if (inventory == null)
                 return Array.Empty<KeyValuePair<string, string>>();
 
@@ -72,7 +72,7 @@ namespace CyriBex.Equipment
                     if (sockets)
                         effects.Add(Sockets.Totals(item));
                     // Inscription afflictions count only for the right or left hand item.
-                    if (inscriptions && (item == ((Humanoid)player).RightItem || item == ((Humanoid)player).LeftItem)
+                    if (inscriptions && (item == player.RightItem || item == player.LeftItem)
                         && Inscriptions.TryGet(item, out var state))
                         foreach (var fill in state.Fills)
                         {

@@ -105,7 +105,7 @@ namespace CyriBex.Equipment
             try
             {
                 // The skill roll happens once per tick, and every target in that tick shares it.
-                float skillFactor = ((Character)Owner).GetRandomSkillFactor(Weapon.m_shared.m_skillType);
+                float skillFactor = Owner.GetRandomSkillFactor(Weapon.m_shared.m_skillType);
                 int samples = FractureLineRules.SampleCount(_length);
                 for (int sampleIndex = 0; sampleIndex < samples; sampleIndex++)
                 {
@@ -172,7 +172,7 @@ namespace CyriBex.Equipment
             HitData hitData = new HitData();
             hitData.m_toolTier = (short)shared.m_toolTier;
             hitData.m_statusEffectHash = StatusEffectHash();
-            hitData.m_skillLevel = ((Character)Owner).GetSkillLevel(shared.m_skillType);
+            hitData.m_skillLevel = Owner.GetSkillLevel(shared.m_skillType);
             hitData.m_itemLevel = (short)Weapon.m_quality;
             hitData.m_itemWorldLevel = (byte)Weapon.m_worldLevel;
             hitData.m_pushForce = FractureLineRules.Push(shared.m_attackForce, skillFactor, _attack.m_forceMultiplier);
@@ -190,13 +190,13 @@ namespace CyriBex.Equipment
             hitData.m_healthReturn = _attack.m_attackHealthReturnHit;
             hitData.m_damage.Add(Weapon.GetDamage());
             hitData.SetAttacker(Owner);
-            float missing = FractureLineRules.MissingHealthFactor(_attack.m_damageMultiplierPerMissingHP, _attack.m_damageMultiplierByTotalHealthMissing, ((Character)Owner).GetMaxHealth(), ((Character)Owner).GetHealth(), ((Character)Owner).GetHealthPercentage());
-            hitData.m_damage.Modify(FractureLineRules.Damage(_attack.m_damageMultiplier, skillFactor, ((Character)Owner).GetLevel(), missing));
-            ((Character)Owner).GetSEMan().ModifyAttack(shared.m_skillType, ref hitData);
+            float missing = FractureLineRules.MissingHealthFactor(_attack.m_damageMultiplierPerMissingHP, _attack.m_damageMultiplierByTotalHealthMissing, Owner.GetMaxHealth(), Owner.GetHealth(), Owner.GetHealthPercentage());
+            hitData.m_damage.Modify(FractureLineRules.Damage(_attack.m_damageMultiplier, skillFactor, Owner.GetLevel(), missing));
+            Owner.GetSEMan().ModifyAttack(shared.m_skillType, ref hitData);
 
             target.Destructible.Damage(hitData);
             // Health is returned only for creature hits.
-            if (target.Creature != null && _attack.m_attackHealthReturnHit > 0f) ((Character)Owner).Heal(_attack.m_attackHealthReturnHit, true);
+            if (target.Creature != null && _attack.m_attackHealthReturnHit > 0f) Owner.Heal(_attack.m_attackHealthReturnHit, true);
             // Crack durability is charged once per cast, on the first strike. A cast that hits
             // nothing pays none.
             DrainOnce();

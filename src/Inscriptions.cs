@@ -66,11 +66,11 @@ namespace CyriBex.Equipment
             Ledger.Add("equipment inscriptions state", () =>
             {
                 ItemTips.Building -= AddTooltip;
-                var player = Player.m_localPlayer?.m_nview;
-                if (player != null && player.IsValid() && player.IsOwner())
+                var view = Player.m_localPlayer?.m_nview;
+                if (view != null && view.IsValid() && view.IsOwner())
                 {
-                    player.GetZDO().Set(EliteChanceKey, 0f);
-                    player.GetZDO().Set(RarityFindKey, 0f);
+                    view.GetZDO().Set(EliteChanceKey, 0f);
+                    view.GetZDO().Set(RarityFindKey, 0f);
                 }
                 _on = null;
                 _harmony = null;
@@ -175,7 +175,7 @@ namespace CyriBex.Equipment
         }
         internal static float PublishedEliteChance(Player player)
         {
-            var view = ((Character)player)?.m_nview;
+            var view = player?.m_nview;
             var zdo = view != null ? view.GetZDO() : null;
             return Enabled && zdo != null
                 ? RarityRules.InscriptionChance(zdo.GetFloat(EliteChanceKey))
@@ -228,7 +228,7 @@ namespace CyriBex.Equipment
         {
             var sum = new InscriptionTotals();
             if (player == null || TranspileGuard.Off(typeof(Inscriptions))) return sum;
-            var inv = ((Humanoid)player).GetInventory();
+            var inv = player.GetInventory();
             if (inv == null) return sum;
             int inventory = HotRevision.InventoryOf(inv);
             int equipment = HotRevision.EquipmentOf(player);
@@ -312,7 +312,7 @@ namespace CyriBex.Equipment
         private static void InscriptionArmor(Player player, out float body, out float outside)
         {
             body = outside = 0f;
-            var inv = ((Humanoid)player).GetInventory();
+            var inv = player.GetInventory();
             if (inv == null) return;
             foreach (var it in inv.GetEquippedItems())
             {
@@ -391,13 +391,13 @@ namespace CyriBex.Equipment
             // The right hand is checked first and falls back to the left. If nothing equipped is
             // eligible, the held item is still returned, possibly ineligible or null, so callers
             // must check eligibility.
-            var right = ((Humanoid)player).RightItem ?? ((Humanoid)player).LeftItem;
-            if (IsEligible(right)) return right;
-            var inv = ((Humanoid)player).GetInventory();
+            var held = player.RightItem ?? player.LeftItem;
+            if (IsEligible(held)) return held;
+            var inv = player.GetInventory();
             if (inv != null)
                 foreach (var it in inv.GetEquippedItems())
                     if (IsEligible(it)) return it;
-            return right;
+            return held;
         }
 
         private static bool Equipped(ItemDrop.ItemData item) { return item != null && item.m_equipped; }
@@ -707,7 +707,7 @@ namespace CyriBex.Equipment
                 // was given.
                 _parryHeld = InscriptionRules.IsSuccessfulParry(
                     shared.m_timedBlockBonus, BlockTimer(_parryScope), __result,
-                    ((Character)player).HaveStamina(0f), _parryHasAttacker);
+                    player.HaveStamina(0f), _parryHasAttacker);
             }
             // Inscriptions read the GAME's own timed-block verdict (height,
             // weapon switching, proper blocker) via AddStaggerDamage,

@@ -125,8 +125,8 @@ namespace CyriBex.Equipment
             var player = Player.m_localPlayer;
             if (player != null && player.m_unarmedWeapon != null && item == player.m_unarmedWeapon.m_itemData)
             {
-                var twoHanded = player.RightItem?.IsWeapon() == true || player.LeftItem?.IsWeapon() == true;
-                return SecondaryRules.Family(null, null, false, false, !twoHanded);
+                var holdsWeapon = player.RightItem?.IsWeapon() == true || player.LeftItem?.IsWeapon() == true;
+                return SecondaryRules.Family(null, null, false, false, !holdsWeapon);
             }
             var shared = item.m_shared;
             // Shared data can be edited in place, so a matching reference alone is not enough. The
@@ -142,10 +142,10 @@ namespace CyriBex.Equipment
             _familySkill = shared.m_skillType;
             _familyAnim = shared.m_animationState;
             _familyItemType = shared.m_itemType;
-            var pickaxe = shared.m_itemType == ItemDrop.ItemData.ItemType.Tool
+            var twoHanded = shared.m_itemType == ItemDrop.ItemData.ItemType.Tool
                 || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             _family = SecondaryRules.Family(shared.m_skillType.ToString(), shared.m_animationState.ToString(),
-                pickaxe, item.IsWeapon(), false);
+                twoHanded, item.IsWeapon(), false);
             _familyCached = true;
             return _family;
         }

@@ -369,7 +369,7 @@ public static class TooltipRules
         var body = string.Join("\n", lines, start, lines.Length - start);
         if (!string.IsNullOrEmpty(description) && body.StartsWith(description, StringComparison.Ordinal)) body = body.Substring(description.Length);
         var drawn = true;
-        var blank = false;
+        var sawDrawn = false;
         foreach (var raw in body.Split('\n'))
         {
             var line = raw.Trim();
@@ -377,13 +377,13 @@ public static class TooltipRules
             {
                 // A blank line ends the drawn block only after a drawn line has set the flag.
                 // Earlier blanks have no effect.
-                if (blank) drawn = false;
+                if (sawDrawn) drawn = false;
                 continue;
             }
             // From the set effect onwards every line is kept, even ones with drawn prefixes. Tier
             // lines are dropped anywhere.
             if (line.StartsWith(SetEffect, StringComparison.Ordinal)) drawn = false;
-            if (drawn && IsDrawn(line)) blank = true;
+            if (drawn && IsDrawn(line)) sawDrawn = true;
             else if (!IsTier(line, isTierLine)) result.Add(line);
         }
         return result;
