@@ -308,7 +308,7 @@ namespace CyriBex.Equipment
                         double d;
                         // Damage is clamped while parsing to the same 0.1 to 5 range as
                         // ClampDamage, so packed text only carries in-range factors.
-                        if (Number(entry.Value, out d)) rule.Damage = (float)Math.Max(0.1, Math.Min(5.0, d));
+                        if (Number(entry.Value, out d)) rule.Damage = (float)Math.Max(DamageMin, Math.Min(DamageMax, d));
                         else file.Ignore(name + ".damage");
                     }
                     else if (entry.Key == "primary")

@@ -604,17 +604,17 @@ namespace CyriBex.Equipment
                 // Each resistance is capped at 0.6. For example, FireResist 0.25 leaves 75% of
                 // fire damage, and 0.9 leaves 40%.
                 if (wt.FireResist > 0f)
-                    __instance.m_damage.m_fire *= 1f - Math.Min(0.6f, wt.FireResist);
+                    __instance.m_damage.m_fire *= 1f - Math.Min(InscriptionCapRules.Caps.FireResist, wt.FireResist);
                 if (wt.FrostResist > 0f)
-                    __instance.m_damage.m_frost *= 1f - Math.Min(0.6f, wt.FrostResist);
+                    __instance.m_damage.m_frost *= 1f - Math.Min(InscriptionCapRules.Caps.FrostResist, wt.FrostResist);
                 // Frost can be reduced twice, each step capped separately. With both at 0.6, 0.4 ×
                 // 0.4 = 16% of the frost damage remains.
                 if (wt.FrostDamageReduction > 0f)
-                    __instance.m_damage.m_frost *= 1f - Math.Min(0.6f, wt.FrostDamageReduction);
+                    __instance.m_damage.m_frost *= 1f - Math.Min(InscriptionCapRules.Caps.FrostDamageReduction, wt.FrostDamageReduction);
                 if (wt.PoisonResist > 0f)
-                    __instance.m_damage.m_poison *= 1f - Math.Min(0.6f, wt.PoisonResist);
+                    __instance.m_damage.m_poison *= 1f - Math.Min(InscriptionCapRules.Caps.PoisonResist, wt.PoisonResist);
                 if (wt.LightningResist > 0f)
-                    __instance.m_damage.m_lightning *= 1f - Math.Min(0.6f, wt.LightningResist);
+                    __instance.m_damage.m_lightning *= 1f - Math.Min(InscriptionCapRules.Caps.LightningResist, wt.LightningResist);
                 // Wardstone acts only on a hit it actually softens. The 30-second cooldown starts
                 // only when the multiplier is below 1.
                 if (wt.AbsorbShield <= 0f || _absorbCooldown > 0f) return;

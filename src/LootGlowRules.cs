@@ -55,8 +55,8 @@ public static class LootGlowRules
     /// Tier value 2 gives 1.6 and 5 gives 2.4; intensity below follows the same curve from 0.45 to
     /// 0.85.
     /// </summary>
-    public static float LightRange(Tier tier) => HasLight(tier) ? DefaultLightRangeRare + ((int)tier - 2) / 3f * (DefaultLightRangeAscendant - DefaultLightRangeRare) : 0;
-    public static float LightIntensity(Tier tier) => HasLight(tier) ? DefaultLightIntensityRare + ((int)tier - 2) / 3f * (DefaultLightIntensityAscendant - DefaultLightIntensityRare) : 0;
+    public static float LightRange(Tier tier) => HasLight(tier) ? DefaultLightRangeRare + ((int)tier - (int)Tier.Rare) / 3f * (DefaultLightRangeAscendant - DefaultLightRangeRare) : 0;
+    public static float LightIntensity(Tier tier) => HasLight(tier) ? DefaultLightIntensityRare + ((int)tier - (int)Tier.Rare) / 3f * (DefaultLightIntensityAscendant - DefaultLightIntensityRare) : 0;
     public static bool HasBob(Tier tier) => true;
     public static bool HasPillar(Tier tier) => tier >= Tier.Rare;
     public static bool HasLabel(Tier tier) => tier >= Tier.Legendary;

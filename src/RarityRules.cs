@@ -166,7 +166,7 @@ namespace CyriBex.Equipment {
         }
 
         // Base odds plus a share per boss, capped at BossLimit.
-        public static float CraftChance(int bossCount, float basePercent = 3f, float perBossPercent = 1.5f) {
+        public static float CraftChance(int bossCount, float basePercent = CraftBasePercent, float perBossPercent = CraftPerBossPercent) {
             // bossCount is held to 0..BossLimit. With the defaults and 2 bosses under the limit:
             // (3 + 2 * 1.5) / 100 = 0.06.
             int capped = Math.Min(LootProgression.BossLimit, Math.Max(0, bossCount));
@@ -174,7 +174,7 @@ namespace CyriBex.Equipment {
         }
 
         // Wild world creatures use a slimmer curve, scaled by level 1-3.
-        public static float CreatureChance(int bossCount, int level, float basePercent = 0.5f, float perBossPercent = 0.5f) {
+        public static float CreatureChance(int bossCount, int level, float basePercent = CreatureBasePercent, float perBossPercent = CreaturePerBossPercent) {
             // Level is held to 1..3. With the defaults, 2 bosses and level 3: (0.5 + 2 * 0.5) /
             // 100 * 3 = 0.045.
             int capped = Math.Min(3, Math.Max(1, level));
@@ -188,7 +188,7 @@ namespace CyriBex.Equipment {
 
         // Loot never rolls above Rare.
         public static Tier LootCap(int bosses) {
-            return (Tier)Math.Min((int)CraftCap(bosses), 2);
+            return (Tier)Math.Min((int)CraftCap(bosses), (int)Tier.Rare);
         }
 
         public static Tier BumpLootTier(Tier tier, int bosses, bool lucky, float findChance, float roll) {
