@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 19: the special arrows, shot from a bow by the local player at creatures of the stand-in world.</summary>
+    /// <summary>The special arrows, shot from a bow by the local player at creatures of the stand-in world.</summary>
     [Collection("game")]
     public class ArrowTests
     {

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 15: attack presets, attacks.json overrides, secondary attacks and their moves.</summary>
+    /// <summary>Attack presets, attacks.json overrides, secondary attacks and their moves.</summary>
     [Collection("game")]
     public class AttackTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 16: dual wield, fist shields, gear in water, equip while running, food refresh, warm torch, quickstep.</summary>
+    /// <summary>Dual wield, fist shields, gear in water, equip while running, food refresh, warm torch, quickstep.</summary>
     [Collection("game")]
     public class HandTests : IDisposable
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 15: the rules the secondary moves rest on.</summary>
+    /// <summary>The rules the secondary moves rest on.</summary>
     [Collection("game")]
     public class MoveTests
     {

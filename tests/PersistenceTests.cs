@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 14: MW items are saved as plain materials and load back as themselves.</summary>
+    /// <summary>MW items are saved as plain materials and load back as themselves.</summary>
     [Collection("game")]
     public class PersistenceTests
     {

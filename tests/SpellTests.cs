@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 17: scrolls teach spells, the next-spell key picks one, a charged wand casts it, and the HUD counts its cooldown.</summary>
+    /// <summary>Scrolls teach spells, the next-spell key picks one, a charged wand casts it, and the HUD counts its cooldown.</summary>
     [Collection("game")]
     public class SpellTests
     {

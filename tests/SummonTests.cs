@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Equipment.Tests
 {
-    /// <summary>Issue 18: a blood-magic staff's summon, cast by the local player, tuned by the summon settings.</summary>
+    /// <summary>A blood-magic staff's summon, cast by the local player, tuned by the summon settings.</summary>
     [Collection("game")]
     public class SummonTests
     {
