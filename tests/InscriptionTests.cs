@@ -17,9 +17,6 @@ namespace CyriBex.Equipment.Tests
 
         private Player P => _game.Player;
 
-
-
-
         [Fact]
         public void AnItemGivenATierRollsInscriptionsOfThatTierAndItsTooltipListsThem()
         {
